@@ -1,0 +1,6 @@
+namespace Zalriza.License
+{
+    class RegisterInformation
+    {
+    }
+}

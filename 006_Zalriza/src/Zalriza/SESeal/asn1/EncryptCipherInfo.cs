@@ -1,0 +1,101 @@
+using Org.BouncyCastle.Asn1;
+using System;
+using Zalriza.Common;
+
+namespace Zalriza.SESeal.asn1
+{
+    /// <summary>
+    /// ASN.1 SEQUENCE { r INTEGER, s INTEGER, hash OCTET STRING, cipher OCTET STRING }.
+    /// </summary>
+    public class EncryptCipherInfo : Asn1Encodable
+    {
+        public EncryptCipherInfo(byte[] r, byte[] s, byte[] hash, byte[] cipher)
+        {
+            // DerInteger reads the bytes as signed two's complement, so a first byte of 0x80 or
+            // above gives a negative value. GetR/GetS return minimal encodings that may be 31 or
+            // 33 bytes rather than 32.
+            this.r = new DerInteger(r);
+            this.s = new DerInteger(s);
+            this.hash = new DerOctetString(hash);
+            this.cipher = new DerOctetString(cipher);
+        }
+
+        public static EncryptCipherInfo CreateInstance(byte[] cipherData)
+        {
+            // Layout read here: r is bytes 0-31, s is 64-95, hash is 128-159, cipher is 164-179.
+            // Input shorter than 180 bytes throws IndexOutOfRangeException.
+            byte[] r = new byte[32];
+            byte[] s = new byte[32];
+            byte[] hash = new byte[32];
+            byte[] cipher = new byte[16];//CipherTextLen = 16
+            for (int i = 0; i < 32; i++)
+            {
+                r[i] = cipherData[i];
+                s[i] = cipherData[i + 64];
+                hash[i] = cipherData[i + 64 + 64];
+            }
+            for (int i = 0; i < 16; i++)
+                cipher[i] = cipherData[i + 64 + 64 + 32 + 4];
+            return new EncryptCipherInfo(r, s, hash, cipher);
+        }
+        public override Asn1Object ToAsn1Object()
+        {
+            return new DerSequence(r, s, hash,cipher);
+        }
+
+        public static EncryptCipherInfo GetInstance(Asn1TaggedObject obj, bool explicitly)
+        {
+            return GetInstance(Asn1Sequence.GetInstance(obj, explicitly));
+        }
+
+        private EncryptCipherInfo(Asn1Sequence seq)
+        {
+            // Only a sequence of exactly four elements is accepted.
+            if ((seq.Count != 4))
+            {
+                throw new ArgumentException("Bad sequence size: " + seq.Count.ToString());
+            }
+            r = DerInteger.GetInstance(seq[0]);
+            s = DerInteger.GetInstance(seq[1]);
+            hash = (DerOctetString)Asn1OctetString.GetInstance(seq[2]);
+            cipher = (DerOctetString)Asn1OctetString.GetInstance(seq[3]);
+        }
+
+        public static EncryptCipherInfo GetInstance(Object obj)
+        {
+            if (obj is EncryptCipherInfo)
+                return (EncryptCipherInfo)obj;
+            else if (obj == null)
+                return null;
+            return new EncryptCipherInfo(Asn1Sequence.GetInstance(obj));
+        }
+        public byte[] GetR()
+        { 
+            if (this.r != null)
+                return this.r.Value.ToByteArray();
+            return null;
+        }
+        public byte[] GetS()
+        {
+            if (this.s != null)
+                return this.s.Value.ToByteArray();
+            return null;
+        }
+        public byte[] GetHash()
+        {
+            if (this.hash != null)
+                return ((Asn1OctetString)this.hash).GetOctets();
+            return null;
+        }
+        public byte[] GetCipher()
+        {
+            if (this.cipher != null)
+                return ((Asn1OctetString)this.cipher).GetOctets();
+            return null;
+        }
+        DerInteger r;
+        DerInteger s;
+        DerOctetString hash;
+        DerOctetString cipher;
+    }
+}
