@@ -318,7 +318,7 @@ namespace ArchiveManage
         public string GetBar2Code(string base64Str)
         {
             ZXing.BarcodeReader reader = new BarcodeReader();
-            reader.CharacterSet = "UTF-8";
+            reader.Options.CharacterSet = "UTF-8";
             Image img = Base64StringToImage(base64Str);
             Result myResult = reader.Decode((Bitmap)img);
             return myResult == null ? null : myResult.Text;

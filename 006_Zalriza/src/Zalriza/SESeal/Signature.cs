@@ -1752,7 +1752,7 @@ namespace Zalriza.SESeal
                 byte[] mergeHash = Convert.FromBase64String(mergeHashB64);
                 byte[] signCert = Convert.FromBase64String(certB64);
                 X509Certificate2 signme = new X509Certificate2(signCert); // 证书
-                ContentInfo contentInfo = new ContentInfo(mergeHash);
+                System.Security.Cryptography.Pkcs.ContentInfo contentInfo = new System.Security.Cryptography.Pkcs.ContentInfo(mergeHash);
                 SignedCms signedcms = new SignedCms(contentInfo, false);
                 CmsSigner signer = null;
                 X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);

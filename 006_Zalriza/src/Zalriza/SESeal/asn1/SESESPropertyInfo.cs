@@ -16,9 +16,9 @@ namespace Zalriza.SESeal.asn1
         private DerInteger type;
         private DerUtf8String name;
         private Asn1Sequence certList;
-        private DerUtcTime createDate;
-        private DerUtcTime validStart;
-        private DerUtcTime validEnd;
+        private Asn1UtcTime createDate;
+        private Asn1UtcTime validStart;
+        private Asn1UtcTime validEnd;
 
         /// <summary>
         /// 印章类型

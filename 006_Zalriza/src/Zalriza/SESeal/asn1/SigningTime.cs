@@ -10,7 +10,7 @@ namespace Zalriza.SESeal.asn1
     {
         private DerObjectIdentifier signingTime = null;
         private Asn1Set dataSet = null;
-        private DerUtcTime time = null;
+        private Asn1UtcTime time = null;
 
         /// <summary>
         /// UTCTime carries a two-digit year, so only times from 1950 to 2049 round-trip.
