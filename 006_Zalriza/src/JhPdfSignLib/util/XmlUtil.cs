@@ -1,9 +1,9 @@
 using System;
 using System.Xml;
 
-namespace JhPdfSignLib.util
+namespace Zalriza.Common
 {
-    class XmlUtil
+    public class XmlUtil
     {
         /// <summary>
         /// Searches all descendants of root and returns the first match in document order, or null
@@ -18,6 +18,14 @@ namespace JhPdfSignLib.util
             }
 
             return (XmlElement)nodeList.Item(0);
+        }
+
+        /// <summary>
+        /// The element itself when it has the tag name, else the first match below root.
+        /// </summary>
+        public static XmlElement GetElement(XmlElement root, XmlElement ele, String tagName)
+        {
+            return ele.Name == tagName ? ele : GetElement(root, tagName);
         }
 
         public static String GetElementText(XmlElement root, String tagName)

@@ -1,4 +1,3 @@
-using Zalriza.Model.asn1;
 using System;
 using System.Text;
 using System.Xml;
