@@ -1132,14 +1132,14 @@ namespace Zalriza.SESeal
             PdfWriter writer = stp.Writer;
             string filedName = sap.FieldName;
             AcroFields acfields = stp.AcroFields;
-            List<PRAcroForm.FieldInformation> fs2 = stp.Reader.AcroForm.Fields;
+            IList<PrAcroForm.FieldInformation> fs2 = stp.Reader.AcroForm.Fields;
             iTextSharp.text.Image sealImage = this.seal.GetSealInfo().GetPictureInfo().GetGrayImage();
             for (int k = 0; k < fs2.Count; k++)
             {
-                PRAcroForm.FieldInformation inf = fs2[k];
+                PrAcroForm.FieldInformation inf = fs2[k];
                 int num = ((PdfIndirectReference)inf.Ref).Number;
                 string name = inf.Name;
-                IList<AcroFields.FieldPosition> thisSign = acfields.GetFieldPositions(name);
+                IList<FieldPosition> thisSign = acfields.GetFieldPositionList(name);
                 if (name.Contains(filedName + "_DY_"))
                 {
                     for (int i = 1; i < pageNums.Length; i++)
@@ -1266,14 +1266,14 @@ namespace Zalriza.SESeal
             PdfWriter writer = stp.Writer;
             string filedName = sap.FieldName;
             AcroFields acfields = stp.AcroFields;
-            List<PRAcroForm.FieldInformation> fs2 = stp.Reader.AcroForm.Fields;
+            IList<PrAcroForm.FieldInformation> fs2 = stp.Reader.AcroForm.Fields;
 
             for (int k = 0; k < fs2.Count; k++)
             {
-                PRAcroForm.FieldInformation inf = fs2[k];
+                PrAcroForm.FieldInformation inf = fs2[k];
                 int num = ((PdfIndirectReference)inf.Ref).Number;
                 string name = inf.Name;
-                IList<AcroFields.FieldPosition> thisSign = acfields.GetFieldPositions(name);
+                IList<FieldPosition> thisSign = acfields.GetFieldPositionList(name);
                 if (name.Contains(filedName + "_QF_"))
                 {
 
@@ -1329,7 +1329,7 @@ namespace Zalriza.SESeal
         {           
             fieldName = sap.FieldName;
             AcroFields acfields = stp.AcroFields;
-            IList<AcroFields.FieldPosition> thisSign = acfields.GetFieldPositions(fieldName);
+            IList<FieldPosition> thisSign = acfields.GetFieldPositionList(fieldName);
 
             // 规避itextsharp2.1.5存在的bug 问题现象，Signnama的数量少一个
             AcroFields.Item item = acfields.GetFieldItem(fieldName);
