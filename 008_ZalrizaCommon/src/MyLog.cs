@@ -53,6 +53,14 @@ namespace Zalriza.Common
         }
 
         /// <summary>
+        /// 写入签章过程日志, 同WritLog
+        /// </summary>
+        public static void writeZyLogFile(string message)
+        {
+            WritLog(message);
+        }
+
+        /// <summary>
         /// 写入日志(System Log)
         /// </summary>
         /// <param name="message">日志内容</param>
