@@ -29,15 +29,12 @@ namespace Zalriza.Common
         }
 
         /// <summary>
-        /// 读取整个ini文件: 节名 -> (键 -> 值); Windows路径中的'\'按本机目录分隔符
+        /// 读取整个ini文件: 节名 -> (键 -> 值)
         /// </summary>
         internal static Dictionary<string, Dictionary<string, string>> ReadIni(string path)
         {
             var sections = new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
-            if (string.IsNullOrEmpty(path))
-                return sections;
-            path = path.Replace('\\', Path.DirectorySeparatorChar);
-            if (!File.Exists(path))
+            if (string.IsNullOrEmpty(path) || !File.Exists(path))
                 return sections;
             Dictionary<string, string> cur = null;
             foreach (string raw in File.ReadAllLines(path))

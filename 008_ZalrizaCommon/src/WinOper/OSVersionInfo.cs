@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.InteropServices;
 
 namespace Zalriza.Common.WinOper
 {
@@ -10,7 +9,7 @@ namespace Zalriza.Common.WinOper
     {
         public static string Name
         {
-            get { return RuntimeInformation.OSDescription; }
+            get { return Environment.OSVersion.VersionString; }
         }
 
         public static string ServicePack
@@ -20,7 +19,7 @@ namespace Zalriza.Common.WinOper
 
         public static string Edition
         {
-            get { return Environment.OSVersion.VersionString; }
+            get { return Environment.OSVersion.Platform.ToString(); }
         }
 
         public static int OSBits
