@@ -1,0 +1,27 @@
+namespace Zalriza.SESeal.SESeal
+{
+    /// <summary>
+    /// 页面文本块（KeyWordPositionListener 的匹配项）
+    /// </summary>
+    public class MatchItem
+    {
+        private string content;   //文本
+        private int pageNum;      //页码
+        private float pageWidth;
+        private float pageHeight;
+        private float x;          //横坐标
+        private float y;          //纵坐标
+        private float rectWidth;
+        private float rectHeight;
+
+        public string getContent() { return content; }
+        public void setContent(string content) { this.content = content; }
+        public void setPageNum(int pageNum) { this.pageNum = pageNum; }
+        public void setPageWidth(float pageWidth) { this.pageWidth = pageWidth; }
+        public void setPageHeight(float pageHeight) { this.pageHeight = pageHeight; }
+        public void setX(float x) { this.x = x; }
+        public void setY(float y) { this.y = y; }
+        public void setRectWidth(float rectWidth) { this.rectWidth = rectWidth; }
+        public void setRectHeight(float rectHeight) { this.rectHeight = rectHeight; }
+    }
+}
