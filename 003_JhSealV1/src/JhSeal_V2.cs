@@ -128,7 +128,7 @@ namespace JhSeal_V1
                 string text3 = jObject["CspName"].ToString();
                 string text4 = jObject["ContainerName"].ToString();
                 byte[] bytes = Encoding.Default.GetBytes(strOrgData);
-                jObject = (JObject)JsonConvert.DeserializeObject(SESealOper.SESeal_Signature(text2, text3, text4, bytes, bytes.Length));
+                jObject = (JObject)JsonConvert.DeserializeObject(SESealOper.SESealSign_Signature(text2, text3, text4, bytes, bytes.Length));
                 if (jObject != null && jObject["Code"].ToString() == "0")
                 {
                     byte[] array = Convert.FromBase64String(jObject["Data"].ToString());
@@ -188,7 +188,7 @@ namespace JhSeal_V1
             string text = "";
             try
             {
-                text = SESealOper.SESeal_Verify(bytes, bytes.Length, sESignatureData, sESignatureData.Length);
+                text = SESealOper.SESealSign_Verify(bytes, bytes.Length, sESignatureData, sESignatureData.Length);
             }
             catch (Exception ex2)
             {
