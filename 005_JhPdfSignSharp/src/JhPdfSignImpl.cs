@@ -34,7 +34,6 @@ using Zalriza.License;
 using Zalriza.SESeal;
 using Zalriza.SESeal.asn1;
 using Org.BouncyCastle.Asn1.X509;
-using Zalriza.License.Enum;
 
 namespace JhPdfSignSharp
 {
@@ -544,7 +543,7 @@ namespace JhPdfSignSharp
                         //查看UKey中是否已经授权
                         using (Ukey myUKey = new Ukey(true))
                         {
-                            LicenseHeadParser header = myUKey.ReadFromXml();
+                            RegisterInformationV2 header = myUKey.ReadFromXml();
                             // A later "pdf" entry overwrites the result of an earlier one.
                             foreach (KeyValuePair<string, string> pair in header.LevelOfProductDic)
                             {
@@ -1193,7 +1192,7 @@ namespace JhPdfSignSharp
 							alg = myUKey.GetCertAlgType();
 							string seSealXml = myUKey.ReadSESealInfo();
 							param.Seal.SealId = myUKey.GetSESealID(seSealXml);
-							byte[] md5 = myUKey.GetSESealIMGMd5(seSealXml);
+							string md5 = myUKey.GetSESealIMGMd5(seSealXml);
                             param.Seal.SealData = Convert.ToBase64String(Encoding.UTF8.GetBytes(seSealXml));
 						}
 						else
@@ -1842,7 +1841,7 @@ namespace JhPdfSignSharp
                             alg = myUKey.GetCertAlgType();
                             string seSealXml = myUKey.ReadSESealInfo();
                             param.Seal.SealId = myUKey.GetSESealID(seSealXml);
-                            byte[] md5 = myUKey.GetSESealIMGMd5(seSealXml);
+                            string md5 = myUKey.GetSESealIMGMd5(seSealXml);
                             param.Seal.SealData = Convert.ToBase64String(Encoding.UTF8.GetBytes(seSealXml));
                         }
                         else

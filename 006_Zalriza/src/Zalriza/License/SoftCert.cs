@@ -8,6 +8,7 @@ using System.Text;
 using System.Windows.Forms;
 using System.Xml;
 using Zalriza.Common;
+using Zalriza.Ga3ESeal;
 
 namespace Zalriza.License
 {
