@@ -334,15 +334,17 @@ static void seal_xml(xmlNodePtr p, SES_SEAL *s)
     add_b64(c, "signData", s->sign->sig);
 }
 
-/* Writes the children (or the whole node) of a built tree into out, NUL-terminated. */
+/* Writes the children (or the whole node) of a built tree into out, NUL-terminated; the callers'
+ * buffers (no length given) hold 61440 bytes. */
 static int dump(xmlDocPtr doc, xmlNodePtr n, int inner, unsigned char *out)
 {
     xmlBufferPtr b = xmlBufferCreate();
+    int ok;
     for (xmlNodePtr c = inner ? n->children : n; c; c = inner ? c->next : NULL) xmlNodeDump(b, doc, c, 0, 0);
-    memcpy(out, xmlBufferContent(b), xmlBufferLength(b) + 1);
+    if ((ok = xmlBufferLength(b) < 61440)) memcpy(out, xmlBufferContent(b), xmlBufferLength(b) + 1);
     xmlBufferFree(b);
     xmlFreeDoc(doc);
-    return 1;
+    return ok;
 }
 
 /* <esealInfo>..</esealInfo><signInfo>..</signInfo>, two siblings without a root (as the callers expect) */
