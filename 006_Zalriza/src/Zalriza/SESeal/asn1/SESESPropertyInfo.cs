@@ -438,21 +438,22 @@ namespace Zalriza.SESeal.asn1
                 if (!string.IsNullOrEmpty(temp))
                 {
                     bool b = DateTime.TryParse(temp, out DateTime time);
-                    this.createDate = new DerUtcTime(time);
+                    // Encoded from text as BouncyCastle 1.8 did: 2.x refuses a DateTime outside 1950-2029 (an unparsed "YYYYMMDD" is year 1).
+                    this.createDate = new DerUtcTime(time.ToString("yyMMddHHmmss") + "Z");
                 }
                 temp = Zalriza.Common.XmlUtil.GetElementText(xmlSESESPropertyInfo, "validStart");
 
                 if (!string.IsNullOrEmpty(temp))
                 {
                     bool b = DateTime.TryParse(temp, out DateTime time);
-                    this.validStart = new DerUtcTime(time);
+                    this.validStart = new DerUtcTime(time.ToString("yyMMddHHmmss") + "Z");
                 }
                 temp = Zalriza.Common.XmlUtil.GetElementText(xmlSESESPropertyInfo, "validEnd");
 
                 if (!string.IsNullOrEmpty(temp))
                 {
                     bool b = DateTime.TryParse(temp, out DateTime time);
-                    this.validEnd = new DerUtcTime(time);
+                    this.validEnd = new DerUtcTime(time.ToString("yyMMddHHmmss") + "Z");
                 }
             }
             catch (Exception ex)
