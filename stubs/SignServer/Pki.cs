@@ -28,6 +28,9 @@ namespace SignServer
         readonly AsymmetricKeyParameter caKey;
         readonly AsymmetricKeyParameter tsaKey;
         readonly X509Certificate tsaCert;
+        /// <summary>The seal maker's SM2 key and certificate (the signer of the seals this server makes).</summary>
+        public readonly AsymmetricKeyParameter MakerKey;
+        public readonly X509Certificate MakerCert;
         long serial = DateTime.UtcNow.Ticks / 10000;
         public readonly List<BigInteger> Revoked = new List<BigInteger>();
 
@@ -38,6 +41,9 @@ namespace SignServer
             AsymmetricCipherKeyPair tsa = NewKey(false);
             tsaKey = tsa.Private;
             tsaCert = Issue("CN=Zalriza Test TSA,O=Zalriza Test,C=CN", tsa.Public, true);
+            AsymmetricCipherKeyPair maker = NewKey(true);
+            MakerKey = maker.Private;
+            MakerCert = Issue("CN=Zalriza Test Seal Maker,O=Zalriza Test,C=CN", maker.Public, false);
         }
 
         static object ReadPem(string file)
