@@ -26,14 +26,17 @@ namespace SignServer
             Thread.Sleep(Timeout.Infinite);
         }
 
-        /// <summary>Starts serving on 127.0.0.1:port; each account is "account=password".</summary>
+        /// <summary>Starts serving on 127.0.0.1:port; each account is "account=password[=sealCode,...]".</summary>
         public static Server Start(int port, string[] accounts, TextWriter log)
         {
             var s = new Server(log, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TestCA"));
             foreach (string a in accounts)
             {
-                string[] kv = a.Split(new[] { '=' }, 2);
+                string[] kv = a.Split(new[] { '=' }, 3);
                 s.AddAccount(kv[0], kv[1]);
+                // The codes of the account's USB-key seals, which this server did not make.
+                foreach (string code in kv.Length > 2 ? kv[2].Split(',') : new string[0])
+                    s.seals[code] = new Seal { Code = code, Owner = kv[0], Type = 1 };
             }
             s.listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
             s.listener.Start();
