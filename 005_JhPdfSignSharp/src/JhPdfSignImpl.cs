@@ -1,12 +1,11 @@
 using iTextSharp.text.pdf.security;
-using JhPdfSignSharp.pdfsign.certificate;
-using JhPdfSignSharp.pdfsign.config;
-using JhPdfSignSharp.pdfsign.error;
-using JhPdfSignSharp.pdfsign.param;
-using JhPdfSignSharp.pdfsign.template;
+using PdfSignLib.pdfsign.config;
+using PdfSignLib.pdfsign.error;
+using PdfSignLib.pdfsign.param;
+using PdfSignLib.pdfsign.template;
 using JhPdfSignSharp.server;
-using JhPdfSignSharp.server.config;
-using JhPdfSignSharp.server.util;
+using PdfSignLib.server.config;
+using PdfSignLib.server.util;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Org.BouncyCastle.Asn1;
@@ -56,7 +55,7 @@ namespace JhPdfSignSharp
         private string esignPwd;
         private string projectFlag;
         private string timestampURI;
-        private JhPdfSignLib.PDFSignInterface signImpl = new JhPdfSignLib.PDFSignImpl();
+        private PdfSignLib.PDFSignLibInterface signImpl = new PdfSignLib.PDFSignLibImpl();
         private CloudServer m_cloudServer;
         private string signInfoURI;
 
@@ -305,7 +304,7 @@ namespace JhPdfSignSharp
             // Builds the DER authenticated attributes in a separate PDFSignImpl, so the shared
             // signImpl and its open document are untouched. Returns null when building fails. The
             // 200-byte array is only a placeholder for the out value.
-            JhPdfSignLib.PDFSignImpl tmpSignImpl = new JhPdfSignLib.PDFSignImpl();
+            PdfSignLib.PDFSignLibImpl tmpSignImpl = new PdfSignLib.PDFSignLibImpl();
             byte[] signAttrDer = new byte[200];
             if (tmpSignImpl.GetAuthenicatedAttribute(rawData, hash, now, out signAttrDer))
             {
@@ -1066,6 +1065,7 @@ namespace JhPdfSignSharp
                         this.errorMsg = "执行AddTimestamp异常:" + retInt.ToString();
                         return null;
                     }
+                    cloudServer.SignInfo.SignResult = rst;
                 }
                 //添加到pdf文件内
                 if ((retInt = signImpl.AddSignData(cloudServer.SignInfo.SignResult, cloudServer.SignInfo.HashB64)) > 0)
@@ -1631,6 +1631,7 @@ namespace JhPdfSignSharp
                         MyLog.WritLog("执行AddTimestamp异常:" + wRet.ToString());
                         return "{\"Code\":-1, \"Reason\":\"执行AddTimestamp异常:5149\"}";
                     }
+                    cloudServer.SignInfo.SignResult = rst;
                 }
                 //添加到pdf文件内
                 if ((wRet = signImpl.AddSignData(cloudServer.SignInfo.SignResult, cloudServer.SignInfo.HashB64)) > 0)
@@ -2248,6 +2249,7 @@ namespace JhPdfSignSharp
                             MyLog.WritLog("执行AddTimestamp异常:" + wRet.ToString());
                             return "{\"Code\":-1, \"Reason\":\"执行AddTimestamp异常:5149\"}";
                         }
+                        cloudServer.SignInfo.SignResult = rst;
                     }
                     //添加到pdf文件内
                     if ((wRet = signImpl.AddSignData(cloudServer.SignInfo.SignResult, cloudServer.SignInfo.HashB64)) > 0)
@@ -2613,7 +2615,7 @@ namespace JhPdfSignSharp
         /// </summary>
         public string GetFileContentB64(string signParams) 
         {
-            JhPdfSignLib.PDFSignImpl tSignImpl = new JhPdfSignLib.PDFSignImpl();
+            PdfSignLib.PDFSignLibImpl tSignImpl = new PdfSignLib.PDFSignLibImpl();
             ParamSign param = new ParamSign();
             int wRet;
             if ((wRet = param.LoadByXML(signParams)) > 0)

@@ -180,6 +180,10 @@ namespace Zalriza.Ga3ESeal
             public Byte[] pbSign2;               //时间戳签名
         };
 
+        public const UInt32 EPS_OK = 0;                                        //成功
+        public enum EPS_DEVICE_TYPE { DEVICE_TYPE_UKEY = 2 }                    //设备类型
+        public enum EPS_DEVICE_IO_METHOD { DEVICE_IO_METHOD_UI = 0 }            //PIN输入方式
+        public enum EPS_SIGNATURE_VIEWKEY { SIGNATURE_VIEWKEY_ENABLE_MEN = 2 }  //签名查看键
 
         //EPS_Finalize
         [DllImport("ElectronicSeal.dll", CallingConvention = CallingConvention.Winapi)]

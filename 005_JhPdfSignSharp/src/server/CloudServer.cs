@@ -5,13 +5,13 @@ using System.Text;
 using System.Xml;
 using System.Security;
 using Zalriza.SESeal;
-using JhPdfSignSharp.pdfsign.param;
-using JhPdfSignSharp.server.util;
-using JhPdfSignSharp.server.config;
+using PdfSignLib.pdfsign.param;
+using PdfSignLib.server.util;
+using PdfSignLib.server.config;
 using Zalriza.Common;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
-using JhPdfSignSharp.pdfsign.config;
+using PdfSignLib.pdfsign.config;
 
 namespace JhPdfSignSharp.server
 {

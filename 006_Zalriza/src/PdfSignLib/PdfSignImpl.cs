@@ -913,6 +913,7 @@ namespace PdfSignLib
                         errorMsg = "执行AddTimestamp异常:" + index.ToString();
                         return null;
                     }
+                    cloudServer.SignInfo.SignResult = newSignResult;
                 }
 
                 if ((index = signImpl.AddSignData(cloudServer.SignInfo.SignResult, cloudServer.SignInfo.HashB64)) > 0)
@@ -1286,6 +1287,7 @@ namespace PdfSignLib
                         MyLog.WritLog("执行AddTimestamp异常:" + rs.ToString());
                         return "{\"Code\":-1, \"Reason\":\"执行AddTimestamp异常:5149\"}";
                     }
+                    cloudServer.SignInfo.SignResult = newSignResult;
                 }
 
                 if ((rs = signImpl.AddSignData(cloudServer.SignInfo.SignResult, cloudServer.SignInfo.HashB64)) > 0)
@@ -1842,6 +1844,7 @@ namespace PdfSignLib
                         MyLog.WritLog("执行AddTimestamp异常:" + rs.ToString());
                         return "{\"Code\":-1, \"Reason\":\"执行AddTimestamp异常:5149\"}";
                     }
+                    cloudServer.SignInfo.SignResult = newSignResult;
                 }
 
                 if ((rs = signImpl.AddSignData(cloudServer.SignInfo.SignResult, cloudServer.SignInfo.HashB64)) > 0)
@@ -2438,6 +2441,7 @@ namespace PdfSignLib
                             MyLog.WritLog("执行AddTimestamp异常:" + rs.ToString());
                             return "{\"Code\":-1, \"Reason\":\"执行AddTimestamp异常:5149\"}";
                         }
+                        cloudServer.SignInfo.SignResult = newSignResult;
                     }
 
                     if ((rs = signImpl.AddSignData(cloudServer.SignInfo.SignResult, cloudServer.SignInfo.HashB64)) > 0)
