@@ -176,7 +176,7 @@ namespace Zalriza.SESeal
         }
 
 
-        public string id { get; set; }
+        public string SignId { get; set; }
 
         public string OriginalDataUUID { get; set; }
         public string OriginalDataHash { get; set; }
