@@ -239,7 +239,10 @@ EXPORT int SESealParse_SignSESealToASN(const unsigned char *info, int ninfo, con
         ASN1_STRING_set(s->sign->cert, cert, ncert);
         ASN1_OBJECT_free(s->sign->alg);
         s->sign->alg = OBJ_txt2obj(alg == 1 ? OID_SM2SM3 : OID_SHA1RSA, 1);
-        set_bits(s->sign->sig, sig, nsig);
+        unsigned char *d = NULL;
+        int m = sig_der(sig, nsig, &d); /* signData: the DER SM2 signature */
+        set_bits(s->sign->sig, d, m);
+        OPENSSL_free(d);
         n = i2d_SES_SEAL(s, &der);
     }
     SES_SEAL_free(s);
@@ -398,7 +401,10 @@ EXPORT int SESealParse_SESignatureToASNByUnSign(const unsigned char *tbs, int nt
     int n = 0;
     TBS_SIGN_free(s->tbs);
     if ((s->tbs = d2i_TBS_SIGN(NULL, &p, ntbs))) {
-        set_bits(s->sig, sig, nsig);
+        unsigned char *d = NULL;
+        int m = sig_der(sig, nsig, &d);
+        set_bits(s->sig, d, m);
+        OPENSSL_free(d);
         n = i2d_SES_SIGNATURE(s, &der);
     }
     SES_SIGNATURE_free(s);

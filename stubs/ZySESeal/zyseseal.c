@@ -13,6 +13,7 @@
 #include <unistd.h>
 #include <openssl/core_names.h>
 #include <openssl/ec.h>
+#include <openssl/ecdsa.h>
 #include <openssl/param_build.h>
 #include <openssl/pem.h>
 #include <openssl/rand.h>
@@ -451,9 +452,35 @@ EXPORT int ComputeSM2Sign(void *h, const char *con, const unsigned char *hash, u
     return ok ? 0 : SAR_FAIL;
 }
 
+/* Signs a 32-byte digest into an SKF ECCSIGNATUREBLOB: r and s right-aligned in 64 bytes each. */
 EXPORT int ComputeSM2Signature(void *h, const char *con, const unsigned char *hash, unsigned char *sig, uint32_t *siglen)
 {
-    return ComputeSM2Sign(h, con, hash, 32, sig, siglen);
+    unsigned char der[80];
+    const unsigned char *p = der;
+    uint32_t n = sizeof der;
+    int r = *siglen < 128 ? SAR_BUFFER_TOO_SMALL : ComputeSM2Sign(h, con, hash, 32, der, &n);
+    ECDSA_SIG *s = r ? NULL : d2i_ECDSA_SIG(NULL, &p, n);
+    if (!s) return r ? r : SAR_FAIL;
+    memset(sig, 0, 128);
+    BN_bn2binpad(ECDSA_SIG_get0_r(s), sig + 32, 32);
+    BN_bn2binpad(ECDSA_SIG_get0_s(s), sig + 96, 32);
+    *siglen = 128;
+    ECDSA_SIG_free(s);
+    return 0;
+}
+
+/* An ECCSIGNATUREBLOB (128 bytes) or r||s (64) to DER; DER stays as it is. */
+int sig_der(const unsigned char *sig, int n, unsigned char **der)
+{
+    int k = n / 2, m;
+    ECDSA_SIG *s;
+    if (n != 128 && n != 64) { *der = OPENSSL_memdup(sig, n); return n; }
+    s = ECDSA_SIG_new();
+    ECDSA_SIG_set0(s, BN_bin2bn(sig, k, NULL), BN_bin2bn(sig + k, k, NULL));
+    *der = NULL;
+    m = i2d_ECDSA_SIG(s, der);
+    ECDSA_SIG_free(s);
+    return m;
 }
 
 /* ---- certificate request and installation (0 = OK); the strings come as UTF-16 ---- */

@@ -13,3 +13,5 @@ EVP_PKEY *cert_key(const unsigned char *cert, size_t n);
 int sm3_zm(EVP_PKEY *k, const unsigned char *id, size_t idlen, const unsigned char *m, size_t n, unsigned char out[32]);
 /* SM2 verify of a DER signature over a 32-byte digest; 1 = valid. */
 int sm2_verify(EVP_PKEY *k, const unsigned char *dg, size_t dglen, const unsigned char *sig, size_t siglen);
+/* An SKF ECCSIGNATUREBLOB or r||s as a DER signature (OPENSSL_free it); DER stays. */
+int sig_der(const unsigned char *sig, int n, unsigned char **der);

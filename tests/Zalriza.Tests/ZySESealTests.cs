@@ -24,12 +24,14 @@ namespace Zalriza.Tests
             return h;
         }
 
-        static byte[] Sign(IntPtr h, byte[] cert, byte[] data)
+        // blob: the SKF ECCSIGNATUREBLOB of ComputeSM2Signature (as Ukey.SM2Signature), else DER (Ukey.UKeySignature)
+        static byte[] Sign(IntPtr h, byte[] cert, byte[] data, bool blob)
         {
-            byte[] hash = new byte[32], sig = new byte[128];
-            uint n = 128;
+            byte[] hash = new byte[32], sig = new byte[200];
+            uint n = 200;
             Assert.Equal(1, CardApi.ComputeSM3(cert, cert.Length, data, data.Length, hash));
-            Assert.Equal(0, CardApi.ComputeSM2Signature(h, new StringBuilder(), hash, sig, ref n));
+            Assert.Equal(0, blob ? CardApi.ComputeSM2Signature(h, new StringBuilder(), hash, sig, ref n)
+                : CardApi.ComputeSM2Sign(h, new StringBuilder(), hash, 32, sig, ref n));
             Array.Resize(ref sig, (int)n);
             return sig;
         }
@@ -39,7 +41,7 @@ namespace Zalriza.Tests
         {
             IntPtr h = Open(out byte[] cert);
             byte[] data = Encoding.UTF8.GetBytes("合同第1页");
-            byte[] sig = Sign(h, cert, data);
+            byte[] sig = Sign(h, cert, data, false);
             CardApi.DisconnectDevAndRelease(h);
 
             Assert.Equal(1, CardApi.VerifySM2Signature(sig, data, data.Length, cert, cert.Length));
@@ -61,7 +63,7 @@ namespace Zalriza.Tests
             int infoLen = info.Length, sealLen = seal.Length;
             Assert.True(CardApi.SESealParse_UnSignSESealXmlToASN(Encoding.UTF8.GetBytes(xml), ref info[0], ref infoLen));
             Array.Resize(ref info, infoLen);
-            byte[] sig = Sign(h, cert, info);
+            byte[] sig = Sign(h, cert, info, true);
             CardApi.DisconnectDevAndRelease(h);
             Assert.True(CardApi.SESealParse_SignSESealToASN(info, infoLen, cert, cert.Length, 1, sig, sig.Length, ref seal[0], ref sealLen));
             Array.Resize(ref seal, sealLen);
