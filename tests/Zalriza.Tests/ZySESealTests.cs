@@ -1,48 +1,37 @@
 using System;
+using System.IO;
 using System.Text;
+using Newtonsoft.Json.Linq;
 using Xunit;
 using Zalriza.License;
+using Zalriza.SESeal;
+using Zalriza.SESeal.asn1;
 
 namespace Zalriza.Tests
 {
-    /// <summary>The USB key, SM2/SM3 and the seal codec behind CardApi (stand-in stubs/ZySESeal).</summary>
+    /// <summary>Seals and SM2 signatures made on the emulated USB key of stubs/ZySESeal.</summary>
     public class ZySESealTests
     {
-        static readonly StringBuilder Driver = new StringBuilder("drivers\\libZySESeal.so");
+        static readonly string Dll = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "drivers", "libZySESeal.so");
 
-        static IntPtr Open(out byte[] cert)
+        static string FirstDevice()
         {
             byte[] devs = new byte[256];
-            Assert.Equal(0, CardApi.ListHWByDll(Driver, devs));
-            IntPtr h = IntPtr.Zero;
-            Assert.Equal(0, CardApi.ConnectDevByDll(Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(devs).Split('\0')[0]), Driver, ref h));
-            uint retry = 0, n = 4096;
-            Assert.Equal(0, CardApi.VerifyUserPincode(h, "123456", ref retry));
-            cert = new byte[n];
-            Assert.Equal(0, CardApi.ReadCertFromUKey(h, new StringBuilder(), cert, ref n));
-            Array.Resize(ref cert, (int)n);
-            return h;
-        }
-
-        // blob: the SKF ECCSIGNATUREBLOB of ComputeSM2Signature (as Ukey.SM2Signature), else DER (Ukey.UKeySignature)
-        static byte[] Sign(IntPtr h, byte[] cert, byte[] data, bool blob)
-        {
-            byte[] hash = new byte[32], sig = new byte[200];
-            uint n = 200;
-            Assert.Equal(1, CardApi.ComputeSM3(cert, cert.Length, data, data.Length, hash));
-            Assert.Equal(0, blob ? CardApi.ComputeSM2Signature(h, new StringBuilder(), hash, sig, ref n)
-                : CardApi.ComputeSM2Sign(h, new StringBuilder(), hash, 32, sig, ref n));
-            Array.Resize(ref sig, (int)n);
-            return sig;
+            Assert.Equal(0, CardApi.ListHWByDll(new StringBuilder(Dll), devs));
+            Ukey.lastUserPinCode = "123456"; // the stand-in key's user PIN (README)
+            return Encoding.UTF8.GetString(devs).Split('\0')[0];
         }
 
         [Fact]
         public void KeySignatureVerifiesAndFailsAfterOneByteChanges()
         {
-            IntPtr h = Open(out byte[] cert);
-            byte[] data = Encoding.UTF8.GetBytes("合同第1页");
-            byte[] sig = Sign(h, cert, data, false);
-            CardApi.DisconnectDevAndRelease(h);
+            byte[] data = Encoding.UTF8.GetBytes("合同第1页"), sig = new byte[128], cert;
+            uint n = 128;
+            using (Ukey key = new Ukey(FirstDevice(), Dll))
+            {
+                Assert.Equal(0, key.UKeySignature(key.ContainerName.ToString(), data, data.Length, sig, ref n));
+                cert = key.certData;
+            }
 
             Assert.Equal(1, CardApi.VerifySM2Signature(sig, data, data.Length, cert, cert.Length));
             data[2] ^= 1;
@@ -50,32 +39,29 @@ namespace Zalriza.Tests
         }
 
         [Fact]
-        public void SealMadeOnTheKeyVerifiesAndReadsBack()
+        public void SealMadeFromTheTemplateStoredOnTheKeyAndReadBack()
         {
-            IntPtr h = Open(out byte[] cert);
-            string xml = "<eseal><esealInfo><header><sesID>ES</sesID><version>1</version><makerid>ZY</makerid></header>"
-                + "<esID>3201000000001</esID><property><type>1</type><name>测试公章</name><certList><cert>" + Convert.ToBase64String(cert)
-                + "</cert></certList><createDate>2026-01-01 00:00:00</createDate><validStart>2026-01-01 00:00:00</validStart>"
-                + "<validEnd>2030-01-01 00:00:00</validEnd></property><picture><type>png</type><data>iVBORw0KGgo=</data>"
-                + "<width>40</width><height>40</height></picture><extDatas><PhysicalSealInfo><enterprise>测试公司</enterprise>"
-                + "</PhysicalSealInfo></extDatas></esealInfo></eseal>";
-            byte[] info = new byte[65536], seal = new byte[65536], back = new byte[65536];
-            int infoLen = info.Length, sealLen = seal.Length;
-            Assert.True(CardApi.SESealParse_UnSignSESealXmlToASN(Encoding.UTF8.GetBytes(xml), ref info[0], ref infoLen));
-            Array.Resize(ref info, infoLen);
-            byte[] sig = Sign(h, cert, info, true);
-            CardApi.DisconnectDevAndRelease(h);
-            Assert.True(CardApi.SESealParse_SignSESealToASN(info, infoLen, cert, cert.Length, 1, sig, sig.Length, ref seal[0], ref sealLen));
-            Array.Resize(ref seal, sealLen);
+            string dev = FirstDevice(), con;
+            using (Ukey key = new Ukey(dev, Dll))
+                con = key.ContainerName.ToString();
+            string now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), end = DateTime.Now.AddYears(3).ToString("yyyy-MM-dd HH:mm:ss");
+            string xml = string.Format(SESealOper.GetSealInfoDataFormat("ZY"), "3201000000001", 1, "测试公章", "", "", now, now, end, "",
+                "png", "iVBORw0KGgo=", 40, 40, "", "", "", "", "测试公司", "", "", 40, 40, "", "", "");
 
-            Assert.Equal(0, CardApi.SESealParse_VerifySESealASNData(seal, sealLen));
-            Assert.True(CardApi.SESealParse_SESealDataASNToXml(seal, sealLen, ref back[0]));
-            string text = Encoding.UTF8.GetString(back).TrimEnd('\0');
-            Assert.Contains("<esID>3201000000001</esID>", text);
-            Assert.Contains("<enterprise>测试公司</enterprise>", text);
+            JObject info = JObject.Parse(SESealOper.SESeal_EncodeSESealInfo(dev, Dll, con, xml));
+            JObject made = JObject.Parse(SESealOper.SESeal_MakeSESeal(dev, Dll, con, (string)info["Data"]));
+            Assert.Equal(0, (int)made["Code"]);
+            Assert.Equal(0, (int)JObject.Parse(SESealOper.SESeal_DownloadSESealASN(dev, Dll, (string)made["Data"]))["Code"]);
+            JObject back = JObject.Parse(SESealOper.SESeal_GetUsbKeySESealJson(dev, Dll));
+            Assert.Equal("测试公司", (string)back.SelectToken("Data.root.esealInfo.extDatas.PhysicalSealInfo.enterprise"));
 
-            seal[sealLen / 3] ^= 1;
-            Assert.NotEqual(0, CardApi.SESealParse_VerifySESealASNData(seal, sealLen));
+            byte[] der = Convert.FromBase64String((string)made["Data"]);
+            SESSeal seal = SESSeal.GetInstance(der);
+            Assert.Equal("3201000000001", seal.esealInfo.EsID);
+            Assert.Equal(40, seal.esealInfo.picture.Width);
+            Assert.Equal(0, CardApi.SESealParse_VerifySESealASNData(der, der.Length));
+            der[der.Length / 3] ^= 1;
+            Assert.NotEqual(0, CardApi.SESealParse_VerifySESealASNData(der, der.Length));
         }
     }
 }
