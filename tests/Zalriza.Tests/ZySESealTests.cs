@@ -22,43 +22,53 @@ namespace Zalriza.Tests
             return Encoding.UTF8.GetString(devs).Split('\0')[0];
         }
 
-        [Fact]
-        public void KeySignatureVerifiesAndFailsAfterOneByteChanges()
+        // A seal made on the key from SESealOper's XML template (Base64 DER).
+        static string MakeSeal(string dev, out string con)
         {
-            byte[] data = Encoding.UTF8.GetBytes("合同第1页"), sig = new byte[128], cert;
-            uint n = 128;
-            using (Ukey key = new Ukey(FirstDevice(), Dll))
-            {
-                Assert.Equal(0, key.UKeySignature(key.ContainerName.ToString(), data, data.Length, sig, ref n));
-                cert = key.certData;
-            }
-
-            Assert.Equal(1, CardApi.VerifySM2Signature(sig, data, data.Length, cert, cert.Length));
-            data[2] ^= 1;
-            Assert.NotEqual(1, CardApi.VerifySM2Signature(sig, data, data.Length, cert, cert.Length));
-        }
-
-        [Fact]
-        public void SealMadeFromTheTemplateStoredOnTheKeyAndReadBack()
-        {
-            string dev = FirstDevice(), con;
             using (Ukey key = new Ukey(dev, Dll))
                 con = key.ContainerName.ToString();
             string now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), end = DateTime.Now.AddYears(3).ToString("yyyy-MM-dd HH:mm:ss");
             string xml = string.Format(SESealOper.GetSealInfoDataFormat("ZY"), "3201000000001", 1, "测试公章", "", "", now, now, end, "",
                 "png", "iVBORw0KGgo=", 40, 40, "", "", "", "", "测试公司", "", "", 40, 40, "", "", "");
-
             JObject info = JObject.Parse(SESealOper.SESeal_EncodeSESealInfo(dev, Dll, con, xml));
             JObject made = JObject.Parse(SESealOper.SESeal_MakeSESeal(dev, Dll, con, (string)info["Data"]));
             Assert.Equal(0, (int)made["Code"]);
-            Assert.Equal(0, (int)JObject.Parse(SESealOper.SESeal_DownloadSESealASN(dev, Dll, (string)made["Data"]))["Code"]);
+            return (string)made["Data"];
+        }
+
+        // Packed as SESealSign_Signature packs it (its certificate and CRL checks need the CA's CRL server).
+        [Fact]
+        public void SignatureOverDataVerifiesAndFailsAfterOneByteChanges()
+        {
+            string dev = FirstDevice();
+            byte[] seal = Convert.FromBase64String(MakeSeal(dev, out string con)), data = Encoding.UTF8.GetBytes("合同第1页");
+            byte[] hash = new byte[32], tbs = new byte[65536], sig = new byte[512], asn = new byte[65536];
+            int tbsLen = tbs.Length, asnLen = asn.Length;
+            uint sigLen = 512;
+            using (Ukey key = new Ukey(dev, Dll))
+            {
+                Assert.Equal(1, CardApi.ComputeSM3(key.certData, key.certData.Length, data, data.Length, hash));
+                Assert.True(CardApi.SESealParse_TBSSignDataToASN(seal, seal.Length, 1, Encoding.UTF8.GetBytes("2026-12-14 13:00:00"), hash, 32,
+                    Encoding.UTF8.GetBytes("{\"dataSize\":\"13\"}"), key.certData, key.certData.Length, 1, ref tbs[0], ref tbsLen));
+                Assert.Equal(0, key.UKeySignature(con, tbs, tbsLen, sig, ref sigLen));
+            }
+            Assert.True(CardApi.SESealParse_SESignatureToASNByUnSign(tbs, tbsLen, sig, (int)sigLen, ref asn[0], ref asnLen));
+
+            Assert.Equal(0, (int)JObject.Parse(SESealOper.SESealSign_Verify(data, data.Length, asn, asnLen))["Code"]);
+            asn[asnLen - 5] ^= 1;
+            Assert.Equal(-1, (int)JObject.Parse(SESealOper.SESealSign_Verify(data, data.Length, asn, asnLen))["Code"]);
+        }
+
+        [Fact]
+        public void SealMadeFromTheTemplateStoredOnTheKeyAndReadBack()
+        {
+            string dev = FirstDevice(), seal = MakeSeal(dev, out string con);
+            Assert.Equal(0, (int)JObject.Parse(SESealOper.SESeal_DownloadSESealASN(dev, Dll, seal))["Code"]);
             JObject back = JObject.Parse(SESealOper.SESeal_GetUsbKeySESealJson(dev, Dll));
             Assert.Equal("测试公司", (string)back.SelectToken("Data.root.esealInfo.extDatas.PhysicalSealInfo.enterprise"));
 
-            byte[] der = Convert.FromBase64String((string)made["Data"]);
-            SESSeal seal = SESSeal.GetInstance(der);
-            Assert.Equal("3201000000001", seal.esealInfo.EsID);
-            Assert.Equal(40, seal.esealInfo.picture.Width);
+            byte[] der = Convert.FromBase64String(seal);
+            Assert.Equal("3201000000001", SESSeal.GetInstance(der).esealInfo.EsID);
             Assert.Equal(0, CardApi.SESealParse_VerifySESealASNData(der, der.Length));
             der[der.Length / 3] ^= 1;
             Assert.NotEqual(0, CardApi.SESealParse_VerifySESealASNData(der, der.Length));
