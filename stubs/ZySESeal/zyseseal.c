@@ -10,7 +10,6 @@
 #include <stdlib.h>
 #include <string.h>
 #include <sys/stat.h>
-#include <unistd.h>
 #include <openssl/core_names.h>
 #include <openssl/ec.h>
 #include <openssl/ecdsa.h>
@@ -234,11 +233,8 @@ EXPORT int GetFileSizeFromUKey(void *h, uint32_t id, uint32_t *len)
     return 0;
 }
 
-EXPORT int ReadFileFromUKey(void *h, uint32_t id, unsigned char *d, uint32_t *len) { return read_out(file_name(id), d, len); }
 EXPORT int ReadCommonFileFromUKey(void *h, uint32_t id, unsigned char *d, uint32_t *len) { return read_out(file_name(id), d, len); }
-EXPORT int WriteFileToUKey(void *h, uint32_t id, const unsigned char *d, uint32_t len) { return save(file_name(id), d, len); }
 EXPORT int WriteCommonFileToUKey(void *h, uint32_t id, const unsigned char *d, uint32_t len) { return save(file_name(id), d, len); }
-EXPORT int DeleteFileFromUKey(void *h, uint32_t id) { return unlink(path(file_name(id))) ? SAR_FILE_NOT_EXIST : 0; }
 
 /* ---- user PIN: PIN_TRIES wrong entries lock it; a right one logs the handle in ---- */
 static int pin_check(dev_t_ *d, const char *pin, uint32_t *retry, char *stored)
