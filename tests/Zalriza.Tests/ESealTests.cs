@@ -1,32 +1,59 @@
 using System;
+using Newtonsoft.Json.Linq;
 using Xunit;
 using Zalriza.Ga3ESeal;
 
 namespace Zalriza.Tests
 {
     // The GA3 e-seal card is the stand-in stubs/ElectronicSeal (its card folder is made beside it on first use).
-    public unsafe class ESealTests
+    // The PIN goes in as ESealOper's remembered PIN, its path without the dialog.
+    public class ESealTests
     {
-        [Fact]
-        public void CardSignsAndRefusesTamperedSignature()
+        public ESealTests()
         {
-            Assert.Equal(0u, Ga3CardApi.EPS_Initialize(0));
-            try
-            {
-                char** list = null;
-                uint count = 0, retry = 0;
-                Assert.Equal(0u, Ga3CardApi.EPS_GetDeviceList(&list, ref count, 2));
-                Assert.Equal(0u, Ga3CardApi.EPS_VerifyPIN(list[0], "123456", &retry, 0));
-                var info = new Ga3CardApi.EPS_SIGNATURE_INFO();
-                Assert.Equal(0u, Ga3CardApi.EPS_Sign(null, list[0], new byte[] { 1, 2, 3 }, 3, "{}", ref info, IntPtr.Zero, IntPtr.Zero, 0));
-                int valid = 0;
-                Ga3CardApi.EPS_VerifySignature(ref info, &valid, IntPtr.Zero, IntPtr.Zero, 0);
-                Assert.Equal(1, valid);
-                info.pbSign1[5] ^= 1;
-                Ga3CardApi.EPS_VerifySignature(ref info, &valid, IntPtr.Zero, IntPtr.Zero, 0);
-                Assert.Equal(0, valid);
-            }
-            finally { Ga3CardApi.EPS_Finalize(0); }
+            ESealOper.lastUserPinCode = "123456";
+            ESealOper.hasVerifyPinCode = false;
+        }
+
+        [Fact]
+        public void ListsTheCardWithItsSeal()
+        {
+            JObject ret = JObject.Parse(ESealOper.UsbKeyIsEnable());
+
+            Assert.Equal(1, (int)ret["Code"]);
+            Assert.Equal("测试单位合同专用章", (string)ret["Data"][0]["sealInfo"]["property"]["Name"]);
+        }
+
+        [Fact]
+        public void ReadsTheSealWithThePin()
+        {
+            JObject ret = JObject.Parse(ESealOper.GetUkeyESeal());
+
+            Assert.Equal(0, (int)ret["Code"]);
+            Assert.Equal("4401000000001", (string)ret["SealId"]);
+            Assert.Contains("<esID>4401000000001</esID>", (string)ret["xmlSESeal"]);
+        }
+
+        [Fact]
+        public void SignsThenVerifies()
+        {
+            byte[] data = { 1, 2, 3, 4 };
+            JObject signed = JObject.Parse(ESealOper.ESealUkeySign(data, "{\"DataType\":\"pdf\"}"));
+            Assert.Equal(0, (int)signed["Code"]);
+
+            string verified = ESealOper.ESealVerify(data, "{\"DataType\":\"pdf\"}", Convert.FromBase64String((string)signed["SignatureInfoB64"]));
+
+            Assert.Equal(0, (int)JObject.Parse(verified)["Code"]);
+        }
+
+        [Fact]
+        public void RefusesTamperedData()
+        {
+            byte[] data = { 1, 2, 3, 4 };
+            byte[] store = Convert.FromBase64String((string)JObject.Parse(ESealOper.ESealUkeySign(data, ""))["SignatureInfoB64"]);
+            data[0] ^= 1;
+
+            Assert.NotEqual(0, (int)JObject.Parse(ESealOper.ESealVerify(data, "", store))["Code"]);
         }
     }
 }
