@@ -2,6 +2,8 @@ using System;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
 using Xunit;
 using Zalriza.SESeal;
 
@@ -45,6 +47,28 @@ namespace Zalriza.Tests
                 Assert.Equal("a", Assert.Single(ZySignDBCache.QuerySignLog().Rows.Cast<DataRow>())["signId"]);
             }
             finally { File.Delete(db); }
+        }
+
+        [Fact]
+        public void FormListsFileSignLogsFromGivenFile()
+        {
+            string db = Path.GetTempFileName();
+            File.Delete(db);
+            ZySignDBCache.CreateSqliteDB(db);
+            var up = Log("a", "2026-01-01 10:00:00");
+            up.IsActive = 2;
+            ZySignDBCache.InsertSignLog(up);
+            ZySignDBCache.InsertSignLog(Log("b", "2026-01-02 10:00:00"));
+            ZySignDBCache.sqlitDBFile = "";
+            using (var form = new SESealSignLogForm { sqlitDBFile = db })
+            {
+                form.Show();
+                var grid = (DataGridView)typeof(SESealSignLogForm).GetField("dataGridView_file",
+                    BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+                Assert.Equal(new[] { "b:未上传", "a:已上传" }, grid.Rows.Cast<DataGridViewRow>()
+                    .Select(r => r.Cells["SignId"].FormattedValue + ":" + r.Cells["IsActive"].FormattedValue));
+            }
+            File.Delete(db);
         }
     }
 }
