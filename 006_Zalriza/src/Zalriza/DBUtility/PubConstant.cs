@@ -21,7 +21,8 @@ namespace Zalriza.DBUtility
     public class DESEncrypt
     {
         /// <summary>
-        /// 解密 Base64 的 DES(CBC) 密文; 密钥与向量都是 Key
+        /// 解密 Base64 的 DES(CBC) 密文(配置中的 SignDBPasswd); 密钥与向量都是 Key.
+        /// 注: Debian 的 libsqlite3 不带加密, 有口令的库需另用支持 sqlite3_key 的 SQLite
         /// </summary>
         public static string Decrypt(string text)
         {
