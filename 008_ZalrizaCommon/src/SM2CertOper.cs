@@ -131,7 +131,7 @@ namespace Zalriza.Common
         public static string GetCACrlFile(X509Certificate2 cert)
         {
             string[] ca = FindCA(cert.IssuerName.Name);
-            return ca == null ? "" : @"C:\tmp\" + ca[0] + ".crl";
+            return ca == null ? "" : Path.Combine(Path.GetTempPath(), ca[0] + ".crl");
         }
 
         /// <summary>

@@ -3173,8 +3173,7 @@ namespace Zalriza.SESeal
 
                 if (!File.Exists(crlFile))  //文件不存在则下载
                 {
-                    if (!Directory.Exists(@"C:\tmp"))
-                        Directory.CreateDirectory(@"C:\tmp");
+                    Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(crlFile)));
                     string dn = cert.IssuerName.Name;
                     bool isDownload = SM2CertOper.DownloadCACrlFile(dn, crlFile);
                     if (isDownload == false) return -97; 
