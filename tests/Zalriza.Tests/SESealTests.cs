@@ -2,14 +2,93 @@ using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Text;
 using System.Xml;
+using Newtonsoft.Json.Linq;
 using Xunit;
+using Zalriza.License;
+using Zalriza.SESeal;
 using Zalriza.SESeal.asn1;
 
 namespace Zalriza.Tests
 {
-    public class SESealTests
+    /// <summary>Seal jobs of SESealOper on the emulated USB key (stubs/ZySESeal); the sign server serves the CA's CRL.</summary>
+    public class SESealTests : IClassFixture<SignServerFixture>
     {
+        static readonly string Dll = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "drivers", "libZySESeal.so");
+        const string Con = "ZySESealCon";
+
+        static JObject Ok(string json)
+        {
+            JObject o = JObject.Parse(json);
+            Assert.True((int)o["Code"] == 0, json);
+            return o;
+        }
+
+        static string Dev()
+        {
+            byte[] devs = new byte[256];
+            Assert.Equal(0, CardApi.ListHWByDll(new StringBuilder(Dll), devs));
+            Ukey.lastUserPinCode = "123456";
+            return Encoding.UTF8.GetString(devs).Split('\0')[0];
+        }
+
+        // The seal info XML from the template, packed, then signed with the key: the seal's DER (Base64).
+        static string MakeSeal(string dev, out string sealInfoXml)
+        {
+            string cert;
+            using (var key = new Ukey(dev, Dll)) cert = Convert.ToBase64String(key.ReadCertificate(Con).RawData);
+            var ms = new MemoryStream();
+            using (var bmp = new Bitmap(80, 80)) bmp.Save(ms, ImageFormat.Png);
+            string now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+            var args = new object[25];
+            for (int i = 0; i < args.Length; i++) args[i] = "";
+            args[0] = "3201000000001"; args[1] = "1"; args[2] = "测试公章"; args[4] = "<cert>" + cert + "</cert>";
+            args[5] = args[6] = now; args[7] = DateTime.Now.AddYears(1).ToString("yyyy-MM-dd HH:mm:ss");
+            args[9] = "png"; args[10] = Convert.ToBase64String(ms.ToArray()); args[11] = args[12] = "40";
+            args[17] = "测试公司";
+            sealInfoXml = string.Format(SESealOper.GetSealInfoDataFormat("ZY"), args);
+            string info = (string)Ok(SESealOper.SESeal_EncodeSESealInfo(dev, Dll, Con, sealInfoXml))["Data"];
+            return (string)Ok(SESealOper.SESeal_MakeSESeal(dev, Dll, Con, info))["Data"];
+        }
+
+        [Fact]
+        public void SealMadeFromTheTemplateReadsBack()
+        {
+            SESSeal seal = SESSeal.GetInstance(Convert.FromBase64String(MakeSeal(Dev(), out _)));
+
+            Assert.Equal("3201000000001", seal.esealInfo.EsID);
+            Assert.Equal("测试公章", seal.esealInfo.property.Name);
+            Assert.Equal(40, seal.esealInfo.picture.Height);
+        }
+
+        [Fact]
+        public void SealVerifiesAndFailsAfterOneByteChanges()
+        {
+            byte[] seal = Convert.FromBase64String(MakeSeal(Dev(), out _));
+            Ok(SESealOper.SESeal_VerifySESeal(Convert.ToBase64String(seal)));
+
+            seal[seal.Length / 3] ^= 1;
+            Assert.NotEqual(0, (int)JObject.Parse(SESealOper.SESeal_VerifySESeal(Convert.ToBase64String(seal)))["Code"]);
+        }
+
+        [Fact]
+        public void DataSignedWithTheSealVerifiesAndFailsAfterOneByteChanges()
+        {
+            string dev = Dev();
+            string seal = MakeSeal(dev, out string sealInfoXml);
+            Ok(SESealOper.SESeal_DownloadSealInfoAndSESeal(dev, Dll, Con, Convert.ToBase64String(Encoding.UTF8.GetBytes(sealInfoXml)), seal));
+            Assert.Contains("<esID>3201000000001</esID>", (string)Ok(SESealOper.SESeal_GetUsbKeySESealXML(dev, Dll))["Data"]);
+
+            byte[] data = Encoding.UTF8.GetBytes("合同第1页");
+            byte[] sig = Convert.FromBase64String((string)Ok(SESealOper.SESealSign_Signature(dev, Dll, Con, data, data.Length))["Data"]);
+            Ok(SESealOper.SESealSign_Verify(data, data.Length, sig, sig.Length));
+            Assert.Contains("<esID>3201000000001</esID>", SESSignature.GetInstance(sig).ToXMLString());
+
+            data[0] ^= 1;
+            Assert.Equal(-1, (int)JObject.Parse(SESealOper.SESealSign_Verify(data, data.Length, sig, sig.Length))["Code"]);
+        }
+
         [Fact]
         public void PictureReadBackWithWidthAndHeight()
         {
