@@ -311,6 +311,7 @@ namespace Zalriza.SESeal
             this.posPage = posPage;
             this.posX = posX;
             this.posY = posY;
+            this.seal = new SESSeal();
         }
         
         /// <param name="posX">左下角坐标X</param>
@@ -328,6 +329,7 @@ namespace Zalriza.SESeal
             this.sealData = sealData;
             this.sid = sid;
             this.certId = certid;
+            this.seal = new SESSeal();
         }
 
         public void SetProjectFlag(int nFlag)
