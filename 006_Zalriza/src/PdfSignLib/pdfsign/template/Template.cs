@@ -332,7 +332,8 @@ namespace PdfSignLib.pdfsign.template
             {
                 // Tables are added in template order, each below the previous one.
                 Document document = new Document(this.pageSize);
-                PdfWriter writer = PdfWriter.GetInstance(document, new FileStream(filePath, FileMode.Create, FileAccess.Write));
+                FileStream pdfOut = new FileStream(filePath, FileMode.Create, FileAccess.Write);
+                PdfWriter writer = PdfWriter.GetInstance(document, pdfOut);
                 document.Open();
                 if (this.tables != null)
                 {
@@ -350,6 +351,7 @@ namespace PdfSignLib.pdfsign.template
 
                 //印章和水印切入
                 document.Close();
+                pdfOut.Close();     // 文档关闭时不关闭输出流
                 if (AddImage(filePath) > 0)
                 {
                     return 5015;

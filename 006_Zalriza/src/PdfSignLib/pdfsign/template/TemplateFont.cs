@@ -45,8 +45,8 @@ namespace PdfSignLib.pdfsign.template
             try
             {
                 // ",1" picks the face at index 1 of the font collection. Identity-H with embedding
-                // lets Chinese text render in any viewer. The font file must exist at this path.
-                iTextSharp.text.pdf.BaseFont bfChieseTT = iTextSharp.text.pdf.BaseFont.CreateFont("C:/Windows/Fonts/simsun.ttc,1", iTextSharp.text.pdf.BaseFont.IDENTITY_H, iTextSharp.text.pdf.BaseFont.EMBEDDED);
+                // lets Chinese text render in any viewer. The font file must be in the system font folder.
+                iTextSharp.text.pdf.BaseFont bfChieseTT = iTextSharp.text.pdf.BaseFont.CreateFont(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Fonts), "simsun.ttc") + ",1", iTextSharp.text.pdf.BaseFont.IDENTITY_H, iTextSharp.text.pdf.BaseFont.EMBEDDED);
                 font = new iTextSharp.text.Font(bfChieseTT, this.size, this.style);
             }
             catch (Exception)
