@@ -16,11 +16,15 @@ namespace Zalriza.SESeal.SESeal
 
         public string getContent() { return content; }
         public void setContent(string content) { this.content = content; }
+        public int getPageNum() { return pageNum; }
         public void setPageNum(int pageNum) { this.pageNum = pageNum; }
         public void setPageWidth(float pageWidth) { this.pageWidth = pageWidth; }
         public void setPageHeight(float pageHeight) { this.pageHeight = pageHeight; }
+        public float getX() { return x; }
         public void setX(float x) { this.x = x; }
+        public float getY() { return y; }
         public void setY(float y) { this.y = y; }
+        public float getRectWidth() { return rectWidth; }
         public void setRectWidth(float rectWidth) { this.rectWidth = rectWidth; }
         public void setRectHeight(float rectHeight) { this.rectHeight = rectHeight; }
     }
