@@ -10,9 +10,9 @@
 #include <stdlib.h>
 #include <string.h>
 #include <sys/stat.h>
-#include <unistd.h>
 #include <openssl/core_names.h>
 #include <openssl/ec.h>
+#include <openssl/ecdsa.h>
 #include <openssl/param_build.h>
 #include <openssl/pem.h>
 #include <openssl/rand.h>
@@ -233,11 +233,8 @@ EXPORT int GetFileSizeFromUKey(void *h, uint32_t id, uint32_t *len)
     return 0;
 }
 
-EXPORT int ReadFileFromUKey(void *h, uint32_t id, unsigned char *d, uint32_t *len) { return read_out(file_name(id), d, len); }
 EXPORT int ReadCommonFileFromUKey(void *h, uint32_t id, unsigned char *d, uint32_t *len) { return read_out(file_name(id), d, len); }
-EXPORT int WriteFileToUKey(void *h, uint32_t id, const unsigned char *d, uint32_t len) { return save(file_name(id), d, len); }
 EXPORT int WriteCommonFileToUKey(void *h, uint32_t id, const unsigned char *d, uint32_t len) { return save(file_name(id), d, len); }
-EXPORT int DeleteFileFromUKey(void *h, uint32_t id) { return unlink(path(file_name(id))) ? SAR_FILE_NOT_EXIST : 0; }
 
 /* ---- user PIN: PIN_TRIES wrong entries lock it; a right one logs the handle in ---- */
 static int pin_check(dev_t_ *d, const char *pin, uint32_t *retry, char *stored)
@@ -451,9 +448,35 @@ EXPORT int ComputeSM2Sign(void *h, const char *con, const unsigned char *hash, u
     return ok ? 0 : SAR_FAIL;
 }
 
+/* Signs a 32-byte digest into an SKF ECCSIGNATUREBLOB: r and s right-aligned in 64 bytes each. */
 EXPORT int ComputeSM2Signature(void *h, const char *con, const unsigned char *hash, unsigned char *sig, uint32_t *siglen)
 {
-    return ComputeSM2Sign(h, con, hash, 32, sig, siglen);
+    unsigned char der[80];
+    const unsigned char *p = der;
+    uint32_t n = sizeof der;
+    int r = *siglen < 128 ? SAR_BUFFER_TOO_SMALL : ComputeSM2Sign(h, con, hash, 32, der, &n);
+    ECDSA_SIG *s = r ? NULL : d2i_ECDSA_SIG(NULL, &p, n);
+    if (!s) return r ? r : SAR_FAIL;
+    memset(sig, 0, 128);
+    BN_bn2binpad(ECDSA_SIG_get0_r(s), sig + 32, 32);
+    BN_bn2binpad(ECDSA_SIG_get0_s(s), sig + 96, 32);
+    *siglen = 128;
+    ECDSA_SIG_free(s);
+    return 0;
+}
+
+/* An ECCSIGNATUREBLOB (128 bytes) or r||s (64) to DER; DER stays as it is. */
+int sig_der(const unsigned char *sig, int n, unsigned char **der)
+{
+    int k = n / 2, m;
+    ECDSA_SIG *s;
+    if (n != 128 && n != 64) { *der = OPENSSL_memdup(sig, n); return n; }
+    s = ECDSA_SIG_new();
+    ECDSA_SIG_set0(s, BN_bin2bn(sig, k, NULL), BN_bin2bn(sig + k, k, NULL));
+    *der = NULL;
+    m = i2d_ECDSA_SIG(s, der);
+    ECDSA_SIG_free(s);
+    return m;
 }
 
 /* ---- certificate request and installation (0 = OK); the strings come as UTF-16 ---- */
