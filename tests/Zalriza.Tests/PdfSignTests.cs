@@ -16,6 +16,8 @@ using Org.BouncyCastle.Security;
 using Org.BouncyCastle.X509;
 using PdfSignLib;
 using Xunit;
+using Zalriza.License;
+using Zalriza.SESeal;
 
 namespace Zalriza.Tests
 {
@@ -34,6 +36,17 @@ namespace Zalriza.Tests
                 doc.Close();
             }
             return path;
+        }
+
+        static string SealPng()
+        {
+            var png = new MemoryStream();
+            using (var bmp = new Bitmap(40, 40))
+            {
+                using (var gr = Graphics.FromImage(bmp)) gr.DrawEllipse(Pens.Red, 2, 2, 36, 36);
+                bmp.Save(png, ImageFormat.Png);
+            }
+            return Convert.ToBase64String(png.ToArray());
         }
 
         static PdfSignImpl NewImpl()
@@ -58,17 +71,10 @@ namespace Zalriza.Tests
             cg.SetPublicKey(key.Public);
             byte[] cert = cg.Generate(new Asn1SignatureFactory("SM3WITHSM2", key.Private)).GetEncoded();
 
-            var png = new MemoryStream();
-            using (var bmp = new Bitmap(40, 40))
-            {
-                using (var gr = Graphics.FromImage(bmp)) gr.DrawEllipse(Pens.Red, 2, 2, 36, 36);
-                bmp.Save(png, ImageFormat.Png);
-            }
             string seal = "<eseal><esealInfo><header><sesID>ES</sesID><version>1</version><makerid>ZY</makerid></header>"
                 + "<esID>3201000000001</esID><property><type>1</type><name>测试公章</name><certList><cert>" + Convert.ToBase64String(cert)
                 + "</cert></certList><createDate>2026-01-01 00:00:00</createDate><validStart>2026-01-01 00:00:00</validStart>"
-                + "<validEnd>2029-01-01 00:00:00</validEnd></property><picture><type>png</type><data>"
-                + Convert.ToBase64String(png.ToArray()) + "</data><width>40</width><height>40</height></picture>"
+                + "<validEnd>2029-01-01 00:00:00</validEnd></property><picture><type>png</type><data>" + SealPng() + "</data><width>40</width><height>40</height></picture>"
                 + "<extDatas><PhysicalSealInfo><enterprise>测试公司</enterprise></PhysicalSealInfo></extDatas></esealInfo></eseal>";
             string date = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
             string param = "<p><signType>1</signType><signServerType>0</signServerType><isNetSign>false</isNetSign><sId>" + Guid.NewGuid()
@@ -87,6 +93,56 @@ namespace Zalriza.Tests
             Assert.Equal(0, (int)end["Code"]);
             File.WriteAllBytes(pdf, Convert.FromBase64String((string)end["FileContentB64"]));
             return (string)end["SignId"];
+        }
+
+        // 模拟 USB Key（stubs/ZySESeal）上制作印章，PIN 已输入过
+        static PdfSignImpl KeyImpl()
+        {
+            const string Dev = "ZySESeal-UKey", Dll = "libZySESeal.so", Con = "ZySESealCon";
+            Ukey.lastUserPinCode = "123456";
+            string cert = (string)JObject.Parse(SESealOper.GetUKeySignCert(Dev, Dll, Con))["Data"];
+            string xml = "<eseal><esealInfo><header><sesID>ES</sesID><version>1</version><makerid>ZY</makerid></header>"
+                + "<esID>3201000000001</esID><property><type>1</type><name>测试公章</name><certList><cert>" + cert
+                + "</cert></certList><createDate>2026-01-01 00:00:00</createDate><validStart>2026-01-01 00:00:00</validStart>"
+                + "<validEnd>2029-01-01 00:00:00</validEnd></property><picture><type>png</type><data>" + SealPng()
+                + "</data><width>40</width><height>40</height></picture><extDatas><PhysicalSealInfo><enterprise>测试公司</enterprise>"
+                + "</PhysicalSealInfo></extDatas></esealInfo></eseal>";
+            string unsigned = (string)JObject.Parse(SESealOper.SESeal_EncodeUnSignSESeal(xml))["Data"];
+            string seal = (string)JObject.Parse(SESealOper.SESeal_MakeSESeal(Dev, Dll, Con, unsigned))["Data"];
+            Assert.Contains("\"Code\":0", SESealOper.SESeal_DownloadSESealASN(Dev, Dll, seal));
+            PdfSignImpl impl = NewImpl();
+            Assert.Equal(0, impl.SetSystemConfig("<c><signServerType>0</signServerType><skfDllFile>" + Dll + "</skfDllFile></c>"));
+            return impl;
+        }
+
+        static string KeySignParams(string pdf, string pos)
+        {
+            return "<p><signServerType>0</signServerType><isNetSign>false</isNetSign><skfDllFile>libZySESeal.so</skfDllFile><file><fileName>"
+                + pdf + "</fileName><posPage>1</posPage><posType>1</posType>" + pos + "</file><cert><authType>1</authType></cert>"
+                + "<seal><sealType>1</sealType></seal></p>";
+        }
+
+        [Fact]
+        public void UsbKeySignAtCoordinatesAndAtKeywordThenInspectAndDelete()
+        {
+            PdfSignImpl impl = KeyImpl();
+            string pdf = MakePdf("Party A: seal here");
+
+            JObject one = JObject.Parse(impl.UsbKeySign(KeySignParams(pdf, "<signType>1</signType><posX>200</posX><posY>300</posY>")));
+            JObject two = JObject.Parse(impl.UsbKeySign(KeySignParams(pdf, "<signType>4</signType><keyword>seal</keyword><posX>0</posX><posY>0</posY>")));
+            Assert.Equal(0, (int)one["Code"]);
+            Assert.Equal(0, (int)two["Code"]);
+
+            string info = impl.SignatureInfo(pdf);
+            Assert.Equal(2, info.Split(new[] { "<verifyStatus>True</verifyStatus>" }, StringSplitOptions.None).Length - 1);
+            long xref = impl.GetLastSignatureXrefId(pdf, "");
+            Assert.Equal(0, impl.IsSignature(pdf, "", (int)xref));
+            Assert.NotEqual(0, impl.IsSignature(pdf, "", 1));
+            Assert.StartsWith((string)one["Data"] + ",", impl.GetAllSignId(pdf, ""));
+
+            Assert.Equal(0, impl.DeleteSignature(pdf, "", (int)xref));
+            Assert.Equal((string)one["Data"], impl.GetAllSignId(pdf, ""));
+            Assert.Contains("<verifyStatus>True</verifyStatus>", impl.SignatureInfo(pdf));
         }
 
         [Fact]

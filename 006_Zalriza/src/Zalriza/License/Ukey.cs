@@ -519,7 +519,7 @@ namespace Zalriza.License
         }
 
         /// <summary>
-        /// Key中电子印章的XML; 没有印章时返回""
+        /// Key中电子印章的XML(esealInfo、signInfo外套一个root); 没有印章时返回""
         /// </summary>
         public string ReadSESealInfo()
         {
@@ -530,7 +530,7 @@ namespace Zalriza.License
             byte[] xml = new byte[61440];
             if (!CardApi.SESealParse_SESealDataASNToXml(byBuff, nLen, ref xml[0]))
                 return "";
-            return Encoding.UTF8.GetString(xml).Trim('\0');
+            return "<root>" + Encoding.UTF8.GetString(xml).Trim('\0') + "</root>";
         }
 
         private static XmlElement SESealElement(string seseal, string name)
