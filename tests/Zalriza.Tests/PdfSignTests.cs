@@ -57,7 +57,7 @@ namespace Zalriza.Tests
         }
 
         // 外部签名（两步）：BeginSign 取待签内容，页面用自己的 SM2 密钥签名属性，EndSign 得到签章后的文件
-        static string TwoPhaseSign(PdfSignImpl impl, string pdf)
+        static JObject TwoPhaseSign(PdfSignImpl impl, string pdf)
         {
             var g = new ECKeyPairGenerator();
             g.Init(new ECKeyGenerationParameters(GMObjectIdentifiers.sm2p256v1, new SecureRandom()));
@@ -92,7 +92,7 @@ namespace Zalriza.Tests
             JObject end = JObject.Parse(impl.EndSign(Convert.ToBase64String(hash), Convert.ToBase64String(signer.GenerateSignature()), null));
             Assert.Equal(0, (int)end["Code"]);
             File.WriteAllBytes(pdf, Convert.FromBase64String((string)end["FileContentB64"]));
-            return (string)end["SignId"];
+            return end;
         }
 
         // 模拟 USB Key（stubs/ZySESeal）上制作印章，PIN 已输入过
@@ -150,10 +150,17 @@ namespace Zalriza.Tests
         {
             PdfSignImpl impl = NewImpl();
             string pdf = MakePdf("Contract");
-            string sid = TwoPhaseSign(impl, pdf);
+            var tsa = SignServer.Server.Start(4339, new string[0], new StringWriter());
+            impl.SetTimestamp("http://127.0.0.1:4339/tsa");
+            JObject end;
+            try { end = TwoPhaseSign(impl, pdf); }
+            finally { tsa.Stop(); }
 
             Assert.Contains("<verifyStatus>True</verifyStatus>", impl.SignatureInfo(pdf));
-            Assert.Equal(sid, impl.GetAllSignId(pdf, ""));
+            Assert.Equal((string)end["SignId"], impl.GetAllSignId(pdf, ""));
+            var p7 = new Org.BouncyCastle.Cms.CmsSignedData(Convert.FromBase64String((string)end["SignData"]));
+            foreach (Org.BouncyCastle.Cms.SignerInformation si in p7.GetSignerInfos().GetSigners())
+                Assert.NotNull(si.UnsignedAttributes[Org.BouncyCastle.Asn1.Pkcs.PkcsObjectIdentifiers.IdAASignatureTimeStampToken]);
         }
 
         [Fact]
@@ -200,7 +207,7 @@ namespace Zalriza.Tests
             string tpl = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xml");
             File.WriteAllText(tpl, "<t><info><page_size>4</page_size><font size=\"10\" style=\"0\"/></info><tables><table column=\"2\" widths=\"1,2\" border=\"1\">"
                 + "<tr><td><type>0</type><text>Name</text></td><td><type>1</type><param>name</param></td></tr>"
-                + "<tr type=\"1\" param=\"items\"><td><type>1</type><param>a</param></td><td><type>1</type><param>b</param></td></tr></table></tables></t>");
+                + "<tr type=\"1\" param=\"items\"><td><type>1</type><param>a</param></td><td><type>1</type><param>b</param></td></tr></table></tables><images><image><name>seal.png</name></image></images></t>");
             string pdf = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".pdf");
             PdfSignImpl impl = NewImpl();
 
