@@ -38,7 +38,8 @@ namespace Zalriza.Tests
             return path;
         }
 
-        static string SealPng()
+        // 印章（GM/T 0031 XML），图片为红色圆圈
+        static string SealXml(string certB64)
         {
             var png = new MemoryStream();
             using (var bmp = new Bitmap(40, 40))
@@ -46,7 +47,12 @@ namespace Zalriza.Tests
                 using (var gr = Graphics.FromImage(bmp)) gr.DrawEllipse(Pens.Red, 2, 2, 36, 36);
                 bmp.Save(png, ImageFormat.Png);
             }
-            return Convert.ToBase64String(png.ToArray());
+            return "<eseal><esealInfo><header><sesID>ES</sesID><version>1</version><makerid>ZY</makerid></header>"
+                + "<esID>3201000000001</esID><property><type>1</type><name>测试公章</name><certList><cert>" + certB64
+                + "</cert></certList><createDate>2026-01-01 00:00:00</createDate><validStart>2026-01-01 00:00:00</validStart>"
+                + "<validEnd>2029-01-01 00:00:00</validEnd></property><picture><type>png</type><data>" + Convert.ToBase64String(png.ToArray())
+                + "</data><width>40</width><height>40</height></picture><extDatas><PhysicalSealInfo><enterprise>测试公司</enterprise>"
+                + "</PhysicalSealInfo></extDatas></esealInfo></eseal>";
         }
 
         static PdfSignImpl NewImpl()
@@ -71,16 +77,11 @@ namespace Zalriza.Tests
             cg.SetPublicKey(key.Public);
             byte[] cert = cg.Generate(new Asn1SignatureFactory("SM3WITHSM2", key.Private)).GetEncoded();
 
-            string seal = "<eseal><esealInfo><header><sesID>ES</sesID><version>1</version><makerid>ZY</makerid></header>"
-                + "<esID>3201000000001</esID><property><type>1</type><name>测试公章</name><certList><cert>" + Convert.ToBase64String(cert)
-                + "</cert></certList><createDate>2026-01-01 00:00:00</createDate><validStart>2026-01-01 00:00:00</validStart>"
-                + "<validEnd>2029-01-01 00:00:00</validEnd></property><picture><type>png</type><data>" + SealPng() + "</data><width>40</width><height>40</height></picture>"
-                + "<extDatas><PhysicalSealInfo><enterprise>测试公司</enterprise></PhysicalSealInfo></extDatas></esealInfo></eseal>";
             string date = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
             string param = "<p><signType>1</signType><signServerType>0</signServerType><isNetSign>false</isNetSign><sId>" + Guid.NewGuid()
                 + "</sId><signDate>" + date + "</signDate><file><fileName>" + pdf + "</fileName><posPage>1</posPage><posType>1</posType>"
                 + "<posX>200</posX><posY>300</posY></file><cert><authType>1</authType><certB64>" + Convert.ToBase64String(cert)
-                + "</certB64></cert><seal><sealType>1</sealType><sealData>" + Convert.ToBase64String(Encoding.UTF8.GetBytes(seal))
+                + "</certB64></cert><seal><sealType>1</sealType><sealData>" + Convert.ToBase64String(Encoding.UTF8.GetBytes(SealXml(Convert.ToBase64String(cert))))
                 + "</sealData></seal></p>";
             Assert.Contains("\"Code\":0", impl.BeginSign(param));
 
@@ -101,13 +102,7 @@ namespace Zalriza.Tests
             const string Dev = "ZySESeal-UKey", Dll = "libZySESeal.so", Con = "ZySESealCon";
             Ukey.lastUserPinCode = "123456";
             string cert = (string)JObject.Parse(SESealOper.GetUKeySignCert(Dev, Dll, Con))["Data"];
-            string xml = "<eseal><esealInfo><header><sesID>ES</sesID><version>1</version><makerid>ZY</makerid></header>"
-                + "<esID>3201000000001</esID><property><type>1</type><name>测试公章</name><certList><cert>" + cert
-                + "</cert></certList><createDate>2026-01-01 00:00:00</createDate><validStart>2026-01-01 00:00:00</validStart>"
-                + "<validEnd>2029-01-01 00:00:00</validEnd></property><picture><type>png</type><data>" + SealPng()
-                + "</data><width>40</width><height>40</height></picture><extDatas><PhysicalSealInfo><enterprise>测试公司</enterprise>"
-                + "</PhysicalSealInfo></extDatas></esealInfo></eseal>";
-            string unsigned = (string)JObject.Parse(SESealOper.SESeal_EncodeUnSignSESeal(xml))["Data"];
+            string unsigned = (string)JObject.Parse(SESealOper.SESeal_EncodeUnSignSESeal(SealXml(cert)))["Data"];
             string seal = (string)JObject.Parse(SESealOper.SESeal_MakeSESeal(Dev, Dll, Con, unsigned))["Data"];
             Assert.Contains("\"Code\":0", SESealOper.SESeal_DownloadSESealASN(Dev, Dll, seal));
             PdfSignImpl impl = NewImpl();
