@@ -119,7 +119,7 @@ namespace Zalriza.SESeal.asn1
             {
                 // UTCTime stores a two-digit year and whole seconds. Dates outside 1950 to 2049 do
                 // not round-trip, and fractions of a second are dropped.
-                createDate = new DerUtcTime(value);
+                createDate = new DerUtcTime(value, 2049);
             }
         }
         /// <summary>
@@ -137,7 +137,7 @@ namespace Zalriza.SESeal.asn1
             }
             set
             {
-                validStart = new DerUtcTime(value);
+                validStart = new DerUtcTime(value, 2049);
             }
         }
         /// <summary>
@@ -155,7 +155,7 @@ namespace Zalriza.SESeal.asn1
             }
             set
             {
-                validEnd = new DerUtcTime(value);
+                validEnd = new DerUtcTime(value, 2049);
             }
         }
         /// <summary>
@@ -247,9 +247,9 @@ namespace Zalriza.SESeal.asn1
             this.type = new DerInteger(type);
             this.name = new DerUtf8String(name);
             this.certList = new DerSequence(vec);
-            this.createDate = new DerUtcTime(createDate);
-            this.validStart = new DerUtcTime(validStart);
-            this.validEnd = new DerUtcTime(validEnd);
+            this.createDate = new DerUtcTime(createDate, 2049);
+            this.validStart = new DerUtcTime(validStart, 2049);
+            this.validEnd = new DerUtcTime(validEnd, 2049);
         }
         /// <summary>
         /// 获取CERT证书列表

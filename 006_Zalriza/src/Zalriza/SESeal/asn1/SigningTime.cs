@@ -18,7 +18,7 @@ namespace Zalriza.SESeal.asn1
         public SigningTime(DateTime t)
         {
             this.signingTime = new DerObjectIdentifier("1.2.840.113549.1.9.5");
-            this.time = new DerUtcTime(t);
+            this.time = new DerUtcTime(t, 2049);
             this.dataSet = new DerSet(time);
         }
         /// <summary>
