@@ -307,6 +307,7 @@ namespace Zalriza.License
                 byte[] secret = ReadFile(FILE_REGSECRET);
                 if (regXml == null || secret == null)
                     return null;
+                // 许可证验证不通过时抛出异常
                 new GxLicence(ReadSerialId(), secret, regXml, RegisterInformationFormat.V3Xml);
                 return RegisterInformationV2.FromXml(Encoding.UTF8.GetString(regXml));
             }
