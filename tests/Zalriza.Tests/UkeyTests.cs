@@ -64,8 +64,12 @@ namespace Zalriza.Tests
             CardApi.DisconnectDevAndRelease(h);
 
             JObject login = JObject.Parse(SESealOper.CertLoginByPassword(Dev, Dll, Con, Pin));
+            PdfSignLib.PdfSignImpl pdf = new PdfSignLib.PdfSignImpl();
+            pdf.SetSystemConfig("<root><skfDllFile>" + Dll + "</skfDllFile></root>");
+            JObject auth = JObject.Parse(pdf.CheckSignAuth("<root><sealSignModel>1</sealSignModel></root>"));
 
             Assert.Equal("", (string)login["ProductAuth"]);
+            Assert.NotEqual(0, (int)auth["Code"]);
         }
     }
 }
