@@ -307,6 +307,7 @@ namespace Zalriza.License
                 byte[] secret = ReadFile(FILE_REGSECRET);
                 if (regXml == null || secret == null)
                     return null;
+                // 许可证验证不通过时抛出异常
                 new GxLicence(ReadSerialId(), secret, regXml, RegisterInformationFormat.V3Xml);
                 return RegisterInformationV2.FromXml(Encoding.UTF8.GetString(regXml));
             }
@@ -519,7 +520,7 @@ namespace Zalriza.License
         }
 
         /// <summary>
-        /// Key中电子印章的XML; 没有印章时返回""
+        /// Key中电子印章的XML(esealInfo、signInfo外套一个root); 没有印章时返回""
         /// </summary>
         public string ReadSESealInfo()
         {
@@ -530,7 +531,7 @@ namespace Zalriza.License
             byte[] xml = new byte[61440];
             if (!CardApi.SESealParse_SESealDataASNToXml(byBuff, nLen, ref xml[0]))
                 return "";
-            return Encoding.UTF8.GetString(xml).Trim('\0');
+            return "<root>" + Encoding.UTF8.GetString(xml).Trim('\0') + "</root>";
         }
 
         private static XmlElement SESealElement(string seseal, string name)
