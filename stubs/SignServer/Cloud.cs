@@ -48,15 +48,17 @@ namespace SignServer
             return "<" + name + ">" + SecurityElement.Escape(text) + "</" + name + ">";
         }
 
-        /// <summary>0, or 1 when the account is unknown, 2 when the password (mode 2) or SMS code (mode 1) is wrong.</summary>
+        /// <summary>
+        /// 0, or 1 when the account is unknown, 2 when the password is neither its SMS code (sent in the
+        /// last 10 minutes) nor its password; identifyMode 1 takes only the code, 2 only the password.
+        /// </summary>
         int Check(string name, string pwd, string mode, out Account acc)
         {
             lock (accounts) accounts.TryGetValue(name ?? "", out acc);
             if (acc == null)
                 return 1;
-            if (mode == "1")
-                return acc.SmsCode != null && acc.SmsCode == pwd && DateTime.Now - acc.SmsTime < TimeSpan.FromMinutes(10) ? 0 : 2;
-            return acc.Password == pwd ? 0 : 2;
+            bool sms = acc.SmsCode != null && acc.SmsCode == pwd && DateTime.Now - acc.SmsTime < TimeSpan.FromMinutes(10);
+            return (mode != "2" && sms) || (mode != "1" && acc.Password == pwd) ? 0 : 2;
         }
 
         /// <summary>The account's certificate, made with a new key (SM2 or RSA) on first use.</summary>
@@ -176,7 +178,7 @@ namespace SignServer
                 case "SOF_AddSignLog":
                 case "SOF_UpdateSignLog":
                     // The ESign requests name the signer; other server types send no account.
-                    if (v("account") != null && Check(v("account"), v("password"), "2", out acc) > 0 && Check(v("account"), v("password"), "1", out acc) > 0)
+                    if (v("account") != null && Check(v("account"), v("password"), null, out acc) > 0)
                         return Ret(3);
                     string id = v("signID");
                     lock (signs)

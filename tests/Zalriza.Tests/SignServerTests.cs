@@ -1,7 +1,16 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.RegularExpressions;
 using JhManager;
+using Org.BouncyCastle.Cms;
+using Org.BouncyCastle.X509;
+using PdfSignLib.pdfsign.param;
+using PdfSignLib.server;
+using PdfSignLib.server.config;
 using Xunit;
 
 namespace Zalriza.Tests
@@ -15,6 +24,7 @@ namespace Zalriza.Tests
         public SignServerFixture()
         {
             Server = SignServer.Server.Start(4337, new[] { "13900000001=pass1" }, Log);
+            ServerURLConfig.SERVER_URL = "http://127.0.0.1:4337";
         }
 
         public void Dispose()
@@ -30,6 +40,63 @@ namespace Zalriza.Tests
         public SignServerTests(SignServerFixture fx)
         {
             this.fx = fx;
+        }
+
+        /// <summary>Sign parameters of a cloud signing by the test account with the password (or SMS code).</summary>
+        static ParamSign Param(string pwd, int sealType)
+        {
+            var p = new ParamSign();
+            Assert.Equal(0, p.LoadByXML("<p><signType>1</signType><isNetSign>false</isNetSign><file><fileName>a.pdf</fileName>"
+                + "<posPage>1</posPage><posType>0</posType><posX>100</posX><posY>200</posY></file><cert><authType>1</authType>"
+                + "<mobile>13900000001</mobile><userPwd>" + pwd + "</userPwd></cert><seal><sealType>" + sealType + "</sealType></seal></p>"));
+            return p;
+        }
+
+        /// <summary>Asks for an SMS code and reads it from the server's log.</summary>
+        string SmsCode()
+        {
+            Assert.Equal(0, new CloudServer().SendSignPwd("13900000001"));
+            return Regex.Matches(fx.Log.ToString(), @"SMS code for 13900000001: (\d+)").Cast<Match>().Last().Groups[1].Value;
+        }
+
+        [Fact]
+        public void SmsCodeWrongThenRight()
+        {
+            string code = SmsCode();
+            Assert.Equal(5112, new CloudServer(Param(code == "111111" ? "222222" : "111111", 1), "", "").GetCertFromServer());
+            Assert.Equal(0, new CloudServer(Param(code, 1), "", "").GetCertFromServer());
+        }
+
+        [Fact]
+        public void CloudSignSignsTheHashWithTheAccountsCertificate()
+        {
+            var cs = new CloudServer(Param("pass1", 1), "", "");
+            Assert.Equal(0, cs.GetCertFromServer());
+            Assert.Equal(0, cs.GetSealFromServer());
+            Assert.Equal(0, cs.AddSignToServer());
+            byte[] content = Encoding.UTF8.GetBytes("the signed byte range");
+            cs.SignInfo.HashB64 = Convert.ToBase64String(SHA1.Create().ComputeHash(content));
+            Assert.Equal(0, cs.SignFromServer());
+            Assert.Equal(0, cs.UpdateSignToServer());
+
+            var p7 = new CmsSignedData(new CmsProcessableByteArray(content), Convert.FromBase64String(cs.SignInfo.SignResult));
+            SignerInformation si = p7.GetSignerInfos().GetSigners().Single();
+            X509Certificate cert = p7.GetCertificates().EnumerateMatches(si.SignerID).Single();
+            Assert.Equal(cs.SignInfo.CertB64, Convert.ToBase64String(cert.GetEncoded()));
+            Assert.True(si.Verify(cert));
+            var ca = new X509CertificateParser().ReadCertificate(File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TestCA", "ca.crt.pem")));
+            cert.Verify(ca.GetPublicKey());
+        }
+
+        [Fact]
+        public void ApprovalSealCarriesTheUploadedImage()
+        {
+            byte[] image = { 0x89, 0x50, 0x4e, 0x47, 1, 2, 3 };
+            var cs = new CloudServer(Param(SmsCode(), 2), "", "");
+            Assert.Equal(0, cs.GetCertFromServer());
+            Assert.Equal(0, cs.UploadSealToServer(Convert.ToBase64String(image)));
+            Assert.Equal(image, cs.SignInfo.SESSeal.GetSealInfo().GetPictureInfo().GetPicData());
+            Assert.Equal(0, cs.AddSignToServer());
         }
 
         static JhManCtrl Control()

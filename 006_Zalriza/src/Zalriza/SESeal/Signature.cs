@@ -311,6 +311,7 @@ namespace Zalriza.SESeal
             this.posPage = posPage;
             this.posX = posX;
             this.posY = posY;
+            this.seal = new SESSeal();
         }
         
         /// <param name="posX">左下角坐标X</param>
