@@ -38,6 +38,13 @@ namespace SignServer
             return JObject.Parse(text.Replace("%2B", "+"));
         }
 
+        /// <summary>Whether the account's certificate has the serial number (hex).</summary>
+        static bool HasSerial(Account acc, string hex)
+        {
+            try { return acc.Cert != null && acc.Cert.SerialNumber.Equals(new Org.BouncyCastle.Math.BigInteger(hex, 16)); }
+            catch (Exception) { return false; }
+        }
+
         void KeepLog(JObject log)
         {
             lock (SignLogs) SignLogs.Add(log);
@@ -91,7 +98,7 @@ namespace SignServer
                     if (seal == null)
                         return Reply(1, "印章不存在");
                     lock (accounts) acc = accounts[seal.Owner];
-                    if (acc.Cert == null || !string.Equals(acc.Cert.SerialNumber.ToString(16), (string)o["certSN"], StringComparison.OrdinalIgnoreCase))
+                    if (!HasSerial(acc, (string)o["certSN"]))
                         return Reply(2, "证书与印章不符");
                     return Reply(0, "成功", new { UserID = acc.Name, UserName = acc.Name });
                 case "/api/SESeal/FileSign":
@@ -103,7 +110,7 @@ namespace SignServer
                     lock (accounts) accounts.TryGetValue((string)o["userId"] ?? "", out acc);
                     if (acc == null)
                         return Reply(1, "用户不存在");
-                    if (acc.Cert == null || !string.Equals(acc.Cert.SerialNumber.ToString(16), (string)o["certSn"], StringComparison.OrdinalIgnoreCase))
+                    if (!HasSerial(acc, (string)o["certSn"]))
                         return Reply(2, "证书不属于该用户");
                     return Reply(0, "成功");
             }

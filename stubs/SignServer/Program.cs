@@ -39,6 +39,8 @@ namespace SignServer
                     s.seals[code] = new Seal { Code = code, Owner = kv[0], Type = 1 };
             }
             s.listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            // SESealOper names http://localhost:4337 itself.
+            s.listener.Prefixes.Add("http://localhost:" + port + "/");
             s.listener.Start();
             new Thread(s.Loop) { IsBackground = true }.Start();
             s.Log("SignServer listening on http://127.0.0.1:" + port + "/");

@@ -12,6 +12,7 @@ using PdfSignLib.pdfsign.param;
 using PdfSignLib.server;
 using PdfSignLib.server.config;
 using Xunit;
+using Zalriza.SESeal;
 
 namespace Zalriza.Tests
 {
@@ -97,6 +98,40 @@ namespace Zalriza.Tests
             Assert.Equal(0, cs.UploadSealToServer(Convert.ToBase64String(image)));
             Assert.Equal(image, cs.SignInfo.SESSeal.GetSealInfo().GetPictureInfo().GetPicData());
             Assert.Equal(0, cs.AddSignToServer());
+        }
+
+        [Fact]
+        public void RevokedCertificateIsOnTheCrlAndGetsNoSeal()
+        {
+            var cs = new CloudServer(Param("pass1", 1), "", "");
+            Assert.Equal(0, cs.GetCertFromServer());
+            var cert = new System.Security.Cryptography.X509Certificates.X509Certificate2(Convert.FromBase64String(cs.SignInfo.CertB64));
+            var serial = new Org.BouncyCastle.Math.BigInteger(cert.SerialNumber, 16);
+            DateTime? when = null;
+            Assert.Equal(0, SESealOper.VerifyCertCRLIsRevoked(cert, Path.GetTempFileName() + ".crl", ref when));
+            fx.Server.Pki.Revoked.Add(serial);
+            try
+            {
+                Assert.Equal(-1, SESealOper.VerifyCertCRLIsRevoked(cert, Path.GetTempFileName() + ".crl", ref when));
+                Assert.Equal(5128, cs.GetSealFromServer());
+            }
+            finally { fx.Server.Pki.Revoked.Remove(serial); }
+        }
+
+        [Fact]
+        public void SESealUserAndLogCalls()
+        {
+            var cs = new CloudServer(Param("pass1", 1), "", "");
+            Assert.Equal(0, cs.GetCertFromServer());
+            Assert.Equal(0, cs.GetSealFromServer());
+            string sn = new System.Security.Cryptography.X509Certificates.X509Certificate2(Convert.FromBase64String(cs.SignInfo.CertB64)).SerialNumber;
+            string seal = cs.SignInfo.SESSeal.GetSealInfo().GetESID();
+            Assert.Contains("\"Code\":0", SESealOper.GetAuthUserInfo("", seal, sn));
+            Assert.Contains("\"Code\":2", SESealOper.GetAuthUserInfo("", seal, "01"));
+            Assert.Contains("\"Code\":0", SESealOper.VerifySESealUser("http://127.0.0.1:4337/api/SESeal", "13900000001", sn));
+            var log = new FileSignLog { SignId = "sid-" + sn, CertSn = sn, SealCode = seal, SignatureBytes = "a+b/c=" };
+            Assert.Contains("\"Code\":0", SESealOper.SendFileSignLog("http://127.0.0.1:4337/api/SESeal", log));
+            Assert.Contains(fx.Server.SignLogs, l => (string)l["SignId"] == log.SignId && (string)l["SignatureBytes"] == "a+b/c=");
         }
 
         static JhManCtrl Control()
