@@ -12,6 +12,7 @@ using PdfSignLib.pdfsign.param;
 using PdfSignLib.server;
 using PdfSignLib.server.config;
 using Xunit;
+using Zalriza.Common;
 using Zalriza.SESeal;
 
 namespace Zalriza.Tests
@@ -105,17 +106,18 @@ namespace Zalriza.Tests
         {
             var cs = new CloudServer(Param("pass1", 1), "", "");
             Assert.Equal(0, cs.GetCertFromServer());
-            var cert = new System.Security.Cryptography.X509Certificates.X509Certificate2(Convert.FromBase64String(cs.SignInfo.CertB64));
-            var serial = new Org.BouncyCastle.Math.BigInteger(cert.SerialNumber, 16);
-            DateTime? when = null;
-            Assert.Equal(0, SESealOper.VerifyCertCRLIsRevoked(cert, Path.GetTempFileName() + ".crl", ref when));
-            fx.Server.Pki.Revoked.Add(serial);
+            X509Certificate cert = new X509CertificateParser().ReadCertificate(Convert.FromBase64String(cs.SignInfo.CertB64));
+            fx.Server.Pki.Revoked.Add(cert.SerialNumber);
             try
             {
-                Assert.Equal(-1, SESealOper.VerifyCertCRLIsRevoked(cert, Path.GetTempFileName() + ".crl", ref when));
+                string file = Path.GetTempFileName();
+                Assert.True(SM2CertOper.DownloadCACrlFile(cert.IssuerDN.ToString(), file));
+                X509Crl crl = new X509CrlParser().ReadCrl(File.ReadAllBytes(file));
+                crl.Verify(fx.Server.Pki.CaCert.GetPublicKey());
+                Assert.Contains("revoked", CertificateVerification.VerifyCertificate(cert, new[] { crl }, DateTime.Now));
                 Assert.Equal(5128, cs.GetSealFromServer());
             }
-            finally { fx.Server.Pki.Revoked.Remove(serial); }
+            finally { fx.Server.Pki.Revoked.Remove(cert.SerialNumber); }
         }
 
         [Fact]
