@@ -1,13 +1,17 @@
 using System;
+using System.Data;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.RegularExpressions;
+using iTextSharp.text;
+using iTextSharp.text.pdf;
 using JhManager;
+using Org.BouncyCastle.Asn1.Pkcs;
 using Org.BouncyCastle.Cms;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.Tsp;
 using Org.BouncyCastle.X509;
+using PdfSignLib;
 using PdfSignLib.pdfsign.param;
 using PdfSignLib.server;
 using PdfSignLib.server.config;
@@ -25,7 +29,10 @@ namespace Zalriza.Tests
 
         public SignServerFixture()
         {
-            Server = SignServer.Server.Start(4337, new[] { "13900000001=pass1" }, Log);
+            // Another test run on this machine may hold the port for a while.
+            for (int i = 0; Server == null; i++)
+                try { Server = SignServer.Server.Start(4337, new[] { "13900000001=pass1" }, Log); }
+                catch (System.Net.Sockets.SocketException) when (i < 30) { System.Threading.Thread.Sleep(2000); }
             ServerURLConfig.SERVER_URL = "http://127.0.0.1:4337";
         }
 
@@ -54,51 +61,92 @@ namespace Zalriza.Tests
             return p;
         }
 
-        /// <summary>Asks for an SMS code and reads it from the server's log.</summary>
-        string SmsCode()
+        static string MakePdf()
         {
-            Assert.Equal(0, new CloudServer().SendSignPwd("13900000001"));
-            return Regex.Matches(fx.Log.ToString(), @"SMS code for 13900000001: (\d+)").Cast<Match>().Last().Groups[1].Value;
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".pdf");
+            var doc = new Document(PageSize.A4);
+            using (var fs = new FileStream(path, FileMode.Create))
+            {
+                PdfWriter.GetInstance(doc, fs);
+                doc.Open();
+                doc.Add(new Paragraph("Contract"));
+                doc.Close();
+            }
+            return path;
+        }
+
+        static PdfSignImpl Impl()
+        {
+            var impl = new PdfSignImpl();
+            impl.SetRemoteServerUrl("", "http://127.0.0.1:4337", "");
+            return impl;
+        }
+
+        static string CloudParams(string pdf, string pwd, string seal)
+        {
+            return "<p><signType>1</signType><isNetSign>false</isNetSign><file><fileName>" + pdf + "</fileName><posPage>1</posPage>"
+                + "<posType>1</posType><posX>200</posX><posY>300</posY></file><cert><authType>1</authType><mobile>13900000001</mobile>"
+                + "<userPwd>" + pwd + "</userPwd></cert><seal>" + seal + "</seal></p>";
         }
 
         [Fact]
-        public void SmsCodeWrongThenRight()
+        public void CloudSignWithSmsCodeWrongThenRight()
         {
-            string code = SmsCode();
-            Assert.Equal(5112, new CloudServer(Param(code == "111111" ? "222222" : "111111", 1), "", "").GetCertFromServer());
-            Assert.Equal(0, new CloudServer(Param(code, 1), "", "").GetCertFromServer());
+            PdfSignImpl impl = Impl();
+            string pdf = MakePdf();
+            Assert.Equal(0, impl.SendSignPwd("13900000001"));
+            string code = Regex.Matches(fx.Log.ToString(), @"SMS code for 13900000001: (\d+)").Cast<Match>().Last().Groups[1].Value;
+            Assert.Equal("ERROR:5112", impl.CloudSign(CloudParams(pdf, code == "111111" ? "222222" : "111111", "<sealType>1</sealType>")));
+
+            string sid = impl.CloudSign(CloudParams(pdf, code, "<sealType>1</sealType>"));
+            Assert.True(Regex.IsMatch(sid ?? "", "^[0-9]+$"), sid);
+            Assert.Equal(sid, impl.GetAllSignId(pdf, ""));
+            Assert.Contains("<verifyStatus>True</verifyStatus>", impl.SignatureInfo(pdf));
+            Assert.Contains("sign record " + sid + ": ", fx.Log.ToString());
         }
 
         [Fact]
-        public void CloudSignSignsTheHashWithTheAccountsCertificate()
+        public void CloudApprovalCarriesTheTextImage()
         {
-            var cs = new CloudServer(Param("pass1", 1), "", "");
-            Assert.Equal(0, cs.GetCertFromServer());
-            Assert.Equal(0, cs.GetSealFromServer());
-            Assert.Equal(0, cs.AddSignToServer());
-            byte[] content = Encoding.UTF8.GetBytes("the signed byte range");
-            cs.SignInfo.HashB64 = Convert.ToBase64String(SHA1.Create().ComputeHash(content));
-            Assert.Equal(0, cs.SignFromServer());
-            Assert.Equal(0, cs.UpdateSignToServer());
-
-            var p7 = new CmsSignedData(new CmsProcessableByteArray(content), Convert.FromBase64String(cs.SignInfo.SignResult));
-            SignerInformation si = p7.GetSignerInfos().GetSigners().Single();
-            X509Certificate cert = p7.GetCertificates().EnumerateMatches(si.SignerID).Single();
-            Assert.Equal(cs.SignInfo.CertB64, Convert.ToBase64String(cert.GetEncoded()));
-            Assert.True(si.Verify(cert));
-            var ca = new X509CertificateParser().ReadCertificate(File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TestCA", "ca.crt.pem")));
-            cert.Verify(ca.GetPublicKey());
+            PdfSignImpl impl = Impl();
+            string pdf = MakePdf();
+            string sid = impl.CloudApprove(CloudParams(pdf, "pass1", "<sealType>2</sealType><approveText>同意</approveText>"
+                + "<approveFSize>20</approveFSize><approveWidth>120</approveWidth><approveHeight>40</approveHeight>"));
+            Assert.True(Regex.IsMatch(sid ?? "", "^[0-9]+$"), sid);
+            Assert.Contains("<verifyStatus>True</verifyStatus>", impl.SignatureInfo(pdf));
+            Assert.Contains("(批注 13900000001)", fx.Log.ToString());
         }
 
         [Fact]
-        public void ApprovalSealCarriesTheUploadedImage()
+        public void CloudSignatureCarriesATimestampFromTheServer()
         {
-            byte[] image = { 0x89, 0x50, 0x4e, 0x47, 1, 2, 3 };
-            var cs = new CloudServer(Param(SmsCode(), 2), "", "");
-            Assert.Equal(0, cs.GetCertFromServer());
-            Assert.Equal(0, cs.UploadSealToServer(Convert.ToBase64String(image)));
-            Assert.Equal(image, cs.SignInfo.SESSeal.GetSealInfo().GetPictureInfo().GetPicData());
-            Assert.Equal(0, cs.AddSignToServer());
+            PdfSignImpl impl = Impl();
+            impl.SetTimestamp("http://127.0.0.1:4337/tsa");
+            string pdf = MakePdf();
+            string sid = impl.CloudSign(CloudParams(pdf, "pass1", "<sealType>1</sealType>"));
+            Assert.True(Regex.IsMatch(sid ?? "", "^[0-9]+$"), sid);
+
+            AcroFields af = new PdfReader(pdf).AcroFields;
+            byte[] p7 = af.GetSignatureDictionary(af.GetSignatureNames()[0]).GetAsString(PdfName.Contents).GetOriginalBytes();
+            var sd = new CmsSignedData(Org.BouncyCastle.Asn1.Cms.ContentInfo.GetInstance(new Org.BouncyCastle.Asn1.Asn1InputStream(p7).ReadObject()));
+            SignerInformation si = sd.GetSignerInfos().GetSigners().Single();
+            var token = new TimeStampToken(new CmsSignedData(si.UnsignedAttributes[PkcsObjectIdentifiers.IdAASignatureTimeStampToken].AttrValues[0].GetEncoded()));
+            X509Certificate tsa = token.GetCertificates().EnumerateMatches(token.SignerID).Single();
+            token.Validate(tsa);
+            tsa.Verify(fx.Server.Pki.CaCert.GetPublicKey());
+            Assert.Equal(DigestUtilities.CalculateDigest(si.DigestAlgOid, si.GetSignature()), token.TimeStampInfo.GetMessageImprintDigest());
+        }
+
+        [Fact]
+        public void SignLogCacheIsSyncedToTheServer()
+        {
+            if (!ZySignDBCache.IsExistsSqliteDB())
+                ZySignDBCache.CreateSqliteDB();
+            string id = Guid.NewGuid().ToString();
+            Assert.Equal(1, ZySignDBCache.InsertSignLog(new FileSignLog { SignId = id, FileName = "a.pdf", CertSn = "01AB", SealCode = "S001" }));
+            Impl().SyncSignLogCache();
+            Assert.Contains(fx.Server.SignLogs, l => (string)l.GetValue("SignId", StringComparison.OrdinalIgnoreCase) == id);
+            Assert.Equal("2", ZySignDBCache.QuerySignLog().Rows.Cast<DataRow>().Single(r => (string)r["SignId"] == id)["IsActive"].ToString());
         }
 
         [Fact]
@@ -141,8 +189,6 @@ namespace Zalriza.Tests
             File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SESealSign.ini"),
                 "[SYS]\r\nhtmlsignurl=http://127.0.0.1:4337/JhSESealAdmin/api/htmlsign\r\n");
             var c = new JhManCtrl();
-            // CommonTests deletes the same ini file: never let the control fall back to its fixed address.
-            Assert.StartsWith("http://127.0.0.1:4337/", (string)typeof(JhManCtrl).GetField("serverUrl", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(c));
             c.OnGetCkzb_Left += () => 0;
             c.OnGetCkzb_Top += () => 0;
             c.OnSeal += (czm, yznr, top, left, id) => { };

@@ -760,6 +760,7 @@ namespace Zalriza.SESeal
                 {
                     return 1;
                 }
+                sealData = sealStr;
                 string sealStrDecode = sealStr;
                 try
                 {
