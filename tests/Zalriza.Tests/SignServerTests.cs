@@ -138,6 +138,12 @@ namespace Zalriza.Tests
         }
 
         [Fact]
+        public void SignServerTimeComesFromTheServer()
+        {
+            Assert.Matches(@"^\d{4}-\d\d-\d\d \d\d:\d\d:\d\d$", Impl().GetSignServerTime());
+        }
+
+        [Fact]
         public void SignLogCacheIsSyncedToTheServer()
         {
             if (!ZySignDBCache.IsExistsSqliteDB())

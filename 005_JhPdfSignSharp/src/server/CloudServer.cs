@@ -1167,7 +1167,7 @@ namespace JhPdfSignSharp.server
                 // esignAccount is null unless the four- or three-argument constructor set it. A
                 // null value is written as empty, giving USERNAME=&SignId=....
                 pairs.Add("USERNAME", esignAccount);
-                pairs.Add("SignId", this.paramSign.SId);
+                pairs.Add("SignId", this.paramSign?.SId);
                 foreach (var key in pairs.Keys)
                 {
                     buffer.AppendFormat("{0}={1}&", key, pairs[key]);

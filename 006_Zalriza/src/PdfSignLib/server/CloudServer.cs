@@ -1154,7 +1154,7 @@ namespace PdfSignLib.server
                 // esignAccount is set only by the constructors that take an account. When it is
                 // null, AppendFormat writes nothing, giving "USERNAME=&SignId=...&".
                 reqDic.Add("USERNAME", esignAccount);
-                reqDic.Add("SignId", paramSign.SId);
+                reqDic.Add("SignId", paramSign?.SId);
 
                 foreach (string key in reqDic.Keys)
                 {
