@@ -144,6 +144,13 @@ namespace Zalriza.Tests
         }
 
         [Fact]
+        public void AccountCheckTakesOnlyTheRightPassword()
+        {
+            Assert.True(CloudServer.VerifyLogin("13900000001", "pass1"));
+            Assert.False(CloudServer.VerifyLogin("13900000001", "pass2"));
+        }
+
+        [Fact]
         public void SignLogCacheIsSyncedToTheServer()
         {
             if (!ZySignDBCache.IsExistsSqliteDB())

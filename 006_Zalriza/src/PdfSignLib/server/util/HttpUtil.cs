@@ -71,6 +71,8 @@ namespace PdfSignLib.server.util
                     writer.Write(postBytes, 0, postBytes.Length);
                 }
             }
+            else
+                request.ContentLength = 0;  // Mono sends an empty POST without Content-Length
             HttpWebResponse response = request.GetResponse() as HttpWebResponse;
             if (response.StatusCode != HttpStatusCode.OK)
             {
@@ -128,6 +130,8 @@ namespace PdfSignLib.server.util
                     writer.Write(postBytes, 0, postBytes.Length);
                 }
             }
+            else
+                request.ContentLength = 0;  // Mono sends an empty POST without Content-Length
             HttpWebResponse response = request.GetResponse() as HttpWebResponse;
             if (response.StatusCode != HttpStatusCode.OK)
             {
