@@ -329,6 +329,7 @@ namespace Zalriza.SESeal
             this.sealData = sealData;
             this.sid = sid;
             this.certId = certid;
+            this.seal = new SESSeal();
         }
 
         public void SetProjectFlag(int nFlag)
