@@ -16,7 +16,7 @@ namespace SignServer
         public const int DefaultPort = 4337;
         readonly HttpListener listener = new HttpListener();
         readonly TextWriter log;
-        public readonly Pki Pki;
+        public Pki Pki { get; private set; }
 
         public static void Main(string[] args)
         {
@@ -29,7 +29,7 @@ namespace SignServer
         /// <summary>Starts serving on 127.0.0.1:port; each account is "account=password[=sealCode,...]".</summary>
         public static Server Start(int port, string[] accounts, TextWriter log)
         {
-            var s = new Server(log, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TestCA"));
+            var s = new Server(log);
             foreach (string a in accounts)
             {
                 string[] kv = a.Split(new[] { '=' }, 3);
@@ -42,15 +42,15 @@ namespace SignServer
             // SESealOper names http://localhost:4337 itself.
             s.listener.Prefixes.Add("http://localhost:" + port + "/");
             s.listener.Start();
+            s.Pki = new Pki(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TestCA"));
             new Thread(s.Loop) { IsBackground = true }.Start();
             s.Log("SignServer listening on http://127.0.0.1:" + port + "/");
             return s;
         }
 
-        Server(TextWriter log, string caDir)
+        Server(TextWriter log)
         {
             this.log = TextWriter.Synchronized(log);
-            Pki = new Pki(caDir);
         }
 
         public void Stop()

@@ -32,7 +32,7 @@ namespace Zalriza.Tests
             // Another test run on this machine may hold the port for a while.
             for (int i = 0; Server == null; i++)
                 try { Server = SignServer.Server.Start(4337, new[] { "13900000001=pass1" }, Log); }
-                catch (System.Net.Sockets.SocketException) when (i < 30) { System.Threading.Thread.Sleep(2000); }
+                catch (System.Net.Sockets.SocketException) when (i < 60) { System.Threading.Thread.Sleep(2000); }
             ServerURLConfig.SERVER_URL = "http://127.0.0.1:4337";
         }
 
