@@ -29,12 +29,9 @@ namespace SignServer
             return o.ToString(Formatting.None);
         }
 
-        /// <summary>The body as JSON: plain, or URL-encoded in a form post.</summary>
+        /// <summary>The JSON the SESeal calls post as a form body, with "+" sent as %2B.</summary>
         static JObject JsonBody(string text)
         {
-            text = text.Trim();
-            if (!text.StartsWith("{"))
-                text = HttpUtility.UrlDecode(text);
             return JObject.Parse(text.Replace("%2B", "+"));
         }
 

@@ -106,8 +106,7 @@ namespace SignServer
             {
                 // sid: the sign id the client sends back with SOF_AddSignLog.
                 sb.Append("<seal>").Append(El("type", s.Type.ToString())).Append(El("sid", NewId()))
-                  .Append(El("sealCode", s.Code)).Append(El("certB64", Convert.ToBase64String(acc.Cert.GetEncoded())))
-                  .Append(El("sealData", s.XmlB64)).Append("</seal>");
+                  .Append(El("certB64", Convert.ToBase64String(acc.Cert.GetEncoded()))).Append(El("sealData", s.XmlB64)).Append("</seal>");
             }
             return sb.Append("</seallist>").ToString();
         }
