@@ -10,6 +10,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows.Forms;
 using System.Xml;
+using JhManager;
 using Zalriza.License;
 using Zalriza.SESeal;
 
