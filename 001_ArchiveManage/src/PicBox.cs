@@ -13,6 +13,7 @@ namespace ArchiveManage
         private PictureBox pbImg;
         private Label lbTitle;
         private string _picPath = "";
+        private Image _picImage;
 
         public bool IsCheck = false;
 
@@ -45,10 +46,13 @@ namespace ArchiveManage
             set { BackColor = value; }
         }
 
+        /// <summary>
+        /// 图片; 界面显示其副本(libgdiplus 不能旋转已绘制过的图片)
+        /// </summary>
         public Image PicImage
         {
-            get { return pbImg.Image; }
-            set { pbImg.Image = value; pbImg.Invalidate(); }
+            get { return _picImage; }
+            set { _picImage = value; pbImg.Image = (Image)value.Clone(); }
         }
 
         private void InitializeComponent()
