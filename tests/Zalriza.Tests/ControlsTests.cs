@@ -1,0 +1,146 @@
+using System;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Net;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Windows.Forms;
+using JhManager;
+using JhSeal_V1;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using Zalriza.License;
+using Zalriza.SESeal;
+
+namespace Zalriza.Tests
+{
+    /// <summary>The page controls 001 (ArchiveManage), 003 (JhSeal_V2) and 004 (JhManCtrl), called as their page calls them.</summary>
+    public class ControlsTests : IClassFixture<SignServerFixture>
+    {
+        [DllImport("libc")]
+        static extern int symlink(string target, string linkpath);
+
+        static ArchiveManage.ArchiveManage Archive()
+        {
+            // C:\ocxdata\config.txt and d:\test.jpg: under MONO_IOMAP, folders of the working directory.
+            Directory.CreateDirectory("C:/ocxdata");
+            Directory.CreateDirectory("d:");
+            var c = new ArchiveManage.ArchiveManage { Dock = DockStyle.Fill };
+            var f = new Form();
+            f.Controls.Add(c);
+            f.Show();
+            return c;
+        }
+
+        [Fact]
+        public void ScanHandsOverEachPictureAsJpegBase64()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            new Bitmap(40, 30).Save(Path.Combine(dir, "1.png"), ImageFormat.Png);
+            new Bitmap(20, 50).Save(Path.Combine(dir, "2.bmp"), ImageFormat.Bmp);
+            Environment.SetEnvironmentVariable("TWAIN_SCAN_DIR", dir);
+            string[] pics = Archive().CallCamera("1");
+            Assert.Equal(2, pics.Length);
+            using (Image img = Image.FromStream(new MemoryStream(Convert.FromBase64String(pics[1]))))
+                Assert.Equal(new[] { 20, 50, 1 }, new[] { img.Width, img.Height, img.RawFormat.Equals(ImageFormat.Jpeg) ? 1 : 0 });
+        }
+
+        [Fact]
+        public void QrCodeReadFromBase64Picture()
+        {
+            var w = new ZXing.BarcodeWriter { Format = ZXing.BarcodeFormat.QR_CODE, Options = new ZXing.QrCode.QrCodeEncodingOptions { Width = 200, Height = 200, CharacterSet = "UTF-8" } };
+            var ms = new MemoryStream();
+            w.Write("档案 DA-0001").Save(ms, ImageFormat.Png);
+            Assert.Equal("档案 DA-0001", Archive().GetBar2Code(Convert.ToBase64String(ms.ToArray())));
+        }
+
+        [Fact]
+        public void IdCardNineFieldsJoinedByCommas()
+        {
+            string[] fields = { "张三", "男", "汉", "19900101", "北京市东城区某街1号", "110101199001011234", "北京市公安局东城分局", "20200101", "20400101" };
+            string file = Path.GetTempFileName();
+            File.WriteAllLines(file, fields);
+            Environment.SetEnvironmentVariable("IDCARD_FILE", file);
+            Assert.Equal(string.Join(",", fields), Archive().GetIDCard());
+        }
+
+        // Jh_Signature's first step, SESealOper.VerifyUsbKeyAuth, finds the key's driver beside the program
+        // (Application.ExecutablePath), here the SDK's test host: the signature is made by the step after it,
+        // SESealSign_Signature, on a seal with a real picture. It reads the CA's CRL at C:\tmp\ROOTCA.crl, which
+        // under MONO_IOMAP File.Exists takes as one literal name and FileStream as C:/tmp/ROOTCA.crl.
+        static byte[] SignOnKey(byte[] data)
+        {
+            string dll = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "drivers", "libZySESeal.so");
+            byte[] devs = new byte[256];
+            Assert.Equal(0, CardApi.ListHWByDll(new StringBuilder(dll), devs));
+            string dev = Encoding.UTF8.GetString(devs).Split('\0')[0], con;
+            Ukey.lastUserPinCode = "123456";
+            using (Ukey key = new Ukey(dev, dll))
+                con = key.ContainerName.ToString();
+            var pic = new MemoryStream();
+            using (var bmp = new Bitmap(60, 60))
+            {
+                using (Graphics g = Graphics.FromImage(bmp))
+                    g.DrawEllipse(new Pen(Color.Red, 6), 5, 5, 50, 50);
+                bmp.Save(pic, ImageFormat.Png);
+            }
+            string now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), end = DateTime.Now.AddYears(3).ToString("yyyy-MM-dd HH:mm:ss");
+            string xml = string.Format(SESealOper.GetSealInfoDataFormat("ZY"), "3201000000002", 1, "合同章", "", "", now, now, end, "",
+                "png", Convert.ToBase64String(pic.ToArray()), 40, 40, "", "", "", "", "测试公司", "", "", 40, 40, "", "", "");
+            JObject info = JObject.Parse(SESealOper.SESeal_EncodeSESealInfo(dev, dll, con, xml));
+            JObject made = JObject.Parse(SESealOper.SESeal_MakeSESeal(dev, dll, con, (string)info["Data"]));
+            Assert.Equal(0, (int)JObject.Parse(SESealOper.SESeal_DownloadSESealASN(dev, dll, (string)made["Data"]))["Code"]);
+            Directory.CreateDirectory("C:/tmp");
+            using (var web = new WebClient())
+                web.DownloadFile("http://127.0.0.1:4337/crl/ca.crl", "C:/tmp/ROOTCA.crl");
+            symlink("C:/tmp/ROOTCA.crl", @"C:\tmp\ROOTCA.crl");
+            JObject signed = JObject.Parse(SESealOper.SESealSign_Signature(dev, dll, con, data, data.Length));
+            Assert.Equal(0, (int)signed["Code"]);
+            return Convert.FromBase64String((string)signed["Data"]);
+        }
+
+        [Fact]
+        public void SealVerifiesOnlyOnTheSignedData()
+        {
+            string asn = Convert.ToBase64String(SignOnKey(Encoding.Default.GetBytes("合同第1页")));
+            Assert.True(new JhSeal_V2().Jh_Verify(asn, "合同第1页", "seal1"));
+            var changed = new JhSeal_V2();
+            Assert.False(changed.Jh_Verify(asn, "合同第2页", "seal2"));
+            Assert.StartsWith("文档验证有误", changed.Jh_GetTipText());
+        }
+
+        static JhManCtrl Manager(Action<string, string> onVerify)
+        {
+            File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SESealSign.ini"),
+                "[SYS]\r\nhtmlsignurl=http://127.0.0.1:4337/JhSESealAdmin/api/htmlsign\r\n");
+            var c = new JhManCtrl();
+            c.OnGetCkzb_Left += () => 0;
+            c.OnGetCkzb_Top += () => 0;
+            c.OnSeal += (czm, yznr, top, left, id) => c.JhMan_Seal_Success(czm, "MEU+asn/" + czm);
+            c.OnVerify += (yznr, asn, id, top, left, dlg) => { onVerify(asn, top + "," + left); c.JhMan_OnVerifyFinished(); return true; };
+            return c;
+        }
+
+        [Fact]
+        public void SealMovedVerifiedAndDeletedOnTheServer()
+        {
+            string seen = null, asnSeen = null;
+            string id = null;
+            JhManCtrl a = Manager((asn, pos) => asnSeen = asn);
+            a.OnSeal += (czm, yznr, top, left, sid) => id = sid;
+            Assert.Equal(0, a.JhMan_Seal_Start("HT-2", "Y1", "html", "title", "text", "10", "20"));
+            Assert.Equal(0, a.JhMan_Seal_SavePos(id, "150", "260"));
+            Assert.Equal(0, a.JhMan_Seal_Verify("text", id, "150", "260"));
+            Assert.Equal("MEU+asn/HT-2Y1", asnSeen);
+
+            Assert.Equal(0, Manager((asn, pos) => seen = pos).JhMan_Seal_Init("HT-2", "text"));
+            Assert.Equal("150,260", seen);
+            Assert.Equal(0, a.JhMan_Seal_Del(id));
+            seen = null;
+            Assert.Equal(0, Manager((asn, pos) => seen = pos).JhMan_Seal_Init("HT-2", "text"));
+            Assert.Null(seen);
+        }
+    }
+}
