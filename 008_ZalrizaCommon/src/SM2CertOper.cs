@@ -3,6 +3,7 @@ using System.IO;
 using System.Net;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.GM;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto.Parameters;
@@ -60,8 +61,11 @@ namespace Zalriza.Common
         public static bool VerifySM2(byte[] data, byte[] sig, byte[] cert)
         {
             Org.BouncyCastle.X509.X509Certificate bccert = new X509CertificateParser().ReadCertificate(cert);
+            // UKey签名为ECCSIGNATUREBLOB(r在32-63字节, s在96-127字节), 用标准用户ID; 本地证书签名为DER, 用本地用户ID
+            bool ukeySig = sig.Length == 128;
+            if (ukeySig) sig = new DerSequence(new DerInteger(new BigInteger(1, sig, 32, 32)), new DerInteger(new BigInteger(1, sig, 96, 32))).GetDerEncoded();
             SM2Signer signer = new SM2Signer();
-            signer.Init(false, new ParametersWithID(bccert.GetPublicKey(), Encoding.UTF8.GetBytes(VerifyUserId)));
+            signer.Init(false, new ParametersWithID(bccert.GetPublicKey(), Encoding.UTF8.GetBytes(ukeySig ? "1234567812345678" : VerifyUserId)));
             signer.BlockUpdate(data, 0, data.Length);
             return signer.VerifySignature(sig);
         }

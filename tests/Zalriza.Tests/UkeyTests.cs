@@ -1,8 +1,6 @@
 using System;
 using System.Text;
 using Newtonsoft.Json.Linq;
-using Org.BouncyCastle.Asn1;
-using Org.BouncyCastle.Math;
 using Xunit;
 using Zalriza.License;
 using Zalriza.SESeal;
@@ -28,20 +26,16 @@ namespace Zalriza.Tests
             Assert.Equal("3201000000001", (string)ok["SESealID"]);
         }
 
-        // The key gives r and s in 64-byte fields (bytes 32..63 and 96..127 hold them, as the PDF paths read them).
         [Fact]
         public void KeySignatureVerifiesWithItsCertificate()
         {
             Ukey.lastUserPinCode = Pin;
             JObject res = JObject.Parse(SESealOper.UKeySignedData(Dev, Dll, Con, "合同正文"));
-            byte[] sig = Convert.FromBase64String((string)res["Data"]), cert = Convert.FromBase64String((string)res["SignCertBase64"]);
-            byte[] der = new DerSequence(new DerInteger(new BigInteger(1, sig, 32, 32)), new DerInteger(new BigInteger(1, sig, 96, 32))).GetDerEncoded();
-            byte[] data = Encoding.UTF8.GetBytes("合同正文"), other = Encoding.UTF8.GetBytes("合同正文!");
+            string sig = (string)res["Data"], cert = (string)res["SignCertBase64"];
 
             Assert.Equal(0, (int)res["Code"]);
-            Assert.Equal(128, sig.Length);
-            Assert.Equal(1, SoftCert.VerifySM2Signature(der, data, data.Length, cert, cert.Length));
-            Assert.NotEqual(1, SoftCert.VerifySM2Signature(der, other, other.Length, cert, cert.Length));
+            Assert.Contains("\"Code\":0", SESealOper.VerifySignedData(cert, "合同正文", sig));
+            Assert.Contains("\"Code\":-1", SESealOper.VerifySignedData(cert, "合同正文!", sig));
         }
 
         // Issuing a licence needs the maker's key, which the client lacks; one written onto the key without it is not taken.
