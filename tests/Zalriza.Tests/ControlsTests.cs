@@ -2,8 +2,6 @@ using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
-using System.Net;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows.Forms;
 using JhManager;
@@ -18,9 +16,6 @@ namespace Zalriza.Tests
     /// <summary>The page controls 001 (ArchiveManage), 003 (JhSeal_V2) and 004 (JhManCtrl), called as their page calls them.</summary>
     public class ControlsTests : IClassFixture<SignServerFixture>
     {
-        [DllImport("libc")]
-        static extern int symlink(string target, string linkpath);
-
         static ArchiveManage.ArchiveManage Archive()
         {
             // C:\ocxdata\config.txt and d:\test.jpg: under MONO_IOMAP, folders of the working directory.
@@ -68,8 +63,7 @@ namespace Zalriza.Tests
 
         // Jh_Signature's first step, SESealOper.VerifyUsbKeyAuth, finds the key's driver beside the program
         // (Application.ExecutablePath), here the SDK's test host: the signature is made by the step after it,
-        // SESealSign_Signature, on a seal with a real picture. It reads the CA's CRL at C:\tmp\ROOTCA.crl, which
-        // under MONO_IOMAP File.Exists takes as one literal name and FileStream as C:/tmp/ROOTCA.crl.
+        // SESealSign_Signature, on a seal with a real picture.
         static byte[] SignOnKey(byte[] data)
         {
             string dll = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "drivers", "libZySESeal.so");
@@ -92,10 +86,6 @@ namespace Zalriza.Tests
             JObject info = JObject.Parse(SESealOper.SESeal_EncodeSESealInfo(dev, dll, con, xml));
             JObject made = JObject.Parse(SESealOper.SESeal_MakeSESeal(dev, dll, con, (string)info["Data"]));
             Assert.Equal(0, (int)JObject.Parse(SESealOper.SESeal_DownloadSESealASN(dev, dll, (string)made["Data"]))["Code"]);
-            Directory.CreateDirectory("C:/tmp");
-            using (var web = new WebClient())
-                web.DownloadFile("http://127.0.0.1:4337/crl/ca.crl", "C:/tmp/ROOTCA.crl");
-            symlink("C:/tmp/ROOTCA.crl", @"C:\tmp\ROOTCA.crl");
             JObject signed = JObject.Parse(SESealOper.SESealSign_Signature(dev, dll, con, data, data.Length));
             Assert.Equal(0, (int)signed["Code"]);
             return Convert.FromBase64String((string)signed["Data"]);
