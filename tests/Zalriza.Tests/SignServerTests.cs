@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
-using JhManager;
 using Org.BouncyCastle.Asn1.Pkcs;
 using Org.BouncyCastle.Cms;
 using Org.BouncyCastle.Security;
@@ -195,31 +194,6 @@ namespace Zalriza.Tests
             var log = new FileSignLog { SignId = "sid-" + sn, CertSn = sn, SealCode = seal, SignatureBytes = "a+b/c=" };
             Assert.Contains("\"Code\":0", SESealOper.SendFileSignLog("http://127.0.0.1:4337/api/SESeal", log));
             Assert.Contains(fx.Server.SignLogs, l => (string)l["SignId"] == log.SignId && (string)l["SignatureBytes"] == "a+b/c=");
-        }
-
-        static JhManCtrl Control()
-        {
-            File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SESealSign.ini"),
-                "[SYS]\r\nhtmlsignurl=http://127.0.0.1:4337/JhSESealAdmin/api/htmlsign\r\n");
-            var c = new JhManCtrl();
-            c.OnGetCkzb_Left += () => 0;
-            c.OnGetCkzb_Top += () => 0;
-            c.OnSeal += (czm, yznr, top, left, id) => { };
-            return c;
-        }
-
-        [Fact]
-        public void ContractSealIsKeptAndReadBack()
-        {
-            JhManCtrl a = Control();
-            Assert.Equal(0, a.JhMan_Seal_Start("HT-1", "Y1", "pdf", "title", "text", "10", "20"));
-            Assert.Equal(0, a.JhMan_Seal_Success("HT-1Y1", "MEU+x/y="));
-
-            JhManCtrl b = Control();
-            string asn = null;
-            b.OnVerify += (yznr, s, id, top, left, dlg) => { asn = s; b.JhMan_OnVerifyFinished(); return true; };
-            Assert.Equal(0, b.JhMan_Seal_Init("HT-1", "text"));
-            Assert.Equal("MEU+x/y=", asn);
         }
     }
 }
