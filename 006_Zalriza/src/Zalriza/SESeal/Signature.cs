@@ -761,6 +761,7 @@ namespace Zalriza.SESeal
                 {
                     return 1;
                 }
+                sealData = sealStr;
                 string sealStrDecode = sealStr;
                 try
                 {
