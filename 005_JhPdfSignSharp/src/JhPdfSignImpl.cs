@@ -2431,12 +2431,15 @@ namespace JhPdfSignSharp
         /// <returns>0 成功</returns>
         public int SetRemoteServer(string serverHost, int port)
         {
-            // Only checks its arguments: 5100 for an empty host or a port of 0 or less, otherwise
-            // 0. Nothing is stored.
+            // 5100 for an empty host or a port of 0 or less, otherwise 0. The host and port replace
+            // the default server URL.
             if(string.IsNullOrEmpty(serverHost) || port <= 0)
             {
                 return 5100;
             }
+            ServerURLConfig.SERVER_HOST = serverHost;
+            ServerURLConfig.SERVER_PORT = port;
+            ServerURLConfig.SERVER_URL = "";
             return 0;
         }
         /// <summary>

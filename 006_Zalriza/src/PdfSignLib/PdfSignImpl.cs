@@ -2615,6 +2615,7 @@ namespace PdfSignLib
             }
             ServerURLConfig.SERVER_HOST = serverHost;
             ServerURLConfig.SERVER_PORT = port;
+            ServerURLConfig.SERVER_URL = "";
             return 0;
         }
 
