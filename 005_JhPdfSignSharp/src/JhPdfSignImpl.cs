@@ -2396,7 +2396,7 @@ namespace JhPdfSignSharp
             byte[] retBytes = null;
             if (param.SignType == 4)
             {
-                retBytes = KeywordSign(param, cloudServer);
+                retBytes = KeywordSign01(param, cloudServer);
             }
             else
             {
@@ -2506,7 +2506,7 @@ namespace JhPdfSignSharp
             byte[] retBytes = null;
             if (param.SignType == 4)
             {
-                retBytes = KeywordSign(param, cloudServer);
+                retBytes = KeywordSign01(param, cloudServer);
             }
             else
             {

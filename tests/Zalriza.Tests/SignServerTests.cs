@@ -81,9 +81,9 @@ namespace Zalriza.Tests
             return impl;
         }
 
-        static string CloudParams(string pdf, string pwd, string seal)
+        static string CloudParams(string pdf, string pwd, string seal, int signType = 1)
         {
-            return "<p><signType>1</signType><isNetSign>false</isNetSign><file><fileName>" + pdf + "</fileName><posPage>1</posPage>"
+            return "<p><signType>" + signType + "</signType><isNetSign>false</isNetSign><file><fileName>" + pdf + "</fileName><posPage>1</posPage><keyword>Contract</keyword>"
                 + "<posType>1</posType><posX>200</posX><posY>300</posY></file><cert><authType>1</authType><mobile>13900000001</mobile>"
                 + "<userPwd>" + pwd + "</userPwd></cert><seal>" + seal + "</seal></p>";
         }
@@ -110,7 +110,7 @@ namespace Zalriza.Tests
             PdfSignImpl impl = Impl();
             string pdf = MakePdf();
             string sid = impl.CloudApprove(CloudParams(pdf, "pass1", "<sealType>2</sealType><approveText>同意</approveText>"
-                + "<approveFSize>20</approveFSize><approveWidth>120</approveWidth><approveHeight>40</approveHeight>"));
+                + "<approveFSize>20</approveFSize><approveWidth>120</approveWidth><approveHeight>40</approveHeight>", 4)); // 关键字定位
             Assert.True(Regex.IsMatch(sid ?? "", "^[0-9]+$"), sid);
             Assert.Contains("<verifyStatus>True</verifyStatus>", impl.SignatureInfo(pdf));
             Assert.Contains("(批注 13900000001)", fx.Log.ToString());

@@ -2572,7 +2572,7 @@ namespace PdfSignLib
             byte[] outByte = null;
             if (param.SignType == 4)
             {
-                outByte = KeywordSign(param, cloudServer);
+                outByte = KeywordSign01(param, cloudServer);
             }
             else
             {
@@ -2675,7 +2675,7 @@ namespace PdfSignLib
             byte[] outByte = null;
             if (param.SignType == 4)
             {
-                outByte = KeywordSign(param, cloudServer);
+                outByte = KeywordSign01(param, cloudServer);
             }
             else
             {
