@@ -1912,6 +1912,7 @@ namespace PdfSignLib
             MyLog.writeZyLogFile("UsbKeySign:17");
 
             HostInformation hostInfo = new HostInformation();
+            hostInfo.LoadFromSystem();
 
             MyLog.writeZyLogFile("UsbKeySign:18");
 
