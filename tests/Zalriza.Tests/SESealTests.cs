@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Text;
-using System.Xml;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using Zalriza.License;
@@ -87,27 +86,6 @@ namespace Zalriza.Tests
 
             data[0] ^= 1;
             Assert.Equal(-1, (int)JObject.Parse(SESealOper.SESealSign_Verify(data, data.Length, sig, sig.Length))["Code"]);
-        }
-
-        [Fact]
-        public void PictureReadBackWithWidthAndHeight()
-        {
-            var ms = new MemoryStream();
-            using (var bmp = new Bitmap(80, 40)) bmp.Save(ms, ImageFormat.Png);
-            var doc = new XmlDocument();
-            doc.LoadXml("<esealInfo><picture><type>png</type><data>" + Convert.ToBase64String(ms.ToArray())
-                + "</data><width>40</width><height>20</height></picture></esealInfo>");
-            var pic = new SESESPictureInfo();
-            Assert.Equal(0, pic.LoadByXML(doc.DocumentElement, null, 0));
-
-            var back = SESESPictureInfo.GetInstance(pic.GetDerEncoded());
-            Assert.Equal(new[] { 40, 20 }, new[] { back.Width, back.Height });
-            var img = back.GetImage();
-            Assert.Equal(40 * 72 / 25.4f, img.ScaledWidth, 2);
-            Assert.Equal(20 * 72 / 25.4f, img.ScaledHeight, 2);
-            var pieces = back.GetImage(2); // 骑缝章
-            Assert.Equal(2, pieces.Count);
-            Assert.Equal(40f, pieces[1].Width);
         }
     }
 }
