@@ -21,8 +21,8 @@ using Zalriza.SESeal;
 
 namespace Zalriza.Tests
 {
-    /// <summary>PdfSignImpl driven as a page drives it; PDFs made here with the iTextSharp port.</summary>
-    public class PdfSignTests
+    /// <summary>PdfSignImpl (and 005 JhPdfSignImpl) driven as a page drives it; PDFs made here with the iTextSharp port.</summary>
+    public class PdfSignTests : IClassFixture<SignServerFixture>
     {
         static string MakePdf(string text)
         {
@@ -138,6 +138,22 @@ namespace Zalriza.Tests
             Assert.Equal(0, impl.DeleteSignature(pdf, "", (int)xref));
             Assert.Equal((string)one["Data"], impl.GetAllSignId(pdf, ""));
             Assert.Contains("<verifyStatus>True</verifyStatus>", impl.SignatureInfo(pdf));
+        }
+
+        [Fact]
+        public void JhPdfSignImplUsbKeySignAtCoordinatesPacksTheKeysSeal()
+        {
+            // 005 opens the key through the drivers beside the program (Application.ExecutablePath), here the SDK's test host
+            string drivers = Path.Combine(Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath), "drivers");
+            Directory.CreateDirectory(drivers);
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "drivers", "libZySESeal.so"), Path.Combine(drivers, "libZySESeal.so"), true);
+            KeyImpl();
+            var jh = new JhPdfSignSharp.JhPdfSignImpl();
+            jh.SetRemoteServer("127.0.0.1", 4337);
+            string pdf = MakePdf("Contract");
+
+            Assert.Contains("\"Code\":0", jh.UsbKeySign(KeySignParams(pdf, "<signType>1</signType><posX>150</posX><posY>500</posY>")));
+            Assert.Contains("<verifyStatus>True</verifyStatus>", jh.SignatureInfo(pdf));
         }
 
         [Fact]

@@ -330,6 +330,7 @@ namespace Zalriza.SESeal
             this.sid = sid;
             this.certId = certid;
             this.seal = new SESSeal();
+            this.seal.LoadByBase64XML(sealData, null, 0);
         }
 
         public void SetProjectFlag(int nFlag)
