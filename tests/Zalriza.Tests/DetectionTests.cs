@@ -13,7 +13,7 @@ namespace Zalriza.Tests
         static T Find<T>(Form f, string name) where T : Control => (T)f.Controls.Find(name, true)[0];
 
         [Fact]
-        public void DetectionListsDriversAndSignServerTime()
+        public void DetectionListsDriversSyncsSignLogsAndShowsSignServerTime()
         {
             var server = SignServer.Server.Start(4337, new string[0], new StringWriter());
             var form = new frmDetection();
@@ -21,6 +21,17 @@ namespace Zalriza.Tests
             {
                 form.Show();
                 Application.DoEvents();
+                // 同步签章日志 (before any server button): to AppConfig.json's recorded SignLogUrl, 127.0.0.1:4337
+                PdfSignLib.server.config.ServerURLConfig.SERVER_URL = "http://127.0.0.1:1";
+                if (!ZySignDBCache.IsExistsSqliteDB())
+                    ZySignDBCache.CreateSqliteDB();
+                string[] ids = { Guid.NewGuid().ToString(), Guid.NewGuid().ToString() };
+                foreach (string id in ids)
+                    Assert.Equal(1, ZySignDBCache.InsertSignLog(new FileSignLog { SignId = id, FileName = id + ".pdf", CertSn = "01AB", SealCode = "S001" }));
+                Find<Button>(form, "btn_sync_sign_log").PerformClick();
+                Assert.Equal(ids, server.SignLogs.Select(l => (string)l.GetValue("SignId", StringComparison.OrdinalIgnoreCase)).Where(ids.Contains));
+                Assert.All(ids, id => Assert.Equal("2", ZySignDBCache.QuerySignLog().Rows.Cast<System.Data.DataRow>().Single(r => (string)r["SignId"] == id)["IsActive"].ToString()));
+
                 // drivers/driver.ini (或内置列表)
                 Assert.Equal(new[] { "ZySESeal", "0000", "0000" },
                     Find<ListView>(form, "lv_ukey_driver").Items[0].SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text));

@@ -441,6 +441,7 @@ namespace Zalriza.SESeal
 
         private void btn_sync_sign_log_Click(object sender, EventArgs e)
         {
+            ServerURLConfig.SERVER_URL = _appConfig.SignLogUrl;
             PdfSignLib.PdfSignImpl impl = new PdfSignLib.PdfSignImpl();
             impl.SyncSignLogCache();
 
