@@ -199,6 +199,22 @@ namespace Zalriza.Tests
         }
 
         [Fact]
+        public void WordDocumentConvertedToPdfWithItsText()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "contract.txt"), "Party A agrees to the terms");
+            using (var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("soffice",
+                "--headless --convert-to docx --outdir \"" + dir + "\" \"" + Path.Combine(dir, "contract.txt") + "\"") { UseShellExecute = false }))
+                p.WaitForExit();
+            string pdf = Path.Combine(dir, "out.pdf");
+            PdfSignImpl impl = NewImpl();
+
+            Assert.Equal(0, impl.ConvertWordToPdf(Path.Combine(dir, "contract.docx"), pdf));
+            Assert.NotEqual("", impl.SearchKeyword(pdf, "agrees"));
+        }
+
+        [Fact]
         public void QRCodeAddedWithoutBreakingSignature()
         {
             PdfSignImpl impl = NewImpl();
