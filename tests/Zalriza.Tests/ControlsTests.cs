@@ -18,9 +18,10 @@ namespace Zalriza.Tests
     {
         static ArchiveManage.ArchiveManage Archive()
         {
-            // C:\ocxdata\config.txt and d:\test.jpg: under MONO_IOMAP, folders of the working directory.
-            Directory.CreateDirectory("C:/ocxdata");
-            Directory.CreateDirectory("d:");
+            // README setup in the working directory: the folders of C:\OCX\cf.dat and C:\ocxdata\config.txt, and the link
+            // that lets File.Exists find C:\OCX\cf.dat once it is saved
+            using (var sh = System.Diagnostics.Process.Start("sh", "-c \"mkdir -p C:/OCX C:/ocxdata && ln -sf '../../C:\\OCX\\cf.dat' C:/OCX/cf.dat\""))
+                sh.WaitForExit();
             var c = new ArchiveManage.ArchiveManage { Dock = DockStyle.Fill };
             var f = new Form();
             f.Controls.Add(c);
@@ -40,6 +41,23 @@ namespace Zalriza.Tests
             Assert.Equal(2, pics.Length);
             using (Image img = Image.FromStream(new MemoryStream(Convert.FromBase64String(pics[1]))))
                 Assert.Equal(new[] { 20, 50, 1 }, new[] { img.Width, img.Height, img.RawFormat.Equals(ImageFormat.Jpeg) ? 1 : 0 });
+        }
+
+        [Fact]
+        public void SavedPictureListComesBackInANewControl()
+        {
+            string[] pics = { Path.GetTempFileName(), Path.GetTempFileName() };
+            foreach (string pic in pics)
+                new Bitmap(30, 20).Save(pic, ImageFormat.Png);
+            Archive();      // the list saved as GetLocalPic saves it
+            ArchiveManage.ArchiveManage.cf = new ArchiveManage.Config();
+            ArchiveManage.ArchiveManage.cf.ltPic.AddRange(pics);
+            ArchiveManage.ClassToFile.WriteObj(ArchiveManage.ArchiveManage.cf, @"C:\OCX\cf.dat");
+
+            ArchiveManage.ArchiveManage.cf = new ArchiveManage.Config();    // the page opens anew
+            ArchiveManage.ArchiveManage archive = Archive();
+            archive.InitTwainOCX();
+            Assert.Equal(string.Join(";", pics), archive.GetPicturePath());
         }
 
         [Fact]
