@@ -273,11 +273,16 @@ namespace Zalriza.Ga3ESeal
                     }
 
                     // Only one key may be inserted; more than one is reported with a fixed code
-                    // through ERR.
+                    // through ERR, and none as no key inserted.
                     if (pulArraySize > 1)
                     {
                         rv = 0xE0170027;
                         goto ERR;
+                    }
+                    if (pulArraySize == 0)
+                    {
+                        rv = Ga3CardApi.EPS_Finalize(0);
+                        return "{\"Code\":-1, \"Reason\":\"没有UKey插入\"}";
                     }
                     char* ptr = ppDevList[0];
 
@@ -516,11 +521,16 @@ namespace Zalriza.Ga3ESeal
                     }
 
                     // More than one inserted key is refused with a fixed code, because every later
-                    // step works on the first device only.
+                    // step works on the first device only; none is reported as no key inserted.
                     if (pulArraySize > 1)
                     {
                         rv = 0xE0170027;
                         goto ERR;
+                    }
+                    if (pulArraySize == 0)
+                    {
+                        rv = Ga3CardApi.EPS_Finalize(0);
+                        return "{\"Code\":-1, \"Reason\":\"没有UKey插入\"}";
                     }
                     char* pszID = ppDevList[0];
 

@@ -2,6 +2,7 @@
  * One card, emulated by a folder ($ELECTRONICSEAL_DIR, default ElectronicSeal/ beside this library),
  * made on first use: key.pem (SM2), cert.pem (issued by stubs/TestCA), seal.png, seal.conf (the seal's
  * info, one "field=value" a line), pin (default 123456) and retry (tries left). SM2/SM3 by OpenSSL 3.
+ * A file "removed" in the folder stands for the card pulled out: the device list comes back empty.
  * Nothing goes to the network: the verify and timestamp URLs are not called. */
 #define _GNU_SOURCE
 #include <dlfcn.h>
@@ -250,9 +251,10 @@ u32 EPS_Finalize(u32 flags)
 
 u32 EPS_GetDeviceList(char ***list, u32 *count, u32 flags)
 {
+    struct stat st;
     if (!key) return E_CARD;
-    *list = devices;
-    *count = 1;
+    *count = stat(at("removed"), &st) ? 1 : 0;
+    *list = *count ? devices : NULL;
     return 0;
 }
 

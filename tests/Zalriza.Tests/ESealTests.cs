@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using Zalriza.Ga3ESeal;
@@ -54,6 +55,32 @@ namespace Zalriza.Tests
             data[0] ^= 1;
 
             Assert.NotEqual(0, (int)JObject.Parse(ESealOper.ESealVerify(data, "", store))["Code"]);
+        }
+
+        [Fact]
+        public void ReportsNoKeyWhenTheCardIsPulledOut()
+        {
+            Action<string> pullOut = dir => File.WriteAllText(Path.Combine(dir, "removed"), "");
+            Assert.Contains("没有UKey插入", OnNewCard(pullOut, ESealOper.GetUkeyESeal));
+            Assert.Contains("没有UKey插入", OnNewCard(pullOut, () => ESealOper.ESealUkeySign(new byte[] { 1 }, "")));
+        }
+
+        // Runs call on a card of its own ($ELECTRONICSEAL_DIR), made on first use (listing it), then changed by prepare.
+        static string OnNewCard(Action<string> prepare, Func<string> call)
+        {
+            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Environment.SetEnvironmentVariable("ELECTRONICSEAL_DIR", dir);
+            try
+            {
+                ESealOper.UsbKeyIsEnable();
+                prepare(dir);
+                return call();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("ELECTRONICSEAL_DIR", null);
+                Directory.Delete(dir, true);
+            }
         }
     }
 }
