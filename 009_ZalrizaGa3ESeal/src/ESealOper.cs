@@ -329,8 +329,9 @@ namespace Zalriza.Ga3ESeal
                             MessageBox.Show("PIN码输入错误，剩余次数：" + retryCount.ToString() + "!\n");
                             string retStr = "{\"Code\":-1, \"Reason\":\"PIN码错误，重试次数为:" + retryCount.ToString() + "\"}";
                             // The flag is cleared on any failure so the next call checks the PIN
-                            // again.
+                            // again; the refused PIN is dropped so that check prompts for it.
                             hasVerifyPinCode = false;
+                            lastUserPinCode = null;
                             rv = Ga3CardApi.EPS_Finalize(0);
                             return retStr;
                         }
@@ -558,7 +559,7 @@ namespace Zalriza.Ga3ESeal
                     UInt32 retryCount = 6;
                     // A cached PIN is tried once with no dialog; on success the interactive loop
                     // is skipped via NOCHECK, and a wrong cached PIN returns at once instead of
-                    // falling through to the prompt.
+                    // falling through to the prompt, and is dropped so the next call prompts.
                     if (lastUserPinCode != null && lastUserPinCode != "")
                     {
                         rv = Ga3CardApi.EPS_VerifyPIN(ppDevList[0], lastUserPinCode, &retryCount, 0);
@@ -571,6 +572,7 @@ namespace Zalriza.Ga3ESeal
                         {
                             MessageBox.Show("PIN码输入错误，剩余次数：" + retryCount.ToString() + "!\n");
                             string retStr = "{\"Code\":-1, \"Reason\":\"PIN码错误，重试次数为:" + retryCount.ToString() + "\"}";
+                            lastUserPinCode = null;
                             rv = Ga3CardApi.EPS_Finalize(0);
                             return retStr;
                         }

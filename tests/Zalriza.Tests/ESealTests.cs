@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using Zalriza.Ga3ESeal;
@@ -58,11 +60,42 @@ namespace Zalriza.Tests
         }
 
         [Fact]
+        public void AsksForThePinAgainAfterTheCardRefusedTheRememberedOne()
+        {
+            foreach (Func<string> call in new Func<string>[] { ESealOper.GetUkeyESeal, () => ESealOper.ESealUkeySign(new byte[] { 1 }, "") })
+            {
+                ESealOper.lastUserPinCode = "654321";
+                Assert.Equal(-1, (int)JObject.Parse(Answering(call))["Code"]);
+                Assert.Equal(0, (int)JObject.Parse(Answering(call))["Code"]);
+            }
+        }
+
+        [Fact]
         public void ReportsNoKeyWhenTheCardIsPulledOut()
         {
             Action<string> pullOut = dir => File.WriteAllText(Path.Combine(dir, "removed"), "");
             Assert.Contains("没有UKey插入", OnNewCard(pullOut, ESealOper.GetUkeyESeal));
             Assert.Contains("没有UKey插入", OnNewCard(pullOut, () => ESealOper.ESealUkeySign(new byte[] { 1 }, "")));
+        }
+
+        // Runs call while answering as the user does: message boxes are closed, the PIN dialog gets the card's PIN.
+        static string Answering(Func<string> call)
+        {
+            var timer = new Timer { Interval = 100 };
+            timer.Tick += (s, e) =>
+            {
+                foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
+                    if (f is InputPinCodeForm)
+                    {
+                        f.Controls.Find("txt_passwd", true)[0].Text = "123456";
+                        ((Button)f.Controls.Find("btn_ok", true)[0]).PerformClick();
+                    }
+                    else if (f.GetType().Name == "MessageBoxForm")
+                        f.Close();
+            };
+            timer.Start();
+            try { return call(); }
+            finally { timer.Dispose(); }
         }
 
         // Runs call on a card of its own ($ELECTRONICSEAL_DIR), made on first use (listing it), then changed by prepare.
