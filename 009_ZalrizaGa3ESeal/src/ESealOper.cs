@@ -440,9 +440,9 @@ namespace Zalriza.Ga3ESeal
                     vinfo.szSealName, vinfo.szApprovalCompanyNameChs, vinfo.szApprovalDate, vinfo.szUserCompanyNameChs, vinfo.szSocialCredit,//14,15,16,17,18
                     vinfo.szPersonName, spec[0], spec[1], "", "", ""                    //19,20,21,22,23,24
                     );
-                    // The seal XML is placed into the JSON text without escaping, so any quote in
-                    // it changes the JSON structure the caller receives.
-                    string szGetSealInfo = "{\"Code\":" + (0).ToString() + ", \"Reason\":\"成功\", \"SealId\":\"" + ci.szSeID + "\", \"CertSN\":\"" + certsn + "\", \"CertB64\":\"" + certB64 + "\", \"xmlSESeal\":\"" + szSealInfo + "\"}";
+                    // The seal XML is escaped as a JSON string, so quotes in it keep the JSON
+                    // the caller receives well formed.
+                    string szGetSealInfo = "{\"Code\":" + (0).ToString() + ", \"Reason\":\"成功\", \"SealId\":\"" + ci.szSeID + "\", \"CertSN\":\"" + certsn + "\", \"CertB64\":\"" + certB64 + "\", \"xmlSESeal\":" + JsonConvert.ToString(szSealInfo) + "}";
 
                     rv = Ga3CardApi.EPS_Finalize(0);
                     return szGetSealInfo;

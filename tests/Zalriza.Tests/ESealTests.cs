@@ -78,6 +78,18 @@ namespace Zalriza.Tests
             Assert.Contains("没有UKey插入", OnNewCard(pullOut, () => ESealOper.ESealUkeySign(new byte[] { 1 }, "")));
         }
 
+        [Fact]
+        public void ReadsASealWhoseInfoHoldsQuotes()
+        {
+            string ret = OnNewCard(dir =>
+            {
+                string conf = Path.Combine(dir, "seal.conf");
+                File.WriteAllText(conf, File.ReadAllText(conf).Replace("szUserCompanyNameChs=测试单位", "szUserCompanyNameChs=测试单位\"北区\""));
+            }, ESealOper.GetUkeyESeal);
+
+            Assert.Contains("<enterprise>测试单位\"北区\"</enterprise>", (string)JObject.Parse(ret)["xmlSESeal"]);
+        }
+
         // Runs call while answering as the user does: message boxes are closed, the PIN dialog gets the card's PIN.
         static string Answering(Func<string> call)
         {
