@@ -64,6 +64,7 @@ namespace Zalriza.Ga3ESeal
                 char** ppDevList = null;
 
                 rv = Ga3CardApi.EPS_GetDeviceList(&ppDevList, ref pulArraySize, 2);
+                Marshal.FreeHGlobal(pppszIDArray);
 
                 if (rv != 0)
                 {
@@ -119,6 +120,7 @@ namespace Zalriza.Ga3ESeal
                         goto ERR;
                     }
                     Ga3CardApi.EPS_VERIFY_INFO vinfo = (Ga3CardApi.EPS_VERIFY_INFO)Marshal.PtrToStructure(pInfo, typeof(Ga3CardApi.EPS_VERIFY_INFO));
+                    Marshal.FreeHGlobal(pInfo);
 
                     byte[] imgbuf = new byte[vinfo.dwPicCompressLen];
                     Array.Copy(vinfo.pbPicCompress, imgbuf, vinfo.dwPicCompressLen);
@@ -193,6 +195,7 @@ namespace Zalriza.Ga3ESeal
                 char** ppDevList = null;
 
                 rv = Ga3CardApi.EPS_GetDeviceList(&ppDevList, ref pulArraySize, 2);
+                Marshal.FreeHGlobal(pppszIDArray);
 
                 if (rv != 0)
                 {
@@ -267,6 +270,7 @@ namespace Zalriza.Ga3ESeal
                     char** ppDevList = null;
 
                     rv = Ga3CardApi.EPS_GetDeviceList(&ppDevList, ref pulArraySize, 2);
+                    Marshal.FreeHGlobal(pppszIDArray);
                     if (rv != 0)
                     {
                         goto ERR;
@@ -419,6 +423,7 @@ namespace Zalriza.Ga3ESeal
                         goto ERR;
                     }
                     Ga3CardApi.EPS_VERIFY_INFO vinfo = (Ga3CardApi.EPS_VERIFY_INFO)Marshal.PtrToStructure(pInfo, typeof(Ga3CardApi.EPS_VERIFY_INFO));
+                    Marshal.FreeHGlobal(pInfo);
                     byte[] imgbuf = new byte[vinfo.dwPicCompressLen];
                     Array.Copy(vinfo.pbPicCompress, imgbuf, vinfo.dwPicCompressLen);
                     // szSealSpec must be numbers separated by '/', at least two of them; e.g.
@@ -516,6 +521,7 @@ namespace Zalriza.Ga3ESeal
                     char** ppDevList = null;
 
                     rv = Ga3CardApi.EPS_GetDeviceList(&ppDevList, ref pulArraySize, 2);
+                    Marshal.FreeHGlobal(pppszIDArray);
                     if (rv != 0)
                     {
                         goto ERR;
@@ -549,6 +555,7 @@ namespace Zalriza.Ga3ESeal
                     // Seal data is fetched from the verification server before any PIN is asked,
                     // so a key without valid seal data fails before the user is prompted.
                     rv = Ga3CardApi.EPS_SealVerify(VERIFY_URL, pszID, pInfo, ref nCountOfInfo, IntPtr.Zero, IntPtr.Zero, 0);
+                    Marshal.FreeHGlobal(pInfo);
                     if (rv != 0)
                     {
                         goto ERR;
@@ -691,6 +698,7 @@ namespace Zalriza.Ga3ESeal
                                 // copied into unmanaged memory, so the shown string matches what
                                 // the key will display for this certificate.
                                 rv = Ga3CardApi.EPS_Digest(toSigData, (uint)toSigData.Length, hashData, &nLen, pInfo2, docAttr, 0);
+                                Marshal.FreeHGlobal(pInfo2);
 
                                 if (rv == 0)
                                 {
