@@ -69,6 +69,7 @@ namespace Zalriza.Ga3ESeal
                 // The library fills an array of deviceCount device-name pointers. Every later call
                 // takes one of these names.
                 ret = Ga3CardApi.EPS_GetDeviceList(&list, ref deviceCount, 2);
+                Marshal.FreeHGlobal(Ptr);
                 if (ret != 0) {
                     goto failed;
                 }
@@ -121,6 +122,7 @@ namespace Zalriza.Ga3ESeal
 
                     EPS_VERIFY_INFO VerifyInfo = new EPS_VERIFY_INFO();
                     VerifyInfo = (EPS_VERIFY_INFO)Marshal.PtrToStructure(m_Ptr, typeof(EPS_VERIFY_INFO));
+                    Marshal.FreeHGlobal(m_Ptr);
                     // Only the first dwPicCompressLen bytes of pbPicCompress are the seal image.
                     // Array.Copy throws if that length exceeds the array.
                     byte[] imgData = new byte[VerifyInfo.dwPicCompressLen];
@@ -206,6 +208,7 @@ namespace Zalriza.Ga3ESeal
 
                 char** list = null;
                 ret = Ga3CardApi.EPS_GetDeviceList(&list, ref deviceCount, 2);
+                Marshal.FreeHGlobal(Ptr);
                 if (ret != 0)
                 {
                     goto failed;
@@ -282,6 +285,7 @@ namespace Zalriza.Ga3ESeal
 
                 char** list = null;
                 ret = Ga3CardApi.EPS_GetDeviceList(&list, ref deviceCount, 2);
+                Marshal.FreeHGlobal(Ptr);
                 if (ret != 0)
                 {
                     goto failed;
@@ -450,6 +454,7 @@ namespace Zalriza.Ga3ESeal
 
                 EPS_VERIFY_INFO VerifyInfo = new EPS_VERIFY_INFO();
                 VerifyInfo = (EPS_VERIFY_INFO)Marshal.PtrToStructure(m_Ptr, typeof(EPS_VERIFY_INFO));
+                Marshal.FreeHGlobal(m_Ptr);
 
                 byte[] imgData = new byte[VerifyInfo.dwPicCompressLen];
                 Array.Copy(VerifyInfo.pbPicCompress, imgData, VerifyInfo.dwPicCompressLen);
@@ -556,6 +561,7 @@ namespace Zalriza.Ga3ESeal
 
                 char** list = null;
                 ret = Ga3CardApi.EPS_GetDeviceList(&list, ref deviceCount, 2);
+                Marshal.FreeHGlobal(Ptr);
                 if (ret != 0)
                 {
                     goto failed;
@@ -583,6 +589,7 @@ namespace Zalriza.Ga3ESeal
                 // The seal is checked through VERIFY_URL before any PIN is asked for. If that
                 // check fails, signing is abandoned.
                 ret = Ga3CardApi.EPS_SealVerify(VERIFY_URL, devName, (m_Ptr), ref len, (IntPtr)0, (IntPtr)0, 0);
+                Marshal.FreeHGlobal(m_Ptr);
                 if (ret != 0)
                     goto failed;
 
@@ -715,6 +722,7 @@ namespace Zalriza.Ga3ESeal
                         // receives below. A failure here only skips the prompt; signing still
                         // proceeds.
                         ret = Ga3CardApi.EPS_Digest(toSigData, (uint)toSigData.Length, shaValue, &shaLen, extraAttrPtr1, docAttr, dwAttrNum);
+                        Marshal.FreeHGlobal(extraAttrPtr1);
 
                         if (ret == 0)
                         {
