@@ -233,7 +233,7 @@ namespace Zalriza.Ga3ESeal
                     string certStr = (Convert.ToBase64String(cert1.RawData));
 
 
-                    RetStr = "{\"Code\":" + 0 + ", \"Reason\":\"成功\", \"CertB64\":" + certStr + "}";
+                    RetStr = "{\"Code\":" + 0 + ", \"Reason\":\"成功\", \"CertB64\":\"" + certStr + "\"}";
                 }
                 else if (deviceCount > 1)
                     RetStr = "{\"Code\":" + 0 + ", \"Reason\":\"一次只能插入一个UsbKey\"}";
@@ -299,6 +299,12 @@ namespace Zalriza.Ga3ESeal
                     ret = 0xE0170027;
                     goto failed;
                 }
+                if (deviceCount == 0)
+                {
+                    ret = Ga3CardApi.EPS_Finalize(0);
+                    RetStr = "{\"Code\":-1, \"Reason\":\"没有UKey插入\"}";
+                    return RetStr;
+                }
 
                 // UsbKey的设备名
                 char* devName = *(list);
@@ -335,7 +341,7 @@ namespace Zalriza.Ga3ESeal
 
                 // A cached PIN is tried once without prompting. If it is rejected, the call
                 // returns at once instead of falling back to the prompt, and the cached value
-                // stays in place.
+                // is dropped so the next call prompts.
                 if (lastUserPinCode != null && lastUserPinCode != "" && !hasVerifyPinCode)
                 {
                     ret = Ga3CardApi.EPS_VerifyPIN(*(list), lastUserPinCode, &PinBoardSupport, 0);
@@ -347,6 +353,7 @@ namespace Zalriza.Ga3ESeal
                         if ((0xE0170044) == ret)
                         {
                             MessageBox.Show("PIN码输入错误，剩余次数：" + PinBoardSupport.ToString() + "!\n");
+                            lastUserPinCode = null;
 
                             RetStr = "{\"Code\":-1, \"Reason\":\"PIN码错误，重试次数为:" + PinBoardSupport.ToString() + "\"}";
                             ret = Ga3CardApi.EPS_Finalize(0);
@@ -481,7 +488,7 @@ namespace Zalriza.Ga3ESeal
 
                 // On success this carries the seal id, certificate serial, Base64 certificate and
                 // filled seal XML.
-                RetStr = "{\"Code\":" + 0 + ", \"Reason\":\"成功\", \"SealId\":\"" + CertInfo.szSeID + "\", \"CertSN\":\"" + certSN + "\", \"CertB64\":\"" + certStr + "\", \"xmlSESeal\":\"" + sealInfoXmlStr + "\"}";
+                RetStr = "{\"Code\":" + 0 + ", \"Reason\":\"成功\", \"SealId\":\"" + CertInfo.szSeID + "\", \"CertSN\":\"" + certSN + "\", \"CertB64\":\"" + certStr + "\", \"xmlSESeal\":" + JsonConvert.ToString(sealInfoXmlStr) + "}";
 
 
                 ret = Ga3CardApi.EPS_Finalize(0);
@@ -573,6 +580,12 @@ namespace Zalriza.Ga3ESeal
                     ret = 0xE0170027;
                     goto failed;
                 }
+                if (deviceCount == 0)
+                {
+                    ret = Ga3CardApi.EPS_Finalize(0);
+                    RetStr = "{\"Code\":-1, \"Reason\":\"没有UKey插入\"}";
+                    return RetStr;
+                }
 
                 // UsbKey的设备名
                 char* devName = *(list);
@@ -606,6 +619,7 @@ namespace Zalriza.Ga3ESeal
                         if ((0xE0170044) == ret)
                         {
                             MessageBox.Show("PIN码输入错误，剩余次数：" + PinBoardSupport.ToString() + "!\n");
+                            lastUserPinCode = null;
 
                             RetStr = "{\"Code\":-1, \"Reason\":\"PIN码错误，重试次数为:" + PinBoardSupport.ToString() + "\"}";
                             ret = Ga3CardApi.EPS_Finalize(0);
