@@ -87,5 +87,16 @@ namespace Zalriza.Tests
             data[0] ^= 1;
             Assert.Equal(-1, (int)JObject.Parse(SESealOper.SESealSign_Verify(data, data.Length, sig, sig.Length))["Code"]);
         }
+
+        [Fact]
+        public void CertificateIsNotValidWhenItsCrlCannotBeRead()
+        {
+            var cert = new System.Security.Cryptography.X509Certificates.X509Certificate2(Convert.FromBase64String((string)Ok(SESealOper.GetUKeySignCert(Dev(), Dll, Con))["Data"]));
+            Ok(SESealOper.CheckCertValid(Convert.ToBase64String(cert.RawData)));
+            string crl = Zalriza.Common.SM2CertOper.GetCACrlFile(cert);
+            File.WriteAllText(crl, "");
+            try { Assert.Equal(-1, (int)JObject.Parse(SESealOper.CheckCertValid(Convert.ToBase64String(cert.RawData)))["Code"]); }
+            finally { File.Delete(crl); }
+        }
     }
 }

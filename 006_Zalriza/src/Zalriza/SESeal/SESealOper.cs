@@ -649,6 +649,8 @@ namespace Zalriza.SESeal
                         MyLog.WritLog("执行SESealSign_Signature:您的证书在" + revokeTime.ToString() + " 被吊销!");
                         return RetInfo;
                     }
+                    else if (certState != 0)  //没有验证吊销列表
+                        return "{\"Code\":-1, \"Reason\":\"验证吊销列表失败!\"}";
                     //超期检查
                     tmSpan = cert.NotAfter - DateTime.Now;
                     if (tmSpan.Days <= -45) //超出宽限期45天，废除此证书
@@ -708,6 +710,8 @@ namespace Zalriza.SESeal
                             MyLog.WritLog("执行SESealSign_Signature:您的证书在" + revokeTime.ToString() + " 被吊销!");
                             return RetInfo;
                         }
+                        else if (certState != 0)  //没有验证吊销列表
+                            return "{\"Code\":-1, \"Reason\":\"验证吊销列表失败!\"}";
                         //超期检查
                         tmSpan = cert.NotAfter - DateTime.Now;
                         if (tmSpan.Days <= -45) //超出宽限期45天，废除此证书
