@@ -98,5 +98,19 @@ namespace Zalriza.Tests
             try { Assert.Equal(-1, (int)JObject.Parse(SESealOper.CheckCertValid(Convert.ToBase64String(cert.RawData)))["Code"]); }
             finally { File.Delete(crl); }
         }
+
+        [Fact]
+        public void DataSignedWithASealAlteredAfterItWasMadeDoesNotVerify()
+        {
+            string dev = Dev();
+            Encoding l1 = Encoding.GetEncoding("iso-8859-1");
+            string seal = l1.GetString(Convert.FromBase64String(MakeSeal(dev, out string sealInfoXml)))
+                .Replace(l1.GetString(Encoding.UTF8.GetBytes("测试公章")), l1.GetString(Encoding.UTF8.GetBytes("测试公印")));
+            Ok(SESealOper.SESeal_DownloadSealInfoAndSESeal(dev, Dll, Con, Convert.ToBase64String(Encoding.UTF8.GetBytes(sealInfoXml)), Convert.ToBase64String(l1.GetBytes(seal))));
+
+            byte[] data = Encoding.UTF8.GetBytes("合同第1页");
+            byte[] sig = Convert.FromBase64String((string)Ok(SESealOper.SESealSign_Signature(dev, Dll, Con, data, data.Length))["Data"]);
+            Assert.NotEqual(0, (int)JObject.Parse(SESealOper.SESealSign_Verify(data, data.Length, sig, sig.Length))["Code"]);
+        }
     }
 }

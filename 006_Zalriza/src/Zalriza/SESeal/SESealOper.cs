@@ -2681,6 +2681,10 @@ namespace Zalriza.SESeal
                         MyLog.WritLog("执行SESealSign_Verify:制章人证书信息错误");
                         return "{\"Code\":-3, \"Reason\":\"制章人证书信息错误\"}";
                     }
+                    //验证电子印章: 制章签名、制章人证书信任链、吊销、印章有效期
+                    string sealState = SESeal_VerifySESeal(Convert.ToBase64String(outSESeal));
+                    if (0 != (int)Newtonsoft.Json.Linq.JObject.Parse(sealState)["Code"])
+                        return sealState;
                     //验证电子印章格式
                     if (!(null != ret1 && null != ret1.esealInfo && null != ret1.esealInfo.property
                         && null != ret1.esealInfo.property.CertList && ret1.esealInfo.property.CertList.Count > 0))
