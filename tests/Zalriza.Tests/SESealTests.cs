@@ -100,6 +100,15 @@ namespace Zalriza.Tests
         }
 
         [Fact]
+        public void NoSealIsMadeWhenTheKeyRefusesToSign()
+        {
+            string dev = Dev();
+            Ukey.lastUserPinCode = "000000";
+            try { Assert.Contains("签名失败", Assert.ThrowsAny<Exception>(() => MakeSeal(dev, out _)).Message); }
+            finally { SESealOper.CertLoginByPassword(dev, Dll, Con, "123456"); }
+        }
+
+        [Fact]
         public void DataSignedWithASealAlteredAfterItWasMadeDoesNotVerify()
         {
             string dev = Dev();

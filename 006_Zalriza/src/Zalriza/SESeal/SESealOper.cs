@@ -1652,6 +1652,8 @@ namespace Zalriza.SESeal
                     uint sbtSignLen = 200;
 
                     int iRet = skf.SM2Signature(conName, signdata, signdata.Length, sbtSign, ref sbtSignLen);
+                    if (0 != iRet)
+                        return ("{\"Code\":-2, \"Reason\":\"签名失败\"}");
                     byte[] signatureData = new byte[sbtSignLen];
                     Array.Copy(sbtSign, signatureData, sbtSignLen);
 
