@@ -109,6 +109,20 @@ namespace Zalriza.Tests
         }
 
         [Fact]
+        public void NoSealIsMadeWhenTheSoftCertificateRefusesToSign()
+        {
+            string dev = Dev();
+            byte[] sealInfo = Org.BouncyCastle.Asn1.Asn1Sequence.GetInstance(Convert.FromBase64String(MakeSeal(dev, out _)))[0].GetEncoded();
+            Org.BouncyCastle.Crypto.AsymmetricCipherKeyPair key;
+            do key = SignServer.Pki.NewKey(true); // SoftCert takes the 33-byte form of the private value
+            while (((Org.BouncyCastle.Crypto.Parameters.ECPrivateKeyParameters)key.Private).D.BitLength < 256);
+            var info = new StaticCertInfo { Cert = Convert.FromBase64String((string)Ok(SESealOper.GetUKeySignCert(dev, Dll, Con))["Data"]),
+                PriKey = Org.BouncyCastle.Pkcs.PrivateKeyInfoFactory.CreatePrivateKeyInfo(key.Private).GetEncoded(), CertPassword = "123456" };
+            SoftCert.lastUserPinCode = "000000";
+            Assert.Contains("签名失败", SESealOper.SESeal_MakeSESealBySoftCert(info, Convert.ToBase64String(sealInfo)));
+        }
+
+        [Fact]
         public void DataSignedWithASealAlteredAfterItWasMadeDoesNotVerify()
         {
             string dev = Dev();

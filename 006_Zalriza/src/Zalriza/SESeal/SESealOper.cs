@@ -1754,7 +1754,7 @@ namespace Zalriza.SESeal
 
                     int iRet = skf.SM2Signature(signdata, signdata.Length, sbtSign, ref sbtSignLen);
                     if(1!=iRet)
-                        strVal = ("{\"Code\":-2, \"Reason\":\"签名失败\"}");
+                        return ("{\"Code\":-2, \"Reason\":\"签名失败\"}");
                     byte[] signatureData = new byte[sbtSignLen];
                     Array.Copy(sbtSign, signatureData, sbtSignLen);
 
