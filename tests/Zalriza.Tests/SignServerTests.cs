@@ -190,6 +190,7 @@ namespace Zalriza.Tests
             string seal = cs.SignInfo.SESSeal.GetSealInfo().GetESID();
             Assert.Contains("\"Code\":0", SESealOper.GetAuthUserInfo("", seal, sn));
             Assert.Contains("\"Code\":2", SESealOper.GetAuthUserInfo("", seal, "01"));
+            Assert.Contains("\"Code\":-1", SESealOper.GetAuthUserInfo("http://127.0.0.1:4337/none", seal, sn));
             Assert.Contains("\"Code\":0", SESealOper.VerifySESealUser("http://127.0.0.1:4337/api/SESeal", "13900000001", sn));
             var log = new FileSignLog { SignId = "sid-" + sn, CertSn = sn, SealCode = seal, SignatureBytes = "a+b/c=" };
             Assert.Contains("\"Code\":0", SESealOper.SendFileSignLog("http://127.0.0.1:4337/api/SESeal", log));

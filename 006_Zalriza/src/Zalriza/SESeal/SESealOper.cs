@@ -2841,7 +2841,8 @@ namespace Zalriza.SESeal
             };
             try
             {
-                url = "http://localhost:4337/api/SESeal";
+                if (string.IsNullOrEmpty(url))
+                    url = "http://localhost:4337/api/SESeal";
                 Hashtable UserInfo = new Hashtable();
                 UserInfo.Add("appId", "APP_ID_PLACEHOLDER");
                 UserInfo.Add("sealCode", sealCode);
