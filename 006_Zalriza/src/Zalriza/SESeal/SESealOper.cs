@@ -2531,7 +2531,7 @@ namespace Zalriza.SESeal
                     {
                         alg = 2;
                         hashData = CertOper.ComputeHash(data);
-                        ulHashLen = 100;
+                        ulHashLen = hashData.Length;
                     }
 
                     
