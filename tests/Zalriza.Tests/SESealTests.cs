@@ -135,5 +135,14 @@ namespace Zalriza.Tests
             byte[] sig = Convert.FromBase64String((string)Ok(SESealOper.SESealSign_Signature(dev, Dll, Con, data, data.Length))["Data"]);
             Assert.NotEqual(0, (int)JObject.Parse(SESealOper.SESealSign_Verify(data, data.Length, sig, sig.Length))["Code"]);
         }
+
+        [Fact]
+        public void SealXmlReadFromTheKeyEndsWithTheXml()
+        {
+            string dev = Dev();
+            string seal = MakeSeal(dev, out string sealInfoXml);
+            Ok(SESealOper.SESeal_DownloadSealInfoAndSESeal(dev, Dll, Con, Convert.ToBase64String(Encoding.UTF8.GetBytes(sealInfoXml)), seal));
+            Assert.EndsWith("</signInfo>", (string)Ok(SESealOper.SESeal_GetUsbKeySESealXML(dev, Dll))["Data"], StringComparison.Ordinal);
+        }
     }
 }

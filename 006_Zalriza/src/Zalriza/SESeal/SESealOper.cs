@@ -2035,7 +2035,7 @@ namespace Zalriza.SESeal
 
                     if (bret)
                     {
-                        strVal = "{\"Code\":0, \"Reason\":\"从key中读取读取电子印章XML成功\", \"Data\":\"" + System.Text.Encoding.UTF8.GetString(tmpRetData) + "\"}";
+                        strVal = "{\"Code\":0, \"Reason\":\"从key中读取读取电子印章XML成功\", \"Data\":" + Newtonsoft.Json.JsonConvert.ToString(System.Text.Encoding.UTF8.GetString(tmpRetData).Trim(new char[1])) + "}";
                     }
                     else
                         strVal = ("{\"Code\":-2, \"Reason\":\"解析Asn数据失败\"}");
@@ -2121,7 +2121,7 @@ namespace Zalriza.SESeal
                 bool bret = CardApi.SESealParse_SESealDataASNToXml(asnData, asnData.Length, ref tmpRetData[0]);
                 if (bret)
                 {
-                    strVal = "{\"Code\":0, \"Reason\":\"成功\", \"Data\":\"" + System.Text.Encoding.UTF8.GetString(tmpRetData) + "\"}";
+                    strVal = "{\"Code\":0, \"Reason\":\"成功\", \"Data\":" + Newtonsoft.Json.JsonConvert.ToString(System.Text.Encoding.UTF8.GetString(tmpRetData).Trim(new char[1])) + "}";
                 }
                 else
                     strVal = ("{\"Code\":-2, \"Reason\":\"解析Asn数据失败\"}");
@@ -2376,7 +2376,7 @@ namespace Zalriza.SESeal
 
                     if (bret)
                     {
-                        strVal = "{\"Code\":0, \"Reason\":\"从key中读取读取电子印章XML成功\", \"Data\":\"" + System.Text.Encoding.UTF8.GetString(tmpRetData) + "\"}";
+                        strVal = "{\"Code\":0, \"Reason\":\"从key中读取读取电子印章XML成功\", \"Data\":" + Newtonsoft.Json.JsonConvert.ToString(System.Text.Encoding.UTF8.GetString(tmpRetData).Trim(new char[1])) + "}";
                     }
                     else
                         strVal = ("{\"Code\":-2, \"Reason\":\"解析Asn数据失败\"}");
