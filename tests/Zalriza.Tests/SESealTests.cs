@@ -87,5 +87,62 @@ namespace Zalriza.Tests
             data[0] ^= 1;
             Assert.Equal(-1, (int)JObject.Parse(SESealOper.SESealSign_Verify(data, data.Length, sig, sig.Length))["Code"]);
         }
+
+        [Fact]
+        public void CertificateIsNotValidWhenItsCrlCannotBeRead()
+        {
+            var cert = new System.Security.Cryptography.X509Certificates.X509Certificate2(Convert.FromBase64String((string)Ok(SESealOper.GetUKeySignCert(Dev(), Dll, Con))["Data"]));
+            Ok(SESealOper.CheckCertValid(Convert.ToBase64String(cert.RawData)));
+            string crl = Zalriza.Common.SM2CertOper.GetCACrlFile(cert);
+            File.WriteAllText(crl, "");
+            try { Assert.Equal(-1, (int)JObject.Parse(SESealOper.CheckCertValid(Convert.ToBase64String(cert.RawData)))["Code"]); }
+            finally { File.Delete(crl); }
+        }
+
+        [Fact]
+        public void NoSealIsMadeWhenTheKeyRefusesToSign()
+        {
+            string dev = Dev();
+            Ukey.lastUserPinCode = "000000";
+            try { Assert.Contains("签名失败", Assert.ThrowsAny<Exception>(() => MakeSeal(dev, out _)).Message); }
+            finally { SESealOper.CertLoginByPassword(dev, Dll, Con, "123456"); }
+        }
+
+        [Fact]
+        public void NoSealIsMadeWhenTheSoftCertificateRefusesToSign()
+        {
+            string dev = Dev();
+            byte[] sealInfo = Org.BouncyCastle.Asn1.Asn1Sequence.GetInstance(Convert.FromBase64String(MakeSeal(dev, out _)))[0].GetEncoded();
+            Org.BouncyCastle.Crypto.AsymmetricCipherKeyPair key;
+            do key = SignServer.Pki.NewKey(true); // SoftCert takes the 33-byte form of the private value
+            while (((Org.BouncyCastle.Crypto.Parameters.ECPrivateKeyParameters)key.Private).D.BitLength < 256);
+            var info = new StaticCertInfo { Cert = Convert.FromBase64String((string)Ok(SESealOper.GetUKeySignCert(dev, Dll, Con))["Data"]),
+                PriKey = Org.BouncyCastle.Pkcs.PrivateKeyInfoFactory.CreatePrivateKeyInfo(key.Private).GetEncoded(), CertPassword = "123456" };
+            SoftCert.lastUserPinCode = "000000";
+            Assert.Contains("签名失败", SESealOper.SESeal_MakeSESealBySoftCert(info, Convert.ToBase64String(sealInfo)));
+        }
+
+        [Fact]
+        public void DataSignedWithASealAlteredAfterItWasMadeDoesNotVerify()
+        {
+            string dev = Dev();
+            Encoding l1 = Encoding.GetEncoding("iso-8859-1");
+            string seal = l1.GetString(Convert.FromBase64String(MakeSeal(dev, out string sealInfoXml)))
+                .Replace(l1.GetString(Encoding.UTF8.GetBytes("测试公章")), l1.GetString(Encoding.UTF8.GetBytes("测试公印")));
+            Ok(SESealOper.SESeal_DownloadSealInfoAndSESeal(dev, Dll, Con, Convert.ToBase64String(Encoding.UTF8.GetBytes(sealInfoXml)), Convert.ToBase64String(l1.GetBytes(seal))));
+
+            byte[] data = Encoding.UTF8.GetBytes("合同第1页");
+            byte[] sig = Convert.FromBase64String((string)Ok(SESealOper.SESealSign_Signature(dev, Dll, Con, data, data.Length))["Data"]);
+            Assert.NotEqual(0, (int)JObject.Parse(SESealOper.SESealSign_Verify(data, data.Length, sig, sig.Length))["Code"]);
+        }
+
+        [Fact]
+        public void SealXmlReadFromTheKeyEndsWithTheXml()
+        {
+            string dev = Dev();
+            string seal = MakeSeal(dev, out string sealInfoXml);
+            Ok(SESealOper.SESeal_DownloadSealInfoAndSESeal(dev, Dll, Con, Convert.ToBase64String(Encoding.UTF8.GetBytes(sealInfoXml)), seal));
+            Assert.EndsWith("</signInfo>", (string)Ok(SESealOper.SESeal_GetUsbKeySESealXML(dev, Dll))["Data"], StringComparison.Ordinal);
+        }
     }
 }

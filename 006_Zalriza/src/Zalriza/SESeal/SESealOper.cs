@@ -649,6 +649,8 @@ namespace Zalriza.SESeal
                         MyLog.WritLog("执行SESealSign_Signature:您的证书在" + revokeTime.ToString() + " 被吊销!");
                         return RetInfo;
                     }
+                    else if (certState != 0)  //没有验证吊销列表
+                        return "{\"Code\":-1, \"Reason\":\"验证吊销列表失败!\"}";
                     //超期检查
                     tmSpan = cert.NotAfter - DateTime.Now;
                     if (tmSpan.Days <= -45) //超出宽限期45天，废除此证书
@@ -708,6 +710,8 @@ namespace Zalriza.SESeal
                             MyLog.WritLog("执行SESealSign_Signature:您的证书在" + revokeTime.ToString() + " 被吊销!");
                             return RetInfo;
                         }
+                        else if (certState != 0)  //没有验证吊销列表
+                            return "{\"Code\":-1, \"Reason\":\"验证吊销列表失败!\"}";
                         //超期检查
                         tmSpan = cert.NotAfter - DateTime.Now;
                         if (tmSpan.Days <= -45) //超出宽限期45天，废除此证书
@@ -1648,6 +1652,8 @@ namespace Zalriza.SESeal
                     uint sbtSignLen = 200;
 
                     int iRet = skf.SM2Signature(conName, signdata, signdata.Length, sbtSign, ref sbtSignLen);
+                    if (0 != iRet)
+                        return ("{\"Code\":-2, \"Reason\":\"签名失败\"}");
                     byte[] signatureData = new byte[sbtSignLen];
                     Array.Copy(sbtSign, signatureData, sbtSignLen);
 
@@ -1748,7 +1754,7 @@ namespace Zalriza.SESeal
 
                     int iRet = skf.SM2Signature(signdata, signdata.Length, sbtSign, ref sbtSignLen);
                     if(1!=iRet)
-                        strVal = ("{\"Code\":-2, \"Reason\":\"签名失败\"}");
+                        return ("{\"Code\":-2, \"Reason\":\"签名失败\"}");
                     byte[] signatureData = new byte[sbtSignLen];
                     Array.Copy(sbtSign, signatureData, sbtSignLen);
 
@@ -2029,7 +2035,7 @@ namespace Zalriza.SESeal
 
                     if (bret)
                     {
-                        strVal = "{\"Code\":0, \"Reason\":\"从key中读取读取电子印章XML成功\", \"Data\":\"" + System.Text.Encoding.UTF8.GetString(tmpRetData) + "\"}";
+                        strVal = "{\"Code\":0, \"Reason\":\"从key中读取读取电子印章XML成功\", \"Data\":" + Newtonsoft.Json.JsonConvert.ToString(System.Text.Encoding.UTF8.GetString(tmpRetData).Trim(new char[1])) + "}";
                     }
                     else
                         strVal = ("{\"Code\":-2, \"Reason\":\"解析Asn数据失败\"}");
@@ -2115,7 +2121,7 @@ namespace Zalriza.SESeal
                 bool bret = CardApi.SESealParse_SESealDataASNToXml(asnData, asnData.Length, ref tmpRetData[0]);
                 if (bret)
                 {
-                    strVal = "{\"Code\":0, \"Reason\":\"成功\", \"Data\":\"" + System.Text.Encoding.UTF8.GetString(tmpRetData) + "\"}";
+                    strVal = "{\"Code\":0, \"Reason\":\"成功\", \"Data\":" + Newtonsoft.Json.JsonConvert.ToString(System.Text.Encoding.UTF8.GetString(tmpRetData).Trim(new char[1])) + "}";
                 }
                 else
                     strVal = ("{\"Code\":-2, \"Reason\":\"解析Asn数据失败\"}");
@@ -2370,7 +2376,7 @@ namespace Zalriza.SESeal
 
                     if (bret)
                     {
-                        strVal = "{\"Code\":0, \"Reason\":\"从key中读取读取电子印章XML成功\", \"Data\":\"" + System.Text.Encoding.UTF8.GetString(tmpRetData) + "\"}";
+                        strVal = "{\"Code\":0, \"Reason\":\"从key中读取读取电子印章XML成功\", \"Data\":" + Newtonsoft.Json.JsonConvert.ToString(System.Text.Encoding.UTF8.GetString(tmpRetData).Trim(new char[1])) + "}";
                     }
                     else
                         strVal = ("{\"Code\":-2, \"Reason\":\"解析Asn数据失败\"}");
@@ -2525,7 +2531,7 @@ namespace Zalriza.SESeal
                     {
                         alg = 2;
                         hashData = CertOper.ComputeHash(data);
-                        ulHashLen = 100;
+                        ulHashLen = hashData.Length;
                     }
 
                     
@@ -2677,6 +2683,10 @@ namespace Zalriza.SESeal
                         MyLog.WritLog("执行SESealSign_Verify:制章人证书信息错误");
                         return "{\"Code\":-3, \"Reason\":\"制章人证书信息错误\"}";
                     }
+                    //验证电子印章: 制章签名、制章人证书信任链、吊销、印章有效期
+                    string sealState = SESeal_VerifySESeal(Convert.ToBase64String(outSESeal));
+                    if (0 != (int)Newtonsoft.Json.Linq.JObject.Parse(sealState)["Code"])
+                        return sealState;
                     //验证电子印章格式
                     if (!(null != ret1 && null != ret1.esealInfo && null != ret1.esealInfo.property
                         && null != ret1.esealInfo.property.CertList && ret1.esealInfo.property.CertList.Count > 0))
@@ -2831,7 +2841,8 @@ namespace Zalriza.SESeal
             };
             try
             {
-                url = "http://localhost:4337/api/SESeal";
+                if (string.IsNullOrEmpty(url))
+                    url = "http://localhost:4337/api/SESeal";
                 Hashtable UserInfo = new Hashtable();
                 UserInfo.Add("appId", "APP_ID_PLACEHOLDER");
                 UserInfo.Add("sealCode", sealCode);
