@@ -141,6 +141,18 @@ namespace Zalriza.Tests
         }
 
         [Fact]
+        public void UsbKeySignMutilFilesAtKeywordSignsEachFileOfTheFolder()
+        {
+            PdfSignImpl impl = KeyImpl();
+            string src = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName, dst = src + "-out";
+            File.Move(MakePdf("Party A: seal here"), Path.Combine(src, "a.pdf"));
+
+            Assert.Contains("\"Code\":0", impl.UsbKeySignMutilFiles(KeySignParams("", "<signType>4</signType><keyword>seal</keyword><iMutilFile>1</iMutilFile>"
+                + "<sourceFilePath>" + src + "</sourceFilePath><destFilePath>" + dst + "</destFilePath>")));
+            Assert.Contains("<verifyStatus>True</verifyStatus>", impl.SignatureInfo(Path.Combine(dst, "a.pdf")));
+        }
+
+        [Fact]
         public void JhPdfSignImplUsbKeySignAtCoordinatesPacksTheKeysSeal()
         {
             // 005 opens the key through the drivers beside the program (Application.ExecutablePath), here the SDK's test host

@@ -507,9 +507,9 @@ namespace PdfSignLib
             return "网络签章，获取服务器时间失败";
         }
 
-        private byte[] KeywordSign(ParamSign param, CloudServer cloudServer)
+        private byte[] KeywordSign(ParamSign param, CloudServer cloudServer, String fileName = null)
         {
-            String keywordIndex = SearchKeyword(param.File.FileName, param.File.Keyword);
+            String keywordIndex = SearchKeyword(fileName ?? param.File.FileName, param.File.Keyword);
             if (String.IsNullOrEmpty(keywordIndex)) {
                 this.errorNum = 5145;
                 this.errorMsg = "关键字为空";                
@@ -2085,7 +2085,7 @@ namespace PdfSignLib
                 byte[] outByte = null;
                 if (param.SignType == 4)
                 {
-                    outByte = KeywordSign(param, cloudServer);
+                    outByte = KeywordSign(param, cloudServer, fileInfo.FullName);
                 }
                 else
                 {
