@@ -878,6 +878,7 @@ namespace PdfSignLib
 
                         errorNum = 5172;
                         errorMsg = "KeywordSign中，UKey签署异常:" + kex.Message;
+                        return null;
                     }
                     catch (Exception ex)
                     {
