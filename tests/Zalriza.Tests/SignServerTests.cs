@@ -162,6 +162,20 @@ namespace Zalriza.Tests
         }
 
         [Fact]
+        public void SignLogCacheOfASignedFileIsSyncedWithItsValuesIntact()
+        {
+            PdfSignImpl impl = Impl();
+            string pdf = MakePdf();
+            string sid = impl.CloudSign(CloudParams(pdf, "pass1", "<sealType>1</sealType>"));
+            if (!ZySignDBCache.IsExistsSqliteDB())
+                ZySignDBCache.CreateSqliteDB();
+            Assert.Equal(1, ZySignDBCache.InsertSignLog(new FileSignLog { SignId = sid, FileName = "a.pdf", CertSn = "01AB", SealCode = "S001", SignatureBytes = "a+b/c=&d" }));
+            impl.SyncSignLogCache(pdf, "");
+            Assert.Contains(fx.Server.SignLogs, l => (string)l.GetValue("SignId", StringComparison.OrdinalIgnoreCase) == sid
+                && (string)l.GetValue("SignatureBytes", StringComparison.OrdinalIgnoreCase) == "a+b/c=&d");
+        }
+
+        [Fact]
         public void RevokedCertificateIsOnTheCrlAndGetsNoSeal()
         {
             var cs = new CloudServer(Param("pass1", 1), "", "");

@@ -3109,9 +3109,9 @@ namespace PdfSignLib
                             map.Add(col.ColumnName, row[col.ColumnName]);
 
                             if (postData == "")
-                                postData = col.ColumnName + "=" + row[col.ColumnName]?.ToString();
+                                postData = col.ColumnName + "=" + HttpHelper.UrlEncode(row[col.ColumnName]?.ToString(), "UTF-8");
                             else
-                                postData = postData + "&" + col.ColumnName + "=" + row[col.ColumnName]?.ToString();
+                                postData = postData + "&" + col.ColumnName + "=" + HttpHelper.UrlEncode(row[col.ColumnName]?.ToString(), "UTF-8");
                         }
 
                         HttpHelper http = new HttpHelper();
