@@ -176,6 +176,15 @@ namespace Zalriza.Tests
         }
 
         [Fact]
+        public void SignLogIsUploadedToTheSignLogAddress()
+        {
+            ParamSign p = Param("pass1", 1);
+            p.SId = Guid.NewGuid().ToString();
+            Assert.Equal(0, new CloudServer(p, "13900000001", "pass1").UploadSignLogToServer());
+            Assert.Contains(fx.Server.SignLogs, l => (string)l["SignId"] == p.SId);
+        }
+
+        [Fact]
         public void RevokedCertificateIsOnTheCrlAndGetsNoSeal()
         {
             var cs = new CloudServer(Param("pass1", 1), "", "");

@@ -1197,7 +1197,15 @@ namespace PdfSignLib.server
                     sbParams.AppendFormat("{0}={1}&", key, reqDic[key]);
                 }
 
-                string strResponse = HttpUtil.PostJsonResponse(ServerURLConfig.ZyURIServerSignTime, sbParams.ToString());
+                HttpItem item = new HttpItem()
+                {
+                    URL = ServerURLConfig.ZyURIFileSignInfo,
+                    Encoding = Encoding.UTF8,
+                    Method = "POST",
+                    ContentType = "application/x-www-form-urlencoded",
+                    Postdata = sbParams.ToString()
+                };
+                string strResponse = new HttpHelper().GetHtml(item).Html;
                 if (string.IsNullOrEmpty(strResponse))
                     return -1;
 
