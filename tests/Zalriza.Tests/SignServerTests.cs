@@ -185,6 +185,16 @@ namespace Zalriza.Tests
         }
 
         [Fact]
+        public void AccountIsCreatedOnTheServerTheUrlNames()
+        {
+            PdfSignImpl impl = Impl();
+            impl.SetRemoteServer("127.0.0.1", 4338);    // 主机和端口另有所指, 地址指向签章服务器
+            impl.SetRemoteServerUrl("", "http://127.0.0.1:4337", "");
+            Assert.Equal(0, new CloudServer().CreateESignAccount("<inDatas><account>13900000009</account><password>p9</password></inDatas>"));
+            Assert.True(CloudServer.VerifyLogin("13900000009", "p9"));
+        }
+
+        [Fact]
         public void RevokedCertificateIsOnTheCrlAndGetsNoSeal()
         {
             var cs = new CloudServer(Param("pass1", 1), "", "");

@@ -191,7 +191,10 @@ namespace PdfSignLib.server.config
         {
             get
             {
-                return "http://" + SERVER_HOST + ":" + SERVER_PORT + "/esign/rest/user!SOF_CreateUser.xml";
+                string str = "http://" + SERVER_HOST + ":" + SERVER_PORT;
+                if (SERVER_URL != "")
+                    str = SERVER_URL;
+                return str + "/esign/rest/user!SOF_CreateUser.xml";
             }
         }
 
