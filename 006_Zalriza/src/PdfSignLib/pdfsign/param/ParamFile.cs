@@ -120,6 +120,7 @@ namespace PdfSignLib.pdfsign.param
                     }
                     this.sourceFilePath = sTemp;
                     this.destFilePath = sDestPath;
+                    this.iMutilFile = 1;
                 }
                 else
                     return 1;
