@@ -13,14 +13,20 @@ namespace ZyPdfSignLib.zytext.util
         {
 
             // FileMode.Append creates the file when it is absent and writes at its end. Each call
-            // opens and closes the file.
-            using (FileStream fs = new FileStream("D:\\ZyPdfSignLog.txt", FileMode.Append))
+            // opens and closes the file; a log that cannot be written is skipped.
+            try
             {
-                // The timestamp uses the current culture's date format.
-                byte[] sendBytes = Encoding.UTF8.GetBytes(DateTime.Now.ToString() + ":");
-                fs.Write(sendBytes, 0, sendBytes.Length);
-                byte[] sendBytes_1 = Encoding.UTF8.GetBytes(log + "\r\n");
-                fs.Write(sendBytes_1, 0, sendBytes_1.Length);
+                using (FileStream fs = new FileStream("D:\\ZyPdfSignLog.txt", FileMode.Append))
+                {
+                    // The timestamp uses the current culture's date format.
+                    byte[] sendBytes = Encoding.UTF8.GetBytes(DateTime.Now.ToString() + ":");
+                    fs.Write(sendBytes, 0, sendBytes.Length);
+                    byte[] sendBytes_1 = Encoding.UTF8.GetBytes(log + "\r\n");
+                    fs.Write(sendBytes_1, 0, sendBytes_1.Length);
+                }
+            }
+            catch
+            {
             }
         }
     }
