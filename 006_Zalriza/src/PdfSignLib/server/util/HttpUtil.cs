@@ -156,7 +156,7 @@ namespace PdfSignLib.server.util
             int desPos = 0;
             while (pos < length)
             {
-                if (btyeArray[pos] != '%')
+                if (btyeArray[pos] != '%' || pos + 2 >= length)
                 {
                     btyeArray[desPos] = btyeArray[pos];
                 }
