@@ -328,11 +328,12 @@ namespace PdfSignLib.pdfsign.template
             }
 
             //生成Pdf
+            FileStream pdfOut = null;
             try
             {
                 // Tables are added in template order, each below the previous one.
                 Document document = new Document(this.pageSize);
-                FileStream pdfOut = new FileStream(filePath, FileMode.Create, FileAccess.Write);
+                pdfOut = new FileStream(filePath, FileMode.Create, FileAccess.Write);
                 PdfWriter writer = PdfWriter.GetInstance(document, pdfOut);
                 document.Open();
                 if (this.tables != null)
@@ -359,6 +360,7 @@ namespace PdfSignLib.pdfsign.template
             }
             catch (Exception)
             {
+                if (pdfOut != null) pdfOut.Close();
                 return 5019;
             }
             return 0;
