@@ -102,6 +102,7 @@ namespace PdfSignLib.pdfsign.template
 
             // Always embedded as PNG, whatever the resource's original format.
             iTextSharp.text.Image iTextSharpImage = iTextSharp.text.Image.GetInstance(image, System.Drawing.Imaging.ImageFormat.Png);
+            image.Dispose();
             iTextSharpImage.Alignment = this.align;
             iTextSharpImage.ScaleAbsolute(this.width, this.height);
             // Points measured from the bottom-left corner of the page to the image's lower-left
