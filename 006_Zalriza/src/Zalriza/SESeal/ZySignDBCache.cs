@@ -253,8 +253,14 @@ namespace Zalriza.SESeal
                 }
                 // TrimEnd drops the comma left after the last id.
                 sql = sql.TrimEnd(',') + ")";
-                sqlite.ExecuteNonQuery(sql);
-                sqlite.CloseDatabase();
+                try
+                {
+                    sqlite.ExecuteNonQuery(sql);
+                }
+                finally
+                {
+                    sqlite.CloseDatabase();
+                }
                 return 0;
             }
             else
