@@ -147,9 +147,11 @@ namespace Zalriza.Tests
             string src = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName, dst = src + "-out";
             File.Move(MakePdf("Party A: seal here"), Path.Combine(src, "a.pdf"));
 
-            Assert.Contains("\"Code\":0", impl.UsbKeySignMutilFiles(KeySignParams("", "<signType>4</signType><keyword>seal</keyword><iMutilFile>1</iMutilFile>"
+            JObject r = JObject.Parse(impl.UsbKeySignMutilFiles(KeySignParams("", "<signType>4</signType><keyword>seal</keyword><iMutilFile>1</iMutilFile>"
                 + "<sourceFilePath>" + src + "</sourceFilePath><destFilePath>" + dst + "</destFilePath>")));
+            Assert.Equal(0, (int)r["Code"]);
             Assert.Contains("<verifyStatus>True</verifyStatus>", impl.SignatureInfo(Path.Combine(dst, "a.pdf")));
+            Assert.Equal("," + impl.GetAllSignId(Path.Combine(dst, "a.pdf"), ""), (string)r["Data"]);  // 返回的签署ID即文件中的
         }
 
         [Fact]

@@ -2075,7 +2075,6 @@ namespace PdfSignLib
             foreach (FileInfo fileInfo in dirInfo.GetFiles("*.pdf"))
             {
                 param.SId = System.Guid.NewGuid().ToString();
-                newSeal = newSeal + "," + param.SId;
                 CloudServer cloudServer = new CloudServer(param, algType, this.esignAccount, this.esignPwd);
 
                 if ((rs = signImpl.SetReader(fileInfo.FullName, param.File.FilePaswd)) > 0)
@@ -2496,6 +2495,7 @@ namespace PdfSignLib
                     signLog.FileName = outFileName.Substring(outFileName.LastIndexOf("\\") + 1, outFileName.LastIndexOf(".") - outFileName.LastIndexOf("\\") - 1);
                     signLog.SignId = cloudServer.SignInfo.Sid;
                     signLog.SealCode = cloudServer.ParamSign.Seal.SealId;
+                    newSeal = newSeal + "," + cloudServer.SignInfo.Sid;
 
                     HostInformation hostInfo = new HostInformation();
                     hostInfo.LoadFromSystem();
