@@ -162,6 +162,39 @@ namespace Zalriza.Tests
         }
 
         [Fact]
+        public void SignLogCacheOfASignedFileIsSyncedWithItsValuesIntact()
+        {
+            PdfSignImpl impl = Impl();
+            string pdf = MakePdf();
+            string sid = impl.CloudSign(CloudParams(pdf, "pass1", "<sealType>1</sealType>"));
+            if (!ZySignDBCache.IsExistsSqliteDB())
+                ZySignDBCache.CreateSqliteDB();
+            Assert.Equal(1, ZySignDBCache.InsertSignLog(new FileSignLog { SignId = sid, FileName = "a.pdf", CertSn = "01AB", SealCode = "S001", SignatureBytes = "a+b/c=&d" }));
+            impl.SyncSignLogCache(pdf, "");
+            Assert.Contains(fx.Server.SignLogs, l => (string)l.GetValue("SignId", StringComparison.OrdinalIgnoreCase) == sid
+                && (string)l.GetValue("SignatureBytes", StringComparison.OrdinalIgnoreCase) == "a+b/c=&d");
+        }
+
+        [Fact]
+        public void SignLogIsUploadedToTheSignLogAddress()
+        {
+            ParamSign p = Param("pass1", 1);
+            p.SId = Guid.NewGuid().ToString();
+            Assert.Equal(0, new CloudServer(p, "13900000001", "pass1").UploadSignLogToServer());
+            Assert.Contains(fx.Server.SignLogs, l => (string)l["SignId"] == p.SId);
+        }
+
+        [Fact]
+        public void AccountIsCreatedOnTheServerTheUrlNames()
+        {
+            PdfSignImpl impl = Impl();
+            impl.SetRemoteServer("127.0.0.1", 4338);    // 主机和端口另有所指, 地址指向签章服务器
+            impl.SetRemoteServerUrl("", "http://127.0.0.1:4337", "");
+            Assert.Equal(0, new CloudServer().CreateESignAccount("<inDatas><account>13900000009</account><password>p9</password></inDatas>"));
+            Assert.True(CloudServer.VerifyLogin("13900000009", "p9"));
+        }
+
+        [Fact]
         public void RevokedCertificateIsOnTheCrlAndGetsNoSeal()
         {
             var cs = new CloudServer(Param("pass1", 1), "", "");

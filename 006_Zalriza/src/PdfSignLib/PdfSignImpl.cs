@@ -507,9 +507,9 @@ namespace PdfSignLib
             return "网络签章，获取服务器时间失败";
         }
 
-        private byte[] KeywordSign(ParamSign param, CloudServer cloudServer)
+        private byte[] KeywordSign(ParamSign param, CloudServer cloudServer, String fileName = null)
         {
-            String keywordIndex = SearchKeyword(param.File.FileName, param.File.Keyword);
+            String keywordIndex = SearchKeyword(fileName ?? param.File.FileName, param.File.Keyword);
             if (String.IsNullOrEmpty(keywordIndex)) {
                 this.errorNum = 5145;
                 this.errorMsg = "关键字为空";                
@@ -878,6 +878,7 @@ namespace PdfSignLib
 
                         errorNum = 5172;
                         errorMsg = "KeywordSign中，UKey签署异常:" + kex.Message;
+                        return null;
                     }
                     catch (Exception ex)
                     {
@@ -2074,7 +2075,6 @@ namespace PdfSignLib
             foreach (FileInfo fileInfo in dirInfo.GetFiles("*.pdf"))
             {
                 param.SId = System.Guid.NewGuid().ToString();
-                newSeal = newSeal + "," + param.SId;
                 CloudServer cloudServer = new CloudServer(param, algType, this.esignAccount, this.esignPwd);
 
                 if ((rs = signImpl.SetReader(fileInfo.FullName, param.File.FilePaswd)) > 0)
@@ -2085,7 +2085,7 @@ namespace PdfSignLib
                 byte[] outByte = null;
                 if (param.SignType == 4)
                 {
-                    outByte = KeywordSign(param, cloudServer);
+                    outByte = KeywordSign(param, cloudServer, fileInfo.FullName);
                 }
                 else
                 {
@@ -2495,6 +2495,7 @@ namespace PdfSignLib
                     signLog.FileName = outFileName.Substring(outFileName.LastIndexOf("\\") + 1, outFileName.LastIndexOf(".") - outFileName.LastIndexOf("\\") - 1);
                     signLog.SignId = cloudServer.SignInfo.Sid;
                     signLog.SealCode = cloudServer.ParamSign.Seal.SealId;
+                    newSeal = newSeal + "," + cloudServer.SignInfo.Sid;
 
                     HostInformation hostInfo = new HostInformation();
                     hostInfo.LoadFromSystem();
@@ -3108,9 +3109,9 @@ namespace PdfSignLib
                             map.Add(col.ColumnName, row[col.ColumnName]);
 
                             if (postData == "")
-                                postData = col.ColumnName + "=" + row[col.ColumnName]?.ToString();
+                                postData = col.ColumnName + "=" + HttpHelper.UrlEncode(row[col.ColumnName]?.ToString(), "UTF-8");
                             else
-                                postData = postData + "&" + col.ColumnName + "=" + row[col.ColumnName]?.ToString();
+                                postData = postData + "&" + col.ColumnName + "=" + HttpHelper.UrlEncode(row[col.ColumnName]?.ToString(), "UTF-8");
                         }
 
                         HttpHelper http = new HttpHelper();
