@@ -277,9 +277,7 @@ namespace JhManager
 
             sealInfo.ckzb_left = ckzb_left.ToString();
             sealInfo.ckzb_top = ckzb_top.ToString();
-            Random ran = new Random();
-            sealInfo.sealCtrlId = string.Format("seal{0}{1}{2}",
-                DateTime.Now.Minute, DateTime.Now.Second, ran.Next(255));
+            sealInfo.sealCtrlId = string.Format("seal{0}", Guid.NewGuid().ToString("N"));
 
             m_htSeal.Add(czKey, sealInfo);
 
@@ -560,7 +558,6 @@ namespace JhManager
 
             int ckzb_left = OnGetCkzb_Left();
             int ckzb_top = OnGetCkzb_Top();
-            Random ran = new Random();
             foreach (SealInfo_Detail detail in root.Dispatcher)
             {
                 int ckzb_left1 = Convert.ToInt16(detail.ckzb_left);
@@ -582,8 +579,7 @@ namespace JhManager
                 newSeal.asn = detail.asn;
                 newSeal.ckzb_left = detail.ckzb_left;
                 newSeal.ckzb_top = detail.ckzb_top;
-                newSeal.sealCtrlId = string.Format("seal{0}{1}{2}",
-                    DateTime.Now.Minute, DateTime.Now.Second, ran.Next(255));
+                newSeal.sealCtrlId = string.Format("seal{0}", Guid.NewGuid().ToString("N"));
 
                 if (m_htSeal.Contains(czmKey) == false)
                 {

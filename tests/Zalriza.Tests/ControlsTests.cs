@@ -150,5 +150,21 @@ namespace Zalriza.Tests
             Assert.Equal(0, Manager((asn, pos) => seen = pos).JhMan_Seal_Init("HT-2", "text"));
             Assert.Null(seen);
         }
+
+        [Fact]
+        public void EachSealStartedOrLoadedGetsItsOwnId()
+        {
+            var started = new System.Collections.Generic.HashSet<string>();
+            var loaded = new System.Collections.Generic.HashSet<string>();
+            JhManCtrl a = Manager((asn, pos) => { });
+            a.OnSeal += (czm, yznr, top, left, id) => started.Add(id);
+            for (int i = 0; i < 60; i++)
+                a.JhMan_Seal_Start("HT-38", "Y" + i, "html", "title", "text", "10", "20");
+            JhManCtrl b = Manager((asn, pos) => { });
+            b.OnVerify += (yznr, asn, id, top, left, dlg) => loaded.Add(id);
+            Assert.Equal(0, b.JhMan_Seal_Init("HT-38", "text"));
+            Assert.Equal(new[] { 60, 60 }, new[] { started.Count, loaded.Count });
+        }
+
     }
 }
