@@ -594,6 +594,7 @@ namespace JhManager
                     info.dispos_top, info.dispos_left, false);
                 while (m_bOnVerifyFinishedFlag == false)
                 {
+                    Application.DoEvents();
                     System.Threading.Thread.Sleep(50);
                 }
             }
@@ -642,6 +643,7 @@ namespace JhManager
                 OnRePos(info.sealCtrlId, new_top.ToString(), new_left.ToString());
                 while (m_bRePosFinishedFlag == false)
                 {
+                    Application.DoEvents();
                     System.Threading.Thread.Sleep(50);
                 }
 

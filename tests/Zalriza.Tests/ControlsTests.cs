@@ -166,5 +166,28 @@ namespace Zalriza.Tests
             Assert.Equal(new[] { 60, 60 }, new[] { started.Count, loaded.Count });
         }
 
+        [Fact]
+        public void PageAnswersLaterOnTheUiThreadEndTheVerifyAndRePosWaits()
+        {
+            Manager((asn, pos) => { }).JhMan_Seal_Start("HT-5", "Y1", "html", "title", "text", "10", "20");
+            var c = new JhManCtrl();
+            var f = new Form();
+            f.Controls.Add(c);
+            f.Show();
+            int answered = 0;
+            c.OnGetCkzb_Left += () => 0;
+            c.OnGetCkzb_Top += () => 0;
+            // the page answers in a later message of the UI thread, as an asynchronous script does
+            c.OnVerify += (yznr, asn, id, top, left, dlg) => { c.BeginInvoke(new Action(() => { answered++; c.JhMan_OnVerifyFinished(); })); return true; };
+            c.OnRePos += (id, top, left) => c.BeginInvoke(new Action(() => { answered++; c.JhMan_OnRePosFinished(); }));
+            // a wait that does not let that message run is ended only by this timer, before the answer
+            using (new System.Threading.Timer(_ => { c.JhMan_OnVerifyFinished(); c.JhMan_OnRePosFinished(); }, null, 3000, 3000))
+            {
+                Assert.Equal(0, c.JhMan_Seal_Init("HT-5", "text"));
+                Assert.Equal(1, answered);
+                c.JhMan_WindowResize(5, 5);
+                Assert.Equal(2, answered);
+            }
+        }
     }
 }
