@@ -65,7 +65,7 @@ namespace Zalriza.Common
         public ImageWaterMark()
         {
             _width = 300;
-            _height = 30;                
+            _height = 100;                
             _fontFamily = "宋体";
             _fontSize = 14;
             _fontStyle = FontStyle.Regular;
@@ -238,7 +238,7 @@ namespace Zalriza.Common
                 // _bgColor; a null BackgroundImage throws here and Create returns false.
                 if (_backgroundImage.Trim() == "")
                 {
-                    image = new Bitmap(_width, _height, PixelFormat.Format64bppArgb);
+                    image = new Bitmap(_width, _height, PixelFormat.Format32bppArgb);
                     graph = Graphics.FromImage(image);
                     graph.Clear(_bgColor);
                 }
@@ -274,7 +274,6 @@ namespace Zalriza.Common
                
                 StringFormat sf = new StringFormat();
                 sf.Alignment = StringAlignment.Near; 
-                _shadow = true;
                 if (_shadow)
                 {
                     Brush blackBrush = new SolidBrush(Color.FromArgb(90, 0, 0, 0));    //创建阴影画刷
