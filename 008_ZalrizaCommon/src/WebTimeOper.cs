@@ -44,7 +44,7 @@ namespace Zalriza.Common
                             IPEndPoint EP = new IPEndPoint(address[x], 123);
                             // The socket is IPv4 only. Connecting to an IPv6 address throws, the
                             // error is logged, and the next address is tried.
-                            Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+                            using Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
                             socket.Connect(EP);
                             // The 300 ms receive timeout makes an unanswered request throw, so the
                             // loop moves on instead of blocking.
