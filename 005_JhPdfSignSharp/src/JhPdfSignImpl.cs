@@ -2672,30 +2672,37 @@ namespace JhPdfSignSharp
             //执行签署操作
             if (param.SignType == 4)
             {
-                KeywordSign(param, m_cloudServer);
+                // The page signs one digest, so the stamper goes to the first keyword hit, moved
+                // by the caller's offset as in KeywordSign.
+                string[] pos = SearchKeyword(param.File.FileName, param.File.Keyword).Split('|')[0].Split(',');
+                if (pos.Length != 3)
+                {
+                    return "{\"Code\":5145, \"Reason\":\"未找到关键字\", \"Data\":\"\"}";
+                }
+                m_cloudServer.SignInfo.SignType = 1;
+                m_cloudServer.SignInfo.PosPage = pos[0];
+                m_cloudServer.SignInfo.PosX = Convert.ToSingle(pos[1]) + param.File.PosX;
+                m_cloudServer.SignInfo.PosY = Convert.ToSingle(pos[2]) + param.File.PosY;
             }
-            else
+            //获取服务器时间
+            DateTime? serverTime = CloudServer.GetServerTime("");
+            // The server time is optional here; SignServerDate stays unset when none comes
+            // back.
+            if (serverTime.HasValue)
             {
-                //获取服务器时间
-                DateTime? serverTime = CloudServer.GetServerTime("");
-                // The server time is optional here; SignServerDate stays unset when none comes
-                // back.
-                if (serverTime.HasValue)
-                {
-                    DateTime wTime = Convert.ToDateTime(serverTime);
-                    m_cloudServer.SignInfo.SignServerDate = wTime.ToString("yyyy-MM-dd HH:mm:ss");
-                }
-                //set signature info
-                if ((wRet = signImpl.SetSignatureInfo(m_cloudServer.SignInfo.ToSignXMLString())) > 0)
-                {
-                    return "{\"Code\":" + wRet.ToString() + ", \"Reason\":\"设置签章信息失败\", \"Data\":\"\"}";
-                }
+                DateTime wTime = Convert.ToDateTime(serverTime);
+                m_cloudServer.SignInfo.SignServerDate = wTime.ToString("yyyy-MM-dd HH:mm:ss");
+            }
+            //set signature info
+            if ((wRet = signImpl.SetSignatureInfo(m_cloudServer.SignInfo.ToSignXMLString())) > 0)
+            {
+                return "{\"Code\":" + wRet.ToString() + ", \"Reason\":\"设置签章信息失败\", \"Data\":\"\"}";
+            }
 
-                //make signature stamper
-                if ((wRet = signImpl.CreateSignStamper()) > 0)
-                {
-                    return "{\"Code\":" + wRet.ToString() + ", \"Reason\":\"创建签章戳失败\", \"Data\":\"\"}";
-                }
+            //make signature stamper
+            if ((wRet = signImpl.CreateSignStamper()) > 0)
+            {
+                return "{\"Code\":" + wRet.ToString() + ", \"Reason\":\"创建签章戳失败\", \"Data\":\"\"}";
             }
             
             return "{\"Code\":0, \"Reason\":\"开始签署成功\", \"Data\":\"\"}";

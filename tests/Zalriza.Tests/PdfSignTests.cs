@@ -156,6 +156,30 @@ namespace Zalriza.Tests
             Assert.Contains("<verifyStatus>True</verifyStatus>", jh.SignatureInfo(pdf));
         }
 
+        // 005 读 USB Key 的驱动在程序旁（Application.ExecutablePath），此处即 SDK 的测试宿主
+        static JhPdfSignSharp.JhPdfSignImpl JhKeyImpl()
+        {
+            string drivers = Path.Combine(Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath), "drivers");
+            Directory.CreateDirectory(drivers);
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "drivers", "libZySESeal.so"), Path.Combine(drivers, "libZySESeal.so"), true);
+            KeyImpl();
+            var jh = new JhPdfSignSharp.JhPdfSignImpl();
+            jh.SetRemoteServer("127.0.0.1", 4337);
+            return jh;
+        }
+
+        [Fact]
+        public void JhPdfSignImplBeginSignAtAKeywordLeavesTheContentToSign()
+        {
+            var jh = JhKeyImpl();
+            string cert = (string)JObject.Parse(SESealOper.GetUKeySignCert("ZySESeal-UKey", "libZySESeal.so", "ZySESealCon"))["Data"];
+            string pdf = MakePdf("Party A: seal here");
+
+            Assert.Contains("\"Code\":0", jh.BeginSign("<p><signType>4</signType><sId>" + Guid.NewGuid() + "</sId><signDate>2026-12-14 10:00:00</signDate><file><fileName>" + pdf
+                + "</fileName><keyword>seal</keyword><posX>0</posX><posY>0</posY></file><cert><authType>1</authType><certB64>" + cert + "</certB64></cert><seal><sealType>1</sealType><sealData>"
+                + Convert.ToBase64String(Encoding.UTF8.GetBytes(SealXml(cert))) + "</sealData></seal></p>"));
+            Assert.NotNull(jh.GetFileContentByte());
+        }
         [Fact]
         public void TwoPhaseSignatureVerifiesAndIsListed()
         {
