@@ -602,14 +602,14 @@ namespace JhPdfSignSharp
         }
 		
         /// <summary>
-        /// Signs at every keyword hit. The first hit uses whatever signImpl already holds, so
-        /// callers must open the PDF first. Later hits reload the previous output with
+        /// Signs at every keyword hit in fileName. The first hit uses whatever signImpl already
+        /// holds, so callers must open that PDF first. Later hits reload the previous output with
         /// SetReaderByte. Returns the final bytes, or null with errorNum and errorMsg set.
         /// </summary>
-        private byte[] KeywordSign(ParamSign param, CloudServer cloudServer)
+        private byte[] KeywordSign(ParamSign param, CloudServer cloudServer, string fileName)
         {
             //搜索所有关键字
-            string allKeyInfo = SearchKeyword(param.File.FileName, param.File.Keyword);
+            string allKeyInfo = SearchKeyword(fileName, param.File.Keyword);
             if (string.IsNullOrEmpty(allKeyInfo))
             {
                 this.errorNum = 5145;
@@ -1232,7 +1232,7 @@ namespace JhPdfSignSharp
 			// SignType 4 is keyword placement, and its first hit uses the reader opened above.
 			if (param.SignType == 4)
 			{
-				retBytes = KeywordSign(param, cloudServer);
+				retBytes = KeywordSign(param, cloudServer, param.File.FileName);
 			}
 			else
 			{
@@ -1886,7 +1886,7 @@ namespace JhPdfSignSharp
                 byte[] retBytes = null;
                 if (param.SignType == 4)
                 {
-                    retBytes = KeywordSign(param, cloudServer);
+                    retBytes = KeywordSign(param, cloudServer, fileInfo.FullName);
                 }
                 else
                 {

@@ -169,6 +169,19 @@ namespace Zalriza.Tests
         }
 
         [Fact]
+        public void JhPdfSignImplSignsEachFolderFileAtItsKeyword()
+        {
+            var jh = JhKeyImpl();
+            string src = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()), dst = src + "-signed";
+            Directory.CreateDirectory(src);
+            File.Move(MakePdf("Party A: seal here"), Path.Combine(src, "a.pdf"));
+
+            Assert.Contains("\"Code\":0", jh.UsbKeySignMutilFiles(KeySignParams(src, "<iMutilFile>1</iMutilFile><sourceFilePath>" + src + "</sourceFilePath><destFilePath>" + dst
+                + "</destFilePath><signType>4</signType><keyword>seal</keyword><posX>0</posX><posY>0</posY>")));
+            Assert.Contains("<verifyStatus>True</verifyStatus>", jh.SignatureInfo(Path.Combine(dst, "a.pdf")));
+        }
+
+        [Fact]
         public void JhPdfSignImplBeginSignAtAKeywordLeavesTheContentToSign()
         {
             var jh = JhKeyImpl();
