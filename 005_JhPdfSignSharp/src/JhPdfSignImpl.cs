@@ -2772,8 +2772,8 @@ namespace JhPdfSignSharp
             return retJson;
         }
         /// <summary>
-        /// The PDF returned as Base64 overwrites filePath. A decode or write failure is returned as
-        /// Code -1 with the exception text.
+        /// The PDF returned as Base64 overwrites filePath once it decodes. A decode or write failure
+        /// is returned as Code -1 with the exception text.
         /// </summary>
         public string AddQRCode(string filePath,string filePwd, string text, int page, float posX, float posY, int xrefId)
         {
@@ -2781,9 +2781,9 @@ namespace JhPdfSignSharp
             string base64 = signImpl.AddQRCode(filePath, text, page, posX, posY,xrefId);
             try
             {
+                byte[] sdata = Convert.FromBase64String(base64);
                 using(FileStream fs = new FileStream(filePath, FileMode.Create))
                 {
-                    byte[] sdata = Convert.FromBase64String(base64);
                     fs.Write(sdata, 0, sdata.Length);
                 }
                 return "{\"Code\":0, \"Reason\":\"二维码添加成功\"}";

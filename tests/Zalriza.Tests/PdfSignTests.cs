@@ -193,6 +193,16 @@ namespace Zalriza.Tests
                 + Convert.ToBase64String(Encoding.UTF8.GetBytes(SealXml(cert))) + "</sealData></seal></p>"));
             Assert.NotNull(jh.GetFileContentByte());
         }
+
+        [Fact]
+        public void JhPdfSignImplAddQRCodeFailureLeavesTheFile()
+        {
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".pdf");
+            File.WriteAllText(path, "not a pdf");
+
+            Assert.Contains("\"Code\":-1", new JhPdfSignSharp.JhPdfSignImpl().AddQRCode(path, "", "https://example.invalid/v?id=1", 1, 50, 600, 0));
+            Assert.Equal("not a pdf", File.ReadAllText(path));
+        }
         [Fact]
         public void TwoPhaseSignatureVerifiesAndIsListed()
         {
