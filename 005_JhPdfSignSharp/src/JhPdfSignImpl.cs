@@ -1026,12 +1026,12 @@ namespace JhPdfSignSharp
 					}
                     catch (Ukey.ReadError ex)
 					{
-						// A key read failure is recorded as 5172 but does not return. The run
-						// continues, and the three-value check below decides whether a signature
-						// is built; if it is not, SignResult keeps its previous content.
+						// A key read failure ends the run with 5172, so no hit embeds the
+						// signature left from an earlier one.
 						MyLog.WritLog("KeywordSign中，UKey签署异常:" + ex.Message);
                         this.errorNum = (int)5172;
                         this.errorMsg = "KeywordSign中，UKey签署异常:" + ex.Message;
+                        return null;
 					}
                     catch (Exception ex)
 					{
@@ -1046,7 +1046,7 @@ namespace JhPdfSignSharp
 						byte[] cert = Convert.FromBase64String(cloudServer.SignInfo.CertB64);
 						byte[] signedAttrs = Convert.FromBase64String(cloudServer.SignInfo.SignedAttrB64);
 						byte[] dgst = Convert.FromBase64String(cloudServer.SignInfo.HashB64);
-						DateTime dtNow = DateTime.Parse(cloudServer.SignInfo.SignDate);
+						DateTime dtNow = now;
 						byte[] signResult = new byte[6000];
 						signImpl.PdfGenSig(cert, signedAttrs, dgst, dtNow, out signResult);
 						cloudServer.SignInfo.SignResult = Convert.ToBase64String(signResult);
@@ -1615,7 +1615,7 @@ namespace JhPdfSignSharp
 						byte[] cert = Convert.FromBase64String(cloudServer.SignInfo.CertB64);
 						byte[] signedAttrs = Convert.FromBase64String(cloudServer.SignInfo.SignedAttrB64);
 						byte[] dgst = Convert.FromBase64String(cloudServer.SignInfo.HashB64);
-						DateTime dtNow = DateTime.Parse(cloudServer.SignInfo.SignDate);
+						DateTime dtNow = now;
 						byte[] signResult = new byte[6000];
 						signImpl.PdfGenSig(cert, signedAttrs, dgst, dtNow, out signResult);
 						cloudServer.SignInfo.SignResult = Convert.ToBase64String(signResult);
@@ -2233,7 +2233,7 @@ namespace JhPdfSignSharp
                             byte[] cert = Convert.FromBase64String(cloudServer.SignInfo.CertB64);
                             byte[] signedAttrs = Convert.FromBase64String(cloudServer.SignInfo.SignedAttrB64);
                             byte[] dgst = Convert.FromBase64String(cloudServer.SignInfo.HashB64);
-                            DateTime dtNow = DateTime.Parse(cloudServer.SignInfo.SignDate);
+                            DateTime dtNow = now;
                             byte[] signResult = new byte[6000];
                             signImpl.PdfGenSig(cert, signedAttrs, dgst, dtNow, out signResult);
                             cloudServer.SignInfo.SignResult = Convert.ToBase64String(signResult);
