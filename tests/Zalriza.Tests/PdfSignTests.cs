@@ -203,6 +203,16 @@ namespace Zalriza.Tests
             Assert.Contains("\"Code\":-1", new JhPdfSignSharp.JhPdfSignImpl().AddQRCode(path, "", "https://example.invalid/v?id=1", 1, 50, 600, 0));
             Assert.Equal("not a pdf", File.ReadAllText(path));
         }
+
+        [Fact]
+        public void JhCloudServerSealCheckRefusalIsJson()
+        {
+            var cs = new JhPdfSignSharp.server.CloudServer(new PdfSignLib.pdfsign.param.ParamSign { SId = Guid.NewGuid().ToString() }, "13900000001", "pass1");
+
+            Assert.Equal(-1, (int)JObject.Parse(cs.VerifySESeal("13900000001", "NOSUCHSEAL"))["Code"]);
+            Assert.Equal(-1, (int)JObject.Parse(cs.VerifySESeal("NOSUCHSEAL"))["Code"]);
+            Assert.Equal(-1, (int)JObject.Parse(cs.VerifySESealImg("NOSUCHSEAL", "00"))["Code"]);
+        }
         [Fact]
         public void TwoPhaseSignatureVerifiesAndIsListed()
         {

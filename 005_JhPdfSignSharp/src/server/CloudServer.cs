@@ -1081,11 +1081,11 @@ namespace JhPdfSignSharp.server
                 {
                     return response;
                 }
-                return "{\"Code\":-1, \"Reason\":\"请求服务器异常:" + response + "\"}";
+                return "{\"Code\":-1, \"Reason\":" + JsonConvert.ToString("请求服务器异常:" + response) + "}";
             }
             catch (Exception ex)
             {
-                return "{\"Code\":-100, \"Reason\":\"验证电子公章异常:" + ex.Message + "\"}";
+                return "{\"Code\":-100, \"Reason\":" + JsonConvert.ToString("验证电子公章异常:" + ex.Message) + "}";
             }
         }
         /// <summary>
@@ -1115,11 +1115,11 @@ namespace JhPdfSignSharp.server
                 {
                     return response;
                 }
-                return "{\"Code\":-1, \"Reason\":\"请求服务器异常:" + response + "\"}";
+                return "{\"Code\":-1, \"Reason\":" + JsonConvert.ToString("请求服务器异常:" + response) + "}";
             }
             catch (Exception ex)
             {
-                return "{\"Code\":-100, \"Reason\":\"验证电子公章异常:" + ex.Message + "\"}";
+                return "{\"Code\":-100, \"Reason\":" + JsonConvert.ToString("验证电子公章异常:" + ex.Message) + "}";
             }
         }
         public string VerifySESealImg(string sealCode, string sealImgMd5)
@@ -1149,11 +1149,11 @@ namespace JhPdfSignSharp.server
                 {
                     return response;
                 }
-                return "{\"Code\":-1, \"Reason\":\"请求服务器异常:" + response + "\"}";
+                return "{\"Code\":-1, \"Reason\":" + JsonConvert.ToString("请求服务器异常:" + response) + "}";
             }
             catch (Exception ex)
             {
-                return "{\"Code\":-100, \"Reason\":\"验证电子公章异常:" + ex.Message + "\"}";
+                return "{\"Code\":-100, \"Reason\":" + JsonConvert.ToString("验证电子公章异常:" + ex.Message) + "}";
             }
         }
 
