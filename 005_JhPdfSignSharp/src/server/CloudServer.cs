@@ -1022,12 +1022,12 @@ namespace JhPdfSignSharp.server
                 StringBuilder buffer = new StringBuilder();
 
                 // The body is sent as key=value pairs with a trailing '&', e.g.
-                // USERNAME=u1&PASSWORD=p1&. The values are appended as given, with no encoding.
+                // USERNAME=u1&PASSWORD=p1&. The values are URL-encoded.
                 pairs.Add("USERNAME", username);
                 pairs.Add("PASSWORD", password);
                 foreach (var key in pairs.Keys)
                 {
-                    buffer.AppendFormat("{0}={1}&", key, pairs[key]);
+                    buffer.AppendFormat("{0}={1}&", key, HttpUtil.UrlEncode(pairs[key], Encoding.UTF8));
                 }
 
                 string response = HttpUtil.PostJsonResponse(ServerURLConfig.ZyURIVerifyUsernameAndPswd, buffer.ToString());
