@@ -213,6 +213,18 @@ namespace Zalriza.Tests
             Assert.Equal(-1, (int)JObject.Parse(cs.VerifySESeal("NOSUCHSEAL"))["Code"]);
             Assert.Equal(-1, (int)JObject.Parse(cs.VerifySESealImg("NOSUCHSEAL", "00"))["Code"]);
         }
+
+        [Fact]
+        public void JhCloudServerUploadsTheSignLog()
+        {
+            var server = SignServer.Server.Start(4339, new string[0], new StringWriter());
+            string url = PdfSignLib.server.config.ServerURLConfig.SERVER_URL, id = Guid.NewGuid().ToString();
+            PdfSignLib.server.config.ServerURLConfig.SERVER_URL = "http://127.0.0.1:4339";
+            try { Assert.Equal(0, new JhPdfSignSharp.server.CloudServer(new PdfSignLib.pdfsign.param.ParamSign { SId = id }, "13900000001", "pass1").UploadSignLogToServer()); }
+            finally { PdfSignLib.server.config.ServerURLConfig.SERVER_URL = url; server.Stop(); }
+            Assert.Contains(server.SignLogs, l => (string)l["SignId"] == id);
+        }
+
         [Fact]
         public void TwoPhaseSignatureVerifiesAndIsListed()
         {

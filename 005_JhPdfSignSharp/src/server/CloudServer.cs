@@ -1215,7 +1215,9 @@ namespace JhPdfSignSharp.server
                     buffer.AppendFormat("{0}={1}&", key, pairs[key]);
                 }
 
-                string response = HttpUtil.PostJsonResponse(ServerURLConfig.ZyURIServerSignTime, buffer.ToString());
+                // The form goes to the sign-log upload address, which answers a form post with Code.
+                string response = new HttpHelper().GetHtml(new HttpItem() { URL = ServerURLConfig.ZyURIFileSignInfo, Encoding = Encoding.UTF8,
+                    Method = "POST", ContentType = "application/x-www-form-urlencoded", Postdata = buffer.ToString() }).Html;
                 if (string.IsNullOrEmpty(response))
                 {
                     return -1;
