@@ -1223,7 +1223,7 @@ namespace JhPdfSignSharp
                 JObject retServerJson2 = (JObject)JsonConvert.DeserializeObject(cloudServer.VerifySESeal(esignAccount, param.Seal.SealId));
                 if (retServerJson2 != null && retServerJson2["Code"] != null && retServerJson2["Code"].ToString() != "0")
                 {
-                    return "{\"Code\":-1, \"Reason\":\"验证电子公章状态失败:" + retServerJson2["Reason"].ToString() + "\"}";
+                    return "{\"Code\":-1, \"Reason\":" + JsonConvert.ToString("验证电子公章状态失败:" + retServerJson2["Reason"].ToString()) + "}";
                 }
             }
             
