@@ -602,14 +602,14 @@ namespace JhPdfSignSharp
         }
 		
         /// <summary>
-        /// Signs at every keyword hit. The first hit uses whatever signImpl already holds, so
-        /// callers must open the PDF first. Later hits reload the previous output with
+        /// Signs at every keyword hit in fileName. The first hit uses whatever signImpl already
+        /// holds, so callers must open that PDF first. Later hits reload the previous output with
         /// SetReaderByte. Returns the final bytes, or null with errorNum and errorMsg set.
         /// </summary>
-        private byte[] KeywordSign(ParamSign param, CloudServer cloudServer)
+        private byte[] KeywordSign(ParamSign param, CloudServer cloudServer, string fileName)
         {
             //搜索所有关键字
-            string allKeyInfo = SearchKeyword(param.File.FileName, param.File.Keyword);
+            string allKeyInfo = SearchKeyword(fileName, param.File.Keyword);
             if (string.IsNullOrEmpty(allKeyInfo))
             {
                 this.errorNum = 5145;
@@ -1026,12 +1026,12 @@ namespace JhPdfSignSharp
 					}
                     catch (Ukey.ReadError ex)
 					{
-						// A key read failure is recorded as 5172 but does not return. The run
-						// continues, and the three-value check below decides whether a signature
-						// is built; if it is not, SignResult keeps its previous content.
+						// A key read failure ends the run with 5172, so no hit embeds the
+						// signature left from an earlier one.
 						MyLog.WritLog("KeywordSign中，UKey签署异常:" + ex.Message);
                         this.errorNum = (int)5172;
                         this.errorMsg = "KeywordSign中，UKey签署异常:" + ex.Message;
+                        return null;
 					}
                     catch (Exception ex)
 					{
@@ -1046,7 +1046,7 @@ namespace JhPdfSignSharp
 						byte[] cert = Convert.FromBase64String(cloudServer.SignInfo.CertB64);
 						byte[] signedAttrs = Convert.FromBase64String(cloudServer.SignInfo.SignedAttrB64);
 						byte[] dgst = Convert.FromBase64String(cloudServer.SignInfo.HashB64);
-						DateTime dtNow = DateTime.Parse(cloudServer.SignInfo.SignDate);
+						DateTime dtNow = now;
 						byte[] signResult = new byte[6000];
 						signImpl.PdfGenSig(cert, signedAttrs, dgst, dtNow, out signResult);
 						cloudServer.SignInfo.SignResult = Convert.ToBase64String(signResult);
@@ -1223,7 +1223,7 @@ namespace JhPdfSignSharp
                 JObject retServerJson2 = (JObject)JsonConvert.DeserializeObject(cloudServer.VerifySESeal(esignAccount, param.Seal.SealId));
                 if (retServerJson2 != null && retServerJson2["Code"] != null && retServerJson2["Code"].ToString() != "0")
                 {
-                    return "{\"Code\":-1, \"Reason\":\"验证电子公章状态失败:" + retServerJson2["Reason"].ToString() + "\"}";
+                    return "{\"Code\":-1, \"Reason\":" + JsonConvert.ToString("验证电子公章状态失败:" + retServerJson2["Reason"].ToString()) + "}";
                 }
             }
             
@@ -1232,7 +1232,7 @@ namespace JhPdfSignSharp
 			// SignType 4 is keyword placement, and its first hit uses the reader opened above.
 			if (param.SignType == 4)
 			{
-				retBytes = KeywordSign(param, cloudServer);
+				retBytes = KeywordSign(param, cloudServer, param.File.FileName);
 			}
 			else
 			{
@@ -1615,7 +1615,7 @@ namespace JhPdfSignSharp
 						byte[] cert = Convert.FromBase64String(cloudServer.SignInfo.CertB64);
 						byte[] signedAttrs = Convert.FromBase64String(cloudServer.SignInfo.SignedAttrB64);
 						byte[] dgst = Convert.FromBase64String(cloudServer.SignInfo.HashB64);
-						DateTime dtNow = DateTime.Parse(cloudServer.SignInfo.SignDate);
+						DateTime dtNow = now;
 						byte[] signResult = new byte[6000];
 						signImpl.PdfGenSig(cert, signedAttrs, dgst, dtNow, out signResult);
 						cloudServer.SignInfo.SignResult = Convert.ToBase64String(signResult);
@@ -1886,7 +1886,7 @@ namespace JhPdfSignSharp
                 byte[] retBytes = null;
                 if (param.SignType == 4)
                 {
-                    retBytes = KeywordSign(param, cloudServer);
+                    retBytes = KeywordSign(param, cloudServer, fileInfo.FullName);
                 }
                 else
                 {
@@ -2233,7 +2233,7 @@ namespace JhPdfSignSharp
                             byte[] cert = Convert.FromBase64String(cloudServer.SignInfo.CertB64);
                             byte[] signedAttrs = Convert.FromBase64String(cloudServer.SignInfo.SignedAttrB64);
                             byte[] dgst = Convert.FromBase64String(cloudServer.SignInfo.HashB64);
-                            DateTime dtNow = DateTime.Parse(cloudServer.SignInfo.SignDate);
+                            DateTime dtNow = now;
                             byte[] signResult = new byte[6000];
                             signImpl.PdfGenSig(cert, signedAttrs, dgst, dtNow, out signResult);
                             cloudServer.SignInfo.SignResult = Convert.ToBase64String(signResult);
@@ -2672,30 +2672,37 @@ namespace JhPdfSignSharp
             //执行签署操作
             if (param.SignType == 4)
             {
-                KeywordSign(param, m_cloudServer);
+                // The page signs one digest, so the stamper goes to the first keyword hit, moved
+                // by the caller's offset as in KeywordSign.
+                string[] pos = SearchKeyword(param.File.FileName, param.File.Keyword).Split('|')[0].Split(',');
+                if (pos.Length != 3)
+                {
+                    return "{\"Code\":5145, \"Reason\":\"未找到关键字\", \"Data\":\"\"}";
+                }
+                m_cloudServer.SignInfo.SignType = 1;
+                m_cloudServer.SignInfo.PosPage = pos[0];
+                m_cloudServer.SignInfo.PosX = Convert.ToSingle(pos[1]) + param.File.PosX;
+                m_cloudServer.SignInfo.PosY = Convert.ToSingle(pos[2]) + param.File.PosY;
             }
-            else
+            //获取服务器时间
+            DateTime? serverTime = CloudServer.GetServerTime("");
+            // The server time is optional here; SignServerDate stays unset when none comes
+            // back.
+            if (serverTime.HasValue)
             {
-                //获取服务器时间
-                DateTime? serverTime = CloudServer.GetServerTime("");
-                // The server time is optional here; SignServerDate stays unset when none comes
-                // back.
-                if (serverTime.HasValue)
-                {
-                    DateTime wTime = Convert.ToDateTime(serverTime);
-                    m_cloudServer.SignInfo.SignServerDate = wTime.ToString("yyyy-MM-dd HH:mm:ss");
-                }
-                //set signature info
-                if ((wRet = signImpl.SetSignatureInfo(m_cloudServer.SignInfo.ToSignXMLString())) > 0)
-                {
-                    return "{\"Code\":" + wRet.ToString() + ", \"Reason\":\"设置签章信息失败\", \"Data\":\"\"}";
-                }
+                DateTime wTime = Convert.ToDateTime(serverTime);
+                m_cloudServer.SignInfo.SignServerDate = wTime.ToString("yyyy-MM-dd HH:mm:ss");
+            }
+            //set signature info
+            if ((wRet = signImpl.SetSignatureInfo(m_cloudServer.SignInfo.ToSignXMLString())) > 0)
+            {
+                return "{\"Code\":" + wRet.ToString() + ", \"Reason\":\"设置签章信息失败\", \"Data\":\"\"}";
+            }
 
-                //make signature stamper
-                if ((wRet = signImpl.CreateSignStamper()) > 0)
-                {
-                    return "{\"Code\":" + wRet.ToString() + ", \"Reason\":\"创建签章戳失败\", \"Data\":\"\"}";
-                }
+            //make signature stamper
+            if ((wRet = signImpl.CreateSignStamper()) > 0)
+            {
+                return "{\"Code\":" + wRet.ToString() + ", \"Reason\":\"创建签章戳失败\", \"Data\":\"\"}";
             }
             
             return "{\"Code\":0, \"Reason\":\"开始签署成功\", \"Data\":\"\"}";
@@ -2765,8 +2772,8 @@ namespace JhPdfSignSharp
             return retJson;
         }
         /// <summary>
-        /// The PDF returned as Base64 overwrites filePath. A decode or write failure is returned as
-        /// Code -1 with the exception text.
+        /// The PDF returned as Base64 overwrites filePath once it decodes. A decode or write failure
+        /// is returned as Code -1 with the exception text.
         /// </summary>
         public string AddQRCode(string filePath,string filePwd, string text, int page, float posX, float posY, int xrefId)
         {
@@ -2774,9 +2781,9 @@ namespace JhPdfSignSharp
             string base64 = signImpl.AddQRCode(filePath, text, page, posX, posY,xrefId);
             try
             {
+                byte[] sdata = Convert.FromBase64String(base64);
                 using(FileStream fs = new FileStream(filePath, FileMode.Create))
                 {
-                    byte[] sdata = Convert.FromBase64String(base64);
                     fs.Write(sdata, 0, sdata.Length);
                 }
                 return "{\"Code\":0, \"Reason\":\"二维码添加成功\"}";

@@ -170,6 +170,75 @@ namespace Zalriza.Tests
             Assert.Contains("<verifyStatus>True</verifyStatus>", jh.SignatureInfo(pdf));
         }
 
+        // 005 读 USB Key 的驱动在程序旁（Application.ExecutablePath），此处即 SDK 的测试宿主
+        static JhPdfSignSharp.JhPdfSignImpl JhKeyImpl()
+        {
+            string drivers = Path.Combine(Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath), "drivers");
+            Directory.CreateDirectory(drivers);
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "drivers", "libZySESeal.so"), Path.Combine(drivers, "libZySESeal.so"), true);
+            KeyImpl();
+            var jh = new JhPdfSignSharp.JhPdfSignImpl();
+            jh.SetRemoteServer("127.0.0.1", 4337);
+            return jh;
+        }
+
+        [Fact]
+        public void JhPdfSignImplSignsEachFolderFileAtItsKeyword()
+        {
+            var jh = JhKeyImpl();
+            string src = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()), dst = src + "-signed";
+            Directory.CreateDirectory(src);
+            File.Move(MakePdf("Party A: seal here"), Path.Combine(src, "a.pdf"));
+
+            Assert.Contains("\"Code\":0", jh.UsbKeySignMutilFiles(KeySignParams(src, "<iMutilFile>1</iMutilFile><sourceFilePath>" + src + "</sourceFilePath><destFilePath>" + dst
+                + "</destFilePath><signType>4</signType><keyword>seal</keyword><posX>0</posX><posY>0</posY>")));
+            Assert.Contains("<verifyStatus>True</verifyStatus>", jh.SignatureInfo(Path.Combine(dst, "a.pdf")));
+        }
+
+        [Fact]
+        public void JhPdfSignImplBeginSignAtAKeywordLeavesTheContentToSign()
+        {
+            var jh = JhKeyImpl();
+            string cert = (string)JObject.Parse(SESealOper.GetUKeySignCert("ZySESeal-UKey", "libZySESeal.so", "ZySESealCon"))["Data"];
+            string pdf = MakePdf("Party A: seal here");
+
+            Assert.Contains("\"Code\":0", jh.BeginSign("<p><signType>4</signType><sId>" + Guid.NewGuid() + "</sId><signDate>2026-12-14 10:00:00</signDate><file><fileName>" + pdf
+                + "</fileName><keyword>seal</keyword><posX>0</posX><posY>0</posY></file><cert><authType>1</authType><certB64>" + cert + "</certB64></cert><seal><sealType>1</sealType><sealData>"
+                + Convert.ToBase64String(Encoding.UTF8.GetBytes(SealXml(cert))) + "</sealData></seal></p>"));
+            Assert.NotNull(jh.GetFileContentByte());
+        }
+
+        [Fact]
+        public void JhPdfSignImplAddQRCodeFailureLeavesTheFile()
+        {
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".pdf");
+            File.WriteAllText(path, "not a pdf");
+
+            Assert.Contains("\"Code\":-1", new JhPdfSignSharp.JhPdfSignImpl().AddQRCode(path, "", "https://example.invalid/v?id=1", 1, 50, 600, 0));
+            Assert.Equal("not a pdf", File.ReadAllText(path));
+        }
+
+        [Fact]
+        public void JhCloudServerSealCheckRefusalIsJson()
+        {
+            var cs = new JhPdfSignSharp.server.CloudServer(new PdfSignLib.pdfsign.param.ParamSign { SId = Guid.NewGuid().ToString() }, "13900000001", "pass1");
+
+            Assert.Equal(-1, (int)JObject.Parse(cs.VerifySESeal("13900000001", "NOSUCHSEAL"))["Code"]);
+            Assert.Equal(-1, (int)JObject.Parse(cs.VerifySESeal("NOSUCHSEAL"))["Code"]);
+            Assert.Equal(-1, (int)JObject.Parse(cs.VerifySESealImg("NOSUCHSEAL", "00"))["Code"]);
+        }
+
+        [Fact]
+        public void JhCloudServerUploadsTheSignLog()
+        {
+            var server = SignServer.Server.Start(4339, new string[0], new StringWriter());
+            string url = PdfSignLib.server.config.ServerURLConfig.SERVER_URL, id = Guid.NewGuid().ToString();
+            PdfSignLib.server.config.ServerURLConfig.SERVER_URL = "http://127.0.0.1:4339";
+            try { Assert.Equal(0, new JhPdfSignSharp.server.CloudServer(new PdfSignLib.pdfsign.param.ParamSign { SId = id }, "13900000001", "pass1").UploadSignLogToServer()); }
+            finally { PdfSignLib.server.config.ServerURLConfig.SERVER_URL = url; server.Stop(); }
+            Assert.Contains(server.SignLogs, l => (string)l["SignId"] == id);
+        }
+
         [Fact]
         public void TwoPhaseSignatureVerifiesAndIsListed()
         {

@@ -1022,12 +1022,12 @@ namespace JhPdfSignSharp.server
                 StringBuilder buffer = new StringBuilder();
 
                 // The body is sent as key=value pairs with a trailing '&', e.g.
-                // USERNAME=u1&PASSWORD=p1&. The values are appended as given, with no encoding.
+                // USERNAME=u1&PASSWORD=p1&. The values are URL-encoded.
                 pairs.Add("USERNAME", username);
                 pairs.Add("PASSWORD", password);
                 foreach (var key in pairs.Keys)
                 {
-                    buffer.AppendFormat("{0}={1}&", key, pairs[key]);
+                    buffer.AppendFormat("{0}={1}&", key, HttpUtil.UrlEncode(pairs[key], Encoding.UTF8));
                 }
 
                 string response = HttpUtil.PostJsonResponse(ServerURLConfig.ZyURIVerifyUsernameAndPswd, buffer.ToString());
@@ -1081,11 +1081,11 @@ namespace JhPdfSignSharp.server
                 {
                     return response;
                 }
-                return "{\"Code\":-1, \"Reason\":\"请求服务器异常:" + response + "\"}";
+                return "{\"Code\":-1, \"Reason\":" + JsonConvert.ToString("请求服务器异常:" + response) + "}";
             }
             catch (Exception ex)
             {
-                return "{\"Code\":-100, \"Reason\":\"验证电子公章异常:" + ex.Message + "\"}";
+                return "{\"Code\":-100, \"Reason\":" + JsonConvert.ToString("验证电子公章异常:" + ex.Message) + "}";
             }
         }
         /// <summary>
@@ -1115,11 +1115,11 @@ namespace JhPdfSignSharp.server
                 {
                     return response;
                 }
-                return "{\"Code\":-1, \"Reason\":\"请求服务器异常:" + response + "\"}";
+                return "{\"Code\":-1, \"Reason\":" + JsonConvert.ToString("请求服务器异常:" + response) + "}";
             }
             catch (Exception ex)
             {
-                return "{\"Code\":-100, \"Reason\":\"验证电子公章异常:" + ex.Message + "\"}";
+                return "{\"Code\":-100, \"Reason\":" + JsonConvert.ToString("验证电子公章异常:" + ex.Message) + "}";
             }
         }
         public string VerifySESealImg(string sealCode, string sealImgMd5)
@@ -1149,11 +1149,11 @@ namespace JhPdfSignSharp.server
                 {
                     return response;
                 }
-                return "{\"Code\":-1, \"Reason\":\"请求服务器异常:" + response + "\"}";
+                return "{\"Code\":-1, \"Reason\":" + JsonConvert.ToString("请求服务器异常:" + response) + "}";
             }
             catch (Exception ex)
             {
-                return "{\"Code\":-100, \"Reason\":\"验证电子公章异常:" + ex.Message + "\"}";
+                return "{\"Code\":-100, \"Reason\":" + JsonConvert.ToString("验证电子公章异常:" + ex.Message) + "}";
             }
         }
 
@@ -1215,7 +1215,9 @@ namespace JhPdfSignSharp.server
                     buffer.AppendFormat("{0}={1}&", key, pairs[key]);
                 }
 
-                string response = HttpUtil.PostJsonResponse(ServerURLConfig.ZyURIServerSignTime, buffer.ToString());
+                // The form goes to the sign-log upload address, which answers a form post with Code.
+                string response = new HttpHelper().GetHtml(new HttpItem() { URL = ServerURLConfig.ZyURIFileSignInfo, Encoding = Encoding.UTF8,
+                    Method = "POST", ContentType = "application/x-www-form-urlencoded", Postdata = buffer.ToString() }).Html;
                 if (string.IsNullOrEmpty(response))
                 {
                     return -1;
