@@ -2684,25 +2684,27 @@ namespace JhPdfSignSharp
                 m_cloudServer.SignInfo.PosX = Convert.ToSingle(pos[1]) + param.File.PosX;
                 m_cloudServer.SignInfo.PosY = Convert.ToSingle(pos[2]) + param.File.PosY;
             }
-            //获取服务器时间
-            DateTime? serverTime = CloudServer.GetServerTime("");
-            // The server time is optional here; SignServerDate stays unset when none comes
-            // back.
-            if (serverTime.HasValue)
             {
-                DateTime wTime = Convert.ToDateTime(serverTime);
-                m_cloudServer.SignInfo.SignServerDate = wTime.ToString("yyyy-MM-dd HH:mm:ss");
-            }
-            //set signature info
-            if ((wRet = signImpl.SetSignatureInfo(m_cloudServer.SignInfo.ToSignXMLString())) > 0)
-            {
-                return "{\"Code\":" + wRet.ToString() + ", \"Reason\":\"设置签章信息失败\", \"Data\":\"\"}";
-            }
+                //获取服务器时间
+                DateTime? serverTime = CloudServer.GetServerTime("");
+                // The server time is optional here; SignServerDate stays unset when none comes
+                // back.
+                if (serverTime.HasValue)
+                {
+                    DateTime wTime = Convert.ToDateTime(serverTime);
+                    m_cloudServer.SignInfo.SignServerDate = wTime.ToString("yyyy-MM-dd HH:mm:ss");
+                }
+                //set signature info
+                if ((wRet = signImpl.SetSignatureInfo(m_cloudServer.SignInfo.ToSignXMLString())) > 0)
+                {
+                    return "{\"Code\":" + wRet.ToString() + ", \"Reason\":\"设置签章信息失败\", \"Data\":\"\"}";
+                }
 
-            //make signature stamper
-            if ((wRet = signImpl.CreateSignStamper()) > 0)
-            {
-                return "{\"Code\":" + wRet.ToString() + ", \"Reason\":\"创建签章戳失败\", \"Data\":\"\"}";
+                //make signature stamper
+                if ((wRet = signImpl.CreateSignStamper()) > 0)
+                {
+                    return "{\"Code\":" + wRet.ToString() + ", \"Reason\":\"创建签章戳失败\", \"Data\":\"\"}";
+                }
             }
             
             return "{\"Code\":0, \"Reason\":\"开始签署成功\", \"Data\":\"\"}";
