@@ -775,8 +775,7 @@ namespace Zalriza.SESeal
         /// <returns>X509对象</returns>
         public X509Certificate GetSignCertX509()
         {
-            // Returns null for a missing certificate or one that fails to decode or parse;
-            // ToXMLString dereferences the result without checking.
+            // Returns null for a missing certificate or one that fails to decode or parse.
             if (this.certB64 == null || this.certB64.Equals(""))
             {
                 return null;
@@ -935,8 +934,7 @@ namespace Zalriza.SESeal
         /// <returns> 签名信息的XML格式 </returns>
         public string ToXMLString()
         {
-            // Throws NullReferenceException at the certSN line when certB64 is empty or
-            // unreadable.
+            // certSN and certCN are left empty when certB64 is empty or unreadable.
             X509Certificate cert = this.GetSignCertX509();
             StringBuilder XMLStr = new StringBuilder();
             XMLStr.Append("<Signature>");
@@ -966,9 +964,9 @@ namespace Zalriza.SESeal
             XMLStr.Append("<posY>").Append(this.posY).Append("</posY>");
             XMLStr.Append("<hash>").Append(this.hashB64).Append("</hash>");
             // The serial number is written as lowercase hex with no leading zeros.
-            XMLStr.Append("<certSN>").Append(cert.SerialNumber.ToString(16))
+            XMLStr.Append("<certSN>").Append(cert?.SerialNumber.ToString(16))
                     .Append("</certSN>");
-            XMLStr.Append("<certCN>").Append(this.GetCertCN(cert)).Append("</certCN>");
+            XMLStr.Append("<certCN>").Append(cert == null ? "" : this.GetCertCN(cert)).Append("</certCN>");
             XMLStr.Append("<certB64>").Append(this.certB64).Append("</certB64>");
             XMLStr.Append("<signatureAlgorithm>").Append(this.signatureAlgorithm)
                     .Append("</signatureAlgorithm>");
@@ -1030,6 +1028,7 @@ namespace Zalriza.SESeal
                 else if (stream.Length == stream.Position)
                 {
                     sha1.TransformFinalBlock(buf, 0, rd);
+                    break;
                 }
                 else if (rd > 0)
                 {

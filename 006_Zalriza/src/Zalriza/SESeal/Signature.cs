@@ -311,6 +311,7 @@ namespace Zalriza.SESeal
             this.posPage = posPage;
             this.posX = posX;
             this.posY = posY;
+            this.signatureAlgorithm = "SGD_SM3_SM2";
             this.seal = new SESSeal();
         }
         
@@ -329,6 +330,7 @@ namespace Zalriza.SESeal
             this.sealData = sealData;
             this.sid = sid;
             this.certId = certid;
+            this.signatureAlgorithm = "SGD_SM3_SM2";
             this.seal = new SESSeal();
             this.seal.LoadByBase64XML(sealData, null, 0);
         }
@@ -991,8 +993,8 @@ namespace Zalriza.SESeal
             buf.Append("<posX>").Append(this.posX).Append("</posX>");
             buf.Append("<posY>").Append(this.posY).Append("</posY>");
             buf.Append("<hash>").Append(this.hashB64).Append("</hash>");
-            buf.Append("<certSN>").Append(certSign64.SerialNumber.ToString(16)).Append("</certSN>");
-            buf.Append("<certCN>").Append(GetCertCN(certSign64)).Append("</certCN>");
+            buf.Append("<certSN>").Append(certSign64?.SerialNumber.ToString(16)).Append("</certSN>");
+            buf.Append("<certCN>").Append(certSign64 == null ? "" : GetCertCN(certSign64)).Append("</certCN>");
             buf.Append("<certB64>").Append(this.certB64).Append("</certB64>");
             buf.Append("<signatureAlgorithm>").Append(this.signatureAlgorithm).Append("</signatureAlgorithm>");
             buf.Append("<signResult>").Append(this.signResult).Append("</signResult>");
@@ -1294,10 +1296,11 @@ namespace Zalriza.SESeal
                         }
 
                         int per = this.qfPerSealNum;
+                        List<iTextSharp.text.Image> images = sealImages;
                         if (i == this.qfSealCount)  // 最后一个签名域
                         {
                             int remainder = length - this.qfPerSealNum * (i - 1); //有几个参校页面
-                            sealImages = this.seal.GetSealInfo().GetPictureInfo().GetGrayImage(remainder);
+                            images = this.seal.GetSealInfo().GetPictureInfo().GetGrayImage(remainder);
                             per = remainder;
                         }
 
@@ -1308,7 +1311,7 @@ namespace Zalriza.SESeal
                             {
                                 iTextSharp.text.Rectangle area = new iTextSharp.text.Rectangle(thisSign[0].position);
                                 sap.SetPageRect(area);
-                                sap.SignatureGraphic = sealImages[j];
+                                sap.SignatureGraphic = images[j];
                                 sap.SignatureGraphic.SetAbsolutePosition(area.Left, area.Bottom);
                                 sap.SignatureRenderingMode = PdfSignatureAppearance.RenderingMode.GRAPHIC_AND_DESCRIPTION;
                                 AcroFields.Item item = acfields.GetFieldItem(name);
@@ -1631,6 +1634,7 @@ namespace Zalriza.SESeal
                 else if (stream.Length == stream.Position)
                 {
                     Digest.TransformFinalBlock(buf, 0, n);
+                    break;
                 }
                 else if (n > 0)
                 {
@@ -1832,13 +1836,13 @@ namespace Zalriza.SESeal
                 signCertStr = XmlUtil.GetElementText(rectStr, "x");
                 if (string.IsNullOrEmpty(signCertStr) == false)
                 {
-                    posX = Convert.ToInt32(signCertStr);
+                    posX = Convert.ToSingle(signCertStr);
                 }
 
                 signCertStr = XmlUtil.GetElementText(rectStr, "y");
                 if (string.IsNullOrEmpty(signCertStr) == false)
                 {
-                    posY = Convert.ToInt32(signCertStr);
+                    posY = Convert.ToSingle(signCertStr);
                 }
 
                 signCertStr = XmlUtil.GetElementText(rectStr, "width");
