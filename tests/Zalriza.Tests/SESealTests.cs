@@ -87,5 +87,98 @@ namespace Zalriza.Tests
             data[0] ^= 1;
             Assert.Equal(-1, (int)JObject.Parse(SESealOper.SESealSign_Verify(data, data.Length, sig, sig.Length))["Code"]);
         }
+
+        // The template's seal with its extDatas replaced, made on the key and decoded as PdfSignImpl decodes a soft certificate's seal.
+        static string SealXmlWithExtDatas(string extDatas)
+        {
+            string dev = Dev();
+            MakeSeal(dev, out string xml);
+            xml = System.Text.RegularExpressions.Regex.Replace(xml, "<extDatas>.*</extDatas>", "<extDatas>" + extDatas + "</extDatas>");
+            string info = (string)Ok(SESealOper.SESeal_EncodeSESealInfo(dev, Dll, Con, xml))["Data"];
+            return SESSeal.GetInstance(Convert.FromBase64String((string)Ok(SESealOper.SESeal_MakeSESeal(dev, Dll, Con, info))["Data"])).ToXMLString();
+        }
+
+        [Fact]
+        public void SealWithEmptyExtDatasDecodesToXml()
+        {
+            Assert.Contains("<esID>3201000000001</esID>", SealXmlWithExtDatas(""));
+        }
+
+        [Fact]
+        public void PhysicalSealInfoGivenAsBase64IsRead()
+        {
+            string phy = Convert.ToBase64String(Encoding.Unicode.GetBytes("<PhysicalSealInfo><enterprise>测试公司</enterprise></PhysicalSealInfo>"));
+            Assert.Contains("<enterprise>测试公司</enterprise>", SealXmlWithExtDatas("<data>" + phy + "</data>"));
+        }
+
+        static byte[] Pdf()
+        {
+            var ms = new MemoryStream();
+            var doc = new iTextSharp.text.Document();
+            iTextSharp.text.pdf.PdfWriter.GetInstance(doc, ms);
+            doc.Open();
+            doc.Add(new iTextSharp.text.Paragraph("Contract"));
+            doc.Close();
+            return ms.ToArray();
+        }
+
+        // The key's seal as XML, as PdfSignImpl hands a soft certificate's seal on.
+        static string KeySealXml(string dev)
+        {
+            return SESSeal.GetInstance(Convert.FromBase64String(MakeSeal(dev, out _))).ToXMLString();
+        }
+
+        // PdfSignImpl's first signing step (PDFSignLibImpl) with the Signature XML it hands on; 1009 is a refused seal.
+        static int Stamp(string sealXml, string certB64)
+        {
+            var lib = new PdfSignLib.PDFSignLibImpl();
+            Assert.Equal(0, lib.SetReaderByte(Pdf()));
+            int rs = lib.SetSignatureInfo("<Signature><signType>1</signType><algType>2</algType><sid>1</sid><posPage>1</posPage><posType>1</posType><posX>100</posX>"
+                + "<posY>100</posY><certB64>" + certB64 + "</certB64><sealData>" + Convert.ToBase64String(Encoding.UTF8.GetBytes(sealXml)) + "</sealData></Signature>");
+            return rs > 0 ? rs : lib.CreateSignStamper();
+        }
+
+        [Fact]
+        public void SealWithoutEsIDStamps()
+        {
+            string dev = Dev(), xml = KeySealXml(dev), cert;
+            using (var key = new Ukey(dev, Dll)) cert = Convert.ToBase64String(key.ReadCertificate(Con).RawData);
+            Assert.Equal(0, Stamp(xml.Replace("<esID>3201000000001</esID>", ""), cert));
+        }
+
+        [Fact]
+        public void StampWithAnUnreadableCertificateGoesOn()
+        {
+            Assert.Equal(0, Stamp(KeySealXml(Dev()), "AAAA"));
+        }
+
+        [Fact]
+        public void SealWithAnUnreadableDateIsRefused()
+        {
+            Assert.Equal(1009, Stamp(System.Text.RegularExpressions.Regex.Replace(KeySealXml(Dev()), "<validEnd>[^<]*</validEnd>", "<validEnd>next year</validEnd>"), "AAAA"));
+        }
+
+        [Fact]
+        public void MergeInfoWithFractionalCoordinatesLoads()
+        {
+            var sig = new Signature();
+            var doc = new System.Xml.XmlDocument();
+            doc.LoadXml("<signature><rect><x>150.5</x><y>200.25</y></rect></signature>");
+            Assert.Equal(0, sig.LoadMergeByXML(doc.DocumentElement));
+        }
+
+        [Fact]
+        public void MergeHashIsSha1OfTheRange()
+        {
+            var sig = new Signature();
+            var doc = new System.Xml.XmlDocument();
+            doc.LoadXml("<signature><rect><x>150</x><y>200</y></rect></signature>");
+            Assert.Equal(0, sig.LoadMergeByXML(doc.DocumentElement));
+            byte[] pdf = Pdf();
+            var stp = iTextSharp.text.pdf.PdfStamper.CreateSignature(new iTextSharp.text.pdf.PdfReader(pdf), new MemoryStream(), '\0', null, true);
+            byte[] range = new byte[pdf.Length - 9];
+            Array.Copy(pdf, range, range.Length);
+            Assert.Equal(Convert.ToBase64String(System.Security.Cryptography.SHA1.Create().ComputeHash(range)), sig.GetHashFromMergeInfo(stp.SignatureAppearance, stp, 0));
+        }
     }
 }

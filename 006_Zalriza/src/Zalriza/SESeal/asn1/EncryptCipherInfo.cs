@@ -11,11 +11,9 @@ namespace Zalriza.SESeal.asn1
     {
         public EncryptCipherInfo(byte[] r, byte[] s, byte[] hash, byte[] cipher)
         {
-            // DerInteger reads the bytes as signed two's complement, so a first byte of 0x80 or
-            // above gives a negative value. GetR/GetS return minimal encodings that may be 31 or
-            // 33 bytes rather than 32.
-            this.r = new DerInteger(r);
-            this.s = new DerInteger(s);
+            // The coordinates are unsigned big-endian integers; GetR/GetS give them back as 32 bytes.
+            this.r = new DerInteger(new Org.BouncyCastle.Math.BigInteger(1, r));
+            this.s = new DerInteger(new Org.BouncyCastle.Math.BigInteger(1, s));
             this.hash = new DerOctetString(hash);
             this.cipher = new DerOctetString(cipher);
         }
@@ -72,13 +70,13 @@ namespace Zalriza.SESeal.asn1
         public byte[] GetR()
         { 
             if (this.r != null)
-                return this.r.Value.ToByteArray();
+                return Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray(32, this.r.PositiveValue);
             return null;
         }
         public byte[] GetS()
         {
             if (this.s != null)
-                return this.s.Value.ToByteArray();
+                return Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray(32, this.s.PositiveValue);
             return null;
         }
         public byte[] GetHash()

@@ -9,7 +9,7 @@ namespace Zalriza.SESeal.asn1
 
         public OrganizationName(string d)
         {
-            this.organizationName = new DerObjectIdentifier("2.5.4.1");
+            this.organizationName = new DerObjectIdentifier("2.5.4.10");
             this.data = new DerUtf8String(d);
         }
 
@@ -29,7 +29,7 @@ namespace Zalriza.SESeal.asn1
             }
             else
             {
-                this.organizationName = new DerObjectIdentifier("2.5.4.1");
+                this.organizationName = new DerObjectIdentifier("2.5.4.10");
                 this.data = null;
             }
         }

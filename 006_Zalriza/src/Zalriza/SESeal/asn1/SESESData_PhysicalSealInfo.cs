@@ -121,6 +121,7 @@ namespace Zalriza.SESeal.asn1
                             // code 1 for an exception in this method.
                             return 2;
                         }
+                        return 0;
                     }
                     else
                         ele = root;

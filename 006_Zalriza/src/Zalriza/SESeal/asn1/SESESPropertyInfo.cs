@@ -355,8 +355,8 @@ namespace Zalriza.SESeal.asn1
         /// <returns></returns>
         public int LoadByXML(XmlElement sealInfo)
         {
-            // Returns 2 when the property element, its type or its name is missing, and 0
-            // otherwise. Fields assigned before a later step stops keep their new values.
+            // Returns 2 when the property element, its type or its name is missing, 1 when a value
+            // does not parse, and 0 otherwise. Fields assigned before a later step stops keep their new values.
             try
             {
                 //获取属性
@@ -438,7 +438,9 @@ namespace Zalriza.SESeal.asn1
                 if (!string.IsNullOrEmpty(temp))
                 {
                     bool b = DateTime.TryParse(temp, out DateTime time);
-                    // Encoded from text as BouncyCastle 1.8 did: 2.x refuses a DateTime outside 1950-2029 (an unparsed "YYYYMMDD" is year 1).
+                    // GA3 cards give "YYYYMMDD"; other text that does not parse throws, caught below.
+                    if (!b) time = DateTime.ParseExact(temp, "yyyyMMdd", null);
+                    // Encoded from text as BouncyCastle 1.8 did: 2.x refuses a DateTime outside 1950-2029.
                     this.createDate = new DerUtcTime(time.ToString("yyMMddHHmmss") + "Z");
                 }
                 temp = Zalriza.Common.XmlUtil.GetElementText(xmlSESESPropertyInfo, "validStart");
@@ -446,6 +448,7 @@ namespace Zalriza.SESeal.asn1
                 if (!string.IsNullOrEmpty(temp))
                 {
                     bool b = DateTime.TryParse(temp, out DateTime time);
+                    if (!b) time = DateTime.ParseExact(temp, "yyyyMMdd", null);
                     this.validStart = new DerUtcTime(time.ToString("yyMMddHHmmss") + "Z");
                 }
                 temp = Zalriza.Common.XmlUtil.GetElementText(xmlSESESPropertyInfo, "validEnd");
@@ -453,13 +456,14 @@ namespace Zalriza.SESeal.asn1
                 if (!string.IsNullOrEmpty(temp))
                 {
                     bool b = DateTime.TryParse(temp, out DateTime time);
+                    if (!b) time = DateTime.ParseExact(temp, "yyyyMMdd", null);
                     this.validEnd = new DerUtcTime(time.ToString("yyMMddHHmmss") + "Z");
                 }
             }
             catch (Exception ex)
             {
                 Zalriza.Common.MyLog.WritLog("SESESPropertyInfo类中,函数LoadByXML异常:" + ex.Message);
-                return 0;
+                return 1;
             }
             return 0;
         }

@@ -118,6 +118,7 @@ namespace Zalriza.SESeal.asn1
 		public void SetESData(SESESData data)
 		{
 			sesesData =  data;
+			extDatas = new DerOctetString(Encoding.UTF8.GetBytes(data.ToXMLString(new XmlDocument())));
 		}
 		/// <summary>
 		/// 获取印章ID
@@ -195,13 +196,13 @@ namespace Zalriza.SESeal.asn1
 					sesesData = new SESESData();
 				if (sesesData.LoadByXML(esseNode) != 0)
 				{
-					sesesData = null;
+					sesesData = new SESESData();
 				}
 			}
 			catch (Exception ex)
 			{
 				MyLog.WritLog("SESSealInfo类中,函数putSESesData异常:" + ex.Message);
-				sesesData = null;
+				sesesData = new SESESData();
 			}
 		}
 		/// <summary>
@@ -217,7 +218,7 @@ namespace Zalriza.SESeal.asn1
 		}
 		/// <summary>
 		/// Accepts exactly five elements. The fifth is read as UTF-8 text and parsed into
-		/// sesesData. A bad payload leaves sesesData null rather than failing construction.
+		/// sesesData. A bad payload leaves sesesData empty rather than failing construction.
 		/// </summary>
 		private SESSealInfo(Asn1Sequence seq)
 		{
@@ -340,7 +341,7 @@ namespace Zalriza.SESeal.asn1
             XmlElement eltSESSealInfo = xmlDoc.CreateElement("esealInfo");
             eltSESSealInfo.AppendChild(this.header.ToXML(xmlDoc));
             XmlElement eltEsID = xmlDoc.CreateElement("esID");
-            eltEsID.InnerText = esID.GetString();
+            eltEsID.InnerText = EsID;
             eltSESSealInfo.AppendChild(eltEsID);
             eltSESSealInfo.AppendChild(this.property.ToXML(xmlDoc));
             eltSESSealInfo.AppendChild(this.picture.ToXML(xmlDoc));
@@ -353,7 +354,7 @@ namespace Zalriza.SESeal.asn1
             XmlElement eltSESSealInfo = xmlDoc.CreateElement("esealInfo");
             eltSESSealInfo.AppendChild(this.header.ToXML(xmlDoc));
             XmlElement eltEsID = xmlDoc.CreateElement("esID");
-            eltEsID.InnerText = esID.GetString();
+            eltEsID.InnerText = EsID;
             eltSESSealInfo.AppendChild(eltEsID);
             eltSESSealInfo.AppendChild(this.property.ToXML(xmlDoc));
             eltSESSealInfo.AppendChild(this.picture.ToXML(xmlDoc));

@@ -112,6 +112,7 @@ namespace Zalriza.SESeal.asn1
 			// the last size, 4, stays selected.
 			for (int i = 0; i < sizes.Length; i++)
 			{
+				crFont?.Dispose();
 				crFont = new Font("Arial Black", sizes[i], FontStyle.Bold);
 				crSize = grap.MeasureString(content, crFont);
 				if ((ushort)crSize.Width < (ushort)width)
@@ -125,6 +126,8 @@ namespace Zalriza.SESeal.asn1
 
 			grap.DrawString(content, crFont, crBrush, (width - crSize.Width) / 2, height/2-crSize.Height/2,
 				StringFormat.GenericDefault);
+			crFont.Dispose();
+			crBrush.Dispose();
 		}
 		public void DrawWMImage(Graphics grap, int width, int height, ImageAttributes imageAtt)
 		{
@@ -143,6 +146,7 @@ namespace Zalriza.SESeal.asn1
 					// A square of side height/2 is drawn at height/4 on both axes. With height 200
 					// that is a 100 by 100 block at (50, 50).
 					grap.DrawImage(bmpTemp, new Rectangle(height / 4, height / 4, height / 2, height / 2), 0, 0, height / 2, height / 2, GraphicsUnit.Pixel, imageAtt);
+					bmpTemp.Dispose();
 					imgWaterMark.Dispose();
 				}
 			}
