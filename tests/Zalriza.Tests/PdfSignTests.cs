@@ -226,6 +226,7 @@ namespace Zalriza.Tests
             Assert.Equal(-1, (int)JObject.Parse(cs.VerifySESeal("13900000001", "NOSUCHSEAL"))["Code"]);
             Assert.Equal(-1, (int)JObject.Parse(cs.VerifySESeal("NOSUCHSEAL"))["Code"]);
             Assert.Equal(-1, (int)JObject.Parse(cs.VerifySESealImg("NOSUCHSEAL", "00"))["Code"]);
+            Assert.Equal(-1, (int)JObject.Parse(new PdfSignLib.server.CloudServer(new PdfSignLib.pdfsign.param.ParamSign(), "13900000001", "pass1").VerifySESeal("NOSUCHSEAL"))["Code"]);
         }
 
         [Fact]

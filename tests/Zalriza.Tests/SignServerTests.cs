@@ -147,6 +147,7 @@ namespace Zalriza.Tests
         {
             Assert.True(CloudServer.VerifyLogin("13900000001", "pass1"));
             Assert.False(CloudServer.VerifyLogin("13900000001", "pass2"));
+            Assert.False(CloudServer.VerifyLogin("13900000001", "pass1&x=1"));
         }
 
         [Fact]

@@ -1074,11 +1074,11 @@ namespace PdfSignLib.server
                     return strResponse;
                 }
                 else
-                    return "{\"Code\":-1, \"Reason\":\"请求服务器异常:" + strResponse + "\"}";
+                    return "{\"Code\":-1, \"Reason\":" + JsonConvert.ToString("请求服务器异常:" + strResponse) + "}";
             }
             catch (Exception ex)
             {                
-                return "{\"Code\":-100, \"Reason\":\"验证电子公章异常:" + ex.Message + "\"}";
+                return "{\"Code\":-100, \"Reason\":" + JsonConvert.ToString("验证电子公章异常:" + ex.Message) + "}";
             }
         }
         public string VerifySESeal(string sealCode)
@@ -1104,11 +1104,11 @@ namespace PdfSignLib.server
                     return strResponse;
                 }
                 else
-                    return "{\"Code\":-1, \"Reason\":\"请求服务器异常:" + strResponse + "\"}";
+                    return "{\"Code\":-1, \"Reason\":" + JsonConvert.ToString("请求服务器异常:" + strResponse) + "}";
             }
             catch (Exception ex)
             {
-                return "{\"Code\":-100, \"Reason\":\"验证电子公章异常:" + ex.Message + "\"}";
+                return "{\"Code\":-100, \"Reason\":" + JsonConvert.ToString("验证电子公章异常:" + ex.Message) + "}";
             }
         }
 
@@ -1136,11 +1136,11 @@ namespace PdfSignLib.server
                     return strResponse;
                 }
                 else
-                    return "{\"Code\":-1, \"Reason\":\"请求服务器异常:" + strResponse + "\"}";
+                    return "{\"Code\":-1, \"Reason\":" + JsonConvert.ToString("请求服务器异常:" + strResponse) + "}";
             }
             catch (Exception ex)
             {
-                return "{\"Code\":-100, \"Reason\":\"验证电子公章异常:" + ex.Message + "\"}";
+                return "{\"Code\":-100, \"Reason\":" + JsonConvert.ToString("验证电子公章异常:" + ex.Message) + "}";
             }
         }
 

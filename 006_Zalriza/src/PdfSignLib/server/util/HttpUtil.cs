@@ -100,7 +100,7 @@ namespace PdfSignLib.server.util
             StringBuilder sb = new StringBuilder();
             foreach (var key in dicParams.Keys)
             {
-                sb.AppendFormat("{0}={1}&", key, dicParams[key]);
+                sb.AppendFormat("{0}={1}&", key, UrlEncode(dicParams[key], Encoding.UTF8));
                 if (key.Equals("token"))
                         token = dicParams["token"];
                 if (key.Equals("tenantId"))
