@@ -172,7 +172,7 @@ namespace ArchiveManage
             plZoom.MouseWheel += new MouseEventHandler(pbSlt_MouseWheel);
             if (File.Exists(@"C:\OCX\cf.dat"))
             {
-                cf = (Config)ClassToFile.ReadObj(@"C:\OCX\cf.dat");
+                cf = (Config)ClassToFile.ReadObj(@"C:\OCX\cf.dat") ?? cf;
             }
             else
             {
@@ -244,6 +244,7 @@ namespace ArchiveManage
                 }
                 else
                 {
+                    sr = mtx_32dll.device_close(device);
                     return "-2";
                 }
 
@@ -304,7 +305,7 @@ namespace ArchiveManage
                 byte[] arr = Convert.FromBase64String(strbase64);
                 MemoryStream ms = new MemoryStream(arr);
                 Bitmap bmp = new Bitmap(ms);
-                bmp.Save("d:\\test.jpg", System.Drawing.Imaging.ImageFormat.Jpeg);
+                bmp.Save(Path.Combine(Path.GetTempPath(), "test.jpg"), System.Drawing.Imaging.ImageFormat.Jpeg);
                 ms.Close();
                 return bmp;
             }
@@ -329,7 +330,7 @@ namespace ArchiveManage
             string strbaser64 = "";
             try
             {
-               Bitmap bmp = new Bitmap(picpath);
+               using (Bitmap bmp = new Bitmap(picpath))
                 using (System.IO.MemoryStream ms = new System.IO.MemoryStream())
                 {
                     bmp.Save(ms, System.Drawing.Imaging.ImageFormat.Jpeg);
@@ -453,7 +454,7 @@ namespace ArchiveManage
 
         public void LastPage()
         {
-            currPageIndex = GetPreLocation(1);
+            currPageIndex = Math.Max(GetPreLocation(1), 1);
             LoadCurrPagePic();
         }
 
@@ -500,6 +501,7 @@ namespace ArchiveManage
             ltPic.Clear();
             cf.ltPic.Clear();
             tbL.Controls.Clear();
+            currPageIndex = 1;
             ClassToFile.WriteObj(cf, @"C:\OCX\cf.dat");
         }
 

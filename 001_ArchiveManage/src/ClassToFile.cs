@@ -21,10 +21,10 @@ namespace ArchiveManage
                 formatter.Binder = new UBinder();
                 // OpenOrCreate on a missing file creates an empty one, so deserialization throws
                 // and null is returned.
-                Stream stream = new FileStream(classObj, FileMode.OpenOrCreate, FileAccess.Read, FileShare.Read);
-                obj = formatter.Deserialize(stream);
-                stream.Close();
-                stream.Dispose();
+                using (Stream stream = new FileStream(classObj, FileMode.OpenOrCreate, FileAccess.Read, FileShare.Read))
+                {
+                    obj = formatter.Deserialize(stream);
+                }
             }
             catch (Exception e)
             {

@@ -79,6 +79,82 @@ namespace Zalriza.Tests
             Assert.Equal(string.Join(",", fields), Archive().GetIDCard());
         }
 
+        static string Pic()
+        {
+            string pic = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".png");
+            new Bitmap(30, 20).Save(pic, ImageFormat.Png);
+            return pic;
+        }
+
+        // The page's user during a call: picks the files in its file dialog, closes its message boxes
+        static void Answer(Action call, params string[] files)
+        {
+            using (var timer = new Timer { Interval = 100 })
+            {
+                timer.Tick += (s, e) =>
+                {
+                    foreach (Form f in Application.OpenForms)
+                    {
+                        if (f.GetType().Name == "MessageBoxForm")
+                            f.Close();
+                        else if (f.GetType().Name == "DialogForm")
+                        {
+                            f.ActiveControl.Text = "\"" + string.Join("\" \"", files) + "\"";
+                            f.BeginInvoke((Action)((Button)f.AcceptButton).PerformClick);
+                        }
+                        else
+                            continue;
+                        break;
+                    }
+                };
+                timer.Start();
+                call();
+            }
+        }
+
+        static int Shown(ArchiveManage.ArchiveManage archive) => archive.Controls.Find("tbL", true)[0].Controls.Count;
+
+        [Fact]
+        public void PictureAddedAfterLastPageOfAnEmptyListIsShown()
+        {
+            ArchiveManage.ArchiveManage archive = Archive();
+            archive.ClearAll();
+            archive.LastPage();
+            Answer(archive.GetLocalPic, Pic());
+            Assert.Equal(1, Shown(archive));
+        }
+
+        [Fact]
+        public void PicturesAddedAfterClearAllOnPageTwoAreShown()
+        {
+            ArchiveManage.ArchiveManage archive = Archive();
+            archive.ClearAll();
+            string[] pics = new string[25];
+            for (int i = 0; i < pics.Length; i++)
+                pics[i] = Pic();
+            Answer(archive.GetLocalPic, pics);
+            archive.NextPage();
+            archive.ClearAll();
+            Answer(archive.GetLocalPic, Pic(), Pic());
+            Assert.Equal(2, Shown(archive));
+        }
+
+        [Fact]
+        public void PictureAddedAfterASavedListThatFailsToLoadIsSaved()
+        {
+            ArchiveManage.ArchiveManage archive = Archive();
+            archive.ClearAll();
+            File.WriteAllText(@"C:\OCX\cf.dat", "");
+            Answer(archive.InitTwainOCX);
+            string pic = Pic();
+            Answer(archive.GetLocalPic, pic);
+
+            ArchiveManage.ArchiveManage.cf = new ArchiveManage.Config();    // the page opens anew
+            archive = Archive();
+            Answer(archive.InitTwainOCX);
+            Assert.Equal(pic, archive.GetPicturePath());
+        }
+
         // Jh_Signature's first step, SESealOper.VerifyUsbKeyAuth, finds the key's driver beside the program
         // (Application.ExecutablePath), here the SDK's test host: the signature is made by the step after it,
         // SESealSign_Signature, on a seal with a real picture.
@@ -117,6 +193,34 @@ namespace Zalriza.Tests
             var changed = new JhSeal_V2();
             Assert.False(changed.Jh_Verify(asn, "合同第2页", "seal2"));
             Assert.StartsWith("文档验证有误", changed.Jh_GetTipText());
+        }
+
+        [Fact]
+        public void VerifyOfDataThatIsNoSignatureFails()
+        {
+            var seal = new JhSeal_V2();
+            Assert.False(seal.Jh_Verify(Convert.ToBase64String(Encoding.Default.GetBytes("合同第1页")), "合同第1页", "seal1"));
+            Assert.StartsWith("文档验证有误", seal.Jh_GetTipText());
+        }
+
+        [Fact]
+        public void SealDraggedFarMovesFromTheNewDragStart()
+        {
+            var seal = new JhSeal_V2();
+            var f = new Form();
+            f.Controls.Add(seal);
+            f.Show();
+            string moved = null;
+            seal.OnMove += (id, x, y) => moved = x + "," + y;
+            Control pb = seal.Controls.Find("pictureBox1", true)[0];
+            Func<string, System.Reflection.MethodInfo> on = name => typeof(Control).GetMethod(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            Cursor.Position = new Point(10, 10);
+            on("OnMouseDown").Invoke(pb, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0) });
+            for (int i = 0; i < 20; i++, System.Threading.Thread.Sleep(20))
+                Application.DoEvents();     // the drag starts 100 ms after the press
+            Cursor.Position = new Point(160, 10);
+            on("OnMouseMove").Invoke(pb, new object[] { new MouseEventArgs(MouseButtons.Left, 0, 0, 0, 0) });
+            Assert.Equal("0,0", moved);
         }
 
         static JhManCtrl Manager(Action<string, string> onVerify)
