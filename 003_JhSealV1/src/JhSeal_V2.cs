@@ -209,10 +209,6 @@ namespace JhSeal_V1
             {
                 Pic_Display(picData, flag);
             }
-            else
-            {
-                Pic_Display(picData, flag);
-            }
             Jh_MakeTipText(sESignatureData, ref strTipText);
             if (flag)
             {
@@ -560,8 +556,8 @@ namespace JhSeal_V1
                 {
                     OnNotify(m_sealCtrlId, "拖动开始");
                 }
-                mousePosition.X = mousePosition.X - mouseOff.X;
-                mousePosition.Y = mousePosition.Y - mouseOff.Y;
+                mousePosition.X = Control.MousePosition.X - mouseOff.X;
+                mousePosition.Y = Control.MousePosition.Y - mouseOff.Y;
             }
             if (OnMove != null)
             {

@@ -59,6 +59,7 @@ namespace JhSeal_V1
             }
             set
             {
+                point = value;
                 if (this.MouseDownEvent != null)
                 {
                     MouseEventArgs e = new MouseEventArgs(MouseButtons.None, 0, point.X, point.Y, 0);
@@ -75,6 +76,7 @@ namespace JhSeal_V1
             }
             set
             {
+                point = value;
                 if (this.MouseUpEvent != null)
                 {
                     MouseEventArgs e = new MouseEventArgs(MouseButtons.None, 0, point.X, point.Y, 0);
