@@ -449,8 +449,8 @@ namespace Zalriza.SESeal
 
         /// <summary>
         /// Each URL in SignLogUrlList is tried in order, and the loop stops at the first one that
-        /// returns HTTP 200 with JSON that parses. If none succeeds, no message is shown and the
-        /// config is left as it was.
+        /// returns HTTP 200 with JSON that parses and holds ServerTime. If none succeeds, no
+        /// message is shown and the config is left as it was.
         /// </summary>
         private void btn_sign_server_time_Click(object sender, EventArgs e)
         {
@@ -474,13 +474,19 @@ namespace Zalriza.SESeal
                     if (result.StatusCode == HttpStatusCode.OK)
                     {
                         string jRes = result.Html;
-                        BladexReturnValBase<Dictionary<string, object>> bjson_time = JsonConvert.DeserializeObject<BladexReturnValBase<Dictionary<string, object>>>(jRes);
-                        if (bjson_time != null)
+                        BladexReturnValBase<Dictionary<string, object>> bjson_time = null;
+                        try
+                        {
+                            bjson_time = JsonConvert.DeserializeObject<BladexReturnValBase<Dictionary<string, object>>>(jRes);
+                        }
+                        catch (JsonException)
+                        {
+                        }
+                        if (bjson_time != null && bjson_time.data != null && bjson_time.data.ContainsKey("ServerTime"))
                         {
                             Dictionary<string, object> data = bjson_time.data;
-                            // This indexer throws KeyNotFoundException if "ServerTime" is missing,
-                            // and the cast throws if the value is not a string. The catch below
-                            // reports either case, and the remaining URLs are not tried.
+                            // The cast throws if the value is not a string. The catch below
+                            // reports that case, and the remaining URLs are not tried.
                             string serverTime = (String)data["ServerTime"];
                             //更新记录日志服务器地址
                             if (data.ContainsKey("ServerUrl"))
