@@ -209,6 +209,10 @@ namespace JhSeal_V1
             {
                 Pic_Display(picData, flag);
             }
+            else if (picData != "")
+            {
+                Pic_Display(picData, flag);
+            }
             Jh_MakeTipText(sESignatureData, ref strTipText);
             if (flag)
             {
