@@ -351,8 +351,11 @@ namespace JhPdfSignSharp
                     byte[] signatureValue = new byte[200];
                     // sigLen goes in as the buffer size (200) and comes back as the number of
                     // bytes the key wrote. Only that many bytes are copied into signatureValueTmp
-                    // below.
-                    myUKey.SM2Signature(contaierName.Trim('\0'), signAttrDer, signAttrDer.Length, signatureValue, ref sigLen);
+                    // below. A key that refuses to sign ends the run as a key read error does.
+                    if (myUKey.SM2Signature(contaierName.Trim('\0'), signAttrDer, signAttrDer.Length, signatureValue, ref sigLen) != 0)
+                    {
+                        return "ERROR:读取证书异常";
+                    }
 
                     byte[] signatureValueTmp = new byte[sigLen];
                     int signI=0;
@@ -731,17 +734,25 @@ namespace JhPdfSignSharp
 									char** lpDevList = null;
 									this.infoTip = "三所电子印章签署:EPS_GetDeviceList...";
 									dwRslt = Ga3CardApi.EPS_GetDeviceList(&lpDevList, ref dwDevCount, 2);
+									Marshal.FreeHGlobal(pDevList);
 									if (dwRslt != 0)
 									{
 										break;
 									}
 									// Only one seal device may be attached. With several, dwRslt
 									// is set to a fixed device code, so the error report below
-									// carries a non-zero code.
+									// carries a non-zero code; none is reported as no key inserted.
 									if (dwDevCount > 1)
 									{
 										dwRslt = 3759603751;
 										break;
+									}
+									if (dwDevCount == 0)
+									{
+										Ga3CardApi.EPS_Finalize(0);
+										this.errorNum = (int)5151;
+										this.errorMsg = "没有UKey插入";
+										return null;
 									}
 									//获取设备配置
 									char* lpDevName = (char*)(*(IntPtr*)lpDevList);
@@ -758,6 +769,7 @@ namespace JhPdfSignSharp
 									int structSize = Marshal.SizeOf(typeof(Ga3CardApi.EPS_VERIFY_INFO));
 									ptrEPS_VERIFY_INFO = Marshal.AllocHGlobal(structSize);
 									dwRslt = Ga3CardApi.EPS_SealVerify(ESealOper.VERIFY_URL, lpDevName, ptrEPS_VERIFY_INFO, ref nVerifyStatus, IntPtr.Zero, IntPtr.Zero, 0);
+									Marshal.FreeHGlobal(ptrEPS_VERIFY_INFO);
 									if (dwRslt != 0)
 									{
 										break;
@@ -769,7 +781,8 @@ namespace JhPdfSignSharp
 									// A PIN cached from an earlier successful entry is tried
 									// first. If the device rejects it, the run stops at once and
 									// shows the remaining count instead of opening the prompt, so
-									// a stale cached PIN costs exactly one try.
+									// a stale cached PIN costs exactly one try: it is dropped, and
+									// the next call prompts.
 									if (ESealOper.lastUserPinCode != null && ESealOper.lastUserPinCode != "")
 									{
 										this.infoTip = "三所电子印章签署:EPS_VerifyPIN...";
@@ -780,6 +793,7 @@ namespace JhPdfSignSharp
                                         else if ((uint)3759603780 == dwRslt)//已设置，验证PIN码错误，剩余%d次重试！
                                         {
                                             System.Windows.Forms.MessageBox.Show("PIN码输入错误，剩余次数：" + cc + "!\n"); //重试输入
+                                            ESealOper.lastUserPinCode = null;
                                             this.errorNum = (int)5147;
                                             this.errorMsg = "PIN码输入错误";
                                             return null;
@@ -903,6 +917,7 @@ namespace JhPdfSignSharp
 											Marshal.StructureToPtr(tCertInfo, ptrEPS_CERT_INFO, false);
 											this.infoTip = "三所电子印章签署:EPS_Digest circle...";
 											dwRslt = Ga3CardApi.EPS_Digest(dgst, (uint)dgst.Length, value, &valueLen, ptrEPS_CERT_INFO, "", 0);
+											Marshal.FreeHGlobal(ptrEPS_CERT_INFO);
 											if (dwRslt == 0)
 											{
 												for (int i = 16; i < 32; i++)
@@ -993,7 +1008,12 @@ namespace JhPdfSignSharp
 								byte[] signAttrDer = GetSignAttrDer(Ukey._curX509Certificate2.RawData, digestHash, now);
 								uint sigLen = 200;
 								byte[] signatureValue = new byte[200];
-								myUKey.SM2Signature(contaierName.Trim('\0'), signAttrDer, signAttrDer.Length, signatureValue, ref sigLen);
+								if (myUKey.SM2Signature(contaierName.Trim('\0'), signAttrDer, signAttrDer.Length, signatureValue, ref sigLen) != 0)
+								{
+                                    this.errorNum = (int)5172;
+                                    this.errorMsg = "KeywordSign中，UKey签署异常";
+                                    return null;
+								}
                                 byte[] signatureValueTmp = new byte[sigLen];
                                 int signI = 0;
                                 for (signI = 0; signI < sigLen; signI++)
@@ -1316,6 +1336,7 @@ namespace JhPdfSignSharp
 									char** lpDevList = null;
 									this.infoTip = "三所电子印章签署:EPS_GetDeviceList...";
 									dwRslt = Ga3CardApi.EPS_GetDeviceList(&lpDevList, ref dwDevCount, 2);
+									Marshal.FreeHGlobal(pDevList);
 									if (dwRslt != 0)
 									{
 										break;
@@ -1324,6 +1345,11 @@ namespace JhPdfSignSharp
 									{
 										dwRslt = 3759603751;
 										break;
+									}
+									if (dwDevCount == 0)
+									{
+										Ga3CardApi.EPS_Finalize(0);
+										return "{\"Code\":-1, \"Reason\":\"没有UKey插入\"}";
 									}
 									//获取设备配置
 									char* lpDevName = (char*)(*(IntPtr*)lpDevList);
@@ -1340,6 +1366,7 @@ namespace JhPdfSignSharp
 									int structSize = Marshal.SizeOf(typeof(Ga3CardApi.EPS_VERIFY_INFO));
 									ptrEPS_VERIFY_INFO = Marshal.AllocHGlobal(structSize);
 									dwRslt = Ga3CardApi.EPS_SealVerify(ESealOper.VERIFY_URL, lpDevName, ptrEPS_VERIFY_INFO, ref nVerifyStatus, IntPtr.Zero, IntPtr.Zero, 0);
+									Marshal.FreeHGlobal(ptrEPS_VERIFY_INFO);
 									if (dwRslt != 0)
 									{
 										break;
@@ -1359,6 +1386,7 @@ namespace JhPdfSignSharp
                                         else if ((uint)3759603780 == dwRslt)//已设置，验证PIN码错误，剩余%d次重试！
                                         {
                                             System.Windows.Forms.MessageBox.Show("PIN码输入错误，剩余次数：" + cc + "!\n"); //重试输入
+                                            ESealOper.lastUserPinCode = null;
                                             string retJson = "{\"Code\":-1, \"Reason\":\"PIN码错误，重试次数为:" + cc + "\"}";
                                             return retJson;
                                         }
@@ -1461,6 +1489,7 @@ namespace JhPdfSignSharp
 											Marshal.StructureToPtr(tCertInfo, ptrEPS_CERT_INFO, false);
 											this.infoTip = "三所电子印章签署:EPS_Digest circle...";
 											dwRslt = Ga3CardApi.EPS_Digest(dgst, (uint)dgst.Length, value, &valueLen, ptrEPS_CERT_INFO, "", 0);
+											Marshal.FreeHGlobal(ptrEPS_CERT_INFO);
 											if (dwRslt == 0)
 											{
 												for (int i = 16; i < 32; i++)
@@ -1543,7 +1572,10 @@ namespace JhPdfSignSharp
 								byte[] signAttrDer = GetSignAttrDer(Ukey._curX509Certificate2.RawData, digestHash, now);
 								uint sigLen = 200;
 								byte[] signatureValue = new byte[200];
-								myUKey.SM2Signature(contaierName.Trim('\0'), signAttrDer, signAttrDer.Length, signatureValue, ref sigLen);                           
+								if (myUKey.SM2Signature(contaierName.Trim('\0'), signAttrDer, signAttrDer.Length, signatureValue, ref sigLen) != 0)
+								{
+                                    return "{\"Code\":-1, \"Reason\":\"UKey签署异常\"}";
+								}
                                 byte[] signatureValueTmp = new byte[sigLen];
                                 int signI = 0;
                                 for (signI = 0; signI < sigLen; signI++)
@@ -1968,6 +2000,7 @@ namespace JhPdfSignSharp
                                         char** lpDevList = null;
                                         this.infoTip = "三所电子印章签署:EPS_GetDeviceList...";
                                         dwRslt = Ga3CardApi.EPS_GetDeviceList(&lpDevList, ref dwDevCount, 2);
+                                        Marshal.FreeHGlobal(pDevList);
                                         if (dwRslt != 0)
                                         {
                                             break;
@@ -1976,6 +2009,11 @@ namespace JhPdfSignSharp
                                         {
                                             dwRslt = 3759603751;
                                             break;
+                                        }
+                                        if (dwDevCount == 0)
+                                        {
+                                            Ga3CardApi.EPS_Finalize(0);
+                                            return "{\"Code\":-1, \"Reason\":\"没有UKey插入\"}";
                                         }
                                         //获取设备配置
                                         char* lpDevName = (char*)(*(IntPtr*)lpDevList);
@@ -1992,6 +2030,7 @@ namespace JhPdfSignSharp
                                         int structSize = Marshal.SizeOf(typeof(Ga3CardApi.EPS_VERIFY_INFO));
                                         ptrEPS_VERIFY_INFO = Marshal.AllocHGlobal(structSize);
                                         dwRslt = Ga3CardApi.EPS_SealVerify(ESealOper.VERIFY_URL, lpDevName, ptrEPS_VERIFY_INFO, ref nVerifyStatus, IntPtr.Zero, IntPtr.Zero, 0);
+                                        Marshal.FreeHGlobal(ptrEPS_VERIFY_INFO);
                                         if (dwRslt != 0)
                                         {
                                             break;
@@ -2009,6 +2048,7 @@ namespace JhPdfSignSharp
                                             else if ((uint)3759603780 == dwRslt)//已设置，验证PIN码错误，剩余%d次重试！
                                             {
                                                 System.Windows.Forms.MessageBox.Show("PIN码输入错误，剩余次数：" + cc + "!\n"); //重试输入
+                                                ESealOper.lastUserPinCode = null;
                                                 string retJson = "{\"Code\":-1, \"Reason\":\"PIN码错误，重试次数为:" + cc + "\"}";
                                                 return retJson;
                                             }
@@ -2110,6 +2150,7 @@ namespace JhPdfSignSharp
                                                 Marshal.StructureToPtr(tCertInfo, ptrEPS_CERT_INFO, false);
                                                 this.infoTip = "三所电子印章签署:EPS_Digest circle...";
                                                 dwRslt = Ga3CardApi.EPS_Digest(dgst, (uint)dgst.Length, value, &valueLen, ptrEPS_CERT_INFO, "", 0);
+                                                Marshal.FreeHGlobal(ptrEPS_CERT_INFO);
                                                 if (dwRslt == 0)
                                                 {
                                                     for (int i = 16; i < 32; i++)
@@ -2188,7 +2229,10 @@ namespace JhPdfSignSharp
                                     byte[] signAttrDer = GetSignAttrDer(Ukey._curX509Certificate2.RawData, digestHash, now);
                                     uint sigLen = 200;
                                     byte[] signatureValue = new byte[200];
-                                    myUKey.SM2Signature(contaierName.Trim('\0'), signAttrDer, signAttrDer.Length, signatureValue, ref sigLen);
+                                    if (myUKey.SM2Signature(contaierName.Trim('\0'), signAttrDer, signAttrDer.Length, signatureValue, ref sigLen) != 0)
+                                    {
+                                        return "{\"Code\":-1, \"Reason\":\"UKey签署异常\"}";
+                                    }
                                     byte[] signatureValueTmp = new byte[sigLen];
                                     int signI = 0;
                                     for (signI = 0; signI < sigLen; signI++)
