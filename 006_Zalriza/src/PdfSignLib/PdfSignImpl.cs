@@ -293,6 +293,7 @@ namespace PdfSignLib
                     byte[] base64 = new byte[32];
 
                     int ret22 = dev.SM2Signature(containerName.Trim('\0'), newauthenicattr, newauthenicattr.Length, SignatureValue, ref SignatureLength);
+                    if (ret22 != 0) return ERROR_FLAG + ret22.ToString();
                     byte[] derBuffer = new byte[SignatureLength];
                     int i = 0;
                     while (i < SignatureLength) { derBuffer[i] = SignatureValue[i]; i++; }
@@ -622,6 +623,7 @@ namespace PdfSignLib
                                 this.infoTip = "三所电子印章签署:EPS_GetDeviceList...";
                                 char** pNameList = null;
                                 ret = Ga3CardApi.EPS_GetDeviceList(&pNameList, ref pNum, (uint)Ga3CardApi.EPS_DEVICE_TYPE.DEVICE_TYPE_UKEY);
+                                Marshal.FreeHGlobal(mszNameList);
                                 if (ret != Ga3CardApi.EPS_OK)//报错打印         
                                 {
                                     goto write_error;
@@ -631,6 +633,13 @@ namespace PdfSignLib
                                 {
                                     ret = 0xE0170027; //"发现不止一个设备";
                                     goto write_error;
+                                }
+                                if (pNum == 0)
+                                {
+                                    Ga3CardApi.EPS_Finalize(0);
+                                    errorNum = 5171;
+                                    errorMsg = "没有UKey插入";
+                                    return null;
                                 }
                                 char* pDeviceName = *pNameList;
 
@@ -648,6 +657,7 @@ namespace PdfSignLib
 
                                 this.infoTip = "三所电子印章签署:EPS_SealVerify...";
                                 ret = Ga3CardApi.EPS_SealVerify(ESealOper.VERIFY_URL, pDeviceName, pInfo, ref nValue, IntPtr.Zero, IntPtr.Zero, 0);
+                                Marshal.FreeHGlobal(pInfo);
                                 if (ret != Ga3CardApi.EPS_OK) goto write_error;
 
                                 // pin 验证
@@ -661,6 +671,7 @@ namespace PdfSignLib
                                         if ((uint)3759603780 == ret)
                                         {
                                             MessageBox.Show("PIN码输入错误，剩余次数：" + retry_num + "!\n");
+                                            ESealOper.lastUserPinCode = null;
                                             errorNum = 5147;
                                             errorMsg = "PIN码输入错误";
                                             return null;
@@ -758,6 +769,7 @@ namespace PdfSignLib
                                         Marshal.StructureToPtr(cert, pCert, false); // 拷贝结构体内容到该空间
                                         this.infoTip = "三所电子印章签署:EPS_Digest circle...";
                                         ret = Ga3CardApi.EPS_Digest(plainData, (uint)plainData.Length, signviewhash, &uiHashLen, pCert, "", 0);
+                                        Marshal.FreeHGlobal(pCert);
                                         if (ret == Ga3CardApi.EPS_OK)
                                         {
                                             for (uint k = 16; k < 32; k++)
@@ -847,6 +859,12 @@ namespace PdfSignLib
                                 byte[] SignatureValueBase64 = new byte[200];
                                 byte[] base64 = new byte[32];
                                 int ret22 = dev.SM2Signature(containerName.Trim('\0'), newauthenicattr, newauthenicattr.Length, SignatureValue, ref SignatureLength);
+                                if (ret22 != 0)
+                                {
+                                    errorNum = 5173;
+                                    errorMsg = "KeywordSign中，UKey签署异常:" + ret22.ToString();
+                                    return null;
+                                }
 
                                 byte[] derBuffer = new byte[SignatureLength];
                                 int idx = 0;
@@ -1214,6 +1232,8 @@ namespace PdfSignLib
                             byte[] SignatureValueBase64 = new byte[200];
                             byte[] base64 = new byte[32];
                             int ret22 = dev.SM2Signature(newauthenicattr, newauthenicattr.Length, SignatureValue, ref SignatureLength);
+                            if (ret22 != 1)
+                                return "{\"Code\":-1, \"Reason\":\"电子签章签署失败\"}";
 
                             byte[] derBuffer = new byte[SignatureLength];
                             int i = 0;
@@ -1573,6 +1593,7 @@ namespace PdfSignLib
                                 this.infoTip = "三所电子印章签署:EPS_GetDeviceList...";
                                 char** pNameList = null;
                                 ret = Ga3CardApi.EPS_GetDeviceList(&pNameList, ref pNum, (uint)Ga3CardApi.EPS_DEVICE_TYPE.DEVICE_TYPE_UKEY);
+                                Marshal.FreeHGlobal(mszNameList);
                                 if (ret != Ga3CardApi.EPS_OK)//报错打印         
                                     goto write_error;
 
@@ -1580,6 +1601,11 @@ namespace PdfSignLib
                                 {
                                     ret = 0xE0170027; //"发现不止一个设备";
                                     goto write_error;
+                                }
+                                if (pNum == 0)
+                                {
+                                    Ga3CardApi.EPS_Finalize(0);
+                                    return "{\"Code\":-1, \"Reason\":\"没有UKey插入\"}";
                                 }
                                 char* pDeviceName = *pNameList;
 
@@ -1597,6 +1623,7 @@ namespace PdfSignLib
 
                                 this.infoTip = "三所电子印章签署:EPS_SealVerify...";
                                 ret = Ga3CardApi.EPS_SealVerify(ESealOper.VERIFY_URL, pDeviceName, pInfo, ref nValue, IntPtr.Zero, IntPtr.Zero, 0);
+                                Marshal.FreeHGlobal(pInfo);
                                 if (ret != Ga3CardApi.EPS_OK) goto write_error;
 
                                 // pin 验证
@@ -1610,6 +1637,7 @@ namespace PdfSignLib
                                         if ((uint)3759603780 == ret)
                                         {
                                             MessageBox.Show("PIN码输入错误，剩余次数：" + retry_num + "!\n");
+                                            ESealOper.lastUserPinCode = null;
                                             jsonDigest = "{\"Code\":-1, \"Reason\":\"PIN码错误，重试次数为:" + retry_num + "\"}";
                                             return jsonDigest;
                                         }
@@ -1704,6 +1732,7 @@ namespace PdfSignLib
                                         Marshal.StructureToPtr(cert, pCert, false); // 拷贝结构体内容到该空间
                                         this.infoTip = "三所电子印章签署:EPS_Digest circle...";
                                         ret = Ga3CardApi.EPS_Digest(plainData, (uint)plainData.Length, signviewhash, &uiHashLen, pCert, "", 0);
+                                        Marshal.FreeHGlobal(pCert);
                                         if (ret == Ga3CardApi.EPS_OK)
                                         {
                                             for (uint k = 16; k < 32; k++)
@@ -1790,6 +1819,8 @@ namespace PdfSignLib
                                 byte[] SignatureValueBase64 = new byte[200];
                                 byte[] base64 = new byte[32];
                                 int ret22 = dev.SM2Signature(containerName.Trim(new Char[] { '\0' }), newauthenicattr, newauthenicattr.Length, SignatureValue, ref SignatureLength);
+                                if (ret22 != 0)
+                                    return "{\"Code\":-1, \"Reason\":\"UKey签署异常\"}";
 
                                 byte[] derBuffer = new byte[SignatureLength];
                                 int i = 0;
@@ -2171,6 +2202,7 @@ namespace PdfSignLib
                                     this.infoTip = "三所电子印章签署:EPS_GetDeviceList...";
                                     char** pNameList = null;
                                     ret = Ga3CardApi.EPS_GetDeviceList(&pNameList, ref pNum, (uint)Ga3CardApi.EPS_DEVICE_TYPE.DEVICE_TYPE_UKEY);
+                                    Marshal.FreeHGlobal(mszNameList);
                                     if (ret != Ga3CardApi.EPS_OK)//报错打印         
                                         goto write_error;
 
@@ -2178,6 +2210,11 @@ namespace PdfSignLib
                                     {
                                         ret = 0xE0170027; //"发现不止一个设备";
                                         goto write_error;
+                                    }
+                                    if (pNum == 0)
+                                    {
+                                        Ga3CardApi.EPS_Finalize(0);
+                                        return "{\"Code\":-1, \"Reason\":\"没有UKey插入\"}";
                                     }
                                     char* pDeviceName = *pNameList;
 
@@ -2195,6 +2232,7 @@ namespace PdfSignLib
 
                                     this.infoTip = "三所电子印章签署:EPS_SealVerify...";
                                     ret = Ga3CardApi.EPS_SealVerify(ESealOper.VERIFY_URL, pDeviceName, pInfo, ref nValue, IntPtr.Zero, IntPtr.Zero, 0);
+                                    Marshal.FreeHGlobal(pInfo);
                                     if (ret != Ga3CardApi.EPS_OK) goto write_error;
 
                                     // pin 验证
@@ -2208,6 +2246,7 @@ namespace PdfSignLib
                                             if ((uint)3759603780 == ret)
                                             {
                                                 MessageBox.Show("PIN码输入错误，剩余次数：" + retry_num + "!\n");
+                                                ESealOper.lastUserPinCode = null;
                                                 jsonDigest = "{\"Code\":-1, \"Reason\":\"PIN码错误，重试次数为:" + retry_num + "\"}";
                                                 return jsonDigest;
                                             }
@@ -2302,6 +2341,7 @@ namespace PdfSignLib
                                             Marshal.StructureToPtr(cert, pCert, false); // 拷贝结构体内容到该空间
                                             this.infoTip = "三所电子印章签署:EPS_Digest circle...";
                                             ret = Ga3CardApi.EPS_Digest(plainData, (uint)plainData.Length, signviewhash, &uiHashLen, pCert, "", 0);
+                                            Marshal.FreeHGlobal(pCert);
                                             if (ret == Ga3CardApi.EPS_OK)
                                             {
                                                 for (uint k = 16; k < 32; k++)
@@ -2388,6 +2428,8 @@ namespace PdfSignLib
                                     byte[] SignatureValueBase64 = new byte[200];
                                     byte[] base64 = new byte[32];
                                     int ret22 = dev.SM2Signature(containerName.Trim(new Char[] { '\0' }), newauthenicattr, newauthenicattr.Length, SignatureValue, ref SignatureLength);
+                                    if (ret22 != 0)
+                                        return "{\"Code\":-1, \"Reason\":\"UKey签署异常\"}";
 
                                     byte[] derBuffer = new byte[SignatureLength];
                                     int i = 0;
