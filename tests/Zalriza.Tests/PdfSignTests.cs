@@ -202,10 +202,14 @@ namespace Zalriza.Tests
             string cert = (string)JObject.Parse(SESealOper.GetUKeySignCert("ZySESeal-UKey", "libZySESeal.so", "ZySESealCon"))["Data"];
             string pdf = MakePdf("Party A: seal here");
 
-            Assert.Contains("\"Code\":0", jh.BeginSign("<p><signType>4</signType><sId>" + Guid.NewGuid() + "</sId><signDate>2026-12-14 10:00:00</signDate><file><fileName>" + pdf
+            string p = "<p><signType>4</signType><sId>" + Guid.NewGuid() + "</sId><signDate>2026-12-14 10:00:00</signDate><file><fileName>" + pdf
                 + "</fileName><keyword>seal</keyword><posX>0</posX><posY>0</posY></file><cert><authType>1</authType><certB64>" + cert + "</certB64></cert><seal><sealType>1</sealType><sealData>"
-                + Convert.ToBase64String(Encoding.UTF8.GetBytes(SealXml(cert))) + "</sealData></seal></p>"));
+                + Convert.ToBase64String(Encoding.UTF8.GetBytes(SealXml(cert))) + "</sealData></seal></p>";
+            Assert.Contains("\"Code\":0", jh.BeginSign(p));
             Assert.NotNull(jh.GetFileContentByte());
+            PdfSignImpl impl = KeyImpl();
+            Assert.Contains("\"Code\":0", impl.BeginSign(p));
+            Assert.NotNull(impl.GetFileContentByte());
         }
 
         [Fact]
@@ -215,6 +219,8 @@ namespace Zalriza.Tests
             File.WriteAllText(path, "not a pdf");
 
             Assert.Contains("\"Code\":-1", new JhPdfSignSharp.JhPdfSignImpl().AddQRCode(path, "", "https://example.invalid/v?id=1", 1, 50, 600, 0));
+            Assert.Equal("not a pdf", File.ReadAllText(path));
+            Assert.Contains("\"Code\":-1", NewImpl().AddQRCode(path, "", "https://example.invalid/v?id=1", 1, 50, 600, 0));
             Assert.Equal("not a pdf", File.ReadAllText(path));
         }
 

@@ -913,7 +913,7 @@ namespace PdfSignLib
                         byte[] base64_Cert = System.Convert.FromBase64String(cloudServer.SignInfo.CertB64);
                         byte[] signed_attr = System.Convert.FromBase64String(cloudServer.SignInfo.SignedAttrB64);
                         byte[] base64_Hash = System.Convert.FromBase64String(cloudServer.SignInfo.HashB64);
-                        DateTime signDate = DateTime.Parse(cloudServer.SignInfo.SignDate);
+                        DateTime signDate = dateTimeNow;
 
                         byte[] pkcs7_value = new byte[6000];
                         signImpl.PdfGenSig(base64_Cert, signed_attr, base64_Hash, signDate, out pkcs7_value);
@@ -1292,7 +1292,7 @@ namespace PdfSignLib
                     byte[] base64_Cert = System.Convert.FromBase64String(cloudServer.SignInfo.CertB64);
                     byte[] signed_attr = System.Convert.FromBase64String(cloudServer.SignInfo.SignedAttrB64);
                     byte[] base64_Hash = System.Convert.FromBase64String(cloudServer.SignInfo.HashB64);
-                    DateTime signDate = System.DateTime.Parse(cloudServer.SignInfo.SignDate);
+                    DateTime signDate = dateTimeNow;
 
                     byte[] pkcs7_value = new byte[6000];
                     signImpl.PdfGenSig(base64_Cert, signed_attr, base64_Hash, signDate, out pkcs7_value);
@@ -1859,7 +1859,7 @@ namespace PdfSignLib
                         byte[] base64_Cert = System.Convert.FromBase64String(cloudServer.SignInfo.CertB64);
                         byte[] signed_attr = System.Convert.FromBase64String(cloudServer.SignInfo.SignedAttrB64);
                         byte[] base64_Hash = System.Convert.FromBase64String(cloudServer.SignInfo.HashB64);//将SM3-HASH转换为BASE64
-                        DateTime signDate = DateTime.Parse(cloudServer.SignInfo.SignDate);
+                        DateTime signDate = dateTimeNow;
 
                         byte[] pkcs7_value = new byte[6000];
                         signImpl.PdfGenSig(base64_Cert, signed_attr, base64_Hash, signDate, out pkcs7_value);
@@ -2467,7 +2467,7 @@ namespace PdfSignLib
                             byte[] base64_Cert = System.Convert.FromBase64String(cloudServer.SignInfo.CertB64);
                             byte[] signed_attr = System.Convert.FromBase64String(cloudServer.SignInfo.SignedAttrB64);
                             byte[] base64_Hash = System.Convert.FromBase64String(cloudServer.SignInfo.HashB64);//将SM3-HASH转换为BASE64
-                            DateTime signDate = DateTime.Parse(cloudServer.SignInfo.SignDate);
+                            DateTime signDate = dateTimeNow;
 
                             byte[] pkcs7_value = new byte[6000];
                             signImpl.PdfGenSig(base64_Cert, signed_attr, base64_Hash, signDate, out pkcs7_value);
@@ -2871,9 +2871,18 @@ namespace PdfSignLib
             byte[] outByte = null;
             if (param.SignType == 4)
             {
-                outByte = KeywordSign(param, m_cloudServer);
+                // The page signs one digest, so the stamper goes to the first keyword hit, moved
+                // by the caller's offset as in KeywordSign.
+                String[] pos = SearchKeyword(param.File.FileName, param.File.Keyword).Split('|')[0].Split(',');
+                if (pos.Length != 3)
+                {
+                    return "{\"Code\":5145, \"Reason\":\"关键字为空\", \"Data\":\"\"}";
+                }
+                m_cloudServer.SignInfo.SignType = 1;
+                m_cloudServer.SignInfo.PosPage = pos[0];
+                m_cloudServer.SignInfo.PosX = Convert.ToSingle(pos[1]) + param.File.PosX;
+                m_cloudServer.SignInfo.PosY = Convert.ToSingle(pos[2]) + param.File.PosY;
             }
-            else
             {
                 DateTime? serverTime = CloudServer.GetServerTime();
                 if (serverTime != null)
@@ -2967,10 +2976,9 @@ namespace PdfSignLib
 
             try
             {
+                byte[] btData = System.Convert.FromBase64String(qrcode);
                 using (System.IO.FileStream fs = new System.IO.FileStream(filePath, System.IO.FileMode.Create))
                 {
-                    byte[] btData = System.Convert.FromBase64String(qrcode);
-
                     fs.Write(btData, 0, btData.Length);
                 }
                 return "{\"Code\":0, \"Reason\":\"二维码添加成功\"}";
