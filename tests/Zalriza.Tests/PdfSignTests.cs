@@ -157,13 +157,7 @@ namespace Zalriza.Tests
         [Fact]
         public void JhPdfSignImplUsbKeySignAtCoordinatesPacksTheKeysSeal()
         {
-            // 005 opens the key through the drivers beside the program (Application.ExecutablePath), here the SDK's test host
-            string drivers = Path.Combine(Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath), "drivers");
-            Directory.CreateDirectory(drivers);
-            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "drivers", "libZySESeal.so"), Path.Combine(drivers, "libZySESeal.so"), true);
-            KeyImpl();
-            var jh = new JhPdfSignSharp.JhPdfSignImpl();
-            jh.SetRemoteServer("127.0.0.1", 4337);
+            var jh = JhKeyImpl();
             string pdf = MakePdf("Contract");
 
             Assert.Contains("\"Code\":0", jh.UsbKeySign(KeySignParams(pdf, "<signType>1</signType><posX>150</posX><posY>500</posY>")));
