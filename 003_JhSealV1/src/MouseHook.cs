@@ -21,15 +21,15 @@ namespace JhSeal_V1
 
         public Win32Api.HookProc hProc;
 
-        private const int WM_LEFT_RBUTTONDOWN = 513;
+        private const int WM_LBUTTONDOWN = 513;
 
-        private const int WM_LEFT_RBUTTONUP = 514;
+        private const int WM_LBUTTONUP = 514;
 
-        private const int WM_RIGHT_RBUTTONDOWN = 516;
+        private const int WM_RBUTTONDOWN = 516;
 
-        private const int WM_RIGHT_RBUTTONUP = 517;
+        private const int WM_RBUTTONUP = 517;
 
-        private const int WM_MOVE = 512;
+        private const int WM_MOUSEMOVE = 512;
 
         private Point Point_Move
         {
@@ -117,15 +117,15 @@ namespace JhSeal_V1
             {
                 return Win32Api.CallNextHookEx(hHook, nCode, wParam, lParam);
             }
-            if (wParam.ToInt32() == WM_LEFT_RBUTTONDOWN)
+            if (wParam.ToInt32() == WM_LBUTTONDOWN)
             {
                 Point_Down = new Point(mouseHookStruct.pt.x, mouseHookStruct.pt.y);
             }
-            if (wParam.ToInt32() == WM_MOVE)
+            if (wParam.ToInt32() == WM_MOUSEMOVE)
             {
                 Point_Move = new Point(mouseHookStruct.pt.x, mouseHookStruct.pt.y);
             }
-            if (wParam.ToInt32() == WM_LEFT_RBUTTONUP)
+            if (wParam.ToInt32() == WM_LBUTTONUP)
             {
                 Point_Up = new Point(mouseHookStruct.pt.x, mouseHookStruct.pt.y);
             }
