@@ -125,21 +125,21 @@ namespace JhSeal_V1
             m_strAsnBase64 = "";
             if (jObject != null && jObject["Code"].ToString() == "0")
             {
-                string text2 = jObject["DevName"].ToString();
-                string text3 = jObject["CspName"].ToString();
-                string text4 = jObject["ContainerName"].ToString();
+                string devName = jObject["DevName"].ToString();
+                string cspName = jObject["CspName"].ToString();
+                string containerName = jObject["ContainerName"].ToString();
                 byte[] bytes = Encoding.Default.GetBytes(strOrgData);
-                jObject = (JObject)JsonConvert.DeserializeObject(SESealOper.SESealSign_Signature(text2, text3, text4, bytes, bytes.Length));
+                jObject = (JObject)JsonConvert.DeserializeObject(SESealOper.SESealSign_Signature(devName, cspName, containerName, bytes, bytes.Length));
                 if (jObject != null && jObject["Code"].ToString() == "0")
                 {
-                    byte[] array = Convert.FromBase64String(jObject["Data"].ToString());
+                    byte[] asnData = Convert.FromBase64String(jObject["Data"].ToString());
                     m_strAsnBase64 = jObject["Data"].ToString();
-                    string text = "";
-                    if (Jh_AsnToPicData(array, ref text))
+                    string picData = "";
+                    if (Jh_AsnToPicData(asnData, ref picData))
                     {
-                        Pic_Display(text, true);
+                        Pic_Display(picData, true);
                         string strTipText = "";
-                        Jh_MakeTipText(array, ref strTipText);
+                        Jh_MakeTipText(asnData, ref strTipText);
                         ShowTip(strTipText);
                     }
                     result = true;
@@ -186,35 +186,35 @@ namespace JhSeal_V1
                 return false;
             }
             byte[] bytes = Encoding.Default.GetBytes(strData);
-            string text = "";
+            string verifyResult = "";
             try
             {
-                text = SESealOper.SESealSign_Verify(bytes, bytes.Length, sESignatureData, sESignatureData.Length);
+                verifyResult = SESealOper.SESealSign_Verify(bytes, bytes.Length, sESignatureData, sESignatureData.Length);
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                MessageBox.Show("Jh_Verify:" + ex2.Message);
+                MessageBox.Show("Jh_Verify:" + ex.Message);
             }
             WaitForm waitForm = new WaitForm();
             waitForm.ShowDialog();
-            JObject jObject = (JObject)JsonConvert.DeserializeObject(text);
+            JObject jObject = (JObject)JsonConvert.DeserializeObject(verifyResult);
             string strTipText = "";
-            bool flag = true;
+            bool verified = true;
             if (jObject == null || jObject["Code"].ToString() != "0")
             {
-                flag = false;
+                verified = false;
             }
             string picData = "";
             if (Jh_AsnToPicData(sESignatureData, ref picData))
             {
-                Pic_Display(picData, flag);
+                Pic_Display(picData, verified);
             }
             else if (picData != "")
             {
-                Pic_Display(picData, flag);
+                Pic_Display(picData, verified);
             }
             Jh_MakeTipText(sESignatureData, ref strTipText);
-            if (flag)
+            if (verified)
             {
                 strTipText = "文档验证无误.签章后没有被修改.\n" + strTipText;
             }
@@ -225,7 +225,7 @@ namespace JhSeal_V1
             ShowTip(strTipText);
             timer3.Interval = 1200;
             timer3.Start();
-            return flag;
+            return verified;
         }
 
         public bool Jh_Test_Dis(string strAsn, string strData, string sealCtrlId)
@@ -272,8 +272,8 @@ namespace JhSeal_V1
                     for (int j = 0; j < bitmap.Height; j++)
                     {
                         Color pixel = bitmap.GetPixel(i, j);
-                        int num = (int)(pixel.R * 0.3 + pixel.G * 0.59 + pixel.B * 0.11);
-                        Color color = Color.FromArgb(pixel.A, num, num, num);
+                        int gray = (int)(pixel.R * 0.3 + pixel.G * 0.59 + pixel.B * 0.11);
+                        Color color = Color.FromArgb(pixel.A, gray, gray, gray);
                         bitmap.SetPixel(i, j, color);
                     }
                 }
@@ -295,19 +295,19 @@ namespace JhSeal_V1
 
         private bool Jh_AsnToPicData(byte[] asnData, ref string picData)
         {
-            byte[] array = new byte[65536];
-            if (!CardApi.SESealParse_SESignatureDataASNToXml(asnData, asnData.Length, ref array[0]))
+            byte[] xmlBuffer = new byte[65536];
+            if (!CardApi.SESealParse_SESignatureDataASNToXml(asnData, asnData.Length, ref xmlBuffer[0]))
             {
                 return false;
             }
-            string xmlStr = Encoding.UTF8.GetString(array).Trim('\0');
+            string xmlStr = Encoding.UTF8.GetString(xmlBuffer).Trim('\0');
             XmlDocument xmlDocument = new XmlDocument();
             xmlDocument.LoadXml(xmlStr);
-            XmlNodeList elementsByTagName = ((XmlElement)xmlDocument.GetElementsByTagName("picture").Item(0)).GetElementsByTagName("data");
-            if (elementsByTagName != null && elementsByTagName.Count > 0)
+            XmlNodeList dataNodes = ((XmlElement)xmlDocument.GetElementsByTagName("picture").Item(0)).GetElementsByTagName("data");
+            if (dataNodes != null && dataNodes.Count > 0)
             {
                 XmlElement xmlElement;
-                if ((xmlElement = (XmlElement)elementsByTagName.Item(0)) != null)
+                if ((xmlElement = (XmlElement)dataNodes.Item(0)) != null)
                 {
                     picData = xmlElement.InnerText;
                 }
@@ -321,20 +321,20 @@ namespace JhSeal_V1
 
         private bool Jh_MakeTipText(byte[] asnData, ref string strTipText)
         {
-            byte[] array = new byte[65536];
-            if (!CardApi.SESealParse_SESignatureDataASNToXml(asnData, asnData.Length, ref array[0]))
+            byte[] xmlBuffer = new byte[65536];
+            if (!CardApi.SESealParse_SESignatureDataASNToXml(asnData, asnData.Length, ref xmlBuffer[0]))
             {
                 return false;
             }
-            string xmlStr = Encoding.UTF8.GetString(array).Trim('\0');
+            string xmlStr = Encoding.UTF8.GetString(xmlBuffer).Trim('\0');
             XmlDocument xmlDocument = new XmlDocument();
             xmlDocument.LoadXml(xmlStr);
-            string innerText = xmlDocument.SelectSingleNode("//timeInfo").InnerText;
-            string innerText2 = xmlDocument.SelectSingleNode("//esealInfo//esID").InnerText;
-            string innerText3 = xmlDocument.SelectSingleNode("//esealInfo//property//name").InnerText;
-            string text = xmlDocument.SelectSingleNode("//extDatas//PhysicalSealInfo//enterprise").InnerText;
-            string innerText4 = xmlDocument.SelectSingleNode("//legalPerson").InnerText;
-            strTipText = string.Format("签章时间:{0}\n印章序列号:{1}\n电子印章名称:{2}\n印章所属企业:{3}\n使用者:{4}\n签章来源:{5}", innerText, innerText2, innerText3, text, innerText4, "WEB服务器");
+            string signTime = xmlDocument.SelectSingleNode("//timeInfo").InnerText;
+            string esID = xmlDocument.SelectSingleNode("//esealInfo//esID").InnerText;
+            string sealName = xmlDocument.SelectSingleNode("//esealInfo//property//name").InnerText;
+            string enterprise = xmlDocument.SelectSingleNode("//extDatas//PhysicalSealInfo//enterprise").InnerText;
+            string legalPerson = xmlDocument.SelectSingleNode("//legalPerson").InnerText;
+            strTipText = string.Format("签章时间:{0}\n印章序列号:{1}\n电子印章名称:{2}\n印章所属企业:{3}\n使用者:{4}\n签章来源:{5}", signTime, esID, sealName, enterprise, legalPerson, "WEB服务器");
             return true;
         }
 
