@@ -63,7 +63,7 @@ namespace Zalriza.Ga3ESeal
                 UInt32 pulArraySize = 0;
                 char** ppDevList = null;
 
-                rv = Ga3CardApi.EPS_GetDeviceList(&ppDevList, ref pulArraySize, 2);
+                rv = Ga3CardApi.EPS_GetDeviceList(&ppDevList, ref pulArraySize, (uint)Ga3CardApi.EPS_DEVICE_TYPE.DEVICE_TYPE_UKEY);
                 Marshal.FreeHGlobal(pppszIDArray);
 
                 if (rv != 0)
@@ -194,7 +194,7 @@ namespace Zalriza.Ga3ESeal
                 UInt32 pulArraySize = 0;
                 char** ppDevList = null;
 
-                rv = Ga3CardApi.EPS_GetDeviceList(&ppDevList, ref pulArraySize, 2);
+                rv = Ga3CardApi.EPS_GetDeviceList(&ppDevList, ref pulArraySize, (uint)Ga3CardApi.EPS_DEVICE_TYPE.DEVICE_TYPE_UKEY);
                 Marshal.FreeHGlobal(pppszIDArray);
 
                 if (rv != 0)
@@ -269,7 +269,7 @@ namespace Zalriza.Ga3ESeal
                 {
                     char** ppDevList = null;
 
-                    rv = Ga3CardApi.EPS_GetDeviceList(&ppDevList, ref pulArraySize, 2);
+                    rv = Ga3CardApi.EPS_GetDeviceList(&ppDevList, ref pulArraySize, (uint)Ga3CardApi.EPS_DEVICE_TYPE.DEVICE_TYPE_UKEY);
                     Marshal.FreeHGlobal(pppszIDArray);
                     if (rv != 0)
                     {
@@ -520,7 +520,7 @@ namespace Zalriza.Ga3ESeal
                 {
                     char** ppDevList = null;
 
-                    rv = Ga3CardApi.EPS_GetDeviceList(&ppDevList, ref pulArraySize, 2);
+                    rv = Ga3CardApi.EPS_GetDeviceList(&ppDevList, ref pulArraySize, (uint)Ga3CardApi.EPS_DEVICE_TYPE.DEVICE_TYPE_UKEY);
                     Marshal.FreeHGlobal(pppszIDArray);
                     if (rv != 0)
                     {

@@ -68,7 +68,7 @@ namespace Zalriza.Ga3ESeal
                 char** list = null;
                 // The library fills an array of deviceCount device-name pointers. Every later call
                 // takes one of these names.
-                ret = Ga3CardApi.EPS_GetDeviceList(&list, ref deviceCount, 2);
+                ret = Ga3CardApi.EPS_GetDeviceList(&list, ref deviceCount, (uint)Ga3CardApi.EPS_DEVICE_TYPE.DEVICE_TYPE_UKEY);
                 Marshal.FreeHGlobal(Ptr);
                 if (ret != 0) {
                     goto failed;
@@ -207,7 +207,7 @@ namespace Zalriza.Ga3ESeal
                 uint deviceCount = 0;
 
                 char** list = null;
-                ret = Ga3CardApi.EPS_GetDeviceList(&list, ref deviceCount, 2);
+                ret = Ga3CardApi.EPS_GetDeviceList(&list, ref deviceCount, (uint)Ga3CardApi.EPS_DEVICE_TYPE.DEVICE_TYPE_UKEY);
                 Marshal.FreeHGlobal(Ptr);
                 if (ret != 0)
                 {
@@ -284,7 +284,7 @@ namespace Zalriza.Ga3ESeal
                 uint deviceCount = 0;
 
                 char** list = null;
-                ret = Ga3CardApi.EPS_GetDeviceList(&list, ref deviceCount, 2);
+                ret = Ga3CardApi.EPS_GetDeviceList(&list, ref deviceCount, (uint)Ga3CardApi.EPS_DEVICE_TYPE.DEVICE_TYPE_UKEY);
                 Marshal.FreeHGlobal(Ptr);
                 if (ret != 0)
                 {
@@ -567,7 +567,7 @@ namespace Zalriza.Ga3ESeal
                 uint deviceCount = 0;
 
                 char** list = null;
-                ret = Ga3CardApi.EPS_GetDeviceList(&list, ref deviceCount, 2);
+                ret = Ga3CardApi.EPS_GetDeviceList(&list, ref deviceCount, (uint)Ga3CardApi.EPS_DEVICE_TYPE.DEVICE_TYPE_UKEY);
                 Marshal.FreeHGlobal(Ptr);
                 if (ret != 0)
                 {
