@@ -89,14 +89,14 @@ namespace Zalriza.Ga3ESeal
                     {
                         goto ERR;
                     }
-                    Ga3CardApi.EPS_CERT_INFO ci2 = new Ga3CardApi.EPS_CERT_INFO();
-                    rv = Ga3CardApi.EPS_GetCertInfo(pszID, ref ci2, 0);
+                    Ga3CardApi.EPS_CERT_INFO certInfo = new Ga3CardApi.EPS_CERT_INFO();
+                    rv = Ga3CardApi.EPS_GetCertInfo(pszID, ref certInfo, 0);
                     if (rv != 0)
                     {
                         goto ERR;
                     }
 
-                    X509Certificate2 rootCert = new X509Certificate2(ci2.pbCert);
+                    X509Certificate2 rootCert = new X509Certificate2(certInfo.pbCert);
                     ci.CertDataBase64 = Convert.ToBase64String(rootCert.RawData);
                     ci.PublicKey = rootCert.GetPublicKeyString();
                     ci.CertSN = rootCert.SerialNumber;
@@ -135,7 +135,7 @@ namespace Zalriza.Ga3ESeal
                     // and height fill positions 11 and 12 and again 20 and 21, and validity dates
                     // are formatted as yyyy-MM-dd HH:mm:ss.
                     string szSealInfo = String.Format
-                        (SESealOper.GetSealInfoDataFormat("ga3eseal"), ci2.szSeID, vinfo.szSealTypeCode, vinfo.szSealName, "",   //1,2,3,4
+                        (SESealOper.GetSealInfoDataFormat("ga3eseal"), certInfo.szSeID, vinfo.szSealTypeCode, vinfo.szSealName, "",   //1,2,3,4
                     cert, vinfo.szProductDate, rootCert.NotBefore.ToString("yyyy-MM-dd HH:mm:ss"), rootCert.NotAfter.ToString("yyyy-MM-dd HH:mm:ss"), //5,6,7,8
                     "1", "png", imgB64, spec[0], spec[1], vinfo.szSealSerial,       //9,10,11,12,13
                     vinfo.szSealName, vinfo.szApprovalCompanyNameChs, vinfo.szApprovalDate, vinfo.szUserCompanyNameChs, vinfo.szSocialCredit,//14,15,16,17,18
@@ -209,14 +209,14 @@ namespace Zalriza.Ga3ESeal
                 {
                     char* pszID = ppDevList[0];
 
-                    Ga3CardApi.EPS_CERT_INFO ci2 = new Ga3CardApi.EPS_CERT_INFO();
-                    rv = Ga3CardApi.EPS_GetCertInfo(pszID, ref ci2, 0);
+                    Ga3CardApi.EPS_CERT_INFO certInfo = new Ga3CardApi.EPS_CERT_INFO();
+                    rv = Ga3CardApi.EPS_GetCertInfo(pszID, ref certInfo, 0);
                     if (rv != 0)
                     {
                         goto ERR;
                     }
 
-                    X509Certificate2 rootCert = new X509Certificate2(ci2.pbCert);
+                    X509Certificate2 rootCert = new X509Certificate2(certInfo.pbCert);
                     string certB64 = Convert.ToBase64String(rootCert.RawData);
 
                     ret = "{\"Code\":" + (0).ToString() + ", \"Reason\":\"成功\", \"CertB64\":\"" + certB64 + "\"}";
@@ -288,17 +288,17 @@ namespace Zalriza.Ga3ESeal
                         rv = Ga3CardApi.EPS_Finalize(0);
                         return "{\"Code\":-1, \"Reason\":\"没有UKey插入\"}";
                     }
-                    char* ptr = ppDevList[0];
+                    char* pszID = ppDevList[0];
 
                     Ga3CardApi.EPS_DEVICE_INFO di = new Ga3CardApi.EPS_DEVICE_INFO();
-                    rv = Ga3CardApi.EPS_GetDeviceInfo(ptr, ref di, 0);
+                    rv = Ga3CardApi.EPS_GetDeviceInfo(pszID, ref di, 0);
                     if (rv != 0)
                     {
                         goto ERR;
                     }
 
                     Ga3CardApi.EPS_CERT_INFO ci = new Ga3CardApi.EPS_CERT_INFO();
-                    rv = Ga3CardApi.EPS_GetCertInfo(ptr, ref ci, 0);
+                    rv = Ga3CardApi.EPS_GetCertInfo(pszID, ref ci, 0);
                     if (rv != 0)
                     {
                         goto ERR;
@@ -417,7 +417,7 @@ namespace Zalriza.Ga3ESeal
                     IntPtr pInfo = IntPtr.Zero;
                     pInfo = Marshal.AllocHGlobal(szStructSize);
                     int nCountOfInfo = 0;
-                    rv = Ga3CardApi.EPS_SealVerify(VERIFY_URL, ptr, pInfo, ref nCountOfInfo, IntPtr.Zero, IntPtr.Zero, 0);
+                    rv = Ga3CardApi.EPS_SealVerify(VERIFY_URL, pszID, pInfo, ref nCountOfInfo, IntPtr.Zero, IntPtr.Zero, 0);
                     if (rv != 0)
                     {
                         goto ERR;
@@ -463,9 +463,9 @@ namespace Zalriza.Ga3ESeal
             }
         ERR:
             string szError = Ga3CardApi.EPS_GetLastErrString(rv);
-            string szGetSealInfo2 = "{\"Code\":-1, \"Reason\":\"获取三所电子印章失败,错误代码:" + rv.ToString() + ",错误提示:" + szError + "\"}";
+            string szErrData = "{\"Code\":-1, \"Reason\":\"获取三所电子印章失败,错误代码:" + rv.ToString() + ",错误提示:" + szError + "\"}";
             rv = Ga3CardApi.EPS_Finalize(0);
-            return szGetSealInfo2;
+            return szErrData;
         }
 
         /// <summary>
@@ -690,15 +690,15 @@ namespace Zalriza.Ga3ESeal
                             rv = Ga3CardApi.EPS_GetCertInfo(pszID, ref ci, 0);
                             if (rv == 0)
                             {
-                                int szStructSize2 = Marshal.SizeOf(typeof(Ga3CardApi.EPS_CERT_INFO));
-                                IntPtr pInfo2 = IntPtr.Zero;
-                                pInfo2 = Marshal.AllocHGlobal(szStructSize2);
-                                Marshal.StructureToPtr(ci, pInfo2, false);
+                                int certInfoSize = Marshal.SizeOf(typeof(Ga3CardApi.EPS_CERT_INFO));
+                                IntPtr pCertInfo = IntPtr.Zero;
+                                pCertInfo = Marshal.AllocHGlobal(certInfoSize);
+                                Marshal.StructureToPtr(ci, pCertInfo, false);
                                 // The digest is computed with the key's own certificate info
                                 // copied into unmanaged memory, so the shown string matches what
                                 // the key will display for this certificate.
-                                rv = Ga3CardApi.EPS_Digest(toSigData, (uint)toSigData.Length, hashData, &nLen, pInfo2, docAttr, 0);
-                                Marshal.FreeHGlobal(pInfo2);
+                                rv = Ga3CardApi.EPS_Digest(toSigData, (uint)toSigData.Length, hashData, &nLen, pCertInfo, docAttr, 0);
+                                Marshal.FreeHGlobal(pCertInfo);
 
                                 if (rv == 0)
                                 {
@@ -740,9 +740,9 @@ namespace Zalriza.Ga3ESeal
             }
         ERR:
             string szError = Ga3CardApi.EPS_GetLastErrString(rv);
-            string szRetData2 = "{\"Code\":-1, \"Reason\":\"签章失败:" + szError + "\"}";
+            string szErrData = "{\"Code\":-1, \"Reason\":\"签章失败:" + szError + "\"}";
             rv = Ga3CardApi.EPS_Finalize(0);
-            return szRetData2;
+            return szErrData;
         }
 
 
@@ -883,9 +883,9 @@ namespace Zalriza.Ga3ESeal
             }
         ERR:
             string szError = Ga3CardApi.EPS_GetLastErrString(rv);
-            string szRetData2 = "{\"Code\":-1, \"Reason\":\"三所电子印章哈希摘要失败,错误代码:" + rv.ToString() + ",错误信息:" + szError + "\"}";
+            string szErrData = "{\"Code\":-1, \"Reason\":\"三所电子印章哈希摘要失败,错误代码:" + rv.ToString() + ",错误信息:" + szError + "\"}";
             rv = Ga3CardApi.EPS_Finalize(0);
-            return szRetData2;
+            return szErrData;
         }
 
 
