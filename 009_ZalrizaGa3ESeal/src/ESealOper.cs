@@ -708,7 +708,7 @@ namespace Zalriza.Ga3ESeal
                                     // the key.
                                     for (uint i = 16; i < 32; i++)
                                     {
-                                        szHash += ((uint)hashData[i]).ToString("X2");
+                                        szHash += hashData[i].ToString("X2");
                                     }
                                     infoTip = "请比对字符串\"" + szHash + "\",与uKey屏幕显示的字符串是否一致，一致则在uKey键盘点击确认按钮";
                                     MessageBox.Show(szHash + "\r\n请点击确定后，比对以上字符串与uKey屏幕显示的字符串是否一致，一致则在uKey键盘点击确认按钮");
