@@ -337,14 +337,14 @@ namespace Zalriza.Ga3ESeal
 
                 // In/out counter for EPS_VerifyPIN. After a wrong PIN it holds the remaining tries
                 // shown to the user. The prompt loop ends when it reaches 0.
-                uint PinBoardSupport = 7;
+                uint retryCount = 7;
 
                 // A cached PIN is tried once without prompting. If it is rejected, the call
                 // returns at once instead of falling back to the prompt, and the cached value
                 // is dropped so the next call prompts.
                 if (lastUserPinCode != null && lastUserPinCode != "" && !hasVerifyPinCode)
                 {
-                    ret = Ga3CardApi.EPS_VerifyPIN(*(list), lastUserPinCode, &PinBoardSupport, 0);
+                    ret = Ga3CardApi.EPS_VerifyPIN(*(list), lastUserPinCode, &retryCount, 0);
                     if (ret != 0)
                     {
                         hasVerifyPinCode = false;
@@ -352,10 +352,10 @@ namespace Zalriza.Ga3ESeal
                         // failed.
                         if ((0xE0170044) == ret)
                         {
-                            MessageBox.Show("PIN码输入错误，剩余次数：" + PinBoardSupport.ToString() + "!\n");
+                            MessageBox.Show("PIN码输入错误，剩余次数：" + retryCount.ToString() + "!\n");
                             lastUserPinCode = null;
 
-                            RetStr = "{\"Code\":-1, \"Reason\":\"PIN码错误，重试次数为:" + PinBoardSupport.ToString() + "\"}";
+                            RetStr = "{\"Code\":-1, \"Reason\":\"PIN码错误，重试次数为:" + retryCount.ToString() + "\"}";
                             ret = Ga3CardApi.EPS_Finalize(0);
                             return RetStr;
                         }
@@ -371,7 +371,7 @@ namespace Zalriza.Ga3ESeal
 
                     // Repeats until the PIN is accepted, the user cancels, a different error
                     // occurs, or the counter reaches 0.
-                    while (PinBoardSupport != 0)
+                    while (retryCount != 0)
                     {
                         // 检查是否支持密码充键盘
                         if (1 == DeviceInfo.bPinBoardSupport)
@@ -379,7 +379,7 @@ namespace Zalriza.Ga3ESeal
                             // With a PIN pad the PIN is typed on the device, so null is passed and
                             // nothing is cached.
                             MessageBox.Show("请点击确定后，在设备上输入PIN码...");
-                            ret = Ga3CardApi.EPS_VerifyPIN(*(list), null, &PinBoardSupport, 0);
+                            ret = Ga3CardApi.EPS_VerifyPIN(*(list), null, &retryCount, 0);
                         }
                         else
 
@@ -407,7 +407,7 @@ namespace Zalriza.Ga3ESeal
                                 }       
 
 
-                                ret = Ga3CardApi.EPS_VerifyPIN(*(list), pinValue, &PinBoardSupport, 0);
+                                ret = Ga3CardApi.EPS_VerifyPIN(*(list), pinValue, &retryCount, 0);
 
                                 if (ret == 0)
                                 {
@@ -431,10 +431,10 @@ namespace Zalriza.Ga3ESeal
 
                             // OK repeats the loop with a new prompt. Cancel returns with the
                             // remaining try count.
-                            DialogResult result = MessageBox.Show("PIN码输入错误，剩余次数：" + PinBoardSupport.ToString() + "!\n" + "是否重新输入？", "提示", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning);
+                            DialogResult result = MessageBox.Show("PIN码输入错误，剩余次数：" + retryCount.ToString() + "!\n" + "是否重新输入？", "提示", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning);
                             if (result == DialogResult.Cancel)
                             {
-                                RetStr = "{\"Code\":-1, \"Reason\":\"PIN码错误，重试次数为:" + PinBoardSupport.ToString() + "\"}";
+                                RetStr = "{\"Code\":-1, \"Reason\":\"PIN码错误，重试次数为:" + retryCount.ToString() + "\"}";
                                 ret = Ga3CardApi.EPS_Finalize(0);
                                 return RetStr;
                             }
@@ -607,21 +607,21 @@ namespace Zalriza.Ga3ESeal
                     goto failed;
 
                 // Same in/out retry counter as in GetUkeyESeal, here starting at 6.
-                uint PinBoardSupport = 6;
+                uint retryCount = 6;
 
                 // Unlike GetUkeyESeal, the cached PIN is sent again on every call, whatever
                 // hasVerifyPinCode says.
                 if (lastUserPinCode != null && lastUserPinCode != "")
                 {
-                    ret = Ga3CardApi.EPS_VerifyPIN(*(list), lastUserPinCode, &PinBoardSupport, 0);
+                    ret = Ga3CardApi.EPS_VerifyPIN(*(list), lastUserPinCode, &retryCount, 0);
                     if (ret != 0)
                     {
                         if ((0xE0170044) == ret)
                         {
-                            MessageBox.Show("PIN码输入错误，剩余次数：" + PinBoardSupport.ToString() + "!\n");
+                            MessageBox.Show("PIN码输入错误，剩余次数：" + retryCount.ToString() + "!\n");
                             lastUserPinCode = null;
 
-                            RetStr = "{\"Code\":-1, \"Reason\":\"PIN码错误，重试次数为:" + PinBoardSupport.ToString() + "\"}";
+                            RetStr = "{\"Code\":-1, \"Reason\":\"PIN码错误，重试次数为:" + retryCount.ToString() + "\"}";
                             ret = Ga3CardApi.EPS_Finalize(0);
                             return RetStr;
                         }
@@ -632,13 +632,13 @@ namespace Zalriza.Ga3ESeal
                 } else
                 {
 
-                    while (PinBoardSupport != 0)
+                    while (retryCount != 0)
                     {
                         // 检查是否支持密码充键盘
                         if (1 == DeviceInfo.bPinBoardSupport)
                         {
                             MessageBox.Show("请点击确定后，在设备上输入PIN码...");
-                            ret = Ga3CardApi.EPS_VerifyPIN((*list), null, &PinBoardSupport, 0);
+                            ret = Ga3CardApi.EPS_VerifyPIN((*list), null, &retryCount, 0);
                         }
                         else
                         {
@@ -661,7 +661,7 @@ namespace Zalriza.Ga3ESeal
                                     continue;
                                 }
 
-                                ret = Ga3CardApi.EPS_VerifyPIN(*(list), pinValue, &PinBoardSupport, 0);
+                                ret = Ga3CardApi.EPS_VerifyPIN(*(list), pinValue, &retryCount, 0);
                                 if (ret == 0)
                                     lastUserPinCode = pinValue;
                             }
@@ -674,10 +674,10 @@ namespace Zalriza.Ga3ESeal
                         }
                         else if ((0xE0170044) == ret)
                         {
-                            DialogResult result = MessageBox.Show("PIN码输入错误，剩余次数：" + PinBoardSupport.ToString() + "!\n" + "是否重新输入？", "提示", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning);
+                            DialogResult result = MessageBox.Show("PIN码输入错误，剩余次数：" + retryCount.ToString() + "!\n" + "是否重新输入？", "提示", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning);
                             if (result == DialogResult.Cancel)
                             {
-                                RetStr = "{\"Code\":-1, \"Reason\":\"PIN码错误，重试次数为:" + PinBoardSupport.ToString() + "\"}";
+                                RetStr = "{\"Code\":-1, \"Reason\":\"PIN码错误，重试次数为:" + retryCount.ToString() + "\"}";
                                 ret = Ga3CardApi.EPS_Finalize(0);
                                 return RetStr;
                             }
@@ -728,15 +728,15 @@ namespace Zalriza.Ga3ESeal
                     ret = Ga3CardApi.EPS_GetCertInfo(*(list), ref CertInfo, 0);
                     if (ret == 0)
                     {
-                        int size1 = Marshal.SizeOf(typeof(EPS_CERT_INFO));  // 一次性分配结构体大小内存
-                        IntPtr extraAttrPtr1 = IntPtr.Zero;
-                        extraAttrPtr1 = Marshal.AllocHGlobal(size1);
-                        Marshal.StructureToPtr(CertInfo, extraAttrPtr1, false);
+                        int certInfoSize = Marshal.SizeOf(typeof(EPS_CERT_INFO));  // 一次性分配结构体大小内存
+                        IntPtr pCertInfo = IntPtr.Zero;
+                        pCertInfo = Marshal.AllocHGlobal(certInfoSize);
+                        Marshal.StructureToPtr(CertInfo, pCertInfo, false);
                         // The digest uses the same data, docAttr and dwAttrNum that EPS_Sign
                         // receives below. A failure here only skips the prompt; signing still
                         // proceeds.
-                        ret = Ga3CardApi.EPS_Digest(toSigData, (uint)toSigData.Length, shaValue, &shaLen, extraAttrPtr1, docAttr, dwAttrNum);
-                        Marshal.FreeHGlobal(extraAttrPtr1);
+                        ret = Ga3CardApi.EPS_Digest(toSigData, (uint)toSigData.Length, shaValue, &shaLen, pCertInfo, docAttr, dwAttrNum);
+                        Marshal.FreeHGlobal(pCertInfo);
 
                         if (ret == 0)
                         {
