@@ -699,11 +699,11 @@ namespace Zalriza.Ga3ESeal
 
                 // 是否需要签章二维码
                 byte[] curType = new byte[1];
-                // Reads one byte from device extension file 2, waiting up to 10000 ms. When the
+                // Reads one byte from device extension file 2 at offset 10000. When the
                 // byte is 0x01, dwAttrNum becomes 2, and EPS_Digest and EPS_Sign both receive that
                 // value.
                 ret = Ga3CardApi.EPS_ReadExtFile(devName, 2,
-                  10000, /* time out value in ms */
+                  10000, /* offset */
                                  curType, (uint)curType.Length, 0 /* reseverd */);
                 if (ret != 0)
                     goto failed;
