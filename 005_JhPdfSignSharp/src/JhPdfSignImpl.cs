@@ -456,7 +456,7 @@ namespace JhPdfSignSharp
                 //加载xml格式 
 				XmlDocument doc = new XmlDocument();
 				doc.LoadXml(configParams);
-				XmlElement docElement = (XmlElement)doc.DocumentElement;
+				XmlElement docElement = doc.DocumentElement;
                 //设置服务器类型
                 string signServerType = XmlUtil.GetElementText(docElement, "signServerType");
 				if (!string.IsNullOrEmpty(signServerType))
@@ -750,7 +750,7 @@ namespace JhPdfSignSharp
 									if (dwDevCount == 0)
 									{
 										Ga3CardApi.EPS_Finalize(0);
-										this.errorNum = (int)5151;
+										this.errorNum = 5151;
 										this.errorMsg = "没有UKey插入";
 										return null;
 									}
@@ -794,7 +794,7 @@ namespace JhPdfSignSharp
                                         {
                                             System.Windows.Forms.MessageBox.Show("PIN码输入错误，剩余次数：" + cc + "!\n"); //重试输入
                                             ESealOper.lastUserPinCode = null;
-                                            this.errorNum = (int)5147;
+                                            this.errorNum = 5147;
                                             this.errorMsg = "PIN码输入错误";
                                             return null;
                                         }
@@ -843,7 +843,7 @@ namespace JhPdfSignSharp
                                                         continue;
                                                     }
 												}else{
-                                                    this.errorNum = (int)5148;
+                                                    this.errorNum = 5148;
                                                     this.errorMsg = "用户取消输入密码操作";
                                                     return null;
                                                 }
@@ -864,7 +864,7 @@ namespace JhPdfSignSharp
                                             {
                                                 if (MessageBox.Show("PIN码输入错误，剩余次数：" + cc + "!\n是否重新输入？", "提示", MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation) == DialogResult.Cancel)
                                                 {
-                                                    this.errorNum = (int)5149;
+                                                    this.errorNum = 5149;
                                                     this.errorMsg = "PIN码输入错误";
                                                     return null;
                                                 }
@@ -957,7 +957,7 @@ namespace JhPdfSignSharp
                             // before returning 5150.
                             Ga3CardApi.EPS_Finalize(0);
                             MyLog.WritLog("三所电子印章,签章失败:" + ex.Message);
-                            this.errorNum = (int)5150;
+                            this.errorNum = 5150;
                             this.errorMsg = "三所电子印章,签章失败:"+ex.Message;
                             return null;
 						}
@@ -969,7 +969,7 @@ namespace JhPdfSignSharp
 							this.infoTip = "三所电子印章签署:EPS_GetLastErrString...";
 							this.infoTip = "三所电子印章签署:failed " + lpErrStr;
                             MyLog.WritLog("三所电子印章,签章失败, 错误代码:" + dwRslt + ",错误信息:" + lpErrStr );
-                            this.errorNum = (int)5151;
+                            this.errorNum = 5151;
                             this.errorMsg ="三所电子印章,签章失败, 错误代码:" + dwRslt + ",错误信息:" + lpErrStr;
                             return null;
                         }
@@ -977,7 +977,7 @@ namespace JhPdfSignSharp
 					}
 					else
 					{
-                        this.errorNum = (int)5152;
+                        this.errorNum = 5152;
                         this.errorMsg = "三所电子印章签署:ESealDigest失败.";
 						return null;
 					}
@@ -1000,7 +1000,7 @@ namespace JhPdfSignSharp
 							{
                                 if (myUKey.VerifyUserPin(Ukey.lastUserPinCode) != 0)
                                 {
-                                    this.errorNum = (int)5170;
+                                    this.errorNum = 5170;
                                     this.errorMsg = "验证用户PIN码失败";
                                     return null;
                                 }
@@ -1010,7 +1010,7 @@ namespace JhPdfSignSharp
 								byte[] signatureValue = new byte[200];
 								if (myUKey.SM2Signature(contaierName.Trim('\0'), signAttrDer, signAttrDer.Length, signatureValue, ref sigLen) != 0)
 								{
-                                    this.errorNum = (int)5172;
+                                    this.errorNum = 5172;
                                     this.errorMsg = "KeywordSign中，UKey签署异常";
                                     return null;
 								}
@@ -1038,7 +1038,7 @@ namespace JhPdfSignSharp
 							}
 							else
 							{
-                                this.errorNum = (int)5171;
+                                this.errorNum = 5171;
                                 this.errorMsg = "读取证书异常";
                                 return null;
 							}
@@ -1049,14 +1049,14 @@ namespace JhPdfSignSharp
 						// A key read failure ends the run with 5172, so no hit embeds the
 						// signature left from an earlier one.
 						MyLog.WritLog("KeywordSign中，UKey签署异常:" + ex.Message);
-                        this.errorNum = (int)5172;
+                        this.errorNum = 5172;
                         this.errorMsg = "KeywordSign中，UKey签署异常:" + ex.Message;
                         return null;
 					}
                     catch (Exception ex)
 					{
 						MyLog.WritLog("KeywordSign中，UKey签署异常:" + ex.Message);
-						this.errorNum = (int)5173;
+						this.errorNum = 5173;
 						this.errorMsg = "KeywordSign中，UKey签署异常:" + ex.Message;
                         return null;
 					}
@@ -1080,7 +1080,7 @@ namespace JhPdfSignSharp
                     if (StringUtil.IsNull(rst))
                     {
                         MyLog.WritLog("执行AddTimestamp异常:" + retInt.ToString());
-                        this.errorNum = (int)5174;
+                        this.errorNum = 5174;
                         this.errorMsg = "执行AddTimestamp异常:" + retInt.ToString();
                         return null;
                     }
@@ -1100,7 +1100,7 @@ namespace JhPdfSignSharp
                 // SetReaderByte, which the loop does for every hit after the first.
                 signImpl.Dispose();
                 if (retBytes == null){
-                    this.errorNum = (int)5175;
+                    this.errorNum = 5175;
                     this.errorMsg = "获取签署后输出文件字节失败";
                     return null;
                 }
@@ -2532,7 +2532,7 @@ namespace JhPdfSignSharp
                 return ERROR_FLAG + wRet.ToString();
             }
             //生成在线批注图片信息
-            string imageB64Str = signImpl.GenerateImage(param.Seal.ApproveText, param.Seal.FontType, (float)param.Seal.FontSize, "", param.Seal.Width, param.Seal.Height);
+            string imageB64Str = signImpl.GenerateImage(param.Seal.ApproveText, param.Seal.FontType, param.Seal.FontSize, "", param.Seal.Width, param.Seal.Height);
             if (string.IsNullOrEmpty(imageB64Str))
             {
                 return "ERROR:5146";
