@@ -744,7 +744,7 @@ namespace JhPdfSignSharp
 									// carries a non-zero code; none is reported as no key inserted.
 									if (dwDevCount > 1)
 									{
-										dwRslt = 3759603751;
+										dwRslt = 0xE0170027;
 										break;
 									}
 									if (dwDevCount == 0)
@@ -790,7 +790,7 @@ namespace JhPdfSignSharp
 										if (dwRslt == 0){//无错误，跳转验证计算印摘要消息
 											pinPassed = true;
 										}
-                                        else if ((uint)3759603780 == dwRslt)//已设置，验证PIN码错误，剩余%d次重试！
+                                        else if (0xE0170044 == dwRslt)//已设置，验证PIN码错误，剩余%d次重试！
                                         {
                                             System.Windows.Forms.MessageBox.Show("PIN码输入错误，剩余次数：" + cc + "!\n"); //重试输入
                                             ESealOper.lastUserPinCode = null;
@@ -860,7 +860,7 @@ namespace JhPdfSignSharp
                                             // try again, and Cancel ends with 5149. Any other
                                             // failure sets pinFailed and leaves through the
                                             // breakable block.
-                                            if ((uint)3759603780 == dwRslt)
+                                            if (0xE0170044 == dwRslt)
                                             {
                                                 if (MessageBox.Show("PIN码输入错误，剩余次数：" + cc + "!\n是否重新输入？", "提示", MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation) == DialogResult.Cancel)
                                                 {
@@ -1343,7 +1343,7 @@ namespace JhPdfSignSharp
 									}
 									if (dwDevCount > 1)
 									{
-										dwRslt = 3759603751;
+										dwRslt = 0xE0170027;
 										break;
 									}
 									if (dwDevCount == 0)
@@ -1383,7 +1383,7 @@ namespace JhPdfSignSharp
 										if (dwRslt == 0){//无错误，跳转验证计算印摘要消息
 											pinPassed = true;
 										}
-                                        else if ((uint)3759603780 == dwRslt)//已设置，验证PIN码错误，剩余%d次重试！
+                                        else if (0xE0170044 == dwRslt)//已设置，验证PIN码错误，剩余%d次重试！
                                         {
                                             System.Windows.Forms.MessageBox.Show("PIN码输入错误，剩余次数：" + cc + "!\n"); //重试输入
                                             ESealOper.lastUserPinCode = null;
@@ -1440,7 +1440,7 @@ namespace JhPdfSignSharp
 										else//有输入框的若验证失败，则重试“输入PIN验证”消息至剩余次数为0
 										{
 											this.infoTip = "三所电子印章签署:input PIN error...";
-                                            if ((uint)3759603780 == dwRslt)
+                                            if (0xE0170044 == dwRslt)
                                             {
                                                 if (MessageBox.Show("PIN码输入错误，剩余次数：" + cc + "!\n是否重新输入？", "提示", MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation) == DialogResult.Cancel)
                                                 {
@@ -2007,7 +2007,7 @@ namespace JhPdfSignSharp
                                         }
                                         if (dwDevCount > 1)
                                         {
-                                            dwRslt = 3759603751;
+                                            dwRslt = 0xE0170027;
                                             break;
                                         }
                                         if (dwDevCount == 0)
@@ -2045,7 +2045,7 @@ namespace JhPdfSignSharp
                                             {//无错误，跳转验证计算印摘要消息
                                                 pinPassed = true;
                                             }
-                                            else if ((uint)3759603780 == dwRslt)//已设置，验证PIN码错误，剩余%d次重试！
+                                            else if (0xE0170044 == dwRslt)//已设置，验证PIN码错误，剩余%d次重试！
                                             {
                                                 System.Windows.Forms.MessageBox.Show("PIN码输入错误，剩余次数：" + cc + "!\n"); //重试输入
                                                 ESealOper.lastUserPinCode = null;
@@ -2101,7 +2101,7 @@ namespace JhPdfSignSharp
                                             else//有输入框的若验证失败，则重试“输入PIN验证”消息至剩余次数为0
                                             {
                                                 this.infoTip = "三所电子印章签署:input PIN error...";
-                                                if ((uint)3759603780 == dwRslt)
+                                                if (0xE0170044 == dwRslt)
                                                 {
                                                     if (MessageBox.Show("PIN码输入错误，剩余次数：" + cc + "!\n是否重新输入？", "提示", MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation) == DialogResult.Cancel)
                                                     {
