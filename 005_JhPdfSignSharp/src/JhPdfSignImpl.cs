@@ -215,8 +215,7 @@ namespace JhPdfSignSharp
                 if (kIndex == 0){
                     retBytes = DoSignFile(server, param.File.FileName);
                 }else{
-                    byte[] tmp = retBytes;
-                    retBytes = DoSignByte(server, tmp);
+                    retBytes = DoSignByte(server, retBytes);
                 }
                 // One failed hit ends the whole run, and the bytes already signed for earlier hits
                 // are dropped.
@@ -489,17 +488,15 @@ namespace JhPdfSignSharp
 				{
 					if (SetRemoteServer(timeServerUrl, Convert.ToInt32(timeServerPort)) != 0)
 					{
-						int wRet = -2;
                         MyLog.WritLog("执行SetSystemConfig失败:" + "设置服务器地址失败");
-                        return wRet;
+                        return -2;
 					}
 				}
 			}
 			catch (Exception ex)
 			{
-                int wRet = -3;
 				MyLog.WritLog("执行SetSystemConfig失败:" + ex.Message);
-				return wRet;
+				return -3;
 			}
 			return 0;
 		}
@@ -637,8 +634,7 @@ namespace JhPdfSignSharp
                 // signatures stack in order.
                 if (kIndex != 0)
                 {
-                    byte[] tmp = retBytes;
-					if ((retInt = signImpl.SetReaderByte(tmp)) > 0)
+					if ((retInt = signImpl.SetReaderByte(retBytes)) > 0)
 					{
                         this.errorNum = retInt;
                         return null;
@@ -944,8 +940,7 @@ namespace JhPdfSignSharp
                                     this.infoTip = "三所电子印章签署:签署结束...";
                                     // The whole EPS_SIGNATURE_INFO structure, turned into bytes,
                                     // becomes SignResult.
-                                    string ss = Convert.ToBase64String(Ga3CardApi.Struct2Bytes(tSignInfo));
-                                    cloudServer.SignInfo.SignResult = ss;
+                                    cloudServer.SignInfo.SignResult = Convert.ToBase64String(Ga3CardApi.Struct2Bytes(tSignInfo));
                                     signFlag = true;
 									Ga3CardApi.EPS_Finalize(0);
 								}
@@ -1066,9 +1061,8 @@ namespace JhPdfSignSharp
 						byte[] cert = Convert.FromBase64String(cloudServer.SignInfo.CertB64);
 						byte[] signedAttrs = Convert.FromBase64String(cloudServer.SignInfo.SignedAttrB64);
 						byte[] dgst = Convert.FromBase64String(cloudServer.SignInfo.HashB64);
-						DateTime dtNow = now;
 						byte[] signResult = new byte[6000];
-						signImpl.PdfGenSig(cert, signedAttrs, dgst, dtNow, out signResult);
+						signImpl.PdfGenSig(cert, signedAttrs, dgst, now, out signResult);
 						cloudServer.SignInfo.SignResult = Convert.ToBase64String(signResult);
 					}
 				}
@@ -1387,8 +1381,7 @@ namespace JhPdfSignSharp
                                         {
                                             System.Windows.Forms.MessageBox.Show("PIN码输入错误，剩余次数：" + cc + "!\n"); //重试输入
                                             ESealOper.lastUserPinCode = null;
-                                            string retJson = "{\"Code\":-1, \"Reason\":\"PIN码错误，重试次数为:" + cc + "\"}";
-                                            return retJson;
+                                            return "{\"Code\":-1, \"Reason\":\"PIN码错误，重试次数为:" + cc + "\"}";
                                         }
                                         else//否则执行PIN码输入异常非本次退出
                                         {
@@ -1429,7 +1422,7 @@ namespace JhPdfSignSharp
                                                         continue;
                                                     }
 												}else{
-                                                    return jsonRst = "{\"Code\":-1, \"Reason\":\"用户取消操作\"}";
+                                                    return "{\"Code\":-1, \"Reason\":\"用户取消操作\"}";
                                                 }
 											}
 										}
@@ -1444,8 +1437,7 @@ namespace JhPdfSignSharp
                                             {
                                                 if (MessageBox.Show("PIN码输入错误，剩余次数：" + cc + "!\n是否重新输入？", "提示", MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation) == DialogResult.Cancel)
                                                 {
-                                                    string retJson = "{\"Code\":-1, \"Reason\":\"PIN码错误，重试次数为:" + cc + "\"}";
-                                                    return retJson;
+                                                    return "{\"Code\":-1, \"Reason\":\"PIN码错误，重试次数为:" + cc + "\"}";
                                                 }
                                             }
                                             else
@@ -1514,8 +1506,7 @@ namespace JhPdfSignSharp
                                     }                                
 									//获取签名值
                                     this.infoTip = "三所电子印章签署:签署结束...";
-                                    string ss = Convert.ToBase64String(Ga3CardApi.Struct2Bytes(tSignInfo));
-                                    cloudServer.SignInfo.SignResult = ss;
+                                    cloudServer.SignInfo.SignResult = Convert.ToBase64String(Ga3CardApi.Struct2Bytes(tSignInfo));
                                     signFlag = true;
 									Ga3CardApi.EPS_Finalize(0);
 								}
@@ -1525,8 +1516,7 @@ namespace JhPdfSignSharp
 						{
 							Ga3CardApi.EPS_Finalize(0);
 							MyLog.WritLog("三所电子印章,签章失败:" + ex.Message);
-                            string wRet1 = "{\"Code\":-1, \"Reason\":\"三所电子印章,签章失败:" + ex.Message.Replace("\r\n", " ") + "\"}";
-							return wRet1;
+                            return "{\"Code\":-1, \"Reason\":\"三所电子印章,签章失败:" + ex.Message.Replace("\r\n", " ") + "\"}";
 						}
 						if (!signFlag)
 						{
@@ -1534,8 +1524,7 @@ namespace JhPdfSignSharp
 							this.infoTip = "三所电子印章签署:EPS_GetLastErrString...";
 							this.infoTip = "三所电子印章签署:failed " + lpErrStr;
                             MyLog.WritLog("三所电子印章,签章失败, 错误代码:" + dwRslt + ",错误信息:" + lpErrStr );
-							string wRet1 = "{\"Code\":-1, \"Reason\":\"三所电子印章,签章失败, 错误代码:" + dwRslt + ",错误信息:" + lpErrStr + "\"}";
-							return wRet1;
+							return "{\"Code\":-1, \"Reason\":\"三所电子印章,签章失败, 错误代码:" + dwRslt + ",错误信息:" + lpErrStr + "\"}";
 						}
 						this.infoTip = "三所电子印章签署:finish";
 					}
@@ -1647,9 +1636,8 @@ namespace JhPdfSignSharp
 						byte[] cert = Convert.FromBase64String(cloudServer.SignInfo.CertB64);
 						byte[] signedAttrs = Convert.FromBase64String(cloudServer.SignInfo.SignedAttrB64);
 						byte[] dgst = Convert.FromBase64String(cloudServer.SignInfo.HashB64);
-						DateTime dtNow = now;
 						byte[] signResult = new byte[6000];
-						signImpl.PdfGenSig(cert, signedAttrs, dgst, dtNow, out signResult);
+						signImpl.PdfGenSig(cert, signedAttrs, dgst, now, out signResult);
 						cloudServer.SignInfo.SignResult = Convert.ToBase64String(signResult);
 					}
 				}
@@ -1683,7 +1671,6 @@ namespace JhPdfSignSharp
             //out file path
             try
             {
-                byte[] fileMsg = retBytes;
                 if (!File.Exists(param.File.FileName))
                 {
                     File.Create(param.File.FileName);
@@ -1704,11 +1691,11 @@ namespace JhPdfSignSharp
                         if ((readbytes + len) > retBytes.Length)
                         {
                             len = retBytes.Length - readbytes;
-                            Array.Copy(fileMsg, readbytes, b, 0, len);
+                            Array.Copy(retBytes, readbytes, b, 0, len);
                         }
                         else
                         {
-                            Array.Copy(fileMsg, readbytes, b, 0, len);
+                            Array.Copy(retBytes, readbytes, b, 0, len);
                         }
                         fs.Write(b, 0, len);
                         datalen -= 1024 * 1024;
@@ -2049,8 +2036,7 @@ namespace JhPdfSignSharp
                                             {
                                                 System.Windows.Forms.MessageBox.Show("PIN码输入错误，剩余次数：" + cc + "!\n"); //重试输入
                                                 ESealOper.lastUserPinCode = null;
-                                                string retJson = "{\"Code\":-1, \"Reason\":\"PIN码错误，重试次数为:" + cc + "\"}";
-                                                return retJson;
+                                                return "{\"Code\":-1, \"Reason\":\"PIN码错误，重试次数为:" + cc + "\"}";
                                             }
                                             else//否则执行PIN码输入异常非本次退出
                                             {
@@ -2090,7 +2076,7 @@ namespace JhPdfSignSharp
                                                             continue;
                                                         }
                                                     }else{
-                                                        return jsonRst = "{\"Code\":-1, \"Reason\":\"用户取消操作\"}";
+                                                        return "{\"Code\":-1, \"Reason\":\"用户取消操作\"}";
                                                     }
                                                 }
                                             }
@@ -2105,8 +2091,7 @@ namespace JhPdfSignSharp
                                                 {
                                                     if (MessageBox.Show("PIN码输入错误，剩余次数：" + cc + "!\n是否重新输入？", "提示", MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation) == DialogResult.Cancel)
                                                     {
-                                                        jsonRst = "{\"Code\":-1, \"Reason\":\"PIN码错误，重试次数为:" + cc + "\"}";
-                                                        return jsonRst;
+                                                        return "{\"Code\":-1, \"Reason\":\"PIN码错误，重试次数为:" + cc + "\"}";
                                                     }
                                                 }
                                                 else
@@ -2175,8 +2160,7 @@ namespace JhPdfSignSharp
                                         }
                                         //获取签名值
                                         this.infoTip = "三所电子印章签署:签署结束...";
-                                        string ss = Convert.ToBase64String(Ga3CardApi.Struct2Bytes(tSignInfo));
-                                        cloudServer.SignInfo.SignResult = ss;
+                                        cloudServer.SignInfo.SignResult = Convert.ToBase64String(Ga3CardApi.Struct2Bytes(tSignInfo));
                                         signFlag = true;
                                         Ga3CardApi.EPS_Finalize(0);
                                     }
@@ -2186,8 +2170,7 @@ namespace JhPdfSignSharp
                             {
                                 Ga3CardApi.EPS_Finalize(0);
                                 MyLog.WritLog("三所电子印章,签章失败:" + ex.Message);
-                                string wRet1 = "{\"Code\":-1, \"Reason\":\"三所电子印章,签章失败:" + ex.Message.Replace("\r\n", " ") + "\"}";
-                                return wRet1;
+                                return "{\"Code\":-1, \"Reason\":\"三所电子印章,签章失败:" + ex.Message.Replace("\r\n", " ") + "\"}";
                             }
                             if (!signFlag)
                             {
@@ -2195,8 +2178,7 @@ namespace JhPdfSignSharp
                                 this.infoTip = "三所电子印章签署:EPS_GetLastErrString...";
                                 this.infoTip = "三所电子印章签署:failed " + lpErrStr;
                                 MyLog.WritLog("三所电子印章,签章失败, 错误代码:" + dwRslt + ",错误信息:" + lpErrStr);
-                                string wRet1 = "{\"Code\":-1, \"Reason\":\"三所电子印章,签章失败, 错误代码:" + dwRslt + ",错误信息:" + lpErrStr + "\"}";
-                                return wRet1;
+                                return "{\"Code\":-1, \"Reason\":\"三所电子印章,签章失败, 错误代码:" + dwRslt + ",错误信息:" + lpErrStr + "\"}";
                             }
                             this.infoTip = "三所电子印章签署:finish";
                         }
@@ -2277,9 +2259,8 @@ namespace JhPdfSignSharp
                             byte[] cert = Convert.FromBase64String(cloudServer.SignInfo.CertB64);
                             byte[] signedAttrs = Convert.FromBase64String(cloudServer.SignInfo.SignedAttrB64);
                             byte[] dgst = Convert.FromBase64String(cloudServer.SignInfo.HashB64);
-                            DateTime dtNow = now;
                             byte[] signResult = new byte[6000];
-                            signImpl.PdfGenSig(cert, signedAttrs, dgst, dtNow, out signResult);
+                            signImpl.PdfGenSig(cert, signedAttrs, dgst, now, out signResult);
                             cloudServer.SignInfo.SignResult = Convert.ToBase64String(signResult);
                         }
                     }
@@ -2455,9 +2436,8 @@ namespace JhPdfSignSharp
             //out file path
             try
             {      
-                byte[] fileMsg = retBytes;
                 FileStream fs = new FileStream(param.File.FileName,FileMode.Create);
-				fs.Write(fileMsg,0,fileMsg.Length);
+				fs.Write(retBytes,0,retBytes.Length);
 				fs.Flush();
                 fs.Close();  
             }
@@ -2563,9 +2543,8 @@ namespace JhPdfSignSharp
             //out file path
             try
             {           
-                byte[] fileMsg = retBytes;
                 FileStream fs = new FileStream(param.File.FileName,FileMode.Create);
-				fs.Write(fileMsg,0,fileMsg.Length);
+				fs.Write(retBytes,0,retBytes.Length);
 				fs.Flush();
                 fs.Close();    
             }
@@ -2814,8 +2793,7 @@ namespace JhPdfSignSharp
             }
             m_cloudServer.SignInfo.SignDate = signImpl.GetSignDate();
             string signFileB64 = signImpl.GetOutputB64();
-            string retJson = "{\"Code\":0, \"Reason\":\"签章成功\", \"Data\":\"\", \"SignId\":\"" + m_cloudServer.SignInfo.Sid + "\", \"SignXmlInfo\":\"" + m_cloudServer.SignInfo.ToSignXMLString() + "\", \"FileContentB64\":\"" + signFileB64 + "\", \"SignData\":\"" + m_cloudServer.SignInfo.SignResult + "\"}";
-            return retJson;
+            return "{\"Code\":0, \"Reason\":\"签章成功\", \"Data\":\"\", \"SignId\":\"" + m_cloudServer.SignInfo.Sid + "\", \"SignXmlInfo\":\"" + m_cloudServer.SignInfo.ToSignXMLString() + "\", \"FileContentB64\":\"" + signFileB64 + "\", \"SignData\":\"" + m_cloudServer.SignInfo.SignResult + "\"}";
         }
         /// <summary>
         /// The PDF returned as Base64 overwrites filePath once it decodes. A decode or write failure
@@ -2849,9 +2827,8 @@ namespace JhPdfSignSharp
             doc.LoadXml(signInfoXml);
             MyLog.WritLog("加载xml文件");
             FileSignLog retLog = new FileSignLog();
-            string fileName2 = fileName;
-            retLog.FilePath = fileName2;
-            retLog.FileName = fileName2.Substring(fileName2.LastIndexOf("\\") + 1, fileName2.LastIndexOf(".") - (fileName2.LastIndexOf("\\") + 1));
+            retLog.FilePath = fileName;
+            retLog.FileName = fileName.Substring(fileName.LastIndexOf("\\") + 1, fileName.LastIndexOf(".") - (fileName.LastIndexOf("\\") + 1));
             retLog.SignId = Guid.NewGuid().ToString();
             // SealCode is filled from the signId node of the signature info.
             retLog.SealCode = XmlUtil.GetSingleNodeText(doc , "/signInfo/signId");
