@@ -362,27 +362,27 @@ namespace JhPdfSignSharp
                     {
                         signatureValueTmp[signI] = signatureValue[signI];
                     }
-                    string s1 = "";
-                    string s2 = "";
+                    string rHex = "";
+                    string sHex = "";
                     // Only bytes 32–63 and 96–127 of the key's output are read. Each half of the
                     // signature is taken as the last 32 bytes of a 64-byte field. For a 128-byte
-                    // result, s1 and s2 each get 64 hex digits. With fewer bytes, the length
-                    // guards leave s2, and then s1, shorter or empty.
+                    // result, rHex and sHex each get 64 hex digits. With fewer bytes, the length
+                    // guards leave sHex, and then rHex, shorter or empty.
                     for (int i = 0; i < 32; i++)
                     {
                         if (signatureValueTmp.Length > 32 + i)
                         {
-                            s1 += signatureValueTmp[32 + i].ToString("X2");
+                            rHex += signatureValueTmp[32 + i].ToString("X2");
                         }
                         if (signatureValueTmp.Length > 32 + 64 + i)
                         {
-                            s2 += signatureValueTmp[32 + 64 + i].ToString("X2");
+                            sHex += signatureValueTmp[32 + 64 + i].ToString("X2");
                         }
                     }
                     // r and s are stored again as a DER SEQUENCE of two INTEGERs. DerInteger adds
                     // a leading zero byte when a value's top bit is set, so the encoded length can
                     // vary by one or two bytes between signatures.
-                    byte[] signedAttr = DerEncode(new BigInteger(s1,16), new BigInteger(s2,16));
+                    byte[] signedAttr = DerEncode(new BigInteger(rHex,16), new BigInteger(sHex,16));
 
                     server.SignInfo.SignedAttrB64 = Convert.ToBase64String(signedAttr);
                 }
@@ -704,10 +704,10 @@ namespace JhPdfSignSharp
 					string jsonRst = ESealOper.ESealDigest(dgst, "");
 					// The ESealDigest JSON supplies HashB64. A non-zero Code or an unparsable
 					// reply ends with 5152.
-					JObject retJSon1 = (JObject)JsonConvert.DeserializeObject(jsonRst);
-					if (retJSon1 != null && int.Parse(retJSon1["Code"].ToString()) == 0)
+					JObject retJSon = (JObject)JsonConvert.DeserializeObject(jsonRst);
+					if (retJSon != null && int.Parse(retJSon["Code"].ToString()) == 0)
 					{
-						cloudServer.SignInfo.HashB64 = retJSon1["HashB64"].ToString();
+						cloudServer.SignInfo.HashB64 = retJSon["HashB64"].ToString();
 						uint dwRslt = 0;
 						bool signFlag = false;
 						try
@@ -1015,20 +1015,20 @@ namespace JhPdfSignSharp
                                 {
                                     signatureValueTmp[signI] = signatureValue[signI];
                                 }
-                                string s1 = "";
-                                string s2 = "";
+                                string rHex = "";
+                                string sHex = "";
                                 for (int i = 0; i < 32; i++)
                                 {
                                     if (signatureValueTmp.Length > 32 + i)
                                     {
-                                        s1 += signatureValueTmp[32 + i].ToString("X2");
+                                        rHex += signatureValueTmp[32 + i].ToString("X2");
                                     }
                                     if (signatureValueTmp.Length > 32 + 64 + i)
                                     {
-                                        s2 += signatureValueTmp[32 + 64 + i].ToString("X2");
+                                        sHex += signatureValueTmp[32 + 64 + i].ToString("X2");
                                     }
                                 }
-                                byte[] signedAttr = DerEncode(new BigInteger(s1, 16), new BigInteger(s2, 16));
+                                byte[] signedAttr = DerEncode(new BigInteger(rHex, 16), new BigInteger(sHex, 16));
                                 cloudServer.SignInfo.SignedAttrB64 = Convert.ToBase64String(signedAttr);
 							}
 							else
@@ -1234,10 +1234,10 @@ namespace JhPdfSignSharp
             {
                 // Only an explicit Code other than "0" stops signing; a null reply or a missing
                 // Code lets it go on.
-                JObject retServerJson2 = (JObject)JsonConvert.DeserializeObject(cloudServer.VerifySESeal(esignAccount, param.Seal.SealId));
-                if (retServerJson2 != null && retServerJson2["Code"] != null && retServerJson2["Code"].ToString() != "0")
+                JObject retServerJson = (JObject)JsonConvert.DeserializeObject(cloudServer.VerifySESeal(esignAccount, param.Seal.SealId));
+                if (retServerJson != null && retServerJson["Code"] != null && retServerJson["Code"].ToString() != "0")
                 {
-                    return "{\"Code\":-1, \"Reason\":" + JsonConvert.ToString("验证电子公章状态失败:" + retServerJson2["Reason"].ToString()) + "}";
+                    return "{\"Code\":-1, \"Reason\":" + JsonConvert.ToString("验证电子公章状态失败:" + retServerJson["Reason"].ToString()) + "}";
                 }
             }
             
@@ -1571,20 +1571,20 @@ namespace JhPdfSignSharp
                                 {
                                     signatureValueTmp[signI] = signatureValue[signI];
                                 }
-                                string s1 = "";
-                                string s2 = "";
+                                string rHex = "";
+                                string sHex = "";
                                 for (int i = 0; i < 32; i++)
                                 {
                                     if (signatureValueTmp.Length > 32 + i)
                                     {
-                                        s1 += signatureValueTmp[32 + i].ToString("X2");
+                                        rHex += signatureValueTmp[32 + i].ToString("X2");
                                     }
                                     if (signatureValueTmp.Length > 32 + 64 + i)
                                     {
-                                        s2 += signatureValueTmp[32 + 64 + i].ToString("X2");
+                                        sHex += signatureValueTmp[32 + 64 + i].ToString("X2");
                                     }
                                 }
-                                byte[] signedAttr = DerEncode(new BigInteger(s1, 16), new BigInteger(s2, 16));
+                                byte[] signedAttr = DerEncode(new BigInteger(rHex, 16), new BigInteger(sHex, 16));
                                 cloudServer.SignInfo.SignedAttrB64 = Convert.ToBase64String(signedAttr);
 								//证书信息
 								byte[] cert = Convert.FromBase64String(param.Cert.CertB64);
@@ -2221,20 +2221,20 @@ namespace JhPdfSignSharp
                                     {
                                         signatureValueTmp[signI] = signatureValue[signI];
                                     }
-                                    string s1 = "";
-                                    string s2 = "";
+                                    string rHex = "";
+                                    string sHex = "";
                                     for (int i = 0; i < 32; i++)
                                     {
                                         if (signatureValueTmp.Length > 32 + i)
                                         {
-                                            s1 += signatureValueTmp[32 + i].ToString("X2");
+                                            rHex += signatureValueTmp[32 + i].ToString("X2");
                                         }
                                         if (signatureValueTmp.Length > 32 + 64 + i)
                                         {
-                                            s2 += signatureValueTmp[32 + 64 + i].ToString("X2");
+                                            sHex += signatureValueTmp[32 + 64 + i].ToString("X2");
                                         }
                                     }
-                                    byte[] signedAttr = DerEncode(new BigInteger(s1, 16), new BigInteger(s2, 16));
+                                    byte[] signedAttr = DerEncode(new BigInteger(rHex, 16), new BigInteger(sHex, 16));
                                     cloudServer.SignInfo.SignedAttrB64 = Convert.ToBase64String(signedAttr);
                                 }
                                 else
@@ -2475,9 +2475,9 @@ namespace JhPdfSignSharp
             {
                 return 5100;
             }
-            CloudServer cloudSign = new CloudServer();
+            CloudServer cloudServer = new CloudServer();
             int wRet = 0;
-            if((wRet = cloudSign.SendSignPwd(mobile)) > 0)
+            if((wRet = cloudServer.SendSignPwd(mobile)) > 0)
             {
                 return wRet;
             }
