@@ -182,7 +182,7 @@ namespace JhPdfSignSharp
         /// re-opens the bytes made by the previous one. Every signature is therefore added on top
         /// of the earlier ones, and the result is only returned, never written here.
         /// </summary>
-        private byte[] KeywordSign01(ParamSign param, CloudServer server)
+        private byte[] CloudKeywordSign(ParamSign param, CloudServer server)
         {
             //搜索所有关键字
             string allKeyInfo = SearchKeyword(param.File.FileName, param.File.Keyword);
@@ -2421,7 +2421,7 @@ namespace JhPdfSignSharp
             byte[] retBytes = null;
             if (param.SignType == 4)
             {
-                retBytes = KeywordSign01(param, cloudServer);
+                retBytes = CloudKeywordSign(param, cloudServer);
             }
             else
             {
@@ -2530,7 +2530,7 @@ namespace JhPdfSignSharp
             byte[] retBytes = null;
             if (param.SignType == 4)
             {
-                retBytes = KeywordSign01(param, cloudServer);
+                retBytes = CloudKeywordSign(param, cloudServer);
             }
             else
             {
