@@ -182,7 +182,7 @@ namespace JhPdfSignSharp
         /// re-opens the bytes made by the previous one. Every signature is therefore added on top
         /// of the earlier ones, and the result is only returned, never written here.
         /// </summary>
-        private byte[] KeywordSign01(ParamSign param, CloudServer server)
+        private byte[] CloudKeywordSign(ParamSign param, CloudServer server)
         {
             //搜索所有关键字
             string allKeyInfo = SearchKeyword(param.File.FileName, param.File.Keyword);
@@ -215,8 +215,7 @@ namespace JhPdfSignSharp
                 if (kIndex == 0){
                     retBytes = DoSignFile(server, param.File.FileName);
                 }else{
-                    byte[] tmp = retBytes;
-                    retBytes = DoSignByte(server, tmp);
+                    retBytes = DoSignByte(server, retBytes);
                 }
                 // One failed hit ends the whole run, and the bytes already signed for earlier hits
                 // are dropped.
@@ -363,27 +362,27 @@ namespace JhPdfSignSharp
                     {
                         signatureValueTmp[signI] = signatureValue[signI];
                     }
-                    string s1 = "";
-                    string s2 = "";
+                    string rHex = "";
+                    string sHex = "";
                     // Only bytes 32–63 and 96–127 of the key's output are read. Each half of the
                     // signature is taken as the last 32 bytes of a 64-byte field. For a 128-byte
-                    // result, s1 and s2 each get 64 hex digits. With fewer bytes, the length
-                    // guards leave s2, and then s1, shorter or empty.
+                    // result, rHex and sHex each get 64 hex digits. With fewer bytes, the length
+                    // guards leave sHex, and then rHex, shorter or empty.
                     for (int i = 0; i < 32; i++)
                     {
                         if (signatureValueTmp.Length > 32 + i)
                         {
-                            s1 += signatureValueTmp[32 + i].ToString("X2");
+                            rHex += signatureValueTmp[32 + i].ToString("X2");
                         }
                         if (signatureValueTmp.Length > 32 + 64 + i)
                         {
-                            s2 += signatureValueTmp[32 + 64 + i].ToString("X2");
+                            sHex += signatureValueTmp[32 + 64 + i].ToString("X2");
                         }
                     }
                     // r and s are stored again as a DER SEQUENCE of two INTEGERs. DerInteger adds
                     // a leading zero byte when a value's top bit is set, so the encoded length can
                     // vary by one or two bytes between signatures.
-                    byte[] signedAttr = DerEncode(new BigInteger(s1,16), new BigInteger(s2,16));
+                    byte[] signedAttr = DerEncode(new BigInteger(rHex,16), new BigInteger(sHex,16));
 
                     server.SignInfo.SignedAttrB64 = Convert.ToBase64String(signedAttr);
                 }
@@ -456,7 +455,7 @@ namespace JhPdfSignSharp
                 //加载xml格式 
 				XmlDocument doc = new XmlDocument();
 				doc.LoadXml(configParams);
-				XmlElement docElement = (XmlElement)doc.DocumentElement;
+				XmlElement docElement = doc.DocumentElement;
                 //设置服务器类型
                 string signServerType = XmlUtil.GetElementText(docElement, "signServerType");
 				if (!string.IsNullOrEmpty(signServerType))
@@ -489,17 +488,15 @@ namespace JhPdfSignSharp
 				{
 					if (SetRemoteServer(timeServerUrl, Convert.ToInt32(timeServerPort)) != 0)
 					{
-						int wRet = -2;
                         MyLog.WritLog("执行SetSystemConfig失败:" + "设置服务器地址失败");
-                        return wRet;
+                        return -2;
 					}
 				}
 			}
 			catch (Exception ex)
 			{
-                int wRet = -3;
 				MyLog.WritLog("执行SetSystemConfig失败:" + ex.Message);
-				return wRet;
+				return -3;
 			}
 			return 0;
 		}
@@ -637,8 +634,7 @@ namespace JhPdfSignSharp
                 // signatures stack in order.
                 if (kIndex != 0)
                 {
-                    byte[] tmp = retBytes;
-					if ((retInt = signImpl.SetReaderByte(tmp)) > 0)
+					if ((retInt = signImpl.SetReaderByte(retBytes)) > 0)
 					{
                         this.errorNum = retInt;
                         return null;
@@ -708,10 +704,10 @@ namespace JhPdfSignSharp
 					string jsonRst = ESealOper.ESealDigest(dgst, "");
 					// The ESealDigest JSON supplies HashB64. A non-zero Code or an unparsable
 					// reply ends with 5152.
-					JObject retJSon1 = (JObject)JsonConvert.DeserializeObject(jsonRst);
-					if (retJSon1 != null && int.Parse(retJSon1["Code"].ToString()) == 0)
+					JObject retJSon = (JObject)JsonConvert.DeserializeObject(jsonRst);
+					if (retJSon != null && int.Parse(retJSon["Code"].ToString()) == 0)
 					{
-						cloudServer.SignInfo.HashB64 = retJSon1["HashB64"].ToString();
+						cloudServer.SignInfo.HashB64 = retJSon["HashB64"].ToString();
 						uint dwRslt = 0;
 						bool signFlag = false;
 						try
@@ -744,13 +740,13 @@ namespace JhPdfSignSharp
 									// carries a non-zero code; none is reported as no key inserted.
 									if (dwDevCount > 1)
 									{
-										dwRslt = 3759603751;
+										dwRslt = 0xE0170027;
 										break;
 									}
 									if (dwDevCount == 0)
 									{
 										Ga3CardApi.EPS_Finalize(0);
-										this.errorNum = (int)5151;
+										this.errorNum = 5151;
 										this.errorMsg = "没有UKey插入";
 										return null;
 									}
@@ -790,11 +786,11 @@ namespace JhPdfSignSharp
 										if (dwRslt == 0){//无错误，跳转验证计算印摘要消息
 											pinPassed = true;
 										}
-                                        else if ((uint)3759603780 == dwRslt)//已设置，验证PIN码错误，剩余%d次重试！
+                                        else if (0xE0170044 == dwRslt)//已设置，验证PIN码错误，剩余%d次重试！
                                         {
                                             System.Windows.Forms.MessageBox.Show("PIN码输入错误，剩余次数：" + cc + "!\n"); //重试输入
                                             ESealOper.lastUserPinCode = null;
-                                            this.errorNum = (int)5147;
+                                            this.errorNum = 5147;
                                             this.errorMsg = "PIN码输入错误";
                                             return null;
                                         }
@@ -843,7 +839,7 @@ namespace JhPdfSignSharp
                                                         continue;
                                                     }
 												}else{
-                                                    this.errorNum = (int)5148;
+                                                    this.errorNum = 5148;
                                                     this.errorMsg = "用户取消输入密码操作";
                                                     return null;
                                                 }
@@ -860,11 +856,11 @@ namespace JhPdfSignSharp
                                             // try again, and Cancel ends with 5149. Any other
                                             // failure sets pinFailed and leaves through the
                                             // breakable block.
-                                            if ((uint)3759603780 == dwRslt)
+                                            if (0xE0170044 == dwRslt)
                                             {
                                                 if (MessageBox.Show("PIN码输入错误，剩余次数：" + cc + "!\n是否重新输入？", "提示", MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation) == DialogResult.Cancel)
                                                 {
-                                                    this.errorNum = (int)5149;
+                                                    this.errorNum = 5149;
                                                     this.errorMsg = "PIN码输入错误";
                                                     return null;
                                                 }
@@ -944,8 +940,7 @@ namespace JhPdfSignSharp
                                     this.infoTip = "三所电子印章签署:签署结束...";
                                     // The whole EPS_SIGNATURE_INFO structure, turned into bytes,
                                     // becomes SignResult.
-                                    string ss = Convert.ToBase64String(Ga3CardApi.Struct2Bytes(tSignInfo));
-                                    cloudServer.SignInfo.SignResult = ss;
+                                    cloudServer.SignInfo.SignResult = Convert.ToBase64String(Ga3CardApi.Struct2Bytes(tSignInfo));
                                     signFlag = true;
 									Ga3CardApi.EPS_Finalize(0);
 								}
@@ -957,7 +952,7 @@ namespace JhPdfSignSharp
                             // before returning 5150.
                             Ga3CardApi.EPS_Finalize(0);
                             MyLog.WritLog("三所电子印章,签章失败:" + ex.Message);
-                            this.errorNum = (int)5150;
+                            this.errorNum = 5150;
                             this.errorMsg = "三所电子印章,签章失败:"+ex.Message;
                             return null;
 						}
@@ -969,7 +964,7 @@ namespace JhPdfSignSharp
 							this.infoTip = "三所电子印章签署:EPS_GetLastErrString...";
 							this.infoTip = "三所电子印章签署:failed " + lpErrStr;
                             MyLog.WritLog("三所电子印章,签章失败, 错误代码:" + dwRslt + ",错误信息:" + lpErrStr );
-                            this.errorNum = (int)5151;
+                            this.errorNum = 5151;
                             this.errorMsg ="三所电子印章,签章失败, 错误代码:" + dwRslt + ",错误信息:" + lpErrStr;
                             return null;
                         }
@@ -977,7 +972,7 @@ namespace JhPdfSignSharp
 					}
 					else
 					{
-                        this.errorNum = (int)5152;
+                        this.errorNum = 5152;
                         this.errorMsg = "三所电子印章签署:ESealDigest失败.";
 						return null;
 					}
@@ -1000,7 +995,7 @@ namespace JhPdfSignSharp
 							{
                                 if (myUKey.VerifyUserPin(Ukey.lastUserPinCode) != 0)
                                 {
-                                    this.errorNum = (int)5170;
+                                    this.errorNum = 5170;
                                     this.errorMsg = "验证用户PIN码失败";
                                     return null;
                                 }
@@ -1010,7 +1005,7 @@ namespace JhPdfSignSharp
 								byte[] signatureValue = new byte[200];
 								if (myUKey.SM2Signature(contaierName.Trim('\0'), signAttrDer, signAttrDer.Length, signatureValue, ref sigLen) != 0)
 								{
-                                    this.errorNum = (int)5172;
+                                    this.errorNum = 5172;
                                     this.errorMsg = "KeywordSign中，UKey签署异常";
                                     return null;
 								}
@@ -1020,25 +1015,25 @@ namespace JhPdfSignSharp
                                 {
                                     signatureValueTmp[signI] = signatureValue[signI];
                                 }
-                                string s1 = "";
-                                string s2 = "";
+                                string rHex = "";
+                                string sHex = "";
                                 for (int i = 0; i < 32; i++)
                                 {
                                     if (signatureValueTmp.Length > 32 + i)
                                     {
-                                        s1 += signatureValueTmp[32 + i].ToString("X2");
+                                        rHex += signatureValueTmp[32 + i].ToString("X2");
                                     }
                                     if (signatureValueTmp.Length > 32 + 64 + i)
                                     {
-                                        s2 += signatureValueTmp[32 + 64 + i].ToString("X2");
+                                        sHex += signatureValueTmp[32 + 64 + i].ToString("X2");
                                     }
                                 }
-                                byte[] signedAttr = DerEncode(new BigInteger(s1, 16), new BigInteger(s2, 16));
+                                byte[] signedAttr = DerEncode(new BigInteger(rHex, 16), new BigInteger(sHex, 16));
                                 cloudServer.SignInfo.SignedAttrB64 = Convert.ToBase64String(signedAttr);
 							}
 							else
 							{
-                                this.errorNum = (int)5171;
+                                this.errorNum = 5171;
                                 this.errorMsg = "读取证书异常";
                                 return null;
 							}
@@ -1049,14 +1044,14 @@ namespace JhPdfSignSharp
 						// A key read failure ends the run with 5172, so no hit embeds the
 						// signature left from an earlier one.
 						MyLog.WritLog("KeywordSign中，UKey签署异常:" + ex.Message);
-                        this.errorNum = (int)5172;
+                        this.errorNum = 5172;
                         this.errorMsg = "KeywordSign中，UKey签署异常:" + ex.Message;
                         return null;
 					}
                     catch (Exception ex)
 					{
 						MyLog.WritLog("KeywordSign中，UKey签署异常:" + ex.Message);
-						this.errorNum = (int)5173;
+						this.errorNum = 5173;
 						this.errorMsg = "KeywordSign中，UKey签署异常:" + ex.Message;
                         return null;
 					}
@@ -1066,9 +1061,8 @@ namespace JhPdfSignSharp
 						byte[] cert = Convert.FromBase64String(cloudServer.SignInfo.CertB64);
 						byte[] signedAttrs = Convert.FromBase64String(cloudServer.SignInfo.SignedAttrB64);
 						byte[] dgst = Convert.FromBase64String(cloudServer.SignInfo.HashB64);
-						DateTime dtNow = now;
 						byte[] signResult = new byte[6000];
-						signImpl.PdfGenSig(cert, signedAttrs, dgst, dtNow, out signResult);
+						signImpl.PdfGenSig(cert, signedAttrs, dgst, now, out signResult);
 						cloudServer.SignInfo.SignResult = Convert.ToBase64String(signResult);
 					}
 				}
@@ -1080,7 +1074,7 @@ namespace JhPdfSignSharp
                     if (StringUtil.IsNull(rst))
                     {
                         MyLog.WritLog("执行AddTimestamp异常:" + retInt.ToString());
-                        this.errorNum = (int)5174;
+                        this.errorNum = 5174;
                         this.errorMsg = "执行AddTimestamp异常:" + retInt.ToString();
                         return null;
                     }
@@ -1100,7 +1094,7 @@ namespace JhPdfSignSharp
                 // SetReaderByte, which the loop does for every hit after the first.
                 signImpl.Dispose();
                 if (retBytes == null){
-                    this.errorNum = (int)5175;
+                    this.errorNum = 5175;
                     this.errorMsg = "获取签署后输出文件字节失败";
                     return null;
                 }
@@ -1240,10 +1234,10 @@ namespace JhPdfSignSharp
             {
                 // Only an explicit Code other than "0" stops signing; a null reply or a missing
                 // Code lets it go on.
-                JObject retServerJson2 = (JObject)JsonConvert.DeserializeObject(cloudServer.VerifySESeal(esignAccount, param.Seal.SealId));
-                if (retServerJson2 != null && retServerJson2["Code"] != null && retServerJson2["Code"].ToString() != "0")
+                JObject retServerJson = (JObject)JsonConvert.DeserializeObject(cloudServer.VerifySESeal(esignAccount, param.Seal.SealId));
+                if (retServerJson != null && retServerJson["Code"] != null && retServerJson["Code"].ToString() != "0")
                 {
-                    return "{\"Code\":-1, \"Reason\":" + JsonConvert.ToString("验证电子公章状态失败:" + retServerJson2["Reason"].ToString()) + "}";
+                    return "{\"Code\":-1, \"Reason\":" + JsonConvert.ToString("验证电子公章状态失败:" + retServerJson["Reason"].ToString()) + "}";
                 }
             }
             
@@ -1343,7 +1337,7 @@ namespace JhPdfSignSharp
 									}
 									if (dwDevCount > 1)
 									{
-										dwRslt = 3759603751;
+										dwRslt = 0xE0170027;
 										break;
 									}
 									if (dwDevCount == 0)
@@ -1383,12 +1377,11 @@ namespace JhPdfSignSharp
 										if (dwRslt == 0){//无错误，跳转验证计算印摘要消息
 											pinPassed = true;
 										}
-                                        else if ((uint)3759603780 == dwRslt)//已设置，验证PIN码错误，剩余%d次重试！
+                                        else if (0xE0170044 == dwRslt)//已设置，验证PIN码错误，剩余%d次重试！
                                         {
                                             System.Windows.Forms.MessageBox.Show("PIN码输入错误，剩余次数：" + cc + "!\n"); //重试输入
                                             ESealOper.lastUserPinCode = null;
-                                            string retJson = "{\"Code\":-1, \"Reason\":\"PIN码错误，重试次数为:" + cc + "\"}";
-                                            return retJson;
+                                            return "{\"Code\":-1, \"Reason\":\"PIN码错误，重试次数为:" + cc + "\"}";
                                         }
                                         else//否则执行PIN码输入异常非本次退出
                                         {
@@ -1429,7 +1422,7 @@ namespace JhPdfSignSharp
                                                         continue;
                                                     }
 												}else{
-                                                    return jsonRst = "{\"Code\":-1, \"Reason\":\"用户取消操作\"}";
+                                                    return "{\"Code\":-1, \"Reason\":\"用户取消操作\"}";
                                                 }
 											}
 										}
@@ -1440,12 +1433,11 @@ namespace JhPdfSignSharp
 										else//有输入框的若验证失败，则重试“输入PIN验证”消息至剩余次数为0
 										{
 											this.infoTip = "三所电子印章签署:input PIN error...";
-                                            if ((uint)3759603780 == dwRslt)
+                                            if (0xE0170044 == dwRslt)
                                             {
                                                 if (MessageBox.Show("PIN码输入错误，剩余次数：" + cc + "!\n是否重新输入？", "提示", MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation) == DialogResult.Cancel)
                                                 {
-                                                    string retJson = "{\"Code\":-1, \"Reason\":\"PIN码错误，重试次数为:" + cc + "\"}";
-                                                    return retJson;
+                                                    return "{\"Code\":-1, \"Reason\":\"PIN码错误，重试次数为:" + cc + "\"}";
                                                 }
                                             }
                                             else
@@ -1514,8 +1506,7 @@ namespace JhPdfSignSharp
                                     }                                
 									//获取签名值
                                     this.infoTip = "三所电子印章签署:签署结束...";
-                                    string ss = Convert.ToBase64String(Ga3CardApi.Struct2Bytes(tSignInfo));
-                                    cloudServer.SignInfo.SignResult = ss;
+                                    cloudServer.SignInfo.SignResult = Convert.ToBase64String(Ga3CardApi.Struct2Bytes(tSignInfo));
                                     signFlag = true;
 									Ga3CardApi.EPS_Finalize(0);
 								}
@@ -1525,8 +1516,7 @@ namespace JhPdfSignSharp
 						{
 							Ga3CardApi.EPS_Finalize(0);
 							MyLog.WritLog("三所电子印章,签章失败:" + ex.Message);
-                            string wRet1 = "{\"Code\":-1, \"Reason\":\"三所电子印章,签章失败:" + ex.Message.Replace("\r\n", " ") + "\"}";
-							return wRet1;
+                            return "{\"Code\":-1, \"Reason\":\"三所电子印章,签章失败:" + ex.Message.Replace("\r\n", " ") + "\"}";
 						}
 						if (!signFlag)
 						{
@@ -1534,8 +1524,7 @@ namespace JhPdfSignSharp
 							this.infoTip = "三所电子印章签署:EPS_GetLastErrString...";
 							this.infoTip = "三所电子印章签署:failed " + lpErrStr;
                             MyLog.WritLog("三所电子印章,签章失败, 错误代码:" + dwRslt + ",错误信息:" + lpErrStr );
-							string wRet1 = "{\"Code\":-1, \"Reason\":\"三所电子印章,签章失败, 错误代码:" + dwRslt + ",错误信息:" + lpErrStr + "\"}";
-							return wRet1;
+							return "{\"Code\":-1, \"Reason\":\"三所电子印章,签章失败, 错误代码:" + dwRslt + ",错误信息:" + lpErrStr + "\"}";
 						}
 						this.infoTip = "三所电子印章签署:finish";
 					}
@@ -1582,20 +1571,20 @@ namespace JhPdfSignSharp
                                 {
                                     signatureValueTmp[signI] = signatureValue[signI];
                                 }
-                                string s1 = "";
-                                string s2 = "";
+                                string rHex = "";
+                                string sHex = "";
                                 for (int i = 0; i < 32; i++)
                                 {
                                     if (signatureValueTmp.Length > 32 + i)
                                     {
-                                        s1 += signatureValueTmp[32 + i].ToString("X2");
+                                        rHex += signatureValueTmp[32 + i].ToString("X2");
                                     }
                                     if (signatureValueTmp.Length > 32 + 64 + i)
                                     {
-                                        s2 += signatureValueTmp[32 + 64 + i].ToString("X2");
+                                        sHex += signatureValueTmp[32 + 64 + i].ToString("X2");
                                     }
                                 }
-                                byte[] signedAttr = DerEncode(new BigInteger(s1, 16), new BigInteger(s2, 16));
+                                byte[] signedAttr = DerEncode(new BigInteger(rHex, 16), new BigInteger(sHex, 16));
                                 cloudServer.SignInfo.SignedAttrB64 = Convert.ToBase64String(signedAttr);
 								//证书信息
 								byte[] cert = Convert.FromBase64String(param.Cert.CertB64);
@@ -1647,9 +1636,8 @@ namespace JhPdfSignSharp
 						byte[] cert = Convert.FromBase64String(cloudServer.SignInfo.CertB64);
 						byte[] signedAttrs = Convert.FromBase64String(cloudServer.SignInfo.SignedAttrB64);
 						byte[] dgst = Convert.FromBase64String(cloudServer.SignInfo.HashB64);
-						DateTime dtNow = now;
 						byte[] signResult = new byte[6000];
-						signImpl.PdfGenSig(cert, signedAttrs, dgst, dtNow, out signResult);
+						signImpl.PdfGenSig(cert, signedAttrs, dgst, now, out signResult);
 						cloudServer.SignInfo.SignResult = Convert.ToBase64String(signResult);
 					}
 				}
@@ -1683,7 +1671,6 @@ namespace JhPdfSignSharp
             //out file path
             try
             {
-                byte[] fileMsg = retBytes;
                 if (!File.Exists(param.File.FileName))
                 {
                     File.Create(param.File.FileName);
@@ -1704,11 +1691,11 @@ namespace JhPdfSignSharp
                         if ((readbytes + len) > retBytes.Length)
                         {
                             len = retBytes.Length - readbytes;
-                            Array.Copy(fileMsg, readbytes, b, 0, len);
+                            Array.Copy(retBytes, readbytes, b, 0, len);
                         }
                         else
                         {
-                            Array.Copy(fileMsg, readbytes, b, 0, len);
+                            Array.Copy(retBytes, readbytes, b, 0, len);
                         }
                         fs.Write(b, 0, len);
                         datalen -= 1024 * 1024;
@@ -2007,7 +1994,7 @@ namespace JhPdfSignSharp
                                         }
                                         if (dwDevCount > 1)
                                         {
-                                            dwRslt = 3759603751;
+                                            dwRslt = 0xE0170027;
                                             break;
                                         }
                                         if (dwDevCount == 0)
@@ -2045,12 +2032,11 @@ namespace JhPdfSignSharp
                                             {//无错误，跳转验证计算印摘要消息
                                                 pinPassed = true;
                                             }
-                                            else if ((uint)3759603780 == dwRslt)//已设置，验证PIN码错误，剩余%d次重试！
+                                            else if (0xE0170044 == dwRslt)//已设置，验证PIN码错误，剩余%d次重试！
                                             {
                                                 System.Windows.Forms.MessageBox.Show("PIN码输入错误，剩余次数：" + cc + "!\n"); //重试输入
                                                 ESealOper.lastUserPinCode = null;
-                                                string retJson = "{\"Code\":-1, \"Reason\":\"PIN码错误，重试次数为:" + cc + "\"}";
-                                                return retJson;
+                                                return "{\"Code\":-1, \"Reason\":\"PIN码错误，重试次数为:" + cc + "\"}";
                                             }
                                             else//否则执行PIN码输入异常非本次退出
                                             {
@@ -2090,7 +2076,7 @@ namespace JhPdfSignSharp
                                                             continue;
                                                         }
                                                     }else{
-                                                        return jsonRst = "{\"Code\":-1, \"Reason\":\"用户取消操作\"}";
+                                                        return "{\"Code\":-1, \"Reason\":\"用户取消操作\"}";
                                                     }
                                                 }
                                             }
@@ -2101,12 +2087,11 @@ namespace JhPdfSignSharp
                                             else//有输入框的若验证失败，则重试“输入PIN验证”消息至剩余次数为0
                                             {
                                                 this.infoTip = "三所电子印章签署:input PIN error...";
-                                                if ((uint)3759603780 == dwRslt)
+                                                if (0xE0170044 == dwRslt)
                                                 {
                                                     if (MessageBox.Show("PIN码输入错误，剩余次数：" + cc + "!\n是否重新输入？", "提示", MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation) == DialogResult.Cancel)
                                                     {
-                                                        jsonRst = "{\"Code\":-1, \"Reason\":\"PIN码错误，重试次数为:" + cc + "\"}";
-                                                        return jsonRst;
+                                                        return "{\"Code\":-1, \"Reason\":\"PIN码错误，重试次数为:" + cc + "\"}";
                                                     }
                                                 }
                                                 else
@@ -2175,8 +2160,7 @@ namespace JhPdfSignSharp
                                         }
                                         //获取签名值
                                         this.infoTip = "三所电子印章签署:签署结束...";
-                                        string ss = Convert.ToBase64String(Ga3CardApi.Struct2Bytes(tSignInfo));
-                                        cloudServer.SignInfo.SignResult = ss;
+                                        cloudServer.SignInfo.SignResult = Convert.ToBase64String(Ga3CardApi.Struct2Bytes(tSignInfo));
                                         signFlag = true;
                                         Ga3CardApi.EPS_Finalize(0);
                                     }
@@ -2186,8 +2170,7 @@ namespace JhPdfSignSharp
                             {
                                 Ga3CardApi.EPS_Finalize(0);
                                 MyLog.WritLog("三所电子印章,签章失败:" + ex.Message);
-                                string wRet1 = "{\"Code\":-1, \"Reason\":\"三所电子印章,签章失败:" + ex.Message.Replace("\r\n", " ") + "\"}";
-                                return wRet1;
+                                return "{\"Code\":-1, \"Reason\":\"三所电子印章,签章失败:" + ex.Message.Replace("\r\n", " ") + "\"}";
                             }
                             if (!signFlag)
                             {
@@ -2195,8 +2178,7 @@ namespace JhPdfSignSharp
                                 this.infoTip = "三所电子印章签署:EPS_GetLastErrString...";
                                 this.infoTip = "三所电子印章签署:failed " + lpErrStr;
                                 MyLog.WritLog("三所电子印章,签章失败, 错误代码:" + dwRslt + ",错误信息:" + lpErrStr);
-                                string wRet1 = "{\"Code\":-1, \"Reason\":\"三所电子印章,签章失败, 错误代码:" + dwRslt + ",错误信息:" + lpErrStr + "\"}";
-                                return wRet1;
+                                return "{\"Code\":-1, \"Reason\":\"三所电子印章,签章失败, 错误代码:" + dwRslt + ",错误信息:" + lpErrStr + "\"}";
                             }
                             this.infoTip = "三所电子印章签署:finish";
                         }
@@ -2239,20 +2221,20 @@ namespace JhPdfSignSharp
                                     {
                                         signatureValueTmp[signI] = signatureValue[signI];
                                     }
-                                    string s1 = "";
-                                    string s2 = "";
+                                    string rHex = "";
+                                    string sHex = "";
                                     for (int i = 0; i < 32; i++)
                                     {
                                         if (signatureValueTmp.Length > 32 + i)
                                         {
-                                            s1 += signatureValueTmp[32 + i].ToString("X2");
+                                            rHex += signatureValueTmp[32 + i].ToString("X2");
                                         }
                                         if (signatureValueTmp.Length > 32 + 64 + i)
                                         {
-                                            s2 += signatureValueTmp[32 + 64 + i].ToString("X2");
+                                            sHex += signatureValueTmp[32 + 64 + i].ToString("X2");
                                         }
                                     }
-                                    byte[] signedAttr = DerEncode(new BigInteger(s1, 16), new BigInteger(s2, 16));
+                                    byte[] signedAttr = DerEncode(new BigInteger(rHex, 16), new BigInteger(sHex, 16));
                                     cloudServer.SignInfo.SignedAttrB64 = Convert.ToBase64String(signedAttr);
                                 }
                                 else
@@ -2277,9 +2259,8 @@ namespace JhPdfSignSharp
                             byte[] cert = Convert.FromBase64String(cloudServer.SignInfo.CertB64);
                             byte[] signedAttrs = Convert.FromBase64String(cloudServer.SignInfo.SignedAttrB64);
                             byte[] dgst = Convert.FromBase64String(cloudServer.SignInfo.HashB64);
-                            DateTime dtNow = now;
                             byte[] signResult = new byte[6000];
-                            signImpl.PdfGenSig(cert, signedAttrs, dgst, dtNow, out signResult);
+                            signImpl.PdfGenSig(cert, signedAttrs, dgst, now, out signResult);
                             cloudServer.SignInfo.SignResult = Convert.ToBase64String(signResult);
                         }
                     }
@@ -2440,7 +2421,7 @@ namespace JhPdfSignSharp
             byte[] retBytes = null;
             if (param.SignType == 4)
             {
-                retBytes = KeywordSign01(param, cloudServer);
+                retBytes = CloudKeywordSign(param, cloudServer);
             }
             else
             {
@@ -2455,9 +2436,8 @@ namespace JhPdfSignSharp
             //out file path
             try
             {      
-                byte[] fileMsg = retBytes;
                 FileStream fs = new FileStream(param.File.FileName,FileMode.Create);
-				fs.Write(fileMsg,0,fileMsg.Length);
+				fs.Write(retBytes,0,retBytes.Length);
 				fs.Flush();
                 fs.Close();  
             }
@@ -2495,9 +2475,9 @@ namespace JhPdfSignSharp
             {
                 return 5100;
             }
-            CloudServer cloudSign = new CloudServer();
+            CloudServer cloudServer = new CloudServer();
             int wRet = 0;
-            if((wRet = cloudSign.SendSignPwd(mobile)) > 0)
+            if((wRet = cloudServer.SendSignPwd(mobile)) > 0)
             {
                 return wRet;
             }
@@ -2532,7 +2512,7 @@ namespace JhPdfSignSharp
                 return ERROR_FLAG + wRet.ToString();
             }
             //生成在线批注图片信息
-            string imageB64Str = signImpl.GenerateImage(param.Seal.ApproveText, param.Seal.FontType, (float)param.Seal.FontSize, "", param.Seal.Width, param.Seal.Height);
+            string imageB64Str = signImpl.GenerateImage(param.Seal.ApproveText, param.Seal.FontType, param.Seal.FontSize, "", param.Seal.Width, param.Seal.Height);
             if (string.IsNullOrEmpty(imageB64Str))
             {
                 return "ERROR:5146";
@@ -2550,7 +2530,7 @@ namespace JhPdfSignSharp
             byte[] retBytes = null;
             if (param.SignType == 4)
             {
-                retBytes = KeywordSign01(param, cloudServer);
+                retBytes = CloudKeywordSign(param, cloudServer);
             }
             else
             {
@@ -2563,9 +2543,8 @@ namespace JhPdfSignSharp
             //out file path
             try
             {           
-                byte[] fileMsg = retBytes;
                 FileStream fs = new FileStream(param.File.FileName,FileMode.Create);
-				fs.Write(fileMsg,0,fileMsg.Length);
+				fs.Write(retBytes,0,retBytes.Length);
 				fs.Flush();
                 fs.Close();    
             }
@@ -2814,8 +2793,7 @@ namespace JhPdfSignSharp
             }
             m_cloudServer.SignInfo.SignDate = signImpl.GetSignDate();
             string signFileB64 = signImpl.GetOutputB64();
-            string retJson = "{\"Code\":0, \"Reason\":\"签章成功\", \"Data\":\"\", \"SignId\":\"" + m_cloudServer.SignInfo.Sid + "\", \"SignXmlInfo\":\"" + m_cloudServer.SignInfo.ToSignXMLString() + "\", \"FileContentB64\":\"" + signFileB64 + "\", \"SignData\":\"" + m_cloudServer.SignInfo.SignResult + "\"}";
-            return retJson;
+            return "{\"Code\":0, \"Reason\":\"签章成功\", \"Data\":\"\", \"SignId\":\"" + m_cloudServer.SignInfo.Sid + "\", \"SignXmlInfo\":\"" + m_cloudServer.SignInfo.ToSignXMLString() + "\", \"FileContentB64\":\"" + signFileB64 + "\", \"SignData\":\"" + m_cloudServer.SignInfo.SignResult + "\"}";
         }
         /// <summary>
         /// The PDF returned as Base64 overwrites filePath once it decodes. A decode or write failure
@@ -2849,9 +2827,8 @@ namespace JhPdfSignSharp
             doc.LoadXml(signInfoXml);
             MyLog.WritLog("加载xml文件");
             FileSignLog retLog = new FileSignLog();
-            string fileName2 = fileName;
-            retLog.FilePath = fileName2;
-            retLog.FileName = fileName2.Substring(fileName2.LastIndexOf("\\") + 1, fileName2.LastIndexOf(".") - (fileName2.LastIndexOf("\\") + 1));
+            retLog.FilePath = fileName;
+            retLog.FileName = fileName.Substring(fileName.LastIndexOf("\\") + 1, fileName.LastIndexOf(".") - (fileName.LastIndexOf("\\") + 1));
             retLog.SignId = Guid.NewGuid().ToString();
             // SealCode is filled from the signId node of the signature info.
             retLog.SealCode = XmlUtil.GetSingleNodeText(doc , "/signInfo/signId");
