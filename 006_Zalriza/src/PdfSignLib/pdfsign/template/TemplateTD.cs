@@ -229,9 +229,9 @@ namespace PdfSignLib.pdfsign.template
         private string CatParamText(string content)
         {
             int tg_mk_index = text.IndexOf("(tg_mk)");
-            string step1 = text.Substring(0, tg_mk_index);
-            string step2 = text.Substring(tg_mk_index + 7);
-            return step1 + content + step2;
+            string textBefore = text.Substring(0, tg_mk_index);
+            string textAfter = text.Substring(tg_mk_index + 7);
+            return textBefore + content + textAfter;
         }
 
         public void AddTDJSON(PdfPTable pdfTable, iTextSharp.text.Font parentFont, int parentHAlign, int parentVAlign, float parentBorder, TemplateBgColor parentBgColor, Hashtable jsonObject)

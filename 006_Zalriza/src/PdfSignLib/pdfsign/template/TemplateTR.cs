@@ -165,9 +165,9 @@ namespace PdfSignLib.pdfsign.template
                 // For example, "items" with 3 entries and a 4-cell row adds 12 cells, which is
                 // three rows in a 4-column table. An empty array adds nothing.
                 ArrayList arrayJSON = (ArrayList)jsonParams[this.param];
-                for (int i2 = 0; i2 < arrayJSON.Count; i2++)
+                for (int rowIndex = 0; rowIndex < arrayJSON.Count; rowIndex++)
                 {
-                    Hashtable jsonObjectRow = (Hashtable)arrayJSON[i2];
+                    Hashtable jsonObjectRow = (Hashtable)arrayJSON[rowIndex];
                     for (int i = 0; i < this.tds.Count; i++)
                     {
                         TemplateTD td = this.tds[i];
