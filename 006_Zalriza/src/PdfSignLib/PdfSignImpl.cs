@@ -153,7 +153,7 @@ namespace PdfSignLib
             return signImpl.GetOutputByte();
         }
         
-        private byte[] KeywordSign01(ParamSign param, CloudServer server)
+        private byte[] CloudKeywordSign(ParamSign param, CloudServer server)
         {
             String keywordIndex = SearchKeyword(param.File.FileName, param.File.Keyword);
             if (String.IsNullOrEmpty(keywordIndex)) {
@@ -221,8 +221,8 @@ namespace PdfSignLib
             try
             {
                 X509CertificateParser x509Parser = new X509CertificateParser();
-                Org.BouncyCastle.X509.X509Certificate X509Cert2 = x509Parser.ReadCertificate(pubCert);
-                var pubKey = (ECPublicKeyParameters)X509Cert2.GetPublicKey();
+                Org.BouncyCastle.X509.X509Certificate x509Cert = x509Parser.ReadCertificate(pubCert);
+                var pubKey = (ECPublicKeyParameters)x509Cert.GetPublicKey();
 
                 IDigest digest = Org.BouncyCastle.Security.DigestUtilities.GetDigest(alg);
                 byte[] hash = new byte[digest.GetDigestSize()];
@@ -292,8 +292,8 @@ namespace PdfSignLib
                     byte[] SignatureValueBase64 = new byte[200];
                     byte[] base64 = new byte[32];
 
-                    int ret22 = dev.SM2Signature(containerName.Trim('\0'), newauthenicattr, newauthenicattr.Length, SignatureValue, ref SignatureLength);
-                    if (ret22 != 0) return ERROR_FLAG + ret22.ToString();
+                    int signRet = dev.SM2Signature(containerName.Trim('\0'), newauthenicattr, newauthenicattr.Length, SignatureValue, ref SignatureLength);
+                    if (signRet != 0) return ERROR_FLAG + signRet.ToString();
                     byte[] derBuffer = new byte[SignatureLength];
                     int i = 0;
                     while (i < SignatureLength) { derBuffer[i] = SignatureValue[i]; i++; }
@@ -858,11 +858,11 @@ namespace PdfSignLib
                                 byte[] SignatureValue = new byte[200];
                                 byte[] SignatureValueBase64 = new byte[200];
                                 byte[] base64 = new byte[32];
-                                int ret22 = dev.SM2Signature(containerName.Trim('\0'), newauthenicattr, newauthenicattr.Length, SignatureValue, ref SignatureLength);
-                                if (ret22 != 0)
+                                int signRet = dev.SM2Signature(containerName.Trim('\0'), newauthenicattr, newauthenicattr.Length, SignatureValue, ref SignatureLength);
+                                if (signRet != 0)
                                 {
                                     errorNum = 5173;
-                                    errorMsg = "KeywordSign中，UKey签署异常:" + ret22.ToString();
+                                    errorMsg = "KeywordSign中，UKey签署异常:" + signRet.ToString();
                                     return null;
                                 }
 
@@ -1231,8 +1231,8 @@ namespace PdfSignLib
                             byte[] SignatureValue = new byte[200];
                             byte[] SignatureValueBase64 = new byte[200];
                             byte[] base64 = new byte[32];
-                            int ret22 = dev.SM2Signature(newauthenicattr, newauthenicattr.Length, SignatureValue, ref SignatureLength);
-                            if (ret22 != 1)
+                            int signRet = dev.SM2Signature(newauthenicattr, newauthenicattr.Length, SignatureValue, ref SignatureLength);
+                            if (signRet != 1)
                                 return "{\"Code\":-1, \"Reason\":\"电子签章签署失败\"}";
 
                             byte[] derBuffer = new byte[SignatureLength];
@@ -1818,8 +1818,8 @@ namespace PdfSignLib
                                 byte[] SignatureValue = new byte[200];
                                 byte[] SignatureValueBase64 = new byte[200];
                                 byte[] base64 = new byte[32];
-                                int ret22 = dev.SM2Signature(containerName.Trim(new Char[] { '\0' }), newauthenicattr, newauthenicattr.Length, SignatureValue, ref SignatureLength);
-                                if (ret22 != 0)
+                                int signRet = dev.SM2Signature(containerName.Trim(new Char[] { '\0' }), newauthenicattr, newauthenicattr.Length, SignatureValue, ref SignatureLength);
+                                if (signRet != 0)
                                     return "{\"Code\":-1, \"Reason\":\"UKey签署异常\"}";
 
                                 byte[] derBuffer = new byte[SignatureLength];
@@ -2427,8 +2427,8 @@ namespace PdfSignLib
                                     byte[] SignatureValue = new byte[200];
                                     byte[] SignatureValueBase64 = new byte[200];
                                     byte[] base64 = new byte[32];
-                                    int ret22 = dev.SM2Signature(containerName.Trim(new Char[] { '\0' }), newauthenicattr, newauthenicattr.Length, SignatureValue, ref SignatureLength);
-                                    if (ret22 != 0)
+                                    int signRet = dev.SM2Signature(containerName.Trim(new Char[] { '\0' }), newauthenicattr, newauthenicattr.Length, SignatureValue, ref SignatureLength);
+                                    if (signRet != 0)
                                         return "{\"Code\":-1, \"Reason\":\"UKey签署异常\"}";
 
                                     byte[] derBuffer = new byte[SignatureLength];
@@ -2616,7 +2616,7 @@ namespace PdfSignLib
             byte[] outByte = null;
             if (param.SignType == 4)
             {
-                outByte = KeywordSign01(param, cloudServer);
+                outByte = CloudKeywordSign(param, cloudServer);
             }
             else
             {
@@ -2719,7 +2719,7 @@ namespace PdfSignLib
             byte[] outByte = null;
             if (param.SignType == 4)
             {
-                outByte = KeywordSign01(param, cloudServer);
+                outByte = CloudKeywordSign(param, cloudServer);
             }
             else
             {
@@ -2916,7 +2916,7 @@ namespace PdfSignLib
 
 
             int rs;
-            String SignInfoB64;
+            String fileContentB64;
             if (fileName == null || string.IsNullOrEmpty(fileName))
                 fileName = m_cloudServer.ParamSign.File.FileName;
 
@@ -2961,9 +2961,9 @@ namespace PdfSignLib
 
             m_cloudServer.SignInfo.SignDate = signImpl.GetSignDate();
 
-            SignInfoB64 = signImpl.GetOutputB64();
+            fileContentB64 = signImpl.GetOutputB64();
             return "{\"Code\":0, \"Reason\":\"签章成功\", \"Data\":\"\", \"SignId\":\"" + m_cloudServer.SignInfo.Sid +
-                "\", \"SignXmlInfo\":\"" + m_cloudServer.SignInfo.ToSignXMLString() + "\", \"FileContentB64\":\"" + SignInfoB64 +
+                "\", \"SignXmlInfo\":\"" + m_cloudServer.SignInfo.ToSignXMLString() + "\", \"FileContentB64\":\"" + fileContentB64 +
                 "\", \"SignData\":\"" + m_cloudServer.SignInfo.SignResult + "\"}";
 
         }
@@ -3067,9 +3067,9 @@ namespace PdfSignLib
                         }
                     }
                 }
-                catch (Ukey.ReadError mexxx)
+                catch (Ukey.ReadError ex)
                 {
-                    MyLog.WritLog("DeleteSignature中，失败:" + mexxx.Message);
+                    MyLog.WritLog("DeleteSignature中，失败:" + ex.Message);
                     return 10;
                 }
             }
