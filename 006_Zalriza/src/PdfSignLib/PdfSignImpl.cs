@@ -412,17 +412,15 @@ namespace PdfSignLib
                     int rs = SetRemoteServer(timeServerUrl, System.Convert.ToInt32(timeServerPort));
                     if (rs != 0)
                     {
-                        int retValue = -2;
                         MyLog.WritLog("执行SetSystemConfig失败:设置服务器地址失败");
-                        return retValue;
+                        return -2;
                     }
                 }
             }
             catch (Exception ex)
             {
-                int retValue = -3;
                 MyLog.WritLog("执行SetSystemConfig失败:" + ex.Message + "," + configParams);
-                return retValue;
+                return -3;
             }
 
             return 0;
@@ -1327,9 +1325,8 @@ namespace PdfSignLib
 
             try
             {
-                byte[] bytess = outByte;
                 if (!File.Exists(param.File.FileName)) File.Create(param.File.FileName);
-                int writeCount = bytess.Length;
+                int writeCount = outByte.Length;
                 int offset = 0;
                 using (FileStream fss = new FileStream(param.File.FileName, FileMode.Create))
                 {
@@ -1338,13 +1335,13 @@ namespace PdfSignLib
                         int writeSize = 1024 * 1024;
                         byte[] tempByte = new byte[1024 * 1024];
 
-                        if ((offset + writeSize) > bytess.Length)
+                        if ((offset + writeSize) > outByte.Length)
                         {
-                            writeSize = bytess.Length - offset;
-                            System.Array.Copy(bytess, offset, tempByte, 0, writeSize);
+                            writeSize = outByte.Length - offset;
+                            System.Array.Copy(outByte, offset, tempByte, 0, writeSize);
                         }
                         else
-                            System.Array.Copy(bytess, offset, tempByte, 0, writeSize);
+                            System.Array.Copy(outByte, offset, tempByte, 0, writeSize);
 
                         fss.Write(tempByte, 0, writeSize);
                         writeCount = writeCount - 1024 * 1024;
@@ -1895,9 +1892,8 @@ namespace PdfSignLib
 
             try
             {               
-                byte[] bytess = outByte;
                 if (!File.Exists(param.File.FileName)) File.Create(param.File.FileName);
-                int writeCount = bytess.Length;
+                int writeCount = outByte.Length;
                 int offset = 0;
                 using (FileStream fss = new FileStream(param.File.FileName, FileMode.Create))
                 {
@@ -1906,13 +1902,13 @@ namespace PdfSignLib
                         int writeSize = 1024 * 1024;
                         byte[] tempByte = new byte[1024 * 1024];
 
-                        if ((offset + writeSize) > bytess.Length)
+                        if ((offset + writeSize) > outByte.Length)
                         {
-                            writeSize = bytess.Length - offset;
-                            System.Array.Copy(bytess, offset, tempByte, 0, writeSize);
+                            writeSize = outByte.Length - offset;
+                            System.Array.Copy(outByte, offset, tempByte, 0, writeSize);
                         }
                         else
-                            System.Array.Copy(bytess, offset, tempByte, 0, writeSize);
+                            System.Array.Copy(outByte, offset, tempByte, 0, writeSize);
 
                         fss.Write(tempByte, 0, writeSize);
                         writeCount = writeCount - 1024 * 1024;
@@ -2630,9 +2626,8 @@ namespace PdfSignLib
 
             try
             {
-                byte[] bytess = outByte;
                 FileStream fss = new FileStream(param.File.FileName, FileMode.Create);
-                fss.Write(bytess, 0, bytess.Length);
+                fss.Write(outByte, 0, outByte.Length);
                 fss.Flush();
                 fss.Close();
             }
@@ -2731,9 +2726,8 @@ namespace PdfSignLib
 
             try
             {
-                byte[] bytess = outByte;
                 FileStream fss = new FileStream(param.File.FileName, FileMode.Create);
-                fss.Write(bytess, 0, bytess.Length);
+                fss.Write(outByte, 0, outByte.Length);
                 fss.Flush();
                 fss.Close();
             }
@@ -2813,8 +2807,7 @@ namespace PdfSignLib
         public byte[] GetFileContentByte()
         {
             if (signImpl == null) return null;
-            byte[] aa = signImpl.GetFileByte();
-            return aa;
+            return signImpl.GetFileByte();
         }
 
 
@@ -3083,40 +3076,34 @@ namespace PdfSignLib
             string signXmlInfo = signImpl.GetSignatureInfo(filePath, xrefId);
             MyLog.WritLog("获取签章信息");
 
-            int aa = signImpl.DeleteSignature(filePath, xrefId, CertB64);
-            if (aa == 0)
+            int rs = signImpl.DeleteSignature(filePath, xrefId, CertB64);
+            if (rs == 0)
             {
                 MyLog.WritLog("签章删除完成");
                 ExecSendDeleteSignLog(filePath, signXmlInfo);
             }
-            return aa;
+            return rs;
         }
 
         public int IsSignature(string filePath, string filePwd, int xrefId)
         {
             signImpl.SetPdfPassword(filePwd);
 
-            int aa = signImpl.IsSignature(filePath, xrefId);
-
-            return aa;
+            return signImpl.IsSignature(filePath, xrefId);
         }
 
         public long GetLastSignatureXrefId(string filePath, string filePwd)
         {
             signImpl.SetPdfPassword(filePwd);
 
-            long aa = signImpl.GetLastSignatureXrefId(filePath);
-
-            return aa;
+            return signImpl.GetLastSignatureXrefId(filePath);
         }
 
         public string GetAllSignId(string filePath, string filePwd)
         {
             signImpl.SetPdfPassword(filePwd);
 
-            string aa = signImpl.GetAllSignId(filePath);
-
-            return aa;
+            return signImpl.GetAllSignId(filePath);
         }
 
 
