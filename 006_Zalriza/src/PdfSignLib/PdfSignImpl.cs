@@ -666,7 +666,7 @@ namespace PdfSignLib
                                     ret = Ga3CardApi.EPS_VerifyPIN(pDeviceName, ESealOper.lastUserPinCode, &retry_num, (uint)Ga3CardApi.EPS_DEVICE_IO_METHOD.DEVICE_IO_METHOD_UI);
                                     if (ret != Ga3CardApi.EPS_OK)
                                     {
-                                        if ((uint)3759603780 == ret)
+                                        if (3759603780 == ret)
                                         {
                                             MessageBox.Show("PIN码输入错误，剩余次数：" + retry_num + "!\n");
                                             ESealOper.lastUserPinCode = null;
@@ -681,7 +681,7 @@ namespace PdfSignLib
                                 {
                                     while (0 != retry_num)
                                     {
-                                        if (device_info.bPinBoardSupport == (byte)1)
+                                        if (device_info.bPinBoardSupport == 1)
                                         {
                                             this.infoTip = "请在设备上输入PIN码...";
                                             MessageBox.Show("请点击确定后，在设备上输入PIN码...");
@@ -723,7 +723,7 @@ namespace PdfSignLib
                                         }
 
                                         this.infoTip = "三所电子印章签署:input PIN error...";
-                                        if ((uint)3759603780 == ret)
+                                        if (3759603780 == ret)
                                         {
                                             DialogResult ontryAgain = MessageBox.Show("PIN码输入错误，剩余次数：" + retry_num + "!\n是否重新输入？", "提示", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning);
                                             if (ontryAgain == DialogResult.Cancel)
@@ -1631,7 +1631,7 @@ namespace PdfSignLib
                                     ret = Ga3CardApi.EPS_VerifyPIN(pDeviceName, ESealOper.lastUserPinCode, &retry_num, (uint)Ga3CardApi.EPS_DEVICE_IO_METHOD.DEVICE_IO_METHOD_UI);
                                     if (ret != Ga3CardApi.EPS_OK)
                                     {
-                                        if ((uint)3759603780 == ret)
+                                        if (3759603780 == ret)
                                         {
                                             MessageBox.Show("PIN码输入错误，剩余次数：" + retry_num + "!\n");
                                             ESealOper.lastUserPinCode = null;
@@ -1645,7 +1645,7 @@ namespace PdfSignLib
                                 {
                                     while (0 != retry_num)
                                     {
-                                        if (device_info.bPinBoardSupport == (byte)1)
+                                        if (device_info.bPinBoardSupport == 1)
                                         {
                                             this.infoTip = "请在设备上输入PIN码...";
                                             MessageBox.Show("请点击确定后，在设备上输入PIN码...");
@@ -1686,7 +1686,7 @@ namespace PdfSignLib
                                         }
 
                                         this.infoTip = "三所电子印章签署:input PIN error...";
-                                        if ((uint)3759603780 == ret)
+                                        if (3759603780 == ret)
                                         {
                                             DialogResult ontryAgain = MessageBox.Show("PIN码输入错误，剩余次数：" + retry_num + "!\n是否重新输入？", "提示", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning);
                                             if (ontryAgain == DialogResult.Cancel)
@@ -2239,7 +2239,7 @@ namespace PdfSignLib
                                         ret = Ga3CardApi.EPS_VerifyPIN(pDeviceName, ESealOper.lastUserPinCode, &retry_num, (uint)Ga3CardApi.EPS_DEVICE_IO_METHOD.DEVICE_IO_METHOD_UI);
                                         if (ret != Ga3CardApi.EPS_OK)
                                         {
-                                            if ((uint)3759603780 == ret)
+                                            if (3759603780 == ret)
                                             {
                                                 MessageBox.Show("PIN码输入错误，剩余次数：" + retry_num + "!\n");
                                                 ESealOper.lastUserPinCode = null;
@@ -2253,7 +2253,7 @@ namespace PdfSignLib
                                     {
                                         while (0 != retry_num)
                                         {
-                                            if (device_info.bPinBoardSupport == (byte)1)
+                                            if (device_info.bPinBoardSupport == 1)
                                             {
                                                 this.infoTip = "请在设备上输入PIN码...";
                                                 MessageBox.Show("请点击确定后，在设备上输入PIN码...");
@@ -2294,7 +2294,7 @@ namespace PdfSignLib
                                             }
 
                                             this.infoTip = "三所电子印章签署:input PIN error...";
-                                            if ((uint)3759603780 == ret)
+                                            if (3759603780 == ret)
                                             {
                                                 DialogResult ontryAgain = MessageBox.Show("PIN码输入错误，剩余次数：" + retry_num + "!\n是否重新输入？", "提示", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning);
                                                 if (ontryAgain == DialogResult.Cancel)
