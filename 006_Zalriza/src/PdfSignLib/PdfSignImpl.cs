@@ -153,7 +153,7 @@ namespace PdfSignLib
             return signImpl.GetOutputByte();
         }
         
-        private byte[] KeywordSign01(ParamSign param, CloudServer server)
+        private byte[] CloudKeywordSign(ParamSign param, CloudServer server)
         {
             String keywordIndex = SearchKeyword(param.File.FileName, param.File.Keyword);
             if (String.IsNullOrEmpty(keywordIndex)) {
@@ -221,8 +221,8 @@ namespace PdfSignLib
             try
             {
                 X509CertificateParser x509Parser = new X509CertificateParser();
-                Org.BouncyCastle.X509.X509Certificate X509Cert2 = x509Parser.ReadCertificate(pubCert);
-                var pubKey = (ECPublicKeyParameters)X509Cert2.GetPublicKey();
+                Org.BouncyCastle.X509.X509Certificate x509Cert = x509Parser.ReadCertificate(pubCert);
+                var pubKey = (ECPublicKeyParameters)x509Cert.GetPublicKey();
 
                 IDigest digest = Org.BouncyCastle.Security.DigestUtilities.GetDigest(alg);
                 byte[] hash = new byte[digest.GetDigestSize()];
@@ -292,8 +292,8 @@ namespace PdfSignLib
                     byte[] SignatureValueBase64 = new byte[200];
                     byte[] base64 = new byte[32];
 
-                    int ret22 = dev.SM2Signature(containerName.Trim('\0'), newauthenicattr, newauthenicattr.Length, SignatureValue, ref SignatureLength);
-                    if (ret22 != 0) return ERROR_FLAG + ret22.ToString();
+                    int signRet = dev.SM2Signature(containerName.Trim('\0'), newauthenicattr, newauthenicattr.Length, SignatureValue, ref SignatureLength);
+                    if (signRet != 0) return ERROR_FLAG + signRet.ToString();
                     byte[] derBuffer = new byte[SignatureLength];
                     int i = 0;
                     while (i < SignatureLength) { derBuffer[i] = SignatureValue[i]; i++; }
@@ -412,17 +412,15 @@ namespace PdfSignLib
                     int rs = SetRemoteServer(timeServerUrl, System.Convert.ToInt32(timeServerPort));
                     if (rs != 0)
                     {
-                        int retValue = -2;
                         MyLog.WritLog("执行SetSystemConfig失败:设置服务器地址失败");
-                        return retValue;
+                        return -2;
                     }
                 }
             }
             catch (Exception ex)
             {
-                int retValue = -3;
                 MyLog.WritLog("执行SetSystemConfig失败:" + ex.Message + "," + configParams);
-                return retValue;
+                return -3;
             }
 
             return 0;
@@ -668,7 +666,7 @@ namespace PdfSignLib
                                     ret = Ga3CardApi.EPS_VerifyPIN(pDeviceName, ESealOper.lastUserPinCode, &retry_num, (uint)Ga3CardApi.EPS_DEVICE_IO_METHOD.DEVICE_IO_METHOD_UI);
                                     if (ret != Ga3CardApi.EPS_OK)
                                     {
-                                        if ((uint)3759603780 == ret)
+                                        if (3759603780 == ret)
                                         {
                                             MessageBox.Show("PIN码输入错误，剩余次数：" + retry_num + "!\n");
                                             ESealOper.lastUserPinCode = null;
@@ -683,7 +681,7 @@ namespace PdfSignLib
                                 {
                                     while (0 != retry_num)
                                     {
-                                        if (device_info.bPinBoardSupport == (byte)1)
+                                        if (device_info.bPinBoardSupport == 1)
                                         {
                                             this.infoTip = "请在设备上输入PIN码...";
                                             MessageBox.Show("请点击确定后，在设备上输入PIN码...");
@@ -725,7 +723,7 @@ namespace PdfSignLib
                                         }
 
                                         this.infoTip = "三所电子印章签署:input PIN error...";
-                                        if ((uint)3759603780 == ret)
+                                        if (3759603780 == ret)
                                         {
                                             DialogResult ontryAgain = MessageBox.Show("PIN码输入错误，剩余次数：" + retry_num + "!\n是否重新输入？", "提示", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning);
                                             if (ontryAgain == DialogResult.Cancel)
@@ -858,11 +856,11 @@ namespace PdfSignLib
                                 byte[] SignatureValue = new byte[200];
                                 byte[] SignatureValueBase64 = new byte[200];
                                 byte[] base64 = new byte[32];
-                                int ret22 = dev.SM2Signature(containerName.Trim('\0'), newauthenicattr, newauthenicattr.Length, SignatureValue, ref SignatureLength);
-                                if (ret22 != 0)
+                                int signRet = dev.SM2Signature(containerName.Trim('\0'), newauthenicattr, newauthenicattr.Length, SignatureValue, ref SignatureLength);
+                                if (signRet != 0)
                                 {
                                     errorNum = 5173;
-                                    errorMsg = "KeywordSign中，UKey签署异常:" + ret22.ToString();
+                                    errorMsg = "KeywordSign中，UKey签署异常:" + signRet.ToString();
                                     return null;
                                 }
 
@@ -1231,8 +1229,8 @@ namespace PdfSignLib
                             byte[] SignatureValue = new byte[200];
                             byte[] SignatureValueBase64 = new byte[200];
                             byte[] base64 = new byte[32];
-                            int ret22 = dev.SM2Signature(newauthenicattr, newauthenicattr.Length, SignatureValue, ref SignatureLength);
-                            if (ret22 != 1)
+                            int signRet = dev.SM2Signature(newauthenicattr, newauthenicattr.Length, SignatureValue, ref SignatureLength);
+                            if (signRet != 1)
                                 return "{\"Code\":-1, \"Reason\":\"电子签章签署失败\"}";
 
                             byte[] derBuffer = new byte[SignatureLength];
@@ -1327,9 +1325,8 @@ namespace PdfSignLib
 
             try
             {
-                byte[] bytess = outByte;
                 if (!File.Exists(param.File.FileName)) File.Create(param.File.FileName);
-                int writeCount = bytess.Length;
+                int writeCount = outByte.Length;
                 int offset = 0;
                 using (FileStream fss = new FileStream(param.File.FileName, FileMode.Create))
                 {
@@ -1338,13 +1335,13 @@ namespace PdfSignLib
                         int writeSize = 1024 * 1024;
                         byte[] tempByte = new byte[1024 * 1024];
 
-                        if ((offset + writeSize) > bytess.Length)
+                        if ((offset + writeSize) > outByte.Length)
                         {
-                            writeSize = bytess.Length - offset;
-                            System.Array.Copy(bytess, offset, tempByte, 0, writeSize);
+                            writeSize = outByte.Length - offset;
+                            System.Array.Copy(outByte, offset, tempByte, 0, writeSize);
                         }
                         else
-                            System.Array.Copy(bytess, offset, tempByte, 0, writeSize);
+                            System.Array.Copy(outByte, offset, tempByte, 0, writeSize);
 
                         fss.Write(tempByte, 0, writeSize);
                         writeCount = writeCount - 1024 * 1024;
@@ -1634,7 +1631,7 @@ namespace PdfSignLib
                                     ret = Ga3CardApi.EPS_VerifyPIN(pDeviceName, ESealOper.lastUserPinCode, &retry_num, (uint)Ga3CardApi.EPS_DEVICE_IO_METHOD.DEVICE_IO_METHOD_UI);
                                     if (ret != Ga3CardApi.EPS_OK)
                                     {
-                                        if ((uint)3759603780 == ret)
+                                        if (3759603780 == ret)
                                         {
                                             MessageBox.Show("PIN码输入错误，剩余次数：" + retry_num + "!\n");
                                             ESealOper.lastUserPinCode = null;
@@ -1648,7 +1645,7 @@ namespace PdfSignLib
                                 {
                                     while (0 != retry_num)
                                     {
-                                        if (device_info.bPinBoardSupport == (byte)1)
+                                        if (device_info.bPinBoardSupport == 1)
                                         {
                                             this.infoTip = "请在设备上输入PIN码...";
                                             MessageBox.Show("请点击确定后，在设备上输入PIN码...");
@@ -1689,7 +1686,7 @@ namespace PdfSignLib
                                         }
 
                                         this.infoTip = "三所电子印章签署:input PIN error...";
-                                        if ((uint)3759603780 == ret)
+                                        if (3759603780 == ret)
                                         {
                                             DialogResult ontryAgain = MessageBox.Show("PIN码输入错误，剩余次数：" + retry_num + "!\n是否重新输入？", "提示", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning);
                                             if (ontryAgain == DialogResult.Cancel)
@@ -1818,8 +1815,8 @@ namespace PdfSignLib
                                 byte[] SignatureValue = new byte[200];
                                 byte[] SignatureValueBase64 = new byte[200];
                                 byte[] base64 = new byte[32];
-                                int ret22 = dev.SM2Signature(containerName.Trim(new Char[] { '\0' }), newauthenicattr, newauthenicattr.Length, SignatureValue, ref SignatureLength);
-                                if (ret22 != 0)
+                                int signRet = dev.SM2Signature(containerName.Trim(new Char[] { '\0' }), newauthenicattr, newauthenicattr.Length, SignatureValue, ref SignatureLength);
+                                if (signRet != 0)
                                     return "{\"Code\":-1, \"Reason\":\"UKey签署异常\"}";
 
                                 byte[] derBuffer = new byte[SignatureLength];
@@ -1895,9 +1892,8 @@ namespace PdfSignLib
 
             try
             {               
-                byte[] bytess = outByte;
                 if (!File.Exists(param.File.FileName)) File.Create(param.File.FileName);
-                int writeCount = bytess.Length;
+                int writeCount = outByte.Length;
                 int offset = 0;
                 using (FileStream fss = new FileStream(param.File.FileName, FileMode.Create))
                 {
@@ -1906,13 +1902,13 @@ namespace PdfSignLib
                         int writeSize = 1024 * 1024;
                         byte[] tempByte = new byte[1024 * 1024];
 
-                        if ((offset + writeSize) > bytess.Length)
+                        if ((offset + writeSize) > outByte.Length)
                         {
-                            writeSize = bytess.Length - offset;
-                            System.Array.Copy(bytess, offset, tempByte, 0, writeSize);
+                            writeSize = outByte.Length - offset;
+                            System.Array.Copy(outByte, offset, tempByte, 0, writeSize);
                         }
                         else
-                            System.Array.Copy(bytess, offset, tempByte, 0, writeSize);
+                            System.Array.Copy(outByte, offset, tempByte, 0, writeSize);
 
                         fss.Write(tempByte, 0, writeSize);
                         writeCount = writeCount - 1024 * 1024;
@@ -2243,7 +2239,7 @@ namespace PdfSignLib
                                         ret = Ga3CardApi.EPS_VerifyPIN(pDeviceName, ESealOper.lastUserPinCode, &retry_num, (uint)Ga3CardApi.EPS_DEVICE_IO_METHOD.DEVICE_IO_METHOD_UI);
                                         if (ret != Ga3CardApi.EPS_OK)
                                         {
-                                            if ((uint)3759603780 == ret)
+                                            if (3759603780 == ret)
                                             {
                                                 MessageBox.Show("PIN码输入错误，剩余次数：" + retry_num + "!\n");
                                                 ESealOper.lastUserPinCode = null;
@@ -2257,7 +2253,7 @@ namespace PdfSignLib
                                     {
                                         while (0 != retry_num)
                                         {
-                                            if (device_info.bPinBoardSupport == (byte)1)
+                                            if (device_info.bPinBoardSupport == 1)
                                             {
                                                 this.infoTip = "请在设备上输入PIN码...";
                                                 MessageBox.Show("请点击确定后，在设备上输入PIN码...");
@@ -2298,7 +2294,7 @@ namespace PdfSignLib
                                             }
 
                                             this.infoTip = "三所电子印章签署:input PIN error...";
-                                            if ((uint)3759603780 == ret)
+                                            if (3759603780 == ret)
                                             {
                                                 DialogResult ontryAgain = MessageBox.Show("PIN码输入错误，剩余次数：" + retry_num + "!\n是否重新输入？", "提示", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning);
                                                 if (ontryAgain == DialogResult.Cancel)
@@ -2427,8 +2423,8 @@ namespace PdfSignLib
                                     byte[] SignatureValue = new byte[200];
                                     byte[] SignatureValueBase64 = new byte[200];
                                     byte[] base64 = new byte[32];
-                                    int ret22 = dev.SM2Signature(containerName.Trim(new Char[] { '\0' }), newauthenicattr, newauthenicattr.Length, SignatureValue, ref SignatureLength);
-                                    if (ret22 != 0)
+                                    int signRet = dev.SM2Signature(containerName.Trim(new Char[] { '\0' }), newauthenicattr, newauthenicattr.Length, SignatureValue, ref SignatureLength);
+                                    if (signRet != 0)
                                         return "{\"Code\":-1, \"Reason\":\"UKey签署异常\"}";
 
                                     byte[] derBuffer = new byte[SignatureLength];
@@ -2616,7 +2612,7 @@ namespace PdfSignLib
             byte[] outByte = null;
             if (param.SignType == 4)
             {
-                outByte = KeywordSign01(param, cloudServer);
+                outByte = CloudKeywordSign(param, cloudServer);
             }
             else
             {
@@ -2630,9 +2626,8 @@ namespace PdfSignLib
 
             try
             {
-                byte[] bytess = outByte;
                 FileStream fss = new FileStream(param.File.FileName, FileMode.Create);
-                fss.Write(bytess, 0, bytess.Length);
+                fss.Write(outByte, 0, outByte.Length);
                 fss.Flush();
                 fss.Close();
             }
@@ -2719,7 +2714,7 @@ namespace PdfSignLib
             byte[] outByte = null;
             if (param.SignType == 4)
             {
-                outByte = KeywordSign01(param, cloudServer);
+                outByte = CloudKeywordSign(param, cloudServer);
             }
             else
             {
@@ -2731,9 +2726,8 @@ namespace PdfSignLib
 
             try
             {
-                byte[] bytess = outByte;
                 FileStream fss = new FileStream(param.File.FileName, FileMode.Create);
-                fss.Write(bytess, 0, bytess.Length);
+                fss.Write(outByte, 0, outByte.Length);
                 fss.Flush();
                 fss.Close();
             }
@@ -2813,8 +2807,7 @@ namespace PdfSignLib
         public byte[] GetFileContentByte()
         {
             if (signImpl == null) return null;
-            byte[] aa = signImpl.GetFileByte();
-            return aa;
+            return signImpl.GetFileByte();
         }
 
 
@@ -2916,7 +2909,7 @@ namespace PdfSignLib
 
 
             int rs;
-            String SignInfoB64;
+            String fileContentB64;
             if (fileName == null || string.IsNullOrEmpty(fileName))
                 fileName = m_cloudServer.ParamSign.File.FileName;
 
@@ -2961,9 +2954,9 @@ namespace PdfSignLib
 
             m_cloudServer.SignInfo.SignDate = signImpl.GetSignDate();
 
-            SignInfoB64 = signImpl.GetOutputB64();
+            fileContentB64 = signImpl.GetOutputB64();
             return "{\"Code\":0, \"Reason\":\"签章成功\", \"Data\":\"\", \"SignId\":\"" + m_cloudServer.SignInfo.Sid +
-                "\", \"SignXmlInfo\":\"" + m_cloudServer.SignInfo.ToSignXMLString() + "\", \"FileContentB64\":\"" + SignInfoB64 +
+                "\", \"SignXmlInfo\":\"" + m_cloudServer.SignInfo.ToSignXMLString() + "\", \"FileContentB64\":\"" + fileContentB64 +
                 "\", \"SignData\":\"" + m_cloudServer.SignInfo.SignResult + "\"}";
 
         }
@@ -3067,9 +3060,9 @@ namespace PdfSignLib
                         }
                     }
                 }
-                catch (Ukey.ReadError mexxx)
+                catch (Ukey.ReadError ex)
                 {
-                    MyLog.WritLog("DeleteSignature中，失败:" + mexxx.Message);
+                    MyLog.WritLog("DeleteSignature中，失败:" + ex.Message);
                     return 10;
                 }
             }
@@ -3083,40 +3076,34 @@ namespace PdfSignLib
             string signXmlInfo = signImpl.GetSignatureInfo(filePath, xrefId);
             MyLog.WritLog("获取签章信息");
 
-            int aa = signImpl.DeleteSignature(filePath, xrefId, CertB64);
-            if (aa == 0)
+            int rs = signImpl.DeleteSignature(filePath, xrefId, CertB64);
+            if (rs == 0)
             {
                 MyLog.WritLog("签章删除完成");
                 ExecSendDeleteSignLog(filePath, signXmlInfo);
             }
-            return aa;
+            return rs;
         }
 
         public int IsSignature(string filePath, string filePwd, int xrefId)
         {
             signImpl.SetPdfPassword(filePwd);
 
-            int aa = signImpl.IsSignature(filePath, xrefId);
-
-            return aa;
+            return signImpl.IsSignature(filePath, xrefId);
         }
 
         public long GetLastSignatureXrefId(string filePath, string filePwd)
         {
             signImpl.SetPdfPassword(filePwd);
 
-            long aa = signImpl.GetLastSignatureXrefId(filePath);
-
-            return aa;
+            return signImpl.GetLastSignatureXrefId(filePath);
         }
 
         public string GetAllSignId(string filePath, string filePwd)
         {
             signImpl.SetPdfPassword(filePwd);
 
-            string aa = signImpl.GetAllSignId(filePath);
-
-            return aa;
+            return signImpl.GetAllSignId(filePath);
         }
 
 
