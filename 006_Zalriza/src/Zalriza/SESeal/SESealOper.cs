@@ -1640,7 +1640,7 @@ namespace Zalriza.SESeal
                     X509Certificate2 Cert = skf.ReadCertificate(conName);
                     //算法,如果是国密证书是1
                     int nHashAlg = 1;
-                    if (Cert.SignatureAlgorithm.Value == "1.2.156.10197.1.501")
+                    if (Cert.SignatureAlgorithm.Value == GMOid.sm2sign_with_sm3)
                     {
                         nHashAlg = 1;
                     }
@@ -1741,7 +1741,7 @@ namespace Zalriza.SESeal
                     
                     //算法,如果是国密证书是1
                     int nHashAlg = 1;
-                    if (Cert.SignatureAlgorithm.Value == "1.2.156.10197.1.501")
+                    if (Cert.SignatureAlgorithm.Value == GMOid.sm2sign_with_sm3)
                     {
                         nHashAlg = 1;
                     }
@@ -2508,7 +2508,7 @@ namespace Zalriza.SESeal
                     int ulHashLen = 0;
                     int iRet = -1;
                     int alg = 1;
-                    if (iX509Cert.SignatureAlgorithm.Value == "1.2.156.10197.1.501")
+                    if (iX509Cert.SignatureAlgorithm.Value == GMOid.sm2sign_with_sm3)
                     {
                         alg = 1;
                         try
@@ -2734,7 +2734,7 @@ namespace Zalriza.SESeal
                         MyLog.WritLog("执行SESealSign_Verify:电子印章格式错误");
                         return "{\"Code\":-3, \"Reason\":\"电子印章格式错误\"}";
                     }
-                    if (iX509Cert.SignatureAlgorithm.Value == "1.2.156.10197.1.501")
+                    if (iX509Cert.SignatureAlgorithm.Value == GMOid.sm2sign_with_sm3)
                     {
                         byte[] byHash = new byte[32];
                         int iVerifyRetSigner = CardApi.VerifySM2Signature(byDataReginfo, byDataSign, pbCountSignValue, byDataCert, pbCountCert);
