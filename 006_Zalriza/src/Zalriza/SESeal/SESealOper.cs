@@ -3220,16 +3220,16 @@ namespace Zalriza.SESeal
             int nHigh = 0;
             if (isHeigh)
                 nHigh = 32;
-            byte[] C1_x = new byte[32], C2_y = new byte[32], C3_hash = new byte[32], c2_data = new byte[cipherData.Length - 164];
+            byte[] C1_x = new byte[32], C1_y = new byte[32], C3_hash = new byte[32], c2_data = new byte[cipherData.Length - 164];
             for(int i=0; i<32;i++)
             {
                 C1_x[i] = cipherData[i+nHigh];
-                C2_y[i] = cipherData[i + 64+nHigh];
+                C1_y[i] = cipherData[i + 64+nHigh];
                 C3_hash[i] = cipherData[i + 64+64];
             }
             for (int i = 0; i < cipherData.Length - 164; i++)
                 c2_data[i] = cipherData[i + 64+64+32+4];
-            EncryptCipherInfo cipherInfo = new EncryptCipherInfo(C1_x, C2_y, C3_hash, c2_data);
+            EncryptCipherInfo cipherInfo = new EncryptCipherInfo(C1_x, C1_y, C3_hash, c2_data);
             byte[] asnData = cipherInfo.GetDerEncoded();
             return asnData;
         }
@@ -3240,17 +3240,17 @@ namespace Zalriza.SESeal
             if (cipherInfo != null)
             {
                 byte[] C1_x = cipherInfo.GetR();
-                byte[] C2_y = cipherInfo.GetS();
+                byte[] C1_y = cipherInfo.GetS();
                 byte[] C3_hash = cipherInfo.GetHash();
                 byte[] c2_data = cipherInfo.GetCipher();
-                if (C1_x != null && C2_y != null && C3_hash != null && c2_data != null)
+                if (C1_x != null && C1_y != null && C3_hash != null && c2_data != null)
                 {
                     int nHigh = 0;
                     if (isHeigh)
                         nHigh = 32;
                     byte[] cipherbytes = new byte[64+64+32+4+c2_data.Length];
                     Array.Copy(C1_x, 0, cipherbytes, nHigh, 32);
-                    Array.Copy(C2_y, 0, cipherbytes, 64+nHigh, 32);
+                    Array.Copy(C1_y, 0, cipherbytes, 64+nHigh, 32);
                     Array.Copy(C3_hash, 0, cipherbytes, 64+64, 32);
                     Array.Copy(c2_data, 0, cipherbytes, 64+64+32+4, c2_data.Length);
                     byte[] cipherLenBytes = ArrayUtility.IntToHex(c2_data.Length);
