@@ -97,7 +97,7 @@ namespace Zalriza.SESeal
                     }
                 }
 
-                CAPICOM.Certificate oldCert = null;
+                CAPICOM.Certificate selectedCert = null;
                 if (certs.Count > 1)
                 {
                     CAPICOM.Certificates selectCerts = certs.Select("", "", false);
@@ -105,11 +105,11 @@ namespace Zalriza.SESeal
                     {
                         return "{\"Code\":-1, \"Reason\":\"用户取消操作\"}";
                     }
-                    oldCert = selectCerts[1] as CAPICOM.Certificate;
+                    selectedCert = selectCerts[1] as CAPICOM.Certificate;
                 }
                 else if (certs.Count == 1)
                 {
-                    oldCert = certs[1] as CAPICOM.Certificate;
+                    selectedCert = certs[1] as CAPICOM.Certificate;
                 }
                 else
                 {
@@ -135,7 +135,7 @@ namespace Zalriza.SESeal
                         {
                             CAPICOM.CertificateClass cert = new CAPICOM.CertificateClass();
                             cert.Import(cont.CertDataBase64);
-                            if (cert.SerialNumber == oldCert.SerialNumber)
+                            if (cert.SerialNumber == selectedCert.SerialNumber)
                             {
                                 containerName = cont.ContainerName;
                                 certBase64 = cont.CertDataBase64;
@@ -221,7 +221,7 @@ namespace Zalriza.SESeal
                     }
                 }
 
-                CAPICOM.Certificate oldCert = null;
+                CAPICOM.Certificate selectedCert = null;
                 if (certs.Count > 1)
                 {
                     CAPICOM.Certificates selectCerts = certs.Select("", "", false);
@@ -229,18 +229,18 @@ namespace Zalriza.SESeal
                     {
                         return "{\"Code\":-1, \"Reason\":\"用户取消操作\"}"; 
                     }
-                    oldCert = selectCerts[1] as CAPICOM.Certificate;
+                    selectedCert = selectCerts[1] as CAPICOM.Certificate;
                 }
                 else if (certs.Count == 1)
                 {
-                    oldCert = certs[1] as CAPICOM.Certificate;
+                    selectedCert = certs[1] as CAPICOM.Certificate;
                 }
                 else
                 {
                     return "{\"Code\":-1, \"Reason\":\"读取证书失败!\"}"; 
                 }
 
-                string containerName = "";
+                string UKeyDevName = "";
                 string UKeyCSP = "";
                 bool bResult = false;
 
@@ -253,12 +253,12 @@ namespace Zalriza.SESeal
                         {
                             CAPICOM.CertificateClass cert = new CAPICOM.CertificateClass();
                             cert.Import(cont.CertDataBase64);
-                            if (cert.SerialNumber == oldCert.SerialNumber)
+                            if (cert.SerialNumber == selectedCert.SerialNumber)
                             {
-                                containerName = uinfo.UKeyDevName;
+                                UKeyDevName = uinfo.UKeyDevName;
                                 UKeyCSP = uinfo.UKeyCSP;
 
-                                using (Ukey ukey = new Ukey(containerName, UKeyCSP))
+                                using (Ukey ukey = new Ukey(UKeyDevName, UKeyCSP))
                                 {
                                     ukey.WriteRegisterInformationXml(xmlUserInfo);
                                     ukey.GenerateRegXmlSecret(xmlUserInfo);
@@ -855,7 +855,7 @@ namespace Zalriza.SESeal
 
                     }
                 }
-                CAPICOM.Certificate oldCert = null;
+                CAPICOM.Certificate selectedCert = null;
                 if (certs.Count >1)
                 {
                     CAPICOM.Certificates selectCerts = certs.Select("", "", false);
@@ -863,11 +863,11 @@ namespace Zalriza.SESeal
                     {
                         return "{\"Code\":-1, \"Reason\":\"用户取消操作\"}"; 
                     }
-                    oldCert = selectCerts[1] as CAPICOM.Certificate;
+                    selectedCert = selectCerts[1] as CAPICOM.Certificate;
                 }
                 else if (certs.Count == 1)
                 {
-                    oldCert = certs[1] as CAPICOM.Certificate;
+                    selectedCert = certs[1] as CAPICOM.Certificate;
                 }
                 else
                 {
@@ -898,7 +898,7 @@ namespace Zalriza.SESeal
                         {
                             CAPICOM.CertificateClass cert = new CAPICOM.CertificateClass();
                             cert.Import(cont.CertDataBase64);
-                            if (cert.SerialNumber == oldCert.SerialNumber)
+                            if (cert.SerialNumber == selectedCert.SerialNumber)
                             {
                                 containerName = cont.ContainerName;
                                 certBase64 = cont.CertDataBase64;
@@ -1809,7 +1809,7 @@ namespace Zalriza.SESeal
                 try
                 {
                     //签名数据
-                    byte[] byCertData = Convert.FromBase64String(SESealAsnDataBase64);
+                    byte[] bySESealData = Convert.FromBase64String(SESealAsnDataBase64);
                     
                     byte[] byXmlData = Convert.FromBase64String(SESealInfoXML);
                     
@@ -1819,7 +1819,7 @@ namespace Zalriza.SESeal
                     if (ret == 0 && skf.IsFileExist(0x0b, "SealInfo.xml"))
                     {
                         //下载印章asn数据
-                        ret = skf.WriteFileSESeal(byCertData);
+                        ret = skf.WriteFileSESeal(bySESealData);
                         if (ret == 0)
                         {
                             strVal = ("{\"Code\":0, \"Reason\":\"下载电子印章成功\"}");
@@ -1862,7 +1862,7 @@ namespace Zalriza.SESeal
                 try
                 {
                     //签名数据
-                    byte[] byCertData = Convert.FromBase64String(SESealAsnDataBase64);
+                    byte[] bySESealData = Convert.FromBase64String(SESealAsnDataBase64);
 
                     byte[] byXmlData = Convert.FromBase64String(SESealInfoXML);
 
@@ -1872,7 +1872,7 @@ namespace Zalriza.SESeal
                     if (ret == 0 && skf.IsFileExist(0x0b, "SealInfo.xml"))
                     {
                         //下载印章asn数据
-                        ret = skf.WriteFileSESeal(byCertData);
+                        ret = skf.WriteFileSESeal(bySESealData);
                         if (ret == 0)
                         {
                             //产品授权写入USBKEY
@@ -1945,10 +1945,10 @@ namespace Zalriza.SESeal
                 }
 
                 //签名数据
-                byte[] byCertData = Convert.FromBase64String(SesealASNBase64);
+                byte[] bySESealData = Convert.FromBase64String(SesealASNBase64);
 
                 //下载印章asn数据
-                int ret = skf.WriteFileSESeal(byCertData);
+                int ret = skf.WriteFileSESeal(bySESealData);
                 if (ret == 0)
                 {
                     strVal = ("{\"Code\":0, \"Reason\":\"下载电子印章成功\"}");
@@ -2150,21 +2150,21 @@ namespace Zalriza.SESeal
                 if (0 == bret)
                 {
                     //取制章人证书
-                    SESSeal ret1 = SESSeal.GetInstance(asnData);
-                    if (null != ret1 && null != ret1.signInfo && "" != ret1.signInfo.Cert
-                        && null != ret1.esealInfo && null != ret1.esealInfo.property)
+                    SESSeal seal = SESSeal.GetInstance(asnData);
+                    if (null != seal && null != seal.signInfo && "" != seal.signInfo.Cert
+                        && null != seal.esealInfo && null != seal.esealInfo.property)
                     {
                         try
                         {
                             //验证制章人证书的信任链是否正确
-                            X509Certificate2 tmpCert = new X509Certificate2(Convert.FromBase64String(ret1.signInfo.Cert));
+                            X509Certificate2 tmpCert = new X509Certificate2(Convert.FromBase64String(seal.signInfo.Cert));
                             string ErrVerifyInfo = "";
                             if (VerifyCertRoot(tmpCert, ref ErrVerifyInfo) == false)
                             {
                                 return "{\"Code\":-3, \"Reason\":\"验证制章人证书的信任链根证书失败. " + ErrVerifyInfo + "\"}";
                             }
                             //验证证书有效期
-                            if (false == SM2CertOper.VerifyCertValid(tmpCert, ret1.esealInfo.property.CreateDate))
+                            if (false == SM2CertOper.VerifyCertValid(tmpCert, seal.esealInfo.property.CreateDate))
                             {
                                 return "{\"Code\":-3, \"Reason\":\"制章人证书超期制作电子印章\"}";
                             }
@@ -2176,7 +2176,7 @@ namespace Zalriza.SESeal
                                 //判断证书被吊销之后就是无效印章
                                 if (revokeTime != null)
                                 {
-                                    if ((DateTime)revokeTime < ret1.esealInfo.property.CreateDate)
+                                    if ((DateTime)revokeTime < seal.esealInfo.property.CreateDate)
                                         return "{\"Code\":-3, \"Reason\":\"制章人证书被吊销之后制作的电子印章无效\"}";
                                 }
                                 else
@@ -2198,10 +2198,10 @@ namespace Zalriza.SESeal
                         return "{\"Code\":-3, \"Reason\":\"制章人证书信息错误\"}";
                     }
                     //验证电子印章的使用时间
-                    if (null != ret1 && null != ret1.esealInfo && null != ret1.esealInfo.property
-                        && null != ret1.esealInfo.property.CertList && ret1.esealInfo.property.CertList.Count>0)
+                    if (null != seal && null != seal.esealInfo && null != seal.esealInfo.property
+                        && null != seal.esealInfo.property.CertList && seal.esealInfo.property.CertList.Count>0)
                     {
-                        if (false == SM2CertOper.VerifyDatetimeValid(ret1.esealInfo.property.ValidStart, ret1.esealInfo.property.ValidEnd, System.DateTime.Now))
+                        if (false == SM2CertOper.VerifyDatetimeValid(seal.esealInfo.property.ValidStart, seal.esealInfo.property.ValidEnd, System.DateTime.Now))
                         {
                             return "{\"Code\":-3, \"Reason\":\"电子印章不在有效期之内\"}";
                         }
@@ -2247,16 +2247,16 @@ namespace Zalriza.SESeal
                         MyLog.WritLog("执行SESealSign_Signature:打开设备失败");
                         return ("{\"Code\":-2, \"Reason\":\"打开设备失败\"}");
                     }
-                    byte[] byContainerName = new byte[65536];
-                    int nContainerNameLen = 65536;
-                    int retVal = skf.ReadFileSESeal( byContainerName,ref nContainerNameLen);
+                    byte[] byBuff = new byte[65536];
+                    int nLen = 65536;
+                    int retVal = skf.ReadFileSESeal( byBuff,ref nLen);
                     if (retVal != 0)
                     {
                         MyLog.WritLog("执行SESealSign_Signature:Ukey电子印章不存在");
                         return ("{\"Code\":-2, \"Reason\":\"Ukey电子印章不存在\"}");
                     }
-                    byte[] byASNData = new byte[nContainerNameLen];
-                    Array.Copy(byContainerName, byASNData, nContainerNameLen);
+                    byte[] byASNData = new byte[nLen];
+                    Array.Copy(byBuff, byASNData, nLen);
                     pbase64Data = System.Convert.ToBase64String(byASNData);
                 }
 
@@ -2266,22 +2266,22 @@ namespace Zalriza.SESeal
                 if (0 == bRet1)
                 {
                     //取制章人证书
-                    SESSeal ret1 = SESSeal.GetInstance(asnData);
-                    if (null != ret1 && null != ret1.signInfo && "" != ret1.signInfo.Cert
-                        && null != ret1.esealInfo && null != ret1.esealInfo.property)
+                    SESSeal seal = SESSeal.GetInstance(asnData);
+                    if (null != seal && null != seal.signInfo && "" != seal.signInfo.Cert
+                        && null != seal.esealInfo && null != seal.esealInfo.property)
                     {
                         try
                         {
 
                             //验证制章人证书的信任链是否正确
-                            X509Certificate2 tmpCert = new X509Certificate2(Convert.FromBase64String(ret1.signInfo.Cert));
+                            X509Certificate2 tmpCert = new X509Certificate2(Convert.FromBase64String(seal.signInfo.Cert));
                             string ErrVerifyInfo = "";
                             if (VerifyCertRoot(tmpCert, ref ErrVerifyInfo) == false)
                             {
                                 return "{\"Code\":-3, \"Reason\":\"验证制章人证书的信任链根证书失败. " + ErrVerifyInfo + "\"}";
                             }
                             //验证证书有效期
-                            if (false == SM2CertOper.VerifyCertValid(tmpCert, ret1.esealInfo.property.CreateDate))
+                            if (false == SM2CertOper.VerifyCertValid(tmpCert, seal.esealInfo.property.CreateDate))
                             {
                                 return "{\"Code\":-3, \"Reason\":\"制章人证书超期制作电子印章\"}";
                             }
@@ -2293,7 +2293,7 @@ namespace Zalriza.SESeal
                                 //判断证书被吊销之后就是无效印章
                                 if (revokeTime != null)
                                 {
-                                    if ((DateTime)revokeTime < ret1.esealInfo.property.CreateDate)
+                                    if ((DateTime)revokeTime < seal.esealInfo.property.CreateDate)
                                         return "{\"Code\":-3, \"Reason\":\"制章人证书被吊销之后制作的电子印章无效\"}";
                                 }
                                 else
@@ -2315,10 +2315,10 @@ namespace Zalriza.SESeal
                         return "{\"Code\":-3, \"Reason\":\"制章人证书信息错误\"}";
                     }
                     //验证电子印章的使用时间
-                    if (null != ret1 && null != ret1.esealInfo && null != ret1.esealInfo.property
-                        && null != ret1.esealInfo.property.CertList && ret1.esealInfo.property.CertList.Count > 0)
+                    if (null != seal && null != seal.esealInfo && null != seal.esealInfo.property
+                        && null != seal.esealInfo.property.CertList && seal.esealInfo.property.CertList.Count > 0)
                     {
-                        if (false == SM2CertOper.VerifyDatetimeValid(ret1.esealInfo.property.ValidStart, ret1.esealInfo.property.ValidEnd, System.DateTime.Now))
+                        if (false == SM2CertOper.VerifyDatetimeValid(seal.esealInfo.property.ValidStart, seal.esealInfo.property.ValidEnd, System.DateTime.Now))
                         {
                             return "{\"Code\":-3, \"Reason\":\"电子印章不在有效期之内\"}";
                         }
@@ -2425,25 +2425,25 @@ namespace Zalriza.SESeal
                     string errorinfo = "";
                    
 
-                    byte[] byContainerName = new byte[65536];
-                    int nContainerNameLen = 65536;
-                    int retVal = skf.ReadFileSESeal( byContainerName,ref nContainerNameLen);
+                    byte[] byBuff = new byte[65536];
+                    int nLen = 65536;
+                    int retVal = skf.ReadFileSESeal( byBuff,ref nLen);
                     if (retVal != 0)
                     {
                         MyLog.WritLog("执行SESealSign_Signature:Ukey电子印章不存在");
                         return ("{\"Code\":-2, \"Reason\":\"Ukey电子印章不存在\"}");
                     }
-                    byte[] byASNData = new byte[nContainerNameLen];
-                    Array.Copy(byContainerName, byASNData, nContainerNameLen);
+                    byte[] byASNData = new byte[nLen];
+                    Array.Copy(byBuff, byASNData, nLen);
 
                     //取制章人证书
-                    SESSeal ret1 = SESSeal.GetInstance(byASNData);
-                    if (null != ret1 && null != ret1.signInfo && "" != ret1.signInfo.Cert && null != ret1.esealInfo && null != ret1.esealInfo.property)
+                    SESSeal seal = SESSeal.GetInstance(byASNData);
+                    if (null != seal && null != seal.signInfo && "" != seal.signInfo.Cert && null != seal.esealInfo && null != seal.esealInfo.property)
                     {
                         try
                         {
                             //验证制章人证书的信任链是否正确
-                            X509Certificate2 tmpCert = new X509Certificate2(Convert.FromBase64String(ret1.signInfo.Cert));
+                            X509Certificate2 tmpCert = new X509Certificate2(Convert.FromBase64String(seal.signInfo.Cert));
 
                             if (VerifyCertRoot(tmpCert, ref errorinfo) == false)
                             {
@@ -2451,7 +2451,7 @@ namespace Zalriza.SESeal
                                 return "{\"Code\":-3, \"Reason\":\"验证制章人证书的信任链根证书失败. " + errorinfo + "\"}";
                             }
                             //验证证书有效期
-                            if (SM2CertOper.VerifyCertValid(tmpCert, ret1.esealInfo.property.CreateDate))
+                            if (SM2CertOper.VerifyCertValid(tmpCert, seal.esealInfo.property.CreateDate))
                             {
                                 //验证证书吊销
                                 DateTime? revokeTime = null;
@@ -2461,7 +2461,7 @@ namespace Zalriza.SESeal
                                     if (revokeTime != null)
                                     {
                                         //判断证书被吊销之后就无效印章
-                                        if ((DateTime)revokeTime < ret1.esealInfo.property.CreateDate)
+                                        if ((DateTime)revokeTime < seal.esealInfo.property.CreateDate)
                                         {
                                             MyLog.WritLog("执行SESealSign_Signature:制章人证书被吊销之后制作的电子印章无效");
                                             return "{\"Code\":-3, \"Reason\":\"制章人证书被吊销之后制作的电子印章无效\"}";
@@ -2497,8 +2497,8 @@ namespace Zalriza.SESeal
                         return "{\"Code\":-3, \"Reason\":\"验证电子印章数据错误\"}";
                     }
                     //验证电子印章格式
-                    if (!(null != ret1 && null != ret1.esealInfo && null != ret1.esealInfo.property
-                        && null != ret1.esealInfo.property.CertList && ret1.esealInfo.property.CertList.Count > 0))
+                    if (!(null != seal && null != seal.esealInfo && null != seal.esealInfo.property
+                        && null != seal.esealInfo.property.CertList && seal.esealInfo.property.CertList.Count > 0))
                     {
                         MyLog.WritLog("执行SESealSign_Signature:电子印章格式错误");
                         return "{\"Code\":-3, \"Reason\":\"电子印章格式错误\"}";
@@ -2557,7 +2557,7 @@ namespace Zalriza.SESeal
                     bool bRet1 = false;
                     try
                     {
-                        bRet1 = CardApi.SESealParse_TBSSignDataToASN(byASNData, nContainerNameLen, 1, Encoding.UTF8.GetBytes(strDate), hashData, ulHashLen, byRegInfo, signCert, signCert.Length, alg, ref signedData[0], ref signedSize);
+                        bRet1 = CardApi.SESealParse_TBSSignDataToASN(byASNData, nLen, 1, Encoding.UTF8.GetBytes(strDate), hashData, ulHashLen, byRegInfo, signCert, signCert.Length, alg, ref signedData[0], ref signedSize);
                     }
                     catch (Exception ex)
                     {
@@ -2675,10 +2675,10 @@ namespace Zalriza.SESeal
                     byte[] outSESeal = new byte[pbCountSESeal];
                     Array.Copy(byOutSESeal, outSESeal, pbCountSESeal);
                     //解析电子印章
-                    SESSeal ret1 = SESSeal.GetInstance(outSESeal);
+                    SESSeal seal = SESSeal.GetInstance(outSESeal);
                     //验证制章人证书
-                    if (!(null != ret1 && null != ret1.signInfo && "" != ret1.signInfo.Cert
-                        && null != ret1.esealInfo && null != ret1.esealInfo.property))
+                    if (!(null != seal && null != seal.signInfo && "" != seal.signInfo.Cert
+                        && null != seal.esealInfo && null != seal.esealInfo.property))
                     {
                         MyLog.WritLog("执行SESealSign_Verify:制章人证书信息错误");
                         return "{\"Code\":-3, \"Reason\":\"制章人证书信息错误\"}";
@@ -2688,8 +2688,8 @@ namespace Zalriza.SESeal
                     if (0 != (int)Newtonsoft.Json.Linq.JObject.Parse(sealState)["Code"])
                         return sealState;
                     //验证电子印章格式
-                    if (!(null != ret1 && null != ret1.esealInfo && null != ret1.esealInfo.property
-                        && null != ret1.esealInfo.property.CertList && ret1.esealInfo.property.CertList.Count > 0))
+                    if (!(null != seal && null != seal.esealInfo && null != seal.esealInfo.property
+                        && null != seal.esealInfo.property.CertList && seal.esealInfo.property.CertList.Count > 0))
                     {
                         MyLog.WritLog("执行SESealSign_Verify:电子印章格式错误");
                         return "{\"Code\":-3, \"Reason\":\"电子印章格式错误\"}";
@@ -2712,11 +2712,11 @@ namespace Zalriza.SESeal
                     X509Certificate2 iX509Cert = new X509Certificate2(byDataCert);
 
                     //验证签名人证书是否在印章授权的列表中
-                    if (null != ret1 && null != ret1.esealInfo && null != ret1.esealInfo.property
-                        && null != ret1.esealInfo.property.CertList && ret1.esealInfo.property.CertList.Count > 0)
+                    if (null != seal && null != seal.esealInfo && null != seal.esealInfo.property
+                        && null != seal.esealInfo.property.CertList && seal.esealInfo.property.CertList.Count > 0)
                     {
                         bool bCertListCheck = false;
-                        foreach (string strCertStr in ret1.esealInfo.property.CertList)
+                        foreach (string strCertStr in seal.esealInfo.property.CertList)
                         {
                             X509Certificate2 tmpCert = new X509Certificate2(Convert.FromBase64String(strCertStr));
                             if (tmpCert.Equals(iX509Cert))
@@ -2834,7 +2834,7 @@ namespace Zalriza.SESeal
         /// <returns></returns>
         public static string GetAuthUserInfo(string url, string sealCode, string certSN)
         {
-            ReturnValBase strVal = new ReturnValBase()
+            ReturnValBase returnVal = new ReturnValBase()
             {
                 Code = -1,
                 Reason = "获取授权用户信息失败"
@@ -2872,14 +2872,14 @@ namespace Zalriza.SESeal
                     ReturnValBase retJson = Newtonsoft.Json.JsonConvert.DeserializeObject<ReturnValBase>(jsonStr);
                     if (retJson.Code == 0)//成功
                     {
-                        strVal = new ReturnValBase()
+                        returnVal = new ReturnValBase()
                         {
                             Code = 0,
                             Reason = "成功"
                          };
                     }
 
-                    strVal = new ReturnValBase()
+                    returnVal = new ReturnValBase()
                     {
                         Code = retJson.Code,
                         Reason = retJson.Reason
@@ -2889,14 +2889,14 @@ namespace Zalriza.SESeal
             catch (Exception ex)
             {
                 MessageBox.Show(ex.Message);
-                strVal = new ReturnValBase()
+                returnVal = new ReturnValBase()
                 {
                     Code = -1,
                     Reason = ex.Message.Replace("\r\n", " ")
                 };
                 MyLog.WritLog("执行GetAuthUserInfo函数异常:" + ex.Message);
             }
-            return Newtonsoft.Json.JsonConvert.SerializeObject(strVal);
+            return Newtonsoft.Json.JsonConvert.SerializeObject(returnVal);
         }
 
         /// <summary>
@@ -2907,7 +2907,7 @@ namespace Zalriza.SESeal
         /// <returns></returns>
         public static string SendFileSignLog(string url, FileSignLog signLog)
         {
-            ReturnValBase strVal = new ReturnValBase()
+            ReturnValBase returnVal = new ReturnValBase()
             {
                 Code = -1,
                 Reason = "发送文件签章失败"
@@ -2944,14 +2944,14 @@ namespace Zalriza.SESeal
                     ReturnValBase retJson = Newtonsoft.Json.JsonConvert.DeserializeObject<ReturnValBase>(jsonStr);
                     if (retJson.Code == 0)//成功
                     {
-                        strVal = new ReturnValBase()
+                        returnVal = new ReturnValBase()
                         {
                             Code = 0,
                             Reason = "成功"
                         };
                     }
 
-                    strVal = new ReturnValBase()
+                    returnVal = new ReturnValBase()
                     {
                         Code = retJson.Code,
                         Reason = retJson.Reason
@@ -2961,14 +2961,14 @@ namespace Zalriza.SESeal
             catch (Exception ex)
             {
                 MessageBox.Show(ex.Message);
-                strVal = new ReturnValBase()
+                returnVal = new ReturnValBase()
                 {
                     Code = -1,
                     Reason = ex.Message
                 };
                 MyLog.WritLog("执行SendFileSignLog函数异常:" + ex.Message);
             }
-            return Newtonsoft.Json.JsonConvert.SerializeObject(strVal);
+            return Newtonsoft.Json.JsonConvert.SerializeObject(returnVal);
         }
 
         /// <summary>
