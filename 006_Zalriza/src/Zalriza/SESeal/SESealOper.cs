@@ -947,12 +947,12 @@ namespace Zalriza.SESeal
         /// <returns></returns>
         public static int CheckUsbKeyNums()
         {
-            int ret1 = 0;        //USBKEY的数量
+            int ret = 0;        //USBKEY的数量
             //设备名
             byte[] pbDev = new byte[1024];
              //获取设备数量
-            ret1 = CardApi.GetDevs(pbDev);
-            if (ret1 <= 0)
+            ret = CardApi.GetDevs(pbDev);
+            if (ret <= 0)
             {
                 return -1;
             }
@@ -978,7 +978,7 @@ namespace Zalriza.SESeal
         public static string UsbKeyIsEnable()
         {
             string strVal = "{\"Code\":-1, \"Reason\":\"获取失败\"}";
-            int ret1 = 0;
+            int ret = 0;
             List<UKeyDriveInfo> uKeys = UKeyDetector.DetectUniqueUKeys(global::Zalriza.License.Ukey.getCompatibleUKeyDriveList());
             
             //取得设备信息集合
@@ -1030,8 +1030,8 @@ namespace Zalriza.SESeal
                     IntPtr hDev = IntPtr.Zero;
 
                     //连接设备
-                    ret1 = CardApi.ConnectDevByDll(Encoding.UTF8.GetBytes(onedev), strDllName, ref hDev);
-                    if (ret1 != 0)
+                    ret = CardApi.ConnectDevByDll(Encoding.UTF8.GetBytes(onedev), strDllName, ref hDev);
+                    if (ret != 0)
                     {
                         //设备连接失败，跳出不处理
                         break;
@@ -1039,8 +1039,8 @@ namespace Zalriza.SESeal
 
                     //获取设备序列号
                     byte[] byDevSerialNumber = new byte[128];
-                    ret1 = CardApi.GetSerialID(hDev, byDevSerialNumber);
-                    if (ret1 == 0)
+                    ret = CardApi.GetSerialID(hDev, byDevSerialNumber);
+                    if (ret == 0)
                     {
                         UkeyDevItem.UKeySN = System.Text.Encoding.UTF8.GetString(byDevSerialNumber).Trim(new char[1]);
                     }
@@ -1048,8 +1048,8 @@ namespace Zalriza.SESeal
                     //获取所有容器名称
                     byte[] byContainerName = new byte[1024];
                     uint nNameLen = 1024;
-                    ret1 = CardApi.GetKeyContainerName(hDev, byContainerName, ref nNameLen);
-                    if (ret1 == 0)
+                    ret = CardApi.GetKeyContainerName(hDev, byContainerName, ref nNameLen);
+                    if (ret == 0)
                     {
                         string strConname = System.Text.Encoding.UTF8.GetString(byContainerName);
                         string[] arrConName = strConname.Trim('\0').Split('\0');
@@ -1065,8 +1065,8 @@ namespace Zalriza.SESeal
                             StringBuilder strConName = new StringBuilder(256);
                             strConName.Append(oneConName);
                             //导出证书
-                            ret1 = CardApi.ReadCertFromUKey(hDev, strConName, byCert, ref nCertLen);
-                            if (ret1 == 0)
+                            ret = CardApi.ReadCertFromUKey(hDev, strConName, byCert, ref nCertLen);
+                            if (ret == 0)
                             {
                                 //解析证书
                                 try
@@ -1113,14 +1113,14 @@ namespace Zalriza.SESeal
                     //读取印章数据
                     if (0 == CardApi.GetFileSizeFromUKey(hDev, 10, ref uiFileSize))
                     {
-                        uint pbDataSize1;
-                        byte[] inData1 = new byte[uiFileSize];
-                        pbDataSize1 = uiFileSize;
-                        if (0 == CardApi.ReadCommonFileFromUKey(hDev, 10, inData1, ref pbDataSize1))
+                        uint pbDataSize;
+                        byte[] inData = new byte[uiFileSize];
+                        pbDataSize = uiFileSize;
+                        if (0 == CardApi.ReadCommonFileFromUKey(hDev, 10, inData, ref pbDataSize))
                         {
                             try
                             {
-                                SESSeal Useal = SESSeal.GetInstance(inData1);
+                                SESSeal Useal = SESSeal.GetInstance(inData);
                                 UkeyDevItem.sealInfo = Useal.esealInfo;
                             }
                             catch (Exception ex)
@@ -1131,8 +1131,8 @@ namespace Zalriza.SESeal
                     }
 
                     //关闭设备
-                    ret1 = CardApi.DisconnectDevAndRelease(hDev);
-                    if (ret1 != 0)
+                    ret = CardApi.DisconnectDevAndRelease(hDev);
+                    if (ret != 0)
                     {
                         break;
                     }
@@ -1159,7 +1159,7 @@ namespace Zalriza.SESeal
         public static string GetMakeSealUKey()
         {
             String strVal = "{\"Code\":-1, \"Reason\":\"获取失败\"}";
-            int ret1 = 0;
+            int ret = 0;
             List<UKeyDriveInfo> uKeys = UKeyDetector.DetectUniqueUKeys(global::Zalriza.License.Ukey.getCompatibleUKeyDriveList());
 
             if (uKeys.Count <= 0)
@@ -1386,13 +1386,13 @@ namespace Zalriza.SESeal
                     uint uiFileSize = 0;
                     //读取印章信息文件长度
                     CardApi.GetFileSizeFromUKey(hDev, 11, ref uiFileSize);
-                    uint pbDataSize1;
-                    byte[] inData1 = new byte[uiFileSize];
-                    pbDataSize1 = uiFileSize;
-                    if (0 == CardApi.ReadCommonFileFromUKey(hDev, 11, inData1, ref pbDataSize1))
+                    uint pbDataSize;
+                    byte[] inData = new byte[uiFileSize];
+                    pbDataSize = uiFileSize;
+                    if (0 == CardApi.ReadCommonFileFromUKey(hDev, 11, inData, ref pbDataSize))
                     {
                         UkeyDevItem.sealInfo = new SESSealInfo();
-                        UkeyDevItem.sealInfo.LoadByXMLString(Encoding.UTF8.GetString(inData1));
+                        UkeyDevItem.sealInfo.LoadByXMLString(Encoding.UTF8.GetString(inData));
                     }
                     #endregion
 
@@ -1663,14 +1663,14 @@ namespace Zalriza.SESeal
                     byte[] signCert = Ukey._curX509Certificate2.RawData;
                     if (null != signCert)
                     {
-                        bool bRet1 = CardApi.SESealParse_SignSESealToASN(signdata, signdata.Length, signCert, signCert.Length, nHashAlg, signatureData, (int)sbtSignLen, ref signedData[0], ref signedSize);
+                        bool bRet = CardApi.SESealParse_SignSESealToASN(signdata, signdata.Length, signCert, signCert.Length, nHashAlg, signatureData, (int)sbtSignLen, ref signedData[0], ref signedSize);
                         byte[] signedSESealASNInfo = new byte[signedSize];
                         Array.Copy(signedData, signedSESealASNInfo, signedSize);
 
                         SESSeal obj = SESSeal.GetInstance(signedSESealASNInfo);
                         X509Certificate2 X509Cert = new X509Certificate2(Convert.FromBase64String(obj.signInfo.Cert));
                         string base64Signdata = Convert.ToBase64String(signedSESealASNInfo).Trim(new char[1]);
-                        if (bRet1)
+                        if (bRet)
                         {
                             return ("{\"Code\":0, \"Reason\":\"制作电子印章成功\", \"Data\":\"" + base64Signdata + "\"}");
                         }
@@ -1764,13 +1764,13 @@ namespace Zalriza.SESeal
                     byte[] signCert = Cert.RawData;
                     if (null != signCert)
                     {
-                        bool bRet1 = CardApi.SESealParse_SignSESealToASN(signdata, signdata.Length, signCert, signCert.Length, nHashAlg, signatureData, (int)sbtSignLen, ref signedData[0], ref signedSize);
+                        bool bRet = CardApi.SESealParse_SignSESealToASN(signdata, signdata.Length, signCert, signCert.Length, nHashAlg, signatureData, (int)sbtSignLen, ref signedData[0], ref signedSize);
                         byte[] signedSESealASNInfo = new byte[signedSize];
                         Array.Copy(signedData, signedSESealASNInfo, signedSize);
 
                         SESSeal obj = SESSeal.GetInstance(signedSESealASNInfo);
                         string base64Signdata = Convert.ToBase64String(signedSESealASNInfo).Trim(new char[1]);
-                        if (bRet1)
+                        if (bRet)
                         {
                             return ("{\"Code\":0, \"Reason\":\"制作电子印章成功\", \"Data\":\"" + base64Signdata + "\"}");
                         }
@@ -2262,8 +2262,8 @@ namespace Zalriza.SESeal
 
                 byte[] asnData = Convert.FromBase64String(pbase64Data);
                 byte[] tmpRetData = new byte[61440];
-                int bRet1 = CardApi.SESealParse_VerifySESealASNData(asnData, asnData.Length);
-                if (0 == bRet1)
+                int bret = CardApi.SESealParse_VerifySESealASNData(asnData, asnData.Length);
+                if (0 == bret)
                 {
                     //取制章人证书
                     SESSeal seal = SESSeal.GetInstance(asnData);
@@ -2338,9 +2338,9 @@ namespace Zalriza.SESeal
                 MyLog.WritLog("执行SESeal_VerifySESeal函数异常:" + ex.Message);
             }
             st.Stop();//停止计时.
-            TimeSpan ts2 = st.Elapsed;//得到当前已执行的毫秒数.
+            TimeSpan ts = st.Elapsed;//得到当前已执行的毫秒数.
 
-            MyLog.WritLog("执行SESeal_VerifySESeal: 结束，间隔毫秒数--" + ts2.TotalMilliseconds);
+            MyLog.WritLog("执行SESeal_VerifySESeal: 结束，间隔毫秒数--" + ts.TotalMilliseconds);
             MyLog.WritLog("执行SESeal_VerifySESeal: 结束，当前毫秒数--" + string.Format("{0:yyyyMMddHHmmssffff}", DateTime.Now));
 
             return strVal;
@@ -2554,10 +2554,10 @@ namespace Zalriza.SESeal
                     byte[] signCert = new byte[iX509Cert.RawData.Length];
                     Array.Copy(iX509Cert.RawData, signCert, iX509Cert.RawData.Length);
 
-                    bool bRet1 = false;
+                    bool bRet = false;
                     try
                     {
-                        bRet1 = CardApi.SESealParse_TBSSignDataToASN(byASNData, nLen, 1, Encoding.UTF8.GetBytes(strDate), hashData, ulHashLen, byRegInfo, signCert, signCert.Length, alg, ref signedData[0], ref signedSize);
+                        bRet = CardApi.SESealParse_TBSSignDataToASN(byASNData, nLen, 1, Encoding.UTF8.GetBytes(strDate), hashData, ulHashLen, byRegInfo, signCert, signCert.Length, alg, ref signedData[0], ref signedSize);
                     }
                     catch (Exception ex)
                     {
@@ -2565,7 +2565,7 @@ namespace Zalriza.SESeal
                     }
 
                     //通过USBKEY签名原始数据
-                    if (bRet1 == true)
+                    if (bRet == true)
                     {
                         try
                         {
@@ -2590,9 +2590,9 @@ namespace Zalriza.SESeal
                         int signProjectedDatalen = 65536;
                         try
                         {
-                            bRet1 = CardApi.SESealParse_SESignatureToASNByUnSign(signedData, signedSize, sbtSign, (int)sbtSignLen, ref signProjectedData[0], ref signProjectedDatalen);
+                            bRet = CardApi.SESealParse_SESignatureToASNByUnSign(signedData, signedSize, sbtSign, (int)sbtSignLen, ref signProjectedData[0], ref signProjectedDatalen);
 
-                            if (bRet1 == true)
+                            if (bRet == true)
                             {
                                 //成功
                                 byte[] outprojectedData = new byte[signProjectedDatalen];
@@ -2627,9 +2627,9 @@ namespace Zalriza.SESeal
                 strVal = "{\"Code\":-1, \"Reason\":\"签章异常: " + ex.Message + " \"}";
             }
             st.Stop();//停止计时.
-            TimeSpan ts2 = st.Elapsed;//得到当前已执行的毫秒数.
+            TimeSpan ts = st.Elapsed;//得到当前已执行的毫秒数.
 
-            MyLog.WritLog("执行SESealSign_Signature: 结束，间隔毫秒数--" + ts2.TotalMilliseconds);
+            MyLog.WritLog("执行SESealSign_Signature: 结束，间隔毫秒数--" + ts.TotalMilliseconds);
             MyLog.WritLog("执行SESealSign_Signature: 结束，当前时间--" + string.Format("{0:yyyyMMddHHmmssffff}", DateTime.Now));
 
             return strVal;
@@ -2668,9 +2668,9 @@ namespace Zalriza.SESeal
             try
             {
                 //解析签名数据
-                bool bRet1 = CardApi.SESealParse_DecodeSESignatureASNData(asnData, asnDataLen, ref byOutSignValue[0], ref pbCountSignValue,
+                bool bRet = CardApi.SESealParse_DecodeSESignatureASNData(asnData, asnDataLen, ref byOutSignValue[0], ref pbCountSignValue,
                     ref byOutRegInfo[0], ref pbCountRegInfo, ref pPKCS7Count, ref byOutSESeal[0], ref pbCountSESeal, ref byOutSignDate[0], ref byOutDataHash[0], ref pbCountOutDataHash, ref byOutSignRandom[0], ref byOutCert[0], ref pbCountCert, ref bOutDigestAlgorithmsAlg[0]);
-                if (bRet1 == true)
+                if (bRet == true)
                 {
                     byte[] outSESeal = new byte[pbCountSESeal];
                     Array.Copy(byOutSESeal, outSESeal, pbCountSESeal);
@@ -2773,8 +2773,8 @@ namespace Zalriza.SESeal
                     }
                     else
                     {
-                        bRet1 = CertOper.VerifyRSASign(byDataCert, byDataSign, byDataReginfo);
-                        if (bRet1 == true)
+                        bRet = CertOper.VerifyRSASign(byDataCert, byDataSign, byDataReginfo);
+                        if (bRet == true)
                         {
                             //验证原始数据的SHA1值是否和签名数据一致
                             byte[] byTrimSourceData = new byte[sourceDataLen];
@@ -2815,9 +2815,9 @@ namespace Zalriza.SESeal
                 MyLog.WritLog("执行SESealSign_Verify函数异常:" + ex.Message);
             }
             st.Stop();//停止计时.
-            TimeSpan ts2 = st.Elapsed;//得到当前已执行的毫秒数.
+            TimeSpan ts = st.Elapsed;//得到当前已执行的毫秒数.
 
-            MyLog.WritLog("执行SESealSign_Verify: 结束，间隔毫秒数--" + ts2.TotalMilliseconds);
+            MyLog.WritLog("执行SESealSign_Verify: 结束，间隔毫秒数--" + ts.TotalMilliseconds);
             MyLog.WritLog("执行SESealSign_Verify: 结束，当前时间--" + string.Format("{0:yyyyMMddHHmmssffff}", DateTime.Now));
 
             return strVal;
@@ -3083,7 +3083,7 @@ namespace Zalriza.SESeal
         /// <param name="cert"></param>
         /// <param name="crlFile">证书吊销列表文件</param>
         /// <returns>1正常,-1作废,-2过期,-99验证失败</returns>
-        public static int VerifyCertCRL01(System.Security.Cryptography.X509Certificates.X509Certificate2 cert, string crlFile)
+        public static int VerifyCertCRL(System.Security.Cryptography.X509Certificates.X509Certificate2 cert, string crlFile)
         {
             int Ret = -99;
             Org.BouncyCastle.X509.X509CertificateParser parser = new Org.BouncyCastle.X509.X509CertificateParser();
