@@ -97,7 +97,7 @@ namespace Zalriza.SESeal
                     }
                 }
 
-                CAPICOM.Certificate oldCert = null;
+                CAPICOM.Certificate selectedCert = null;
                 if (certs.Count > 1)
                 {
                     CAPICOM.Certificates selectCerts = certs.Select("", "", false);
@@ -105,11 +105,11 @@ namespace Zalriza.SESeal
                     {
                         return "{\"Code\":-1, \"Reason\":\"用户取消操作\"}";
                     }
-                    oldCert = selectCerts[1] as CAPICOM.Certificate;
+                    selectedCert = selectCerts[1] as CAPICOM.Certificate;
                 }
                 else if (certs.Count == 1)
                 {
-                    oldCert = certs[1] as CAPICOM.Certificate;
+                    selectedCert = certs[1] as CAPICOM.Certificate;
                 }
                 else
                 {
@@ -135,7 +135,7 @@ namespace Zalriza.SESeal
                         {
                             CAPICOM.CertificateClass cert = new CAPICOM.CertificateClass();
                             cert.Import(cont.CertDataBase64);
-                            if (cert.SerialNumber == oldCert.SerialNumber)
+                            if (cert.SerialNumber == selectedCert.SerialNumber)
                             {
                                 containerName = cont.ContainerName;
                                 certBase64 = cont.CertDataBase64;
@@ -221,7 +221,7 @@ namespace Zalriza.SESeal
                     }
                 }
 
-                CAPICOM.Certificate oldCert = null;
+                CAPICOM.Certificate selectedCert = null;
                 if (certs.Count > 1)
                 {
                     CAPICOM.Certificates selectCerts = certs.Select("", "", false);
@@ -229,18 +229,18 @@ namespace Zalriza.SESeal
                     {
                         return "{\"Code\":-1, \"Reason\":\"用户取消操作\"}"; 
                     }
-                    oldCert = selectCerts[1] as CAPICOM.Certificate;
+                    selectedCert = selectCerts[1] as CAPICOM.Certificate;
                 }
                 else if (certs.Count == 1)
                 {
-                    oldCert = certs[1] as CAPICOM.Certificate;
+                    selectedCert = certs[1] as CAPICOM.Certificate;
                 }
                 else
                 {
                     return "{\"Code\":-1, \"Reason\":\"读取证书失败!\"}"; 
                 }
 
-                string containerName = "";
+                string UKeyDevName = "";
                 string UKeyCSP = "";
                 bool bResult = false;
 
@@ -253,12 +253,12 @@ namespace Zalriza.SESeal
                         {
                             CAPICOM.CertificateClass cert = new CAPICOM.CertificateClass();
                             cert.Import(cont.CertDataBase64);
-                            if (cert.SerialNumber == oldCert.SerialNumber)
+                            if (cert.SerialNumber == selectedCert.SerialNumber)
                             {
-                                containerName = uinfo.UKeyDevName;
+                                UKeyDevName = uinfo.UKeyDevName;
                                 UKeyCSP = uinfo.UKeyCSP;
 
-                                using (Ukey ukey = new Ukey(containerName, UKeyCSP))
+                                using (Ukey ukey = new Ukey(UKeyDevName, UKeyCSP))
                                 {
                                     ukey.WriteRegisterInformationXml(xmlUserInfo);
                                     ukey.GenerateRegXmlSecret(xmlUserInfo);
@@ -855,7 +855,7 @@ namespace Zalriza.SESeal
 
                     }
                 }
-                CAPICOM.Certificate oldCert = null;
+                CAPICOM.Certificate selectedCert = null;
                 if (certs.Count >1)
                 {
                     CAPICOM.Certificates selectCerts = certs.Select("", "", false);
@@ -863,11 +863,11 @@ namespace Zalriza.SESeal
                     {
                         return "{\"Code\":-1, \"Reason\":\"用户取消操作\"}"; 
                     }
-                    oldCert = selectCerts[1] as CAPICOM.Certificate;
+                    selectedCert = selectCerts[1] as CAPICOM.Certificate;
                 }
                 else if (certs.Count == 1)
                 {
-                    oldCert = certs[1] as CAPICOM.Certificate;
+                    selectedCert = certs[1] as CAPICOM.Certificate;
                 }
                 else
                 {
@@ -898,7 +898,7 @@ namespace Zalriza.SESeal
                         {
                             CAPICOM.CertificateClass cert = new CAPICOM.CertificateClass();
                             cert.Import(cont.CertDataBase64);
-                            if (cert.SerialNumber == oldCert.SerialNumber)
+                            if (cert.SerialNumber == selectedCert.SerialNumber)
                             {
                                 containerName = cont.ContainerName;
                                 certBase64 = cont.CertDataBase64;
@@ -947,12 +947,12 @@ namespace Zalriza.SESeal
         /// <returns></returns>
         public static int CheckUsbKeyNums()
         {
-            int ret1 = 0;        //USBKEY的数量
+            int ret = 0;        //USBKEY的数量
             //设备名
             byte[] pbDev = new byte[1024];
              //获取设备数量
-            ret1 = CardApi.GetDevs(pbDev);
-            if (ret1 <= 0)
+            ret = CardApi.GetDevs(pbDev);
+            if (ret <= 0)
             {
                 return -1;
             }
@@ -978,7 +978,7 @@ namespace Zalriza.SESeal
         public static string UsbKeyIsEnable()
         {
             string strVal = "{\"Code\":-1, \"Reason\":\"获取失败\"}";
-            int ret1 = 0;
+            int ret = 0;
             List<UKeyDriveInfo> uKeys = UKeyDetector.DetectUniqueUKeys(global::Zalriza.License.Ukey.getCompatibleUKeyDriveList());
             
             //取得设备信息集合
@@ -1030,8 +1030,8 @@ namespace Zalriza.SESeal
                     IntPtr hDev = IntPtr.Zero;
 
                     //连接设备
-                    ret1 = CardApi.ConnectDevByDll(Encoding.UTF8.GetBytes(onedev), strDllName, ref hDev);
-                    if (ret1 != 0)
+                    ret = CardApi.ConnectDevByDll(Encoding.UTF8.GetBytes(onedev), strDllName, ref hDev);
+                    if (ret != 0)
                     {
                         //设备连接失败，跳出不处理
                         break;
@@ -1039,8 +1039,8 @@ namespace Zalriza.SESeal
 
                     //获取设备序列号
                     byte[] byDevSerialNumber = new byte[128];
-                    ret1 = CardApi.GetSerialID(hDev, byDevSerialNumber);
-                    if (ret1 == 0)
+                    ret = CardApi.GetSerialID(hDev, byDevSerialNumber);
+                    if (ret == 0)
                     {
                         UkeyDevItem.UKeySN = System.Text.Encoding.UTF8.GetString(byDevSerialNumber).Trim(new char[1]);
                     }
@@ -1048,8 +1048,8 @@ namespace Zalriza.SESeal
                     //获取所有容器名称
                     byte[] byContainerName = new byte[1024];
                     uint nNameLen = 1024;
-                    ret1 = CardApi.GetKeyContainerName(hDev, byContainerName, ref nNameLen);
-                    if (ret1 == 0)
+                    ret = CardApi.GetKeyContainerName(hDev, byContainerName, ref nNameLen);
+                    if (ret == 0)
                     {
                         string strConname = System.Text.Encoding.UTF8.GetString(byContainerName);
                         string[] arrConName = strConname.Trim('\0').Split('\0');
@@ -1065,8 +1065,8 @@ namespace Zalriza.SESeal
                             StringBuilder strConName = new StringBuilder(256);
                             strConName.Append(oneConName);
                             //导出证书
-                            ret1 = CardApi.ReadCertFromUKey(hDev, strConName, byCert, ref nCertLen);
-                            if (ret1 == 0)
+                            ret = CardApi.ReadCertFromUKey(hDev, strConName, byCert, ref nCertLen);
+                            if (ret == 0)
                             {
                                 //解析证书
                                 try
@@ -1113,14 +1113,14 @@ namespace Zalriza.SESeal
                     //读取印章数据
                     if (0 == CardApi.GetFileSizeFromUKey(hDev, 10, ref uiFileSize))
                     {
-                        uint pbDataSize1;
-                        byte[] inData1 = new byte[uiFileSize];
-                        pbDataSize1 = uiFileSize;
-                        if (0 == CardApi.ReadCommonFileFromUKey(hDev, 10, inData1, ref pbDataSize1))
+                        uint pbDataSize;
+                        byte[] inData = new byte[uiFileSize];
+                        pbDataSize = uiFileSize;
+                        if (0 == CardApi.ReadCommonFileFromUKey(hDev, 10, inData, ref pbDataSize))
                         {
                             try
                             {
-                                SESSeal Useal = SESSeal.GetInstance(inData1);
+                                SESSeal Useal = SESSeal.GetInstance(inData);
                                 UkeyDevItem.sealInfo = Useal.esealInfo;
                             }
                             catch (Exception ex)
@@ -1131,8 +1131,8 @@ namespace Zalriza.SESeal
                     }
 
                     //关闭设备
-                    ret1 = CardApi.DisconnectDevAndRelease(hDev);
-                    if (ret1 != 0)
+                    ret = CardApi.DisconnectDevAndRelease(hDev);
+                    if (ret != 0)
                     {
                         break;
                     }
@@ -1159,7 +1159,7 @@ namespace Zalriza.SESeal
         public static string GetMakeSealUKey()
         {
             String strVal = "{\"Code\":-1, \"Reason\":\"获取失败\"}";
-            int ret1 = 0;
+            int ret = 0;
             List<UKeyDriveInfo> uKeys = UKeyDetector.DetectUniqueUKeys(global::Zalriza.License.Ukey.getCompatibleUKeyDriveList());
 
             if (uKeys.Count <= 0)
@@ -1386,13 +1386,13 @@ namespace Zalriza.SESeal
                     uint uiFileSize = 0;
                     //读取印章信息文件长度
                     CardApi.GetFileSizeFromUKey(hDev, 11, ref uiFileSize);
-                    uint pbDataSize1;
-                    byte[] inData1 = new byte[uiFileSize];
-                    pbDataSize1 = uiFileSize;
-                    if (0 == CardApi.ReadCommonFileFromUKey(hDev, 11, inData1, ref pbDataSize1))
+                    uint pbDataSize;
+                    byte[] inData = new byte[uiFileSize];
+                    pbDataSize = uiFileSize;
+                    if (0 == CardApi.ReadCommonFileFromUKey(hDev, 11, inData, ref pbDataSize))
                     {
                         UkeyDevItem.sealInfo = new SESSealInfo();
-                        UkeyDevItem.sealInfo.LoadByXMLString(Encoding.UTF8.GetString(inData1));
+                        UkeyDevItem.sealInfo.LoadByXMLString(Encoding.UTF8.GetString(inData));
                     }
                     #endregion
 
@@ -1640,7 +1640,7 @@ namespace Zalriza.SESeal
                     X509Certificate2 Cert = skf.ReadCertificate(conName);
                     //算法,如果是国密证书是1
                     int nHashAlg = 1;
-                    if (Cert.SignatureAlgorithm.Value == "1.2.156.10197.1.501")
+                    if (Cert.SignatureAlgorithm.Value == GMOid.sm2sign_with_sm3)
                     {
                         nHashAlg = 1;
                     }
@@ -1663,14 +1663,14 @@ namespace Zalriza.SESeal
                     byte[] signCert = Ukey._curX509Certificate2.RawData;
                     if (null != signCert)
                     {
-                        bool bRet1 = CardApi.SESealParse_SignSESealToASN(signdata, signdata.Length, signCert, signCert.Length, nHashAlg, signatureData, (int)sbtSignLen, ref signedData[0], ref signedSize);
+                        bool bRet = CardApi.SESealParse_SignSESealToASN(signdata, signdata.Length, signCert, signCert.Length, nHashAlg, signatureData, (int)sbtSignLen, ref signedData[0], ref signedSize);
                         byte[] signedSESealASNInfo = new byte[signedSize];
                         Array.Copy(signedData, signedSESealASNInfo, signedSize);
 
                         SESSeal obj = SESSeal.GetInstance(signedSESealASNInfo);
                         X509Certificate2 X509Cert = new X509Certificate2(Convert.FromBase64String(obj.signInfo.Cert));
                         string base64Signdata = Convert.ToBase64String(signedSESealASNInfo).Trim(new char[1]);
-                        if (bRet1)
+                        if (bRet)
                         {
                             return ("{\"Code\":0, \"Reason\":\"制作电子印章成功\", \"Data\":\"" + base64Signdata + "\"}");
                         }
@@ -1741,7 +1741,7 @@ namespace Zalriza.SESeal
                     
                     //算法,如果是国密证书是1
                     int nHashAlg = 1;
-                    if (Cert.SignatureAlgorithm.Value == "1.2.156.10197.1.501")
+                    if (Cert.SignatureAlgorithm.Value == GMOid.sm2sign_with_sm3)
                     {
                         nHashAlg = 1;
                     }
@@ -1764,13 +1764,13 @@ namespace Zalriza.SESeal
                     byte[] signCert = Cert.RawData;
                     if (null != signCert)
                     {
-                        bool bRet1 = CardApi.SESealParse_SignSESealToASN(signdata, signdata.Length, signCert, signCert.Length, nHashAlg, signatureData, (int)sbtSignLen, ref signedData[0], ref signedSize);
+                        bool bRet = CardApi.SESealParse_SignSESealToASN(signdata, signdata.Length, signCert, signCert.Length, nHashAlg, signatureData, (int)sbtSignLen, ref signedData[0], ref signedSize);
                         byte[] signedSESealASNInfo = new byte[signedSize];
                         Array.Copy(signedData, signedSESealASNInfo, signedSize);
 
                         SESSeal obj = SESSeal.GetInstance(signedSESealASNInfo);
                         string base64Signdata = Convert.ToBase64String(signedSESealASNInfo).Trim(new char[1]);
-                        if (bRet1)
+                        if (bRet)
                         {
                             return ("{\"Code\":0, \"Reason\":\"制作电子印章成功\", \"Data\":\"" + base64Signdata + "\"}");
                         }
@@ -1809,7 +1809,7 @@ namespace Zalriza.SESeal
                 try
                 {
                     //签名数据
-                    byte[] byCertData = Convert.FromBase64String(SESealAsnDataBase64);
+                    byte[] bySESealData = Convert.FromBase64String(SESealAsnDataBase64);
                     
                     byte[] byXmlData = Convert.FromBase64String(SESealInfoXML);
                     
@@ -1819,7 +1819,7 @@ namespace Zalriza.SESeal
                     if (ret == 0 && skf.IsFileExist(0x0b, "SealInfo.xml"))
                     {
                         //下载印章asn数据
-                        ret = skf.WriteFileSESeal(byCertData);
+                        ret = skf.WriteFileSESeal(bySESealData);
                         if (ret == 0)
                         {
                             strVal = ("{\"Code\":0, \"Reason\":\"下载电子印章成功\"}");
@@ -1862,7 +1862,7 @@ namespace Zalriza.SESeal
                 try
                 {
                     //签名数据
-                    byte[] byCertData = Convert.FromBase64String(SESealAsnDataBase64);
+                    byte[] bySESealData = Convert.FromBase64String(SESealAsnDataBase64);
 
                     byte[] byXmlData = Convert.FromBase64String(SESealInfoXML);
 
@@ -1872,7 +1872,7 @@ namespace Zalriza.SESeal
                     if (ret == 0 && skf.IsFileExist(0x0b, "SealInfo.xml"))
                     {
                         //下载印章asn数据
-                        ret = skf.WriteFileSESeal(byCertData);
+                        ret = skf.WriteFileSESeal(bySESealData);
                         if (ret == 0)
                         {
                             //产品授权写入USBKEY
@@ -1945,10 +1945,10 @@ namespace Zalriza.SESeal
                 }
 
                 //签名数据
-                byte[] byCertData = Convert.FromBase64String(SesealASNBase64);
+                byte[] bySESealData = Convert.FromBase64String(SesealASNBase64);
 
                 //下载印章asn数据
-                int ret = skf.WriteFileSESeal(byCertData);
+                int ret = skf.WriteFileSESeal(bySESealData);
                 if (ret == 0)
                 {
                     strVal = ("{\"Code\":0, \"Reason\":\"下载电子印章成功\"}");
@@ -2150,21 +2150,21 @@ namespace Zalriza.SESeal
                 if (0 == bret)
                 {
                     //取制章人证书
-                    SESSeal ret1 = SESSeal.GetInstance(asnData);
-                    if (null != ret1 && null != ret1.signInfo && "" != ret1.signInfo.Cert
-                        && null != ret1.esealInfo && null != ret1.esealInfo.property)
+                    SESSeal seal = SESSeal.GetInstance(asnData);
+                    if (null != seal && null != seal.signInfo && "" != seal.signInfo.Cert
+                        && null != seal.esealInfo && null != seal.esealInfo.property)
                     {
                         try
                         {
                             //验证制章人证书的信任链是否正确
-                            X509Certificate2 tmpCert = new X509Certificate2(Convert.FromBase64String(ret1.signInfo.Cert));
+                            X509Certificate2 tmpCert = new X509Certificate2(Convert.FromBase64String(seal.signInfo.Cert));
                             string ErrVerifyInfo = "";
                             if (VerifyCertRoot(tmpCert, ref ErrVerifyInfo) == false)
                             {
                                 return "{\"Code\":-3, \"Reason\":\"验证制章人证书的信任链根证书失败. " + ErrVerifyInfo + "\"}";
                             }
                             //验证证书有效期
-                            if (false == SM2CertOper.VerifyCertValid(tmpCert, ret1.esealInfo.property.CreateDate))
+                            if (false == SM2CertOper.VerifyCertValid(tmpCert, seal.esealInfo.property.CreateDate))
                             {
                                 return "{\"Code\":-3, \"Reason\":\"制章人证书超期制作电子印章\"}";
                             }
@@ -2176,7 +2176,7 @@ namespace Zalriza.SESeal
                                 //判断证书被吊销之后就是无效印章
                                 if (revokeTime != null)
                                 {
-                                    if ((DateTime)revokeTime < ret1.esealInfo.property.CreateDate)
+                                    if ((DateTime)revokeTime < seal.esealInfo.property.CreateDate)
                                         return "{\"Code\":-3, \"Reason\":\"制章人证书被吊销之后制作的电子印章无效\"}";
                                 }
                                 else
@@ -2198,10 +2198,10 @@ namespace Zalriza.SESeal
                         return "{\"Code\":-3, \"Reason\":\"制章人证书信息错误\"}";
                     }
                     //验证电子印章的使用时间
-                    if (null != ret1 && null != ret1.esealInfo && null != ret1.esealInfo.property
-                        && null != ret1.esealInfo.property.CertList && ret1.esealInfo.property.CertList.Count>0)
+                    if (null != seal && null != seal.esealInfo && null != seal.esealInfo.property
+                        && null != seal.esealInfo.property.CertList && seal.esealInfo.property.CertList.Count>0)
                     {
-                        if (false == SM2CertOper.VerifyDatetimeValid(ret1.esealInfo.property.ValidStart, ret1.esealInfo.property.ValidEnd, System.DateTime.Now))
+                        if (false == SM2CertOper.VerifyDatetimeValid(seal.esealInfo.property.ValidStart, seal.esealInfo.property.ValidEnd, System.DateTime.Now))
                         {
                             return "{\"Code\":-3, \"Reason\":\"电子印章不在有效期之内\"}";
                         }
@@ -2247,41 +2247,41 @@ namespace Zalriza.SESeal
                         MyLog.WritLog("执行SESealSign_Signature:打开设备失败");
                         return ("{\"Code\":-2, \"Reason\":\"打开设备失败\"}");
                     }
-                    byte[] byContainerName = new byte[65536];
-                    int nContainerNameLen = 65536;
-                    int retVal = skf.ReadFileSESeal( byContainerName,ref nContainerNameLen);
+                    byte[] byBuff = new byte[65536];
+                    int nLen = 65536;
+                    int retVal = skf.ReadFileSESeal( byBuff,ref nLen);
                     if (retVal != 0)
                     {
                         MyLog.WritLog("执行SESealSign_Signature:Ukey电子印章不存在");
                         return ("{\"Code\":-2, \"Reason\":\"Ukey电子印章不存在\"}");
                     }
-                    byte[] byASNData = new byte[nContainerNameLen];
-                    Array.Copy(byContainerName, byASNData, nContainerNameLen);
+                    byte[] byASNData = new byte[nLen];
+                    Array.Copy(byBuff, byASNData, nLen);
                     pbase64Data = System.Convert.ToBase64String(byASNData);
                 }
 
                 byte[] asnData = Convert.FromBase64String(pbase64Data);
                 byte[] tmpRetData = new byte[61440];
-                int bRet1 = CardApi.SESealParse_VerifySESealASNData(asnData, asnData.Length);
-                if (0 == bRet1)
+                int bret = CardApi.SESealParse_VerifySESealASNData(asnData, asnData.Length);
+                if (0 == bret)
                 {
                     //取制章人证书
-                    SESSeal ret1 = SESSeal.GetInstance(asnData);
-                    if (null != ret1 && null != ret1.signInfo && "" != ret1.signInfo.Cert
-                        && null != ret1.esealInfo && null != ret1.esealInfo.property)
+                    SESSeal seal = SESSeal.GetInstance(asnData);
+                    if (null != seal && null != seal.signInfo && "" != seal.signInfo.Cert
+                        && null != seal.esealInfo && null != seal.esealInfo.property)
                     {
                         try
                         {
 
                             //验证制章人证书的信任链是否正确
-                            X509Certificate2 tmpCert = new X509Certificate2(Convert.FromBase64String(ret1.signInfo.Cert));
+                            X509Certificate2 tmpCert = new X509Certificate2(Convert.FromBase64String(seal.signInfo.Cert));
                             string ErrVerifyInfo = "";
                             if (VerifyCertRoot(tmpCert, ref ErrVerifyInfo) == false)
                             {
                                 return "{\"Code\":-3, \"Reason\":\"验证制章人证书的信任链根证书失败. " + ErrVerifyInfo + "\"}";
                             }
                             //验证证书有效期
-                            if (false == SM2CertOper.VerifyCertValid(tmpCert, ret1.esealInfo.property.CreateDate))
+                            if (false == SM2CertOper.VerifyCertValid(tmpCert, seal.esealInfo.property.CreateDate))
                             {
                                 return "{\"Code\":-3, \"Reason\":\"制章人证书超期制作电子印章\"}";
                             }
@@ -2293,7 +2293,7 @@ namespace Zalriza.SESeal
                                 //判断证书被吊销之后就是无效印章
                                 if (revokeTime != null)
                                 {
-                                    if ((DateTime)revokeTime < ret1.esealInfo.property.CreateDate)
+                                    if ((DateTime)revokeTime < seal.esealInfo.property.CreateDate)
                                         return "{\"Code\":-3, \"Reason\":\"制章人证书被吊销之后制作的电子印章无效\"}";
                                 }
                                 else
@@ -2315,10 +2315,10 @@ namespace Zalriza.SESeal
                         return "{\"Code\":-3, \"Reason\":\"制章人证书信息错误\"}";
                     }
                     //验证电子印章的使用时间
-                    if (null != ret1 && null != ret1.esealInfo && null != ret1.esealInfo.property
-                        && null != ret1.esealInfo.property.CertList && ret1.esealInfo.property.CertList.Count > 0)
+                    if (null != seal && null != seal.esealInfo && null != seal.esealInfo.property
+                        && null != seal.esealInfo.property.CertList && seal.esealInfo.property.CertList.Count > 0)
                     {
-                        if (false == SM2CertOper.VerifyDatetimeValid(ret1.esealInfo.property.ValidStart, ret1.esealInfo.property.ValidEnd, System.DateTime.Now))
+                        if (false == SM2CertOper.VerifyDatetimeValid(seal.esealInfo.property.ValidStart, seal.esealInfo.property.ValidEnd, System.DateTime.Now))
                         {
                             return "{\"Code\":-3, \"Reason\":\"电子印章不在有效期之内\"}";
                         }
@@ -2338,9 +2338,9 @@ namespace Zalriza.SESeal
                 MyLog.WritLog("执行SESeal_VerifySESeal函数异常:" + ex.Message);
             }
             st.Stop();//停止计时.
-            TimeSpan ts2 = st.Elapsed;//得到当前已执行的毫秒数.
+            TimeSpan ts = st.Elapsed;//得到当前已执行的毫秒数.
 
-            MyLog.WritLog("执行SESeal_VerifySESeal: 结束，间隔毫秒数--" + ts2.TotalMilliseconds);
+            MyLog.WritLog("执行SESeal_VerifySESeal: 结束，间隔毫秒数--" + ts.TotalMilliseconds);
             MyLog.WritLog("执行SESeal_VerifySESeal: 结束，当前毫秒数--" + string.Format("{0:yyyyMMddHHmmssffff}", DateTime.Now));
 
             return strVal;
@@ -2425,25 +2425,25 @@ namespace Zalriza.SESeal
                     string errorinfo = "";
                    
 
-                    byte[] byContainerName = new byte[65536];
-                    int nContainerNameLen = 65536;
-                    int retVal = skf.ReadFileSESeal( byContainerName,ref nContainerNameLen);
+                    byte[] byBuff = new byte[65536];
+                    int nLen = 65536;
+                    int retVal = skf.ReadFileSESeal( byBuff,ref nLen);
                     if (retVal != 0)
                     {
                         MyLog.WritLog("执行SESealSign_Signature:Ukey电子印章不存在");
                         return ("{\"Code\":-2, \"Reason\":\"Ukey电子印章不存在\"}");
                     }
-                    byte[] byASNData = new byte[nContainerNameLen];
-                    Array.Copy(byContainerName, byASNData, nContainerNameLen);
+                    byte[] byASNData = new byte[nLen];
+                    Array.Copy(byBuff, byASNData, nLen);
 
                     //取制章人证书
-                    SESSeal ret1 = SESSeal.GetInstance(byASNData);
-                    if (null != ret1 && null != ret1.signInfo && "" != ret1.signInfo.Cert && null != ret1.esealInfo && null != ret1.esealInfo.property)
+                    SESSeal seal = SESSeal.GetInstance(byASNData);
+                    if (null != seal && null != seal.signInfo && "" != seal.signInfo.Cert && null != seal.esealInfo && null != seal.esealInfo.property)
                     {
                         try
                         {
                             //验证制章人证书的信任链是否正确
-                            X509Certificate2 tmpCert = new X509Certificate2(Convert.FromBase64String(ret1.signInfo.Cert));
+                            X509Certificate2 tmpCert = new X509Certificate2(Convert.FromBase64String(seal.signInfo.Cert));
 
                             if (VerifyCertRoot(tmpCert, ref errorinfo) == false)
                             {
@@ -2451,7 +2451,7 @@ namespace Zalriza.SESeal
                                 return "{\"Code\":-3, \"Reason\":\"验证制章人证书的信任链根证书失败. " + errorinfo + "\"}";
                             }
                             //验证证书有效期
-                            if (SM2CertOper.VerifyCertValid(tmpCert, ret1.esealInfo.property.CreateDate))
+                            if (SM2CertOper.VerifyCertValid(tmpCert, seal.esealInfo.property.CreateDate))
                             {
                                 //验证证书吊销
                                 DateTime? revokeTime = null;
@@ -2461,7 +2461,7 @@ namespace Zalriza.SESeal
                                     if (revokeTime != null)
                                     {
                                         //判断证书被吊销之后就无效印章
-                                        if ((DateTime)revokeTime < ret1.esealInfo.property.CreateDate)
+                                        if ((DateTime)revokeTime < seal.esealInfo.property.CreateDate)
                                         {
                                             MyLog.WritLog("执行SESealSign_Signature:制章人证书被吊销之后制作的电子印章无效");
                                             return "{\"Code\":-3, \"Reason\":\"制章人证书被吊销之后制作的电子印章无效\"}";
@@ -2497,8 +2497,8 @@ namespace Zalriza.SESeal
                         return "{\"Code\":-3, \"Reason\":\"验证电子印章数据错误\"}";
                     }
                     //验证电子印章格式
-                    if (!(null != ret1 && null != ret1.esealInfo && null != ret1.esealInfo.property
-                        && null != ret1.esealInfo.property.CertList && ret1.esealInfo.property.CertList.Count > 0))
+                    if (!(null != seal && null != seal.esealInfo && null != seal.esealInfo.property
+                        && null != seal.esealInfo.property.CertList && seal.esealInfo.property.CertList.Count > 0))
                     {
                         MyLog.WritLog("执行SESealSign_Signature:电子印章格式错误");
                         return "{\"Code\":-3, \"Reason\":\"电子印章格式错误\"}";
@@ -2508,7 +2508,7 @@ namespace Zalriza.SESeal
                     int ulHashLen = 0;
                     int iRet = -1;
                     int alg = 1;
-                    if (iX509Cert.SignatureAlgorithm.Value == "1.2.156.10197.1.501")
+                    if (iX509Cert.SignatureAlgorithm.Value == GMOid.sm2sign_with_sm3)
                     {
                         alg = 1;
                         try
@@ -2554,10 +2554,10 @@ namespace Zalriza.SESeal
                     byte[] signCert = new byte[iX509Cert.RawData.Length];
                     Array.Copy(iX509Cert.RawData, signCert, iX509Cert.RawData.Length);
 
-                    bool bRet1 = false;
+                    bool bRet = false;
                     try
                     {
-                        bRet1 = CardApi.SESealParse_TBSSignDataToASN(byASNData, nContainerNameLen, 1, Encoding.UTF8.GetBytes(strDate), hashData, ulHashLen, byRegInfo, signCert, signCert.Length, alg, ref signedData[0], ref signedSize);
+                        bRet = CardApi.SESealParse_TBSSignDataToASN(byASNData, nLen, 1, Encoding.UTF8.GetBytes(strDate), hashData, ulHashLen, byRegInfo, signCert, signCert.Length, alg, ref signedData[0], ref signedSize);
                     }
                     catch (Exception ex)
                     {
@@ -2565,7 +2565,7 @@ namespace Zalriza.SESeal
                     }
 
                     //通过USBKEY签名原始数据
-                    if (bRet1 == true)
+                    if (bRet == true)
                     {
                         try
                         {
@@ -2590,9 +2590,9 @@ namespace Zalriza.SESeal
                         int signProjectedDatalen = 65536;
                         try
                         {
-                            bRet1 = CardApi.SESealParse_SESignatureToASNByUnSign(signedData, signedSize, sbtSign, (int)sbtSignLen, ref signProjectedData[0], ref signProjectedDatalen);
+                            bRet = CardApi.SESealParse_SESignatureToASNByUnSign(signedData, signedSize, sbtSign, (int)sbtSignLen, ref signProjectedData[0], ref signProjectedDatalen);
 
-                            if (bRet1 == true)
+                            if (bRet == true)
                             {
                                 //成功
                                 byte[] outprojectedData = new byte[signProjectedDatalen];
@@ -2627,9 +2627,9 @@ namespace Zalriza.SESeal
                 strVal = "{\"Code\":-1, \"Reason\":\"签章异常: " + ex.Message + " \"}";
             }
             st.Stop();//停止计时.
-            TimeSpan ts2 = st.Elapsed;//得到当前已执行的毫秒数.
+            TimeSpan ts = st.Elapsed;//得到当前已执行的毫秒数.
 
-            MyLog.WritLog("执行SESealSign_Signature: 结束，间隔毫秒数--" + ts2.TotalMilliseconds);
+            MyLog.WritLog("执行SESealSign_Signature: 结束，间隔毫秒数--" + ts.TotalMilliseconds);
             MyLog.WritLog("执行SESealSign_Signature: 结束，当前时间--" + string.Format("{0:yyyyMMddHHmmssffff}", DateTime.Now));
 
             return strVal;
@@ -2668,17 +2668,17 @@ namespace Zalriza.SESeal
             try
             {
                 //解析签名数据
-                bool bRet1 = CardApi.SESealParse_DecodeSESignatureASNData(asnData, asnDataLen, ref byOutSignValue[0], ref pbCountSignValue,
+                bool bRet = CardApi.SESealParse_DecodeSESignatureASNData(asnData, asnDataLen, ref byOutSignValue[0], ref pbCountSignValue,
                     ref byOutRegInfo[0], ref pbCountRegInfo, ref pPKCS7Count, ref byOutSESeal[0], ref pbCountSESeal, ref byOutSignDate[0], ref byOutDataHash[0], ref pbCountOutDataHash, ref byOutSignRandom[0], ref byOutCert[0], ref pbCountCert, ref bOutDigestAlgorithmsAlg[0]);
-                if (bRet1 == true)
+                if (bRet == true)
                 {
                     byte[] outSESeal = new byte[pbCountSESeal];
                     Array.Copy(byOutSESeal, outSESeal, pbCountSESeal);
                     //解析电子印章
-                    SESSeal ret1 = SESSeal.GetInstance(outSESeal);
+                    SESSeal seal = SESSeal.GetInstance(outSESeal);
                     //验证制章人证书
-                    if (!(null != ret1 && null != ret1.signInfo && "" != ret1.signInfo.Cert
-                        && null != ret1.esealInfo && null != ret1.esealInfo.property))
+                    if (!(null != seal && null != seal.signInfo && "" != seal.signInfo.Cert
+                        && null != seal.esealInfo && null != seal.esealInfo.property))
                     {
                         MyLog.WritLog("执行SESealSign_Verify:制章人证书信息错误");
                         return "{\"Code\":-3, \"Reason\":\"制章人证书信息错误\"}";
@@ -2688,8 +2688,8 @@ namespace Zalriza.SESeal
                     if (0 != (int)Newtonsoft.Json.Linq.JObject.Parse(sealState)["Code"])
                         return sealState;
                     //验证电子印章格式
-                    if (!(null != ret1 && null != ret1.esealInfo && null != ret1.esealInfo.property
-                        && null != ret1.esealInfo.property.CertList && ret1.esealInfo.property.CertList.Count > 0))
+                    if (!(null != seal && null != seal.esealInfo && null != seal.esealInfo.property
+                        && null != seal.esealInfo.property.CertList && seal.esealInfo.property.CertList.Count > 0))
                     {
                         MyLog.WritLog("执行SESealSign_Verify:电子印章格式错误");
                         return "{\"Code\":-3, \"Reason\":\"电子印章格式错误\"}";
@@ -2712,11 +2712,11 @@ namespace Zalriza.SESeal
                     X509Certificate2 iX509Cert = new X509Certificate2(byDataCert);
 
                     //验证签名人证书是否在印章授权的列表中
-                    if (null != ret1 && null != ret1.esealInfo && null != ret1.esealInfo.property
-                        && null != ret1.esealInfo.property.CertList && ret1.esealInfo.property.CertList.Count > 0)
+                    if (null != seal && null != seal.esealInfo && null != seal.esealInfo.property
+                        && null != seal.esealInfo.property.CertList && seal.esealInfo.property.CertList.Count > 0)
                     {
                         bool bCertListCheck = false;
-                        foreach (string strCertStr in ret1.esealInfo.property.CertList)
+                        foreach (string strCertStr in seal.esealInfo.property.CertList)
                         {
                             X509Certificate2 tmpCert = new X509Certificate2(Convert.FromBase64String(strCertStr));
                             if (tmpCert.Equals(iX509Cert))
@@ -2734,7 +2734,7 @@ namespace Zalriza.SESeal
                         MyLog.WritLog("执行SESealSign_Verify:电子印章格式错误");
                         return "{\"Code\":-3, \"Reason\":\"电子印章格式错误\"}";
                     }
-                    if (iX509Cert.SignatureAlgorithm.Value == "1.2.156.10197.1.501")
+                    if (iX509Cert.SignatureAlgorithm.Value == GMOid.sm2sign_with_sm3)
                     {
                         byte[] byHash = new byte[32];
                         int iVerifyRetSigner = CardApi.VerifySM2Signature(byDataReginfo, byDataSign, pbCountSignValue, byDataCert, pbCountCert);
@@ -2773,8 +2773,8 @@ namespace Zalriza.SESeal
                     }
                     else
                     {
-                        bRet1 = CertOper.VerifyRSASign(byDataCert, byDataSign, byDataReginfo);
-                        if (bRet1 == true)
+                        bRet = CertOper.VerifyRSASign(byDataCert, byDataSign, byDataReginfo);
+                        if (bRet == true)
                         {
                             //验证原始数据的SHA1值是否和签名数据一致
                             byte[] byTrimSourceData = new byte[sourceDataLen];
@@ -2815,9 +2815,9 @@ namespace Zalriza.SESeal
                 MyLog.WritLog("执行SESealSign_Verify函数异常:" + ex.Message);
             }
             st.Stop();//停止计时.
-            TimeSpan ts2 = st.Elapsed;//得到当前已执行的毫秒数.
+            TimeSpan ts = st.Elapsed;//得到当前已执行的毫秒数.
 
-            MyLog.WritLog("执行SESealSign_Verify: 结束，间隔毫秒数--" + ts2.TotalMilliseconds);
+            MyLog.WritLog("执行SESealSign_Verify: 结束，间隔毫秒数--" + ts.TotalMilliseconds);
             MyLog.WritLog("执行SESealSign_Verify: 结束，当前时间--" + string.Format("{0:yyyyMMddHHmmssffff}", DateTime.Now));
 
             return strVal;
@@ -2834,7 +2834,7 @@ namespace Zalriza.SESeal
         /// <returns></returns>
         public static string GetAuthUserInfo(string url, string sealCode, string certSN)
         {
-            ReturnValBase strVal = new ReturnValBase()
+            ReturnValBase returnVal = new ReturnValBase()
             {
                 Code = -1,
                 Reason = "获取授权用户信息失败"
@@ -2872,14 +2872,14 @@ namespace Zalriza.SESeal
                     ReturnValBase retJson = Newtonsoft.Json.JsonConvert.DeserializeObject<ReturnValBase>(jsonStr);
                     if (retJson.Code == 0)//成功
                     {
-                        strVal = new ReturnValBase()
+                        returnVal = new ReturnValBase()
                         {
                             Code = 0,
                             Reason = "成功"
                          };
                     }
 
-                    strVal = new ReturnValBase()
+                    returnVal = new ReturnValBase()
                     {
                         Code = retJson.Code,
                         Reason = retJson.Reason
@@ -2889,14 +2889,14 @@ namespace Zalriza.SESeal
             catch (Exception ex)
             {
                 MessageBox.Show(ex.Message);
-                strVal = new ReturnValBase()
+                returnVal = new ReturnValBase()
                 {
                     Code = -1,
                     Reason = ex.Message.Replace("\r\n", " ")
                 };
                 MyLog.WritLog("执行GetAuthUserInfo函数异常:" + ex.Message);
             }
-            return Newtonsoft.Json.JsonConvert.SerializeObject(strVal);
+            return Newtonsoft.Json.JsonConvert.SerializeObject(returnVal);
         }
 
         /// <summary>
@@ -2907,7 +2907,7 @@ namespace Zalriza.SESeal
         /// <returns></returns>
         public static string SendFileSignLog(string url, FileSignLog signLog)
         {
-            ReturnValBase strVal = new ReturnValBase()
+            ReturnValBase returnVal = new ReturnValBase()
             {
                 Code = -1,
                 Reason = "发送文件签章失败"
@@ -2944,14 +2944,14 @@ namespace Zalriza.SESeal
                     ReturnValBase retJson = Newtonsoft.Json.JsonConvert.DeserializeObject<ReturnValBase>(jsonStr);
                     if (retJson.Code == 0)//成功
                     {
-                        strVal = new ReturnValBase()
+                        returnVal = new ReturnValBase()
                         {
                             Code = 0,
                             Reason = "成功"
                         };
                     }
 
-                    strVal = new ReturnValBase()
+                    returnVal = new ReturnValBase()
                     {
                         Code = retJson.Code,
                         Reason = retJson.Reason
@@ -2961,14 +2961,14 @@ namespace Zalriza.SESeal
             catch (Exception ex)
             {
                 MessageBox.Show(ex.Message);
-                strVal = new ReturnValBase()
+                returnVal = new ReturnValBase()
                 {
                     Code = -1,
                     Reason = ex.Message
                 };
                 MyLog.WritLog("执行SendFileSignLog函数异常:" + ex.Message);
             }
-            return Newtonsoft.Json.JsonConvert.SerializeObject(strVal);
+            return Newtonsoft.Json.JsonConvert.SerializeObject(returnVal);
         }
 
         /// <summary>
@@ -3083,7 +3083,7 @@ namespace Zalriza.SESeal
         /// <param name="cert"></param>
         /// <param name="crlFile">证书吊销列表文件</param>
         /// <returns>1正常,-1作废,-2过期,-99验证失败</returns>
-        public static int VerifyCertCRL01(System.Security.Cryptography.X509Certificates.X509Certificate2 cert, string crlFile)
+        public static int VerifyCertCRL(System.Security.Cryptography.X509Certificates.X509Certificate2 cert, string crlFile)
         {
             int Ret = -99;
             Org.BouncyCastle.X509.X509CertificateParser parser = new Org.BouncyCastle.X509.X509CertificateParser();
@@ -3220,16 +3220,16 @@ namespace Zalriza.SESeal
             int nHigh = 0;
             if (isHeigh)
                 nHigh = 32;
-            byte[] C1_x = new byte[32], C2_y = new byte[32], C3_hash = new byte[32], c2_data = new byte[cipherData.Length - 164];
+            byte[] C1_x = new byte[32], C1_y = new byte[32], C3_hash = new byte[32], c2_data = new byte[cipherData.Length - 164];
             for(int i=0; i<32;i++)
             {
                 C1_x[i] = cipherData[i+nHigh];
-                C2_y[i] = cipherData[i + 64+nHigh];
+                C1_y[i] = cipherData[i + 64+nHigh];
                 C3_hash[i] = cipherData[i + 64+64];
             }
             for (int i = 0; i < cipherData.Length - 164; i++)
                 c2_data[i] = cipherData[i + 64+64+32+4];
-            EncryptCipherInfo cipherInfo = new EncryptCipherInfo(C1_x, C2_y, C3_hash, c2_data);
+            EncryptCipherInfo cipherInfo = new EncryptCipherInfo(C1_x, C1_y, C3_hash, c2_data);
             byte[] asnData = cipherInfo.GetDerEncoded();
             return asnData;
         }
@@ -3240,17 +3240,17 @@ namespace Zalriza.SESeal
             if (cipherInfo != null)
             {
                 byte[] C1_x = cipherInfo.GetR();
-                byte[] C2_y = cipherInfo.GetS();
+                byte[] C1_y = cipherInfo.GetS();
                 byte[] C3_hash = cipherInfo.GetHash();
                 byte[] c2_data = cipherInfo.GetCipher();
-                if (C1_x != null && C2_y != null && C3_hash != null && c2_data != null)
+                if (C1_x != null && C1_y != null && C3_hash != null && c2_data != null)
                 {
                     int nHigh = 0;
                     if (isHeigh)
                         nHigh = 32;
                     byte[] cipherbytes = new byte[64+64+32+4+c2_data.Length];
                     Array.Copy(C1_x, 0, cipherbytes, nHigh, 32);
-                    Array.Copy(C2_y, 0, cipherbytes, 64+nHigh, 32);
+                    Array.Copy(C1_y, 0, cipherbytes, 64+nHigh, 32);
                     Array.Copy(C3_hash, 0, cipherbytes, 64+64, 32);
                     Array.Copy(c2_data, 0, cipherbytes, 64+64+32+4, c2_data.Length);
                     byte[] cipherLenBytes = ArrayUtility.IntToHex(c2_data.Length);
