@@ -878,8 +878,8 @@ namespace Zalriza.SESeal
             float width = this.seal.GetSealInfo().GetPictureInfo().GetWidth();
             float height = this.seal.GetSealInfo().GetPictureInfo().GetHeight();
             //横坐标均匀增加
-            float newWidth = (float)(int)System.Math.Ceiling((double)width) / sealNum;
-            float lly1 = (float)System.Math.Ceiling((double)height);
+            float newWidth = (float)(int)System.Math.Ceiling(width) / sealNum;
+            float lly1 = (float)System.Math.Ceiling(height);
 
             iTextSharp.text.Rectangle area;
             iTextSharp.text.Rectangle oldarea = reader.GetCropBox(pageNum);

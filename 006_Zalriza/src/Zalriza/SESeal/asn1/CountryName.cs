@@ -24,8 +24,8 @@ namespace Zalriza.SESeal.asn1
             // then returns an empty string.
             if (seq.Count == 2)
             {
-                this.countryName = DerObjectIdentifier.GetInstance((object)seq[0]);
-                this.data = DerPrintableString.GetInstance((object)seq[1]);
+                this.countryName = DerObjectIdentifier.GetInstance(seq[0]);
+                this.data = DerPrintableString.GetInstance(seq[1]);
             }
             else
             {

@@ -82,13 +82,13 @@ namespace Zalriza.SESeal.asn1
         public byte[] GetHash()
         {
             if (this.hash != null)
-                return ((Asn1OctetString)this.hash).GetOctets();
+                return this.hash.GetOctets();
             return null;
         }
         public byte[] GetCipher()
         {
             if (this.cipher != null)
-                return ((Asn1OctetString)this.cipher).GetOctets();
+                return this.cipher.GetOctets();
             return null;
         }
         DerInteger r;

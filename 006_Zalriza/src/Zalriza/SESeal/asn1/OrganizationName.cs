@@ -24,8 +24,8 @@ namespace Zalriza.SESeal.asn1
             // then returns an empty string.
             if (seq.Count == 2)
             {
-                this.organizationName = DerObjectIdentifier.GetInstance((object)seq[0]);
-                this.data = DerUtf8String.GetInstance((object)seq[1]);
+                this.organizationName = DerObjectIdentifier.GetInstance(seq[0]);
+                this.data = DerUtf8String.GetInstance(seq[1]);
             }
             else
             {
