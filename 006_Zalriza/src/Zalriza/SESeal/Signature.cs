@@ -975,7 +975,7 @@ namespace Zalriza.SESeal
         /// </summary>
         public string ToXMLString()
         {
-            Org.BouncyCastle.X509.X509Certificate certSign64 = GetSignCertX509();
+            Org.BouncyCastle.X509.X509Certificate certSign = GetSignCertX509();
             StringBuilder buf = new StringBuilder();
             buf.Append("<Signature>");
             buf.Append("<verifyStatus>").Append(this.verifyStatus).Append("</verifyStatus>");
@@ -993,8 +993,8 @@ namespace Zalriza.SESeal
             buf.Append("<posX>").Append(this.posX).Append("</posX>");
             buf.Append("<posY>").Append(this.posY).Append("</posY>");
             buf.Append("<hash>").Append(this.hashB64).Append("</hash>");
-            buf.Append("<certSN>").Append(certSign64?.SerialNumber.ToString(16)).Append("</certSN>");
-            buf.Append("<certCN>").Append(certSign64 == null ? "" : GetCertCN(certSign64)).Append("</certCN>");
+            buf.Append("<certSN>").Append(certSign?.SerialNumber.ToString(16)).Append("</certSN>");
+            buf.Append("<certCN>").Append(certSign == null ? "" : GetCertCN(certSign)).Append("</certCN>");
             buf.Append("<certB64>").Append(this.certB64).Append("</certB64>");
             buf.Append("<signatureAlgorithm>").Append(this.signatureAlgorithm).Append("</signatureAlgorithm>");
             buf.Append("<signResult>").Append(this.signResult).Append("</signResult>");
@@ -1825,93 +1825,93 @@ namespace Zalriza.SESeal
             new Signature();
             try
             {
-                String signCertStr = XmlUtil.GetElementText(merge, "signCert");
-                if (string.IsNullOrEmpty(signCertStr) == false)
+                String valueStr = XmlUtil.GetElementText(merge, "signCert");
+                if (string.IsNullOrEmpty(valueStr) == false)
                 {
-                    certB64 = signCertStr;
+                    certB64 = valueStr;
                 }
 
 
-                XmlElement rectStr = XmlUtil.GetElement(merge, "rect");
-                signCertStr = XmlUtil.GetElementText(rectStr, "x");
-                if (string.IsNullOrEmpty(signCertStr) == false)
+                XmlElement rectEle = XmlUtil.GetElement(merge, "rect");
+                valueStr = XmlUtil.GetElementText(rectEle, "x");
+                if (string.IsNullOrEmpty(valueStr) == false)
                 {
-                    posX = Convert.ToSingle(signCertStr);
+                    posX = Convert.ToSingle(valueStr);
                 }
 
-                signCertStr = XmlUtil.GetElementText(rectStr, "y");
-                if (string.IsNullOrEmpty(signCertStr) == false)
+                valueStr = XmlUtil.GetElementText(rectEle, "y");
+                if (string.IsNullOrEmpty(valueStr) == false)
                 {
-                    posY = Convert.ToSingle(signCertStr);
+                    posY = Convert.ToSingle(valueStr);
                 }
 
-                signCertStr = XmlUtil.GetElementText(rectStr, "width");
-                if (string.IsNullOrEmpty(signCertStr) == false)
+                valueStr = XmlUtil.GetElementText(rectEle, "width");
+                if (string.IsNullOrEmpty(valueStr) == false)
                 {
-                    seal.GetSealInfo().GetPictureInfo().SetWidth(Convert.ToInt16(signCertStr));
+                    seal.GetSealInfo().GetPictureInfo().SetWidth(Convert.ToInt16(valueStr));
                 }
 
-                signCertStr = XmlUtil.GetElementText(rectStr, "height");
-                if (string.IsNullOrEmpty(signCertStr) == false)
+                valueStr = XmlUtil.GetElementText(rectEle, "height");
+                if (string.IsNullOrEmpty(valueStr) == false)
                 {
-                    seal.GetSealInfo().GetPictureInfo().SetHeight(Convert.ToInt16(signCertStr));
+                    seal.GetSealInfo().GetPictureInfo().SetHeight(Convert.ToInt16(valueStr));
                 }
 
 
-                signCertStr = XmlUtil.GetElementText(merge, "pageNo");
-                if (string.IsNullOrEmpty(signCertStr) == false)
+                valueStr = XmlUtil.GetElementText(merge, "pageNo");
+                if (string.IsNullOrEmpty(valueStr) == false)
                 {
-                    posPage = signCertStr;
+                    posPage = valueStr;
                 }
 
-                signCertStr = XmlUtil.GetElementText(merge, "fieldName");
-                if (string.IsNullOrEmpty(signCertStr) == false)
+                valueStr = XmlUtil.GetElementText(merge, "fieldName");
+                if (string.IsNullOrEmpty(valueStr) == false)
                 {
-                    fieldName = signCertStr;
+                    fieldName = valueStr;
                 }
 
-                signCertStr = XmlUtil.GetElementText(merge, "dateTime");
-                if (string.IsNullOrEmpty(signCertStr) == false)
+                valueStr = XmlUtil.GetElementText(merge, "dateTime");
+                if (string.IsNullOrEmpty(valueStr) == false)
                 {
-                    signDate = signCertStr;
+                    signDate = valueStr;
                 }
 
-                signCertStr = XmlUtil.GetElementText(merge, "signId");
-                if (string.IsNullOrEmpty(signCertStr) == false)
+                valueStr = XmlUtil.GetElementText(merge, "signId");
+                if (string.IsNullOrEmpty(valueStr) == false)
                 {
-                    sid = signCertStr;
+                    sid = valueStr;
                 }
 
-                signCertStr = XmlUtil.GetElementText(merge, "mergeRange");
-                if (string.IsNullOrEmpty(signCertStr) == false)
+                valueStr = XmlUtil.GetElementText(merge, "mergeRange");
+                if (string.IsNullOrEmpty(valueStr) == false)
                 {
-                    mergeRange = Convert.ToInt32(signCertStr);
+                    mergeRange = Convert.ToInt32(valueStr);
                 }
 
-                signCertStr = XmlUtil.GetElementText(merge, "imageContent");
-                if (string.IsNullOrEmpty(signCertStr) == false)
+                valueStr = XmlUtil.GetElementText(merge, "imageContent");
+                if (string.IsNullOrEmpty(valueStr) == false)
                 {
-                    seal.GetSealInfo().GetPictureInfo().SetPicData(Convert.FromBase64String(signCertStr));
+                    seal.GetSealInfo().GetPictureInfo().SetPicData(Convert.FromBase64String(valueStr));
                 }
 
-                signCertStr = XmlUtil.GetElementText(merge, "signContent");
-                if (string.IsNullOrEmpty(signCertStr) == false)
+                valueStr = XmlUtil.GetElementText(merge, "signContent");
+                if (string.IsNullOrEmpty(valueStr) == false)
                 {
-                    mergeSignResult = signCertStr;
+                    mergeSignResult = valueStr;
                 }
 
-                signCertStr = XmlUtil.GetElementText(merge, "signType");
-                if (string.IsNullOrEmpty(signCertStr) == false)
+                valueStr = XmlUtil.GetElementText(merge, "signType");
+                if (string.IsNullOrEmpty(valueStr) == false)
                 {
-                    signType = Convert.ToInt32(signCertStr);
+                    signType = Convert.ToInt32(valueStr);
                 }
 
 
                 //isCloud
-                signCertStr = XmlUtil.GetElementText(merge, "isCloud");
-                if (string.IsNullOrEmpty(signCertStr) == false)
+                valueStr = XmlUtil.GetElementText(merge, "isCloud");
+                if (string.IsNullOrEmpty(valueStr) == false)
                 {
-                    isCloud = Convert.ToInt32(signCertStr);
+                    isCloud = Convert.ToInt32(valueStr);
                 }
 
                 signatureAlgorithm = "SGD_SHA1_RSA";

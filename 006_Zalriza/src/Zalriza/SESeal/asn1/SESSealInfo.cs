@@ -305,8 +305,8 @@ namespace Zalriza.SESeal.asn1
 				}
 				// extDatas is rebuilt from the loaded sesesData so the binary encoding matches
 				// what was just read.
-				XmlDocument xmlDoc2 = new XmlDocument();
-                this.extDatas = new DerOctetString(Encoding.UTF8.GetBytes(this.sesesData.ToXMLString(xmlDoc2)));
+				XmlDocument xmlDoc = new XmlDocument();
+                this.extDatas = new DerOctetString(Encoding.UTF8.GetBytes(this.sesesData.ToXMLString(xmlDoc)));
 			}
 			catch (Exception ex)
 			{

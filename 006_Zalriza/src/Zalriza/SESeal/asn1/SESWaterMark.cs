@@ -58,10 +58,10 @@ namespace Zalriza.SESeal.asn1
 					//text watermark
 					return 2;
 				}
-				string imgPath2 = XmlUtil.GetElementText(wmEle, "imgPath");
-				if (!string.IsNullOrEmpty(imgPath2))
+				string wmImgPath = XmlUtil.GetElementText(wmEle, "imgPath");
+				if (!string.IsNullOrEmpty(wmImgPath))
 				{
-					imgPath = imgPath2;
+					imgPath = wmImgPath;
 				}
 				if (type == 2 && string.IsNullOrEmpty(imgPath))
 				{
