@@ -842,8 +842,6 @@ namespace Zalriza.SESeal
         {
             float width = this.seal.GetSealInfo().GetPictureInfo().GetWidth();
             float height = this.seal.GetSealInfo().GetPictureInfo().GetHeight();
-            float llx1 = (float)Math.Ceiling(width);
-            float lly1 = (float)Math.Ceiling(height);
 
             iTextSharp.text.Rectangle area;
             if (this.posType == 2)
@@ -1134,8 +1132,6 @@ namespace Zalriza.SESeal
         /// </summary>
         private void ModifySignAppearanceMuti(PdfSignatureAppearance sap, PdfStamper stp, int[] pageNums, iTextSharp.text.Rectangle area)
         {
-            PdfReader reader = stp.Reader;
-            PdfWriter writer = stp.Writer;
             string filedName = sap.FieldName;
             AcroFields acfields = stp.AcroFields;
             IList<PrAcroForm.FieldInformation> fs2 = stp.Reader.AcroForm.Fields;
@@ -1268,8 +1264,6 @@ namespace Zalriza.SESeal
         /// </summary>
         private int ModifySignAppearanceQF(PdfSignatureAppearance sap, PdfStamper stp, int[] pageNums, List<iTextSharp.text.Image> sealImages)
         {
-            PdfReader reader = stp.Reader;
-            PdfWriter writer = stp.Writer;
             string filedName = sap.FieldName;
             AcroFields acfields = stp.AcroFields;
             IList<PrAcroForm.FieldInformation> fs2 = stp.Reader.AcroForm.Fields;
@@ -1822,7 +1816,6 @@ namespace Zalriza.SESeal
         /// </summary>
         public int LoadMergeByXML(XmlElement merge)
         {
-            new Signature();
             try
             {
                 String valueStr = XmlUtil.GetElementText(merge, "signCert");

@@ -53,12 +53,11 @@ namespace Zalriza.SESeal.asn1
         }
         public int LoadByXMLString(String data)
         {
-            String xml = data;
             XmlDocument doc = new XmlDocument();
             // A null resolver keeps external entities and DTDs from being fetched while the seal
             // XML is parsed.
             doc.XmlResolver = null;
-            doc.LoadXml(xml);
+            doc.LoadXml(data);
             XmlElement root = doc.DocumentElement;
             // The document element is passed directly, without the lookup LoadByXML does. Parse
             // errors propagate to the caller instead of being returned as codes.

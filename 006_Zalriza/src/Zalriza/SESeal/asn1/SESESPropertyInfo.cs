@@ -505,8 +505,7 @@ namespace Zalriza.SESeal.asn1
 
             // InnerXml omits the element's own tag, so the wrapper is added back by hand. The
             // result equals xmlEle.OuterXml.
-            string xmlStr = "<property>" + xmlEle.InnerXml + "</property>";
-            return xmlStr;
+            return "<property>" + xmlEle.InnerXml + "</property>";
         }
         /// <summary>
         /// 转换XML

@@ -178,8 +178,7 @@ namespace Zalriza.SESeal.asn1
             xmlEle.AppendChild(makeridEle);
             // InnerXml leaves out the header tag itself, so it is re-added. The result equals
             // xmlEle.OuterXml.
-            string xmlStr = "<header>" + xmlEle.InnerXml + "</header>";
-            return xmlStr;
+            return "<header>" + xmlEle.InnerXml + "</header>";
         }
         /// <summary>
         /// 将对象转换为xml结点

@@ -304,8 +304,7 @@ namespace Zalriza.SESeal.asn1
             xmlDoc.AppendChild(root);
             // InnerXml excludes the root tag, so it is wrapped again by hand. The result equals
             // root.OuterXml.
-            string xmlStr = "<SESeal>" + root.InnerXml + "</SESeal>";
-            return xmlStr;
+            return "<SESeal>" + root.InnerXml + "</SESeal>";
         }
     }
 }

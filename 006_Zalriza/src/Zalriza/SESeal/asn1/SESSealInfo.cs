@@ -231,8 +231,7 @@ namespace Zalriza.SESeal.asn1
 			this.property = SESESPropertyInfo.GetInstance(seq[2]);
 			this.picture = SESESPictureInfo.GetInstance(seq[3]);
 			this.extDatas = (DerOctetString)Asn1OctetString.GetInstance(seq[4]);
-			string base64Str = Encoding.UTF8.GetString(this.extDatas.GetOctets());
-			putSESesData(base64Str);
+			putSESesData(Encoding.UTF8.GetString(this.extDatas.GetOctets()));
 		}
 		public SESSealInfo(SESHeader header, DerIA5String esID, SESESPropertyInfo property, SESESPictureInfo picture, DerOctetString extDatas)
 		{
@@ -241,8 +240,7 @@ namespace Zalriza.SESeal.asn1
 			this.property = property;
 			this.picture = picture;
 			this.extDatas = extDatas;
-			string base64Str = Encoding.UTF8.GetString(extDatas.GetOctets());
-			putSESesData(base64Str);
+			putSESesData(Encoding.UTF8.GetString(extDatas.GetOctets()));
 		}
 		public SESSealInfo(SESHeader header, string esID, SESESPropertyInfo property, SESESPictureInfo picture, byte[] extDatas)
 		{
@@ -251,8 +249,7 @@ namespace Zalriza.SESeal.asn1
 			this.property = property;
 			this.picture = picture;
 			this.extDatas = new DerOctetString(extDatas);
-			string base64Str = Encoding.UTF8.GetString(this.extDatas.GetOctets());
-			putSESesData(base64Str);
+			putSESesData(Encoding.UTF8.GetString(this.extDatas.GetOctets()));
 		}
 		/// <summary>
 		/// Returns 0 on success. 2 means neither esealInfo nor SESSealInfo was found, 3 means the
