@@ -19,10 +19,10 @@ namespace ZyPdfSignLib.zytext.util
                 using (FileStream fs = new FileStream("D:\\ZyPdfSignLog.txt", FileMode.Append))
                 {
                     // The timestamp uses the current culture's date format.
-                    byte[] sendBytes = Encoding.UTF8.GetBytes(DateTime.Now.ToString() + ":");
-                    fs.Write(sendBytes, 0, sendBytes.Length);
-                    byte[] sendBytes_1 = Encoding.UTF8.GetBytes(log + "\r\n");
-                    fs.Write(sendBytes_1, 0, sendBytes_1.Length);
+                    byte[] timeBytes = Encoding.UTF8.GetBytes(DateTime.Now.ToString() + ":");
+                    fs.Write(timeBytes, 0, timeBytes.Length);
+                    byte[] lineBytes = Encoding.UTF8.GetBytes(log + "\r\n");
+                    fs.Write(lineBytes, 0, lineBytes.Length);
                 }
             }
             catch
