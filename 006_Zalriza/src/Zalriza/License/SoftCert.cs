@@ -222,15 +222,15 @@ namespace Zalriza.License
 
         public UserInfo ReadUserInfo()
         {
-            UserInfo curUerinfo = new UserInfo();
-            curUerinfo.SerialID = _staticCertInfo.SerialID;
-            curUerinfo.Company = _staticCertInfo.Company;
-            curUerinfo.Direction = _staticCertInfo.Direction;
-            curUerinfo.ExtraInfo = _staticCertInfo.ExtraInfo;
-            curUerinfo.Position = _staticCertInfo.Position;
-            curUerinfo.UserID = _staticCertInfo.UserID;
-            curUerinfo.UserName = _staticCertInfo.UserName;
-            return curUerinfo;
+            UserInfo userInfo = new UserInfo();
+            userInfo.SerialID = _staticCertInfo.SerialID;
+            userInfo.Company = _staticCertInfo.Company;
+            userInfo.Direction = _staticCertInfo.Direction;
+            userInfo.ExtraInfo = _staticCertInfo.ExtraInfo;
+            userInfo.Position = _staticCertInfo.Position;
+            userInfo.UserID = _staticCertInfo.UserID;
+            userInfo.UserName = _staticCertInfo.UserName;
+            return userInfo;
         }
 
         #endregion
@@ -415,16 +415,16 @@ namespace Zalriza.License
 
         public string GetSESealIMGMd5(string seseal)
         {
-            XmlDocument Sl = new XmlDocument();
+            XmlDocument sealXml = new XmlDocument();
             try
             {
-                Sl.LoadXml(seseal);
+                sealXml.LoadXml(seseal);
                 // Only the first picture element is used. A document without one, invalid XML or
                 // bad Base64 all return an empty string.
-                IEnumerator objIeLocator = Sl.GetElementsByTagName("picture").GetEnumerator();
-                objIeLocator.MoveNext();
-                XmlElement xmlElement1 = (XmlElement)objIeLocator.Current;
-                string data = RegisterInformationV2.ReadText(xmlElement1, "data");
+                IEnumerator pictures = sealXml.GetElementsByTagName("picture").GetEnumerator();
+                pictures.MoveNext();
+                XmlElement pictureElement = (XmlElement)pictures.Current;
+                string data = RegisterInformationV2.ReadText(pictureElement, "data");
                 string md5str = SecurityOper.GetMD5(Convert.FromBase64String(data));
                 return md5str;
             }
