@@ -1154,12 +1154,12 @@ namespace Zalriza.SESeal
                             sap.SignatureGraphic.SetAbsolutePosition(area.Left, area.Bottom);
                             sap.SignatureRenderingMode = PdfSignatureAppearance.RenderingMode.GRAPHIC_AND_DESCRIPTION;
                             AcroFields.Item item = acfields.GetFieldItem(name);
-                            item.MarkUsed(acfields, 2);
+                            item.MarkUsed(acfields, AcroFields.Item.WRITE_WIDGET);
 
-                            item.WriteToAll(PdfName.P, stp.Writer.GetPageReference(thisSign[0].page), 2);
+                            item.WriteToAll(PdfName.P, stp.Writer.GetPageReference(thisSign[0].page), AcroFields.Item.WRITE_WIDGET);
                             PdfDictionary n = new PdfDictionary();
                             n.Put(PdfName.N, sap.GetReAppearance().IndirectReference);
-                            item.WriteToAll(PdfName.AP, n, 2);
+                            item.WriteToAll(PdfName.AP, n, AcroFields.Item.WRITE_WIDGET);
 
                         }
                     }
@@ -1201,7 +1201,7 @@ namespace Zalriza.SESeal
                     perSealNum = per - trueAverageNum;
                 }
                 else
-                    perSealNum = 20;
+                    perSealNum = per;
 
             }
 
@@ -1309,12 +1309,12 @@ namespace Zalriza.SESeal
                                 sap.SignatureGraphic.SetAbsolutePosition(area.Left, area.Bottom);
                                 sap.SignatureRenderingMode = PdfSignatureAppearance.RenderingMode.GRAPHIC_AND_DESCRIPTION;
                                 AcroFields.Item item = acfields.GetFieldItem(name);
-                                item.MarkUsed(acfields, 2);
+                                item.MarkUsed(acfields, AcroFields.Item.WRITE_WIDGET);
 
-                                item.WriteToAll(PdfName.P, stp.Writer.GetPageReference(thisSign[0].page), 2);
+                                item.WriteToAll(PdfName.P, stp.Writer.GetPageReference(thisSign[0].page), AcroFields.Item.WRITE_WIDGET);
                                 PdfDictionary n = new PdfDictionary();
                                 n.Put(PdfName.N, sap.GetReAppearance().IndirectReference);
-                                item.WriteToAll(PdfName.AP, n, 2);
+                                item.WriteToAll(PdfName.AP, n, AcroFields.Item.WRITE_WIDGET);
                             }
                         }
 
@@ -1334,9 +1334,9 @@ namespace Zalriza.SESeal
 
             // 规避itextsharp2.1.5存在的bug 问题现象，Signnama的数量少一个
             AcroFields.Item item = acfields.GetFieldItem(fieldName);
-            item.MarkUsed(acfields, 2);
+            item.MarkUsed(acfields, AcroFields.Item.WRITE_WIDGET);
 
-            item.WriteToAll(PdfName.P, stp.Writer.GetPageReference(thisSign[0].page), 2);
+            item.WriteToAll(PdfName.P, stp.Writer.GetPageReference(thisSign[0].page), AcroFields.Item.WRITE_WIDGET);
 
 
             if (this.signType == BaseTool.SIGN_TYPE_SINGLE)
@@ -1444,7 +1444,7 @@ namespace Zalriza.SESeal
 
             PdfDictionary pdf = new PdfDictionary();
             pdf.Put(PdfName.N, sap.GetAppearance().IndirectReference);
-            item.WriteToAll(PdfName.AP, pdf, 2);
+            item.WriteToAll(PdfName.AP, pdf, AcroFields.Item.WRITE_WIDGET);
 
             PdfDictionary pdfDictionary = acfields.GetSignatureDictionary(fieldName);
             pdfDictionary.Remove(PdfName.CONTACTINFO);
