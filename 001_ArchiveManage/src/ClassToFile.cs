@@ -11,7 +11,7 @@ namespace ArchiveManage
         /// <summary>
         /// Returns null when the file fails to load; callers must handle null.
         /// </summary>
-        public static object ReadObj(string classObj)
+        public static object ReadObj(string path)
         {
             object obj = null;
             try
@@ -21,7 +21,7 @@ namespace ArchiveManage
                 formatter.Binder = new UBinder();
                 // OpenOrCreate on a missing file creates an empty one, so deserialization throws
                 // and null is returned.
-                using (Stream stream = new FileStream(classObj, FileMode.OpenOrCreate, FileAccess.Read, FileShare.Read))
+                using (Stream stream = new FileStream(path, FileMode.OpenOrCreate, FileAccess.Read, FileShare.Read))
                 {
                     obj = formatter.Deserialize(stream);
                 }
@@ -40,10 +40,10 @@ namespace ArchiveManage
                 IFormatter formatter = new BinaryFormatter();
                 // OpenOrCreate does not truncate, so if the new data is shorter, old trailing
                 // bytes remain.
-                Stream Stream = new FileStream(path, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None);
-                formatter.Serialize(Stream, obj);
-                Stream.Close();
-                Stream.Dispose();
+                Stream stream = new FileStream(path, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None);
+                formatter.Serialize(stream, obj);
+                stream.Close();
+                stream.Dispose();
             }
             catch (Exception e)
             {
