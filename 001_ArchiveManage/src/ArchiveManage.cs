@@ -233,9 +233,9 @@ namespace ArchiveManage
                 {
                     for (int i = 0; i < 9; i++)
                     {
-                        byte[] cardInfo2 = new byte[1024];
-                        sr = mtx_32dll.IDCard_GetCardInfo(device, i, cardInfo2);
-                        pInfo = pInfo + Encoding.Default.GetString(cardInfo2).TrimEnd('\0') + ",";
+                        byte[] field = new byte[1024];
+                        sr = mtx_32dll.IDCard_GetCardInfo(device, i, field);
+                        pInfo = pInfo + Encoding.Default.GetString(field).TrimEnd('\0') + ",";
                         if (i == 8)
                         {
                             pInfo = pInfo.Substring(0, pInfo.Length - 1);
