@@ -291,7 +291,7 @@ namespace JhManager
         /// <summary>
         /// 印章盖章成功调用函数
         /// </summary>
-        /// <param name="czmKey">操作码</param>
+        /// <param name="czmkey">操作码</param>
         /// <param name="asn">盖章成功印章密文</param>
         public int JhMan_Seal_Success(string czmkey, string asn)
         {
@@ -358,7 +358,7 @@ namespace JhManager
         /// <summary>
         /// 印章盖章失败调用函数
         /// </summary>
-        /// <param name="czmKey">操作码</param>
+        /// <param name="czmkey">操作码</param>
         public int JhMan_Seal_Fail(string czmkey)
         {
             if (!m_htSeal.Contains(czmkey)) //无印章操作码
