@@ -353,7 +353,7 @@ namespace JhPdfSignSharp
                     // below. A key that refuses to sign ends the run as a key read error does.
                     if (myUKey.SM2Signature(contaierName.Trim('\0'), signAttrDer, signAttrDer.Length, signatureValue, ref sigLen) != 0)
                     {
-                        return "ERROR:读取证书异常";
+                        return ERROR_FLAG + "读取证书异常";
                     }
 
                     byte[] signatureValueTmp = new byte[sigLen];
@@ -390,7 +390,7 @@ namespace JhPdfSignSharp
             catch (Ukey.ReadError ex)
             {
                 MyLog.WritLog("DoUsbKeySign中，Ukey签署失败:" + ex.Message);
-				return "ERROR:读取证书异常";
+				return ERROR_FLAG + "读取证书异常";
             }
             // All three values must be present. CertB64 comes from the CloudServer setup; the
             // other two come from the key block above. If any is missing, SignResult keeps
@@ -2515,7 +2515,7 @@ namespace JhPdfSignSharp
             string imageB64Str = signImpl.GenerateImage(param.Seal.ApproveText, param.Seal.FontType, param.Seal.FontSize, "", param.Seal.Width, param.Seal.Height);
             if (string.IsNullOrEmpty(imageB64Str))
             {
-                return "ERROR:5146";
+                return ERROR_FLAG + "5146";
             }
             //upload approve image
             if ((wRet = cloudServer.UploadSealToServer(imageB64Str)) > 0)
