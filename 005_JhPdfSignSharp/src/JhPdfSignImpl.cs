@@ -2425,8 +2425,8 @@ namespace JhPdfSignSharp
             }
             else
             {
-                // DoSignFile opens the file with an empty password, so protected PDFs take only
-                // the keyword path here.
+                // DoSignFile opens the file with an empty password, as CloudKeywordSign does for
+                // its first hit, so File.FilePaswd is not used on either path.
                 retBytes = DoSignFile(cloudServer, param.File.FileName);
             }
             if (retBytes == null)
