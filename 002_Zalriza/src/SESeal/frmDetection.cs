@@ -215,10 +215,10 @@ namespace Zalriza.SESeal
             {
                 // string.Format is given no arguments here, so a '{' or '}' in the base directory
                 // path would make it throw FormatException.
-                string file0 = string.Format(AppDomain.CurrentDomain.BaseDirectory.ToString() + "regasm.exe");
-                if(File.Exists(file0))
+                string baseRegasmFile = string.Format(AppDomain.CurrentDomain.BaseDirectory.ToString() + "regasm.exe");
+                if(File.Exists(baseRegasmFile))
                 {
-                    this.regasmExeFile = file0;
+                    this.regasmExeFile = baseRegasmFile;
                 }
             }
 
@@ -435,8 +435,8 @@ namespace Zalriza.SESeal
         private void btn_local_sign_log_Click(object sender, EventArgs e)
         {
 
-            SESealSignLogForm buinessFrom = new SESealSignLogForm();
-            buinessFrom.ShowDialog();
+            SESealSignLogForm signLogForm = new SESealSignLogForm();
+            signLogForm.ShowDialog();
         }
 
         private void btn_sync_sign_log_Click(object sender, EventArgs e)
