@@ -131,38 +131,38 @@ namespace Zalriza.SESeal
             {
                 this.lsvLocal.Items.Add("capicom.dll文件丢失");
             }
-            ListViewItem item = new ListViewItem("操作系统", 0);
-            item.Checked = true;
-            item.SubItems.Add(OSVersionInfo.Name + " " + OSVersionInfo.ServicePack);
-            ListViewItem item2 = new ListViewItem("操作系统版本", 0);
-            item2.Checked = true;
-            item2.SubItems.Add(OSVersionInfo.Edition);
-            ListViewItem item3 = new ListViewItem("操作系统位数", 0);
-            item3.Checked = true;
-            item3.SubItems.Add(OSVersionInfo.OSBits.ToString() + "位");
+            ListViewItem osNameItem = new ListViewItem("操作系统", 0);
+            osNameItem.Checked = true;
+            osNameItem.SubItems.Add(OSVersionInfo.Name + " " + OSVersionInfo.ServicePack);
+            ListViewItem osEditionItem = new ListViewItem("操作系统版本", 0);
+            osEditionItem.Checked = true;
+            osEditionItem.SubItems.Add(OSVersionInfo.Edition);
+            ListViewItem osBitsItem = new ListViewItem("操作系统位数", 0);
+            osBitsItem.Checked = true;
+            osBitsItem.SubItems.Add(OSVersionInfo.OSBits.ToString() + "位");
             //监测控件注册情况
-            ListViewItem ocx1 = new ListViewItem("检测capicom控件", 0);
-            ocx1.Checked = true;
+            ListViewItem capicomItem = new ListViewItem("检测capicom控件", 0);
+            capicomItem.Checked = true;
             if (Computer.CheckRegistredOcx("17E3A1C3-EA8A-4970-AF29-7F54610B1D4C"))
             {
-                ocx1.SubItems.Add("capicom控件已注册");
+                capicomItem.SubItems.Add("capicom控件已注册");
             }
             else
             {
-                ocx1.SubItems.Add("capicom控件未注册");
+                capicomItem.SubItems.Add("capicom控件未注册");
             }
-            ListViewItem ocx0 = new ListViewItem("检测签章OCX控件", 0);
-            ocx0.Checked = true;
+            ListViewItem sealOcxItem = new ListViewItem("检测签章OCX控件", 0);
+            sealOcxItem.Checked = true;
             if (Computer.CheckRegistredOcx("870ee80b-eda2-4069-b94c-7b769c81643d"))
             {
-                ocx0.SubItems.Add("签章OCX控件已注册");
+                sealOcxItem.SubItems.Add("签章OCX控件已注册");
             }
             else
             {
-                ocx0.SubItems.Add("签章OCX控件未注册");
+                sealOcxItem.SubItems.Add("签章OCX控件未注册");
             }   
-            ListViewItem ocx = new ListViewItem("检测PDF签章库", 0);
-            ocx.Checked = true;
+            ListViewItem pdfSignLibItem = new ListViewItem("检测PDF签章库", 0);
+            pdfSignLibItem.Checked = true;
             // The PDF signing library counts as registered only if both class IDs are present.
             // When only the first one is found, it is reported as an abnormal registration rather
             // than as unregistered.
@@ -170,20 +170,20 @@ namespace Zalriza.SESeal
             {
                 if(Computer.CheckRegistredOcx("76991D58-9934-47FE-9BE1-1FD46E1A8A6B"))
                 {
-                    ocx.SubItems.Add("PDF签章控件已注册");
+                    pdfSignLibItem.SubItems.Add("PDF签章控件已注册");
                 }
                 else
                 {
-                    ocx.SubItems.Add("PDF签章控件注册异常");
+                    pdfSignLibItem.SubItems.Add("PDF签章控件注册异常");
                 }
             }
             else
             {
-                ocx.SubItems.Add("PDF签章控件未注册");
+                pdfSignLibItem.SubItems.Add("PDF签章控件未注册");
             }
             this.lsvLocal.Columns.Add("检测项目", 300, HorizontalAlignment.Left);
             this.lsvLocal.Columns.Add("检测结果", 200, HorizontalAlignment.Left);
-            this.lsvLocal.Items.AddRange(new ListViewItem[] { item, item2, item3,ocx1,ocx,ocx0 });
+            this.lsvLocal.Items.AddRange(new ListViewItem[] { osNameItem, osEditionItem, osBitsItem,capicomItem,pdfSignLibItem,sealOcxItem });
         }
      
         //窗体加载
@@ -353,12 +353,12 @@ namespace Zalriza.SESeal
             {
                 res= false;
             }
-            bool ocx = false;
+            bool pdfSignLibRegistered = false;
             if (Computer.CheckRegistredOcx("2B3A4936-68C4-4D73-828B-6F5E50788378") && Computer.CheckRegistredOcx("76991D58-9934-47FE-9BE1-1FD46E1A8A6B"))
             {
-                ocx = true;
+                pdfSignLibRegistered = true;
             }
-            if (!ocx)
+            if (!pdfSignLibRegistered)
             {
                 res= false;
             }
@@ -387,12 +387,12 @@ namespace Zalriza.SESeal
                     MessageBox.Show("签章OCX控件注册失败");
                 }
             }
-            bool ocx = false;
+            bool pdfSignLibRegistered = false;
             if (Computer.CheckRegistredOcx("2B3A4936-68C4-4D73-828B-6F5E50788378") && Computer.CheckRegistredOcx("76991D58-9934-47FE-9BE1-1FD46E1A8A6B"))
             {
-                ocx = true;
+                pdfSignLibRegistered = true;
             }
-            if (!ocx)
+            if (!pdfSignLibRegistered)
             {
                 if (!Computer.RegisterCSharpDll(regasmExeFile,pdfSignLibDllFile))
                 {
