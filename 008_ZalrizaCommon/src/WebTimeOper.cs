@@ -22,7 +22,7 @@ namespace Zalriza.Common
             // 3 and mode 3 (client). The same buffer also receives the reply.
             byte[] ntp = new byte[48];
             ntp[0] = 0x1B;
-            bool timeUtc = false;
+            bool answered = false;
             for (int i = 0; i < TimeHost.Length; i++)
             {
                 try
@@ -32,7 +32,7 @@ namespace Zalriza.Common
                     int x = -1;
                     // The flag is reset for each host, so only a reply from the current host
                     // counts as success.
-                    timeUtc = false;
+                    answered = false;
                     while (true)
                     {
                         try
@@ -52,7 +52,7 @@ namespace Zalriza.Common
                             socket.Send(ntp);
                             socket.Receive(ntp);
                             socket.Close();
-                            timeUtc = true;
+                            answered = true;
                             break;
                         }
                         catch (Exception eIn)
@@ -66,9 +66,9 @@ namespace Zalriza.Common
                     MyLog.WritLog("获取主机" + TimeHost[i] + "异常:" + e.Message);
                 }
                 // The first host that answers ends the search.
-                if (timeUtc) break;
+                if (answered) break;
             }
-            if (!timeUtc)
+            if (!answered)
                 return null;
             // Bytes 40 to 47 are the transmit timestamp: whole seconds since 1900-01-01 UTC, then
             // a 32-bit fraction of a second. Both are big-endian.
