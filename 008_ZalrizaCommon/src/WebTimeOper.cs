@@ -79,7 +79,7 @@ namespace Zalriza.Common
             // The fraction is scaled from units of 2^-32 seconds to milliseconds. For example,
             // 0x80000000 becomes 500 ms.
             UInt64 milliseconds = intPart * 1000 + (fractPart * 1000) / 0x100000000;
-            DateTime networkDateTime = (new DateTime(1900, 1, 1, 0, 0, 0, DateTimeKind.Utc)).AddMilliseconds((double)milliseconds);
+            DateTime networkDateTime = (new DateTime(1900, 1, 1, 0, 0, 0, DateTimeKind.Utc)).AddMilliseconds(milliseconds);
             // The NTP time is UTC, and it is converted to the machine's local time zone.
             return networkDateTime.ToLocalTime();
         }
