@@ -289,8 +289,6 @@ namespace PdfSignLib
 
                     uint SignatureLength = 200;
                     byte[] SignatureValue = new byte[200];
-                    byte[] SignatureValueBase64 = new byte[200];
-                    byte[] base64 = new byte[32];
 
                     int signRet = dev.SM2Signature(containerName.Trim('\0'), newauthenicattr, newauthenicattr.Length, SignatureValue, ref SignatureLength);
                     if (signRet != 0) return ERROR_FLAG + signRet.ToString();
@@ -854,8 +852,6 @@ namespace PdfSignLib
 
                                 uint SignatureLength = 200;
                                 byte[] SignatureValue = new byte[200];
-                                byte[] SignatureValueBase64 = new byte[200];
-                                byte[] base64 = new byte[32];
                                 int signRet = dev.SM2Signature(containerName.Trim('\0'), newauthenicattr, newauthenicattr.Length, SignatureValue, ref SignatureLength);
                                 if (signRet != 0)
                                 {
@@ -1227,8 +1223,6 @@ namespace PdfSignLib
 
                             uint SignatureLength = 200;
                             byte[] SignatureValue = new byte[200];
-                            byte[] SignatureValueBase64 = new byte[200];
-                            byte[] base64 = new byte[32];
                             int signRet = dev.SM2Signature(newauthenicattr, newauthenicattr.Length, SignatureValue, ref SignatureLength);
                             if (signRet != 1)
                                 return "{\"Code\":-1, \"Reason\":\"电子签章签署失败\"}";
@@ -1813,8 +1807,6 @@ namespace PdfSignLib
 
                                 uint SignatureLength = 200;
                                 byte[] SignatureValue = new byte[200];
-                                byte[] SignatureValueBase64 = new byte[200];
-                                byte[] base64 = new byte[32];
                                 int signRet = dev.SM2Signature(containerName.Trim(new Char[] { '\0' }), newauthenicattr, newauthenicattr.Length, SignatureValue, ref SignatureLength);
                                 if (signRet != 0)
                                     return "{\"Code\":-1, \"Reason\":\"UKey签署异常\"}";
@@ -2421,8 +2413,6 @@ namespace PdfSignLib
 
                                     uint SignatureLength = 200;
                                     byte[] SignatureValue = new byte[200];
-                                    byte[] SignatureValueBase64 = new byte[200];
-                                    byte[] base64 = new byte[32];
                                     int signRet = dev.SM2Signature(containerName.Trim(new Char[] { '\0' }), newauthenicattr, newauthenicattr.Length, SignatureValue, ref SignatureLength);
                                     if (signRet != 0)
                                         return "{\"Code\":-1, \"Reason\":\"UKey签署异常\"}";
