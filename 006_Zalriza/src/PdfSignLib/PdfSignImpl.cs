@@ -312,7 +312,7 @@ namespace PdfSignLib
             catch (Ukey.ReadError kex)
             {
                 MyLog.WritLog("DoUsbKeySign中，Ukey签署失败:" + kex.Message);
-                return "ERROR:读取证书异常";
+                return ERROR_FLAG + "读取证书异常";
             }
 
 
@@ -2691,7 +2691,7 @@ namespace PdfSignLib
                                             param.Seal.FontSize, "", param.Seal.Width, param.Seal.Height);
             
             if (String.IsNullOrEmpty(sealPath)) {
-                return "ERROR:5146";
+                return ERROR_FLAG + "5146";
             }
             if ((rs = cloudServer.UploadSealToServer(sealPath)) > 0) {
                 return ERROR_FLAG + rs.ToString();
