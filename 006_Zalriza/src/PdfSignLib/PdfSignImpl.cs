@@ -514,7 +514,7 @@ namespace PdfSignLib
             }
 
             String[] keyIndex = keywordIndex.Split('|');
-            int index = 0;
+            int rs = 0;
             byte[] outByte = null;
             for (int i = 0; i < keyIndex.Length; i++) {
                 String[] keyIndexItem = keyIndex[i].Split(',');
@@ -528,9 +528,9 @@ namespace PdfSignLib
 
                 if (i != 0)
                 {
-                    if ((index = signImpl.SetReaderByte(outByte)) > 0)
+                    if ((rs = signImpl.SetReaderByte(outByte)) > 0)
                     {
-                        this.errorNum = index;                       
+                        this.errorNum = rs;                       
                         return null;
                     }
                 }
@@ -570,15 +570,15 @@ namespace PdfSignLib
                     }
                 }
 
-                if ((index = signImpl.SetSignatureInfo(cloudServer.SignInfo.ToSignXMLString())) > 0)
+                if ((rs = signImpl.SetSignatureInfo(cloudServer.SignInfo.ToSignXMLString())) > 0)
                 {
-                    errorNum = index;
+                    errorNum = rs;
                     errorMsg = "设置签章信息失败:SetSignatureInfo";
                     return null;
                 }
-                if ((index = signImpl.CreateSignStamper()) > 0)
+                if ((rs = signImpl.CreateSignStamper()) > 0)
                 {
-                    errorNum = index;
+                    errorNum = rs;
                     errorMsg = "创建签章戳失败:CreateSignStamper";
                     return null;
                 }
@@ -921,19 +921,19 @@ namespace PdfSignLib
                     string newSignResult = signImpl.AddTimestamp(cloudServer.SignInfo.SignResult, timestampURI);
                     if (StringUtil.IsNull(newSignResult))
                     {
-                        MyLog.WritLog("执行AddTimestamp异常:" + index.ToString());
+                        MyLog.WritLog("执行AddTimestamp异常:" + rs.ToString());
                         errorNum = 5174;
-                        errorMsg = "执行AddTimestamp异常:" + index.ToString();
+                        errorMsg = "执行AddTimestamp异常:" + rs.ToString();
                         return null;
                     }
                     cloudServer.SignInfo.SignResult = newSignResult;
                 }
 
-                if ((index = signImpl.AddSignData(cloudServer.SignInfo.SignResult, cloudServer.SignInfo.HashB64)) > 0)
+                if ((rs = signImpl.AddSignData(cloudServer.SignInfo.SignResult, cloudServer.SignInfo.HashB64)) > 0)
                 {
-                    MyLog.WritLog("执行AddSignData异常:" + index.ToString());
-                    errorNum = index;
-                    errorMsg = "执行AddSignData异常:" + index.ToString();
+                    MyLog.WritLog("执行AddSignData异常:" + rs.ToString());
+                    errorNum = rs;
+                    errorMsg = "执行AddSignData异常:" + rs.ToString();
                     return null;
                 }
 
