@@ -289,8 +289,6 @@ namespace PdfSignLib
 
                     uint SignatureLength = 200;
                     byte[] SignatureValue = new byte[200];
-                    byte[] SignatureValueBase64 = new byte[200];
-                    byte[] base64 = new byte[32];
 
                     int signRet = dev.SM2Signature(containerName.Trim('\0'), newauthenicattr, newauthenicattr.Length, SignatureValue, ref SignatureLength);
                     if (signRet != 0) return ERROR_FLAG + signRet.ToString();
@@ -314,7 +312,7 @@ namespace PdfSignLib
             catch (Ukey.ReadError kex)
             {
                 MyLog.WritLog("DoUsbKeySign中，Ukey签署失败:" + kex.Message);
-                return "ERROR:读取证书异常";
+                return ERROR_FLAG + "读取证书异常";
             }
 
 
@@ -516,7 +514,7 @@ namespace PdfSignLib
             }
 
             String[] keyIndex = keywordIndex.Split('|');
-            int index = 0;
+            int rs = 0;
             byte[] outByte = null;
             for (int i = 0; i < keyIndex.Length; i++) {
                 String[] keyIndexItem = keyIndex[i].Split(',');
@@ -530,9 +528,9 @@ namespace PdfSignLib
 
                 if (i != 0)
                 {
-                    if ((index = signImpl.SetReaderByte(outByte)) > 0)
+                    if ((rs = signImpl.SetReaderByte(outByte)) > 0)
                     {
-                        this.errorNum = index;                       
+                        this.errorNum = rs;                       
                         return null;
                     }
                 }
@@ -572,15 +570,15 @@ namespace PdfSignLib
                     }
                 }
 
-                if ((index = signImpl.SetSignatureInfo(cloudServer.SignInfo.ToSignXMLString())) > 0)
+                if ((rs = signImpl.SetSignatureInfo(cloudServer.SignInfo.ToSignXMLString())) > 0)
                 {
-                    errorNum = index;
+                    errorNum = rs;
                     errorMsg = "设置签章信息失败:SetSignatureInfo";
                     return null;
                 }
-                if ((index = signImpl.CreateSignStamper()) > 0)
+                if ((rs = signImpl.CreateSignStamper()) > 0)
                 {
-                    errorNum = index;
+                    errorNum = rs;
                     errorMsg = "创建签章戳失败:CreateSignStamper";
                     return null;
                 }
@@ -854,8 +852,6 @@ namespace PdfSignLib
 
                                 uint SignatureLength = 200;
                                 byte[] SignatureValue = new byte[200];
-                                byte[] SignatureValueBase64 = new byte[200];
-                                byte[] base64 = new byte[32];
                                 int signRet = dev.SM2Signature(containerName.Trim('\0'), newauthenicattr, newauthenicattr.Length, SignatureValue, ref SignatureLength);
                                 if (signRet != 0)
                                 {
@@ -925,19 +921,19 @@ namespace PdfSignLib
                     string newSignResult = signImpl.AddTimestamp(cloudServer.SignInfo.SignResult, timestampURI);
                     if (StringUtil.IsNull(newSignResult))
                     {
-                        MyLog.WritLog("执行AddTimestamp异常:" + index.ToString());
+                        MyLog.WritLog("执行AddTimestamp异常:" + rs.ToString());
                         errorNum = 5174;
-                        errorMsg = "执行AddTimestamp异常:" + index.ToString();
+                        errorMsg = "执行AddTimestamp异常:" + rs.ToString();
                         return null;
                     }
                     cloudServer.SignInfo.SignResult = newSignResult;
                 }
 
-                if ((index = signImpl.AddSignData(cloudServer.SignInfo.SignResult, cloudServer.SignInfo.HashB64)) > 0)
+                if ((rs = signImpl.AddSignData(cloudServer.SignInfo.SignResult, cloudServer.SignInfo.HashB64)) > 0)
                 {
-                    MyLog.WritLog("执行AddSignData异常:" + index.ToString());
-                    errorNum = index;
-                    errorMsg = "执行AddSignData异常:" + index.ToString();
+                    MyLog.WritLog("执行AddSignData异常:" + rs.ToString());
+                    errorNum = rs;
+                    errorMsg = "执行AddSignData异常:" + rs.ToString();
                     return null;
                 }
 
@@ -1227,8 +1223,6 @@ namespace PdfSignLib
 
                             uint SignatureLength = 200;
                             byte[] SignatureValue = new byte[200];
-                            byte[] SignatureValueBase64 = new byte[200];
-                            byte[] base64 = new byte[32];
                             int signRet = dev.SM2Signature(newauthenicattr, newauthenicattr.Length, SignatureValue, ref SignatureLength);
                             if (signRet != 1)
                                 return "{\"Code\":-1, \"Reason\":\"电子签章签署失败\"}";
@@ -1813,8 +1807,6 @@ namespace PdfSignLib
 
                                 uint SignatureLength = 200;
                                 byte[] SignatureValue = new byte[200];
-                                byte[] SignatureValueBase64 = new byte[200];
-                                byte[] base64 = new byte[32];
                                 int signRet = dev.SM2Signature(containerName.Trim(new Char[] { '\0' }), newauthenicattr, newauthenicattr.Length, SignatureValue, ref SignatureLength);
                                 if (signRet != 0)
                                     return "{\"Code\":-1, \"Reason\":\"UKey签署异常\"}";
@@ -2421,8 +2413,6 @@ namespace PdfSignLib
 
                                     uint SignatureLength = 200;
                                     byte[] SignatureValue = new byte[200];
-                                    byte[] SignatureValueBase64 = new byte[200];
-                                    byte[] base64 = new byte[32];
                                     int signRet = dev.SM2Signature(containerName.Trim(new Char[] { '\0' }), newauthenicattr, newauthenicattr.Length, SignatureValue, ref SignatureLength);
                                     if (signRet != 0)
                                         return "{\"Code\":-1, \"Reason\":\"UKey签署异常\"}";
@@ -2701,7 +2691,7 @@ namespace PdfSignLib
                                             param.Seal.FontSize, "", param.Seal.Width, param.Seal.Height);
             
             if (String.IsNullOrEmpty(sealPath)) {
-                return "ERROR:5146";
+                return ERROR_FLAG + "5146";
             }
             if ((rs = cloudServer.UploadSealToServer(sealPath)) > 0) {
                 return ERROR_FLAG + rs.ToString();
