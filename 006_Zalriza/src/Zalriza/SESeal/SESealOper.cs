@@ -3038,14 +3038,14 @@ namespace Zalriza.SESeal
             string strVal = "{\"Code\":-1, \"Reason\":\"创建证书申请失败\"}";
 
             byte[] ContainerName = new byte[256];
-            byte[] sbtSign = new byte[4000];
-            uint sbtSignLen = 0;
-            long hr = CardApi.CreateRequestCSR(strCSPName, alg, subject, ref ContainerName[0], ref sbtSign[0], ref sbtSignLen);
+            byte[] csrData = new byte[4000];
+            uint csrDataLen = 0;
+            long hr = CardApi.CreateRequestCSR(strCSPName, alg, subject, ref ContainerName[0], ref csrData[0], ref csrDataLen);
 
 
             if (0 == hr)
             {
-                strVal = "{\"Code\":0, \"Reason\":\"创建证书申请成功\", \"CSR\":\"" + System.Text.Encoding.Default.GetString(sbtSign) + "\", \"ContainerName\":\"" + System.Text.Encoding.Default.GetString(ContainerName) + "\"}";
+                strVal = "{\"Code\":0, \"Reason\":\"创建证书申请成功\", \"CSR\":\"" + System.Text.Encoding.Default.GetString(csrData) + "\", \"ContainerName\":\"" + System.Text.Encoding.Default.GetString(ContainerName) + "\"}";
             }
             return (strVal);
         }
@@ -3128,13 +3128,13 @@ namespace Zalriza.SESeal
             Org.BouncyCastle.X509.X509Certificate bccert = new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(cert.RawData);
             
             String issuerDName = bccert.IssuerDN.ToString();
-            string strIssor = "";
-            strIssor = SM2CertOper.GetCertRoot(issuerDName);
-            if (strIssor == "")
+            string strRootCert = "";
+            strRootCert = SM2CertOper.GetCertRoot(issuerDName);
+            if (strRootCert == "")
                 return false;
             else
             {
-                Org.BouncyCastle.X509.X509Certificate remoteCert = new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(System.Text.Encoding.UTF8.GetBytes(strIssor));
+                Org.BouncyCastle.X509.X509Certificate rootCert = new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(System.Text.Encoding.UTF8.GetBytes(strRootCert));
                 bool bRet = true;
                 try
                 { 
@@ -3148,7 +3148,7 @@ namespace Zalriza.SESeal
                 try
                 {
                     //用根证书公钥验证证书
-                    Org.BouncyCastle.Crypto.AsymmetricKeyParameter pubkey = remoteCert.GetPublicKey();
+                    Org.BouncyCastle.Crypto.AsymmetricKeyParameter pubkey = rootCert.GetPublicKey();
                     bccert.Verify(pubkey);
                 }
                 catch (Exception ex)
