@@ -42,8 +42,8 @@ namespace Zalriza.SESeal.SESeal
             // below the baseline, in PDF user space.
             System.util.RectangleJ rect = renderInfo.GetDescentLine().GetBoundingRectange();
 
-            float x = (float)rect.X;
-            float y = (float)rect.Y;
+            float x = rect.X;
+            float y = rect.Y;
 
             MatchItem mItem = new MatchItem();
             mItem.setContent(text);
@@ -53,8 +53,8 @@ namespace Zalriza.SESeal.SESeal
             mItem.setX(x);//横坐标
             mItem.setY(y);//纵坐标
             
-            mItem.setRectWidth((float)rect.Width);
-            mItem.setRectHeight((float)rect.Height);
+            mItem.setRectWidth(rect.Width);
+            mItem.setRectHeight(rect.Height);
             if (null != text && text != "")
             {
                 if (text.ToLower() == keyword.ToLower())
