@@ -960,8 +960,6 @@ namespace Zalriza.SESeal
             //USBKEY名称
             string strDev =  System.Text.Encoding.UTF8.GetString(pbDev);
             string[] arrDev = strDev.Trim('\0').Split('\0');
-            //USBKEY  文件
-            StringBuilder strDllName = new StringBuilder(1024);
             int retcnt = 0;
             foreach (string onedev in arrDev)
             {
@@ -984,8 +982,6 @@ namespace Zalriza.SESeal
             //取得设备信息集合
             List<UKeyInfo> uInfolist = new List<UKeyInfo>();
 
-            //USBKEY名称
-            StringBuilder strDevName = new StringBuilder(1024);
             //遍历加载所有驱动列表
             foreach (UKeyDriveInfo onekey in uKeys)
             {
@@ -1159,7 +1155,6 @@ namespace Zalriza.SESeal
         public static string GetMakeSealUKey()
         {
             String strVal = "{\"Code\":-1, \"Reason\":\"获取失败\"}";
-            int ret = 0;
             List<UKeyDriveInfo> uKeys = UKeyDetector.DetectUniqueUKeys(global::Zalriza.License.Ukey.getCompatibleUKeyDriveList());
 
             if (uKeys.Count <= 0)
@@ -1167,8 +1162,6 @@ namespace Zalriza.SESeal
                 strVal = ("{\"Code\":-1, \"Reason\":\"USBKey没有插入\"}");
                 return strVal;
             }
-            //USBKEY名称
-            StringBuilder strDevName = new StringBuilder(1024);
             int nCardCount = 0;
             string curDevName = "";
             string curDllName = "";
@@ -1272,9 +1265,6 @@ namespace Zalriza.SESeal
             }
             //取得设备信息集合
             List<UKeyInfo> uInfolist = new List<UKeyInfo>();
-
-            //USBKEY名称
-            StringBuilder strDevName = new StringBuilder(1024);
 
             //遍历加载所有驱动列表
             foreach (UKeyDriveInfo onekey in uKeys)
@@ -2144,7 +2134,6 @@ namespace Zalriza.SESeal
             try
             {
                 byte[] asnData = Convert.FromBase64String(asnDataBase64);
-                byte[] tmpRetData = new byte[61440];
                 //验证签名
                 int bret = CardApi.SESealParse_VerifySESealASNData(asnData, asnData.Length);
                 if (0 == bret)
@@ -2261,7 +2250,6 @@ namespace Zalriza.SESeal
                 }
 
                 byte[] asnData = Convert.FromBase64String(pbase64Data);
-                byte[] tmpRetData = new byte[61440];
                 int bret = CardApi.SESealParse_VerifySESealASNData(asnData, asnData.Length);
                 if (0 == bret)
                 {
@@ -3062,8 +3050,6 @@ namespace Zalriza.SESeal
         {
             string strVal = "{\"Code\":-1, \"Reason\":\"安装失败\"}";
 
-            byte[] ContainerName = new byte[256];
-            byte[] sbtSign = new byte[4000];
             long hr = CardApi.InstallCertOffLine(strCSPName, strContainerName, alg, strCert);
 
 
