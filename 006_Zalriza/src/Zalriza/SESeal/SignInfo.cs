@@ -815,10 +815,6 @@ namespace Zalriza.SESeal
             float width  = seal.GetSealInfo().GetPictureInfo().GetWidth();
             float height = seal.GetSealInfo().GetPictureInfo().GetHeight();
 
-            // inx_x and inx_y are computed but not used; the rectangles below use the unrounded
-            // width and height.
-            float inx_x = (int)Math.Ceiling(width);
-            float inx_y = (int)Math.Ceiling(height);
             Rectangle rect;
             // posType 2 treats posX/posY as the top-left corner: with posX 100, posY 500 and a
             // 40x30 picture the box spans x 100..140, y 470..500.
