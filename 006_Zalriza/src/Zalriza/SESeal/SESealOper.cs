@@ -349,9 +349,9 @@ namespace Zalriza.SESeal
             int nRet = ukeyOper.skf_EnumDev(true, byDev, ref size);
             if (nRet == 0)
             {
-                if (Encoding.UTF8.GetString(byDev) != null && Encoding.UTF8.GetString(byDev).Trim(new char[1]) != null)
+                if (Encoding.UTF8.GetString(byDev) != null && Encoding.UTF8.GetString(byDev).Trim('\0') != null)
                 {
-                    string[] strDevs = Encoding.UTF8.GetString(byDev).Trim(new char[1]).Split(new char[1]);
+                    string[] strDevs = Encoding.UTF8.GetString(byDev).Trim('\0').Split('\0');
                     for (int i = 0; i < strDevs.Length; i++)
                     {
                         if (devName == strDevs[i])
@@ -498,7 +498,7 @@ namespace Zalriza.SESeal
 
                             //解析xml数据
                             XmlDocument xmlDoc = new XmlDocument();
-                            xmlDoc.LoadXml("<root>" + System.Text.Encoding.UTF8.GetString(asnSealData).Trim(new char[1]) + "</root>");
+                            xmlDoc.LoadXml("<root>" + System.Text.Encoding.UTF8.GetString(asnSealData).Trim('\0') + "</root>");
                             if (null != xmlDoc.GetElementsByTagName("esealInfo") && null != xmlDoc.GetElementsByTagName("esealInfo").GetEnumerator())
                             {
                                 IEnumerator xmlEnum = xmlDoc.GetElementsByTagName("esealInfo").GetEnumerator();
@@ -1003,7 +1003,7 @@ namespace Zalriza.SESeal
                 }
 
                 //如果设备名无效则是无效设备
-                if (Array.TrueForAll<byte>(byDev, (byte b) => (byte)0 == b))
+                if (Array.TrueForAll<byte>(byDev, (byte b) => 0 == b))
                 {
                     continue;
                 }
@@ -1038,7 +1038,7 @@ namespace Zalriza.SESeal
                     ret = CardApi.GetSerialID(hDev, byDevSerialNumber);
                     if (ret == 0)
                     {
-                        UkeyDevItem.UKeySN = System.Text.Encoding.UTF8.GetString(byDevSerialNumber).Trim(new char[1]);
+                        UkeyDevItem.UKeySN = System.Text.Encoding.UTF8.GetString(byDevSerialNumber).Trim('\0');
                     }
 
                     //获取所有容器名称
@@ -1192,7 +1192,7 @@ namespace Zalriza.SESeal
                 {
                     continue;
                 }
-                if (Array.TrueForAll<byte>(byDev, (byte b) => (byte)0 == b))
+                if (Array.TrueForAll<byte>(byDev, (byte b) => 0 == b))
                 {
                     continue ;
                 }
@@ -1286,7 +1286,7 @@ namespace Zalriza.SESeal
                 }
 
                 //如果设备名无效则是无效设备
-                if (Array.TrueForAll<byte>(byDev, (byte b) => (byte)0 == b))
+                if (Array.TrueForAll<byte>(byDev, (byte b) => 0 == b))
                 {
                     continue;
                 }
@@ -1316,7 +1316,7 @@ namespace Zalriza.SESeal
                     ret = CardApi.GetSerialID(hDev, byDevSerialNumber);
                     if (ret == 0)
                     {
-                        UkeyDevItem.UKeySN = System.Text.Encoding.UTF8.GetString(byDevSerialNumber).Trim(new char[1]);
+                        UkeyDevItem.UKeySN = System.Text.Encoding.UTF8.GetString(byDevSerialNumber).Trim('\0');
                     }
 
                     //获取所有容器名称
@@ -1487,7 +1487,7 @@ namespace Zalriza.SESeal
             Array.Copy(byOut, retbytes, pbASNDataSize);
             if (bret)
             {
-                strVal = "{\"Code\":0, \"Reason\":\"打包电子印章信息成功\", \"Data\":\"" + Convert.ToBase64String(retbytes).Trim(new char[1]) + "\"}";
+                strVal = "{\"Code\":0, \"Reason\":\"打包电子印章信息成功\", \"Data\":\"" + Convert.ToBase64String(retbytes).Trim('\0') + "\"}";
             }
             else
                 strVal = "{\"Code\":-2, \"Reason\":\"打包数据到ASN失败\"}";
@@ -1519,7 +1519,7 @@ namespace Zalriza.SESeal
             Array.Copy(byOut, retbytes, pbASNDataSize);
             if (bret)
             {
-                strVal = "{\"Code\":0, \"Reason\":\"打包电子印章信息成功\", \"Data\":\"" + Convert.ToBase64String(retbytes).Trim(new char[1]) + "\"}";
+                strVal = "{\"Code\":0, \"Reason\":\"打包电子印章信息成功\", \"Data\":\"" + Convert.ToBase64String(retbytes).Trim('\0') + "\"}";
             }
             else
                 strVal = "{\"Code\":-2, \"Reason\":\"打包数据到ASN失败\"}";
@@ -1659,7 +1659,7 @@ namespace Zalriza.SESeal
 
                         SESSeal obj = SESSeal.GetInstance(signedSESealASNInfo);
                         X509Certificate2 X509Cert = new X509Certificate2(Convert.FromBase64String(obj.signInfo.Cert));
-                        string base64Signdata = Convert.ToBase64String(signedSESealASNInfo).Trim(new char[1]);
+                        string base64Signdata = Convert.ToBase64String(signedSESealASNInfo).Trim('\0');
                         if (bRet)
                         {
                             return ("{\"Code\":0, \"Reason\":\"制作电子印章成功\", \"Data\":\"" + base64Signdata + "\"}");
@@ -1698,7 +1698,7 @@ namespace Zalriza.SESeal
             int iRet = CardApi.SESeal_MakeByAuth(authDataBytes, SESealInfoAsnDataBytes, ref asnData[0]);
             if (1 == iRet)
             {
-                strVal = ("{\"Code\":0, \"Reason\":\"制作电子印章成功\", \"Data\":\"" + Encoding.UTF8.GetString(asnData).Trim(new char[1]) + "\"}");
+                strVal = ("{\"Code\":0, \"Reason\":\"制作电子印章成功\", \"Data\":\"" + Encoding.UTF8.GetString(asnData).Trim('\0') + "\"}");
                 
             }
             else
@@ -1759,7 +1759,7 @@ namespace Zalriza.SESeal
                         Array.Copy(signedData, signedSESealASNInfo, signedSize);
 
                         SESSeal obj = SESSeal.GetInstance(signedSESealASNInfo);
-                        string base64Signdata = Convert.ToBase64String(signedSESealASNInfo).Trim(new char[1]);
+                        string base64Signdata = Convert.ToBase64String(signedSESealASNInfo).Trim('\0');
                         if (bRet)
                         {
                             return ("{\"Code\":0, \"Reason\":\"制作电子印章成功\", \"Data\":\"" + base64Signdata + "\"}");
@@ -1977,7 +1977,7 @@ namespace Zalriza.SESeal
                         {
                             XmlDocument doc = new XmlDocument();
                             //外面嵌套一个root是因为电子印章的根节点esealInfo和signInfo同级,解析不了
-                            doc.LoadXml("<root>" + System.Text.Encoding.UTF8.GetString(tmpRetData).Trim(new char[1]) + "</root>");
+                            doc.LoadXml("<root>" + System.Text.Encoding.UTF8.GetString(tmpRetData).Trim('\0') + "</root>");
                             string sealJson = Newtonsoft.Json.JsonConvert.SerializeXmlNode(doc);
                             strVal = "{\"Code\":0, \"Reason\":\"从key中读取读取电子印章XML成功\", \"Data\":" + sealJson + "}";
 
@@ -2025,7 +2025,7 @@ namespace Zalriza.SESeal
 
                     if (bret)
                     {
-                        strVal = "{\"Code\":0, \"Reason\":\"从key中读取读取电子印章XML成功\", \"Data\":" + Newtonsoft.Json.JsonConvert.ToString(System.Text.Encoding.UTF8.GetString(tmpRetData).Trim(new char[1])) + "}";
+                        strVal = "{\"Code\":0, \"Reason\":\"从key中读取读取电子印章XML成功\", \"Data\":" + Newtonsoft.Json.JsonConvert.ToString(System.Text.Encoding.UTF8.GetString(tmpRetData).Trim('\0')) + "}";
                     }
                     else
                         strVal = ("{\"Code\":-2, \"Reason\":\"解析Asn数据失败\"}");
@@ -2058,7 +2058,7 @@ namespace Zalriza.SESeal
                 Array.Copy(byBuff, byASNData, nLen);
                 if (retVal == 0)//成功
                 {
-                    strVal = "{\"Code\":0, \"Reason\":\"从key中读取电子印章成功\", \"Data\":\"" + Convert.ToBase64String(byASNData).Trim(new char[1]) + "\"}";
+                    strVal = "{\"Code\":0, \"Reason\":\"从key中读取电子印章成功\", \"Data\":\"" + Convert.ToBase64String(byASNData).Trim('\0') + "\"}";
 
                 }
                 else
@@ -2111,7 +2111,7 @@ namespace Zalriza.SESeal
                 bool bret = CardApi.SESealParse_SESealDataASNToXml(asnData, asnData.Length, ref tmpRetData[0]);
                 if (bret)
                 {
-                    strVal = "{\"Code\":0, \"Reason\":\"成功\", \"Data\":" + Newtonsoft.Json.JsonConvert.ToString(System.Text.Encoding.UTF8.GetString(tmpRetData).Trim(new char[1])) + "}";
+                    strVal = "{\"Code\":0, \"Reason\":\"成功\", \"Data\":" + Newtonsoft.Json.JsonConvert.ToString(System.Text.Encoding.UTF8.GetString(tmpRetData).Trim('\0')) + "}";
                 }
                 else
                     strVal = ("{\"Code\":-2, \"Reason\":\"解析Asn数据失败\"}");
@@ -2364,7 +2364,7 @@ namespace Zalriza.SESeal
 
                     if (bret)
                     {
-                        strVal = "{\"Code\":0, \"Reason\":\"从key中读取读取电子印章XML成功\", \"Data\":" + Newtonsoft.Json.JsonConvert.ToString(System.Text.Encoding.UTF8.GetString(tmpRetData).Trim(new char[1])) + "}";
+                        strVal = "{\"Code\":0, \"Reason\":\"从key中读取读取电子印章XML成功\", \"Data\":" + Newtonsoft.Json.JsonConvert.ToString(System.Text.Encoding.UTF8.GetString(tmpRetData).Trim('\0')) + "}";
                     }
                     else
                         strVal = ("{\"Code\":-2, \"Reason\":\"解析Asn数据失败\"}");
@@ -2683,7 +2683,7 @@ namespace Zalriza.SESeal
                         return "{\"Code\":-3, \"Reason\":\"电子印章格式错误\"}";
                     }
                     //签章时间
-                    string datetimetxt = Encoding.UTF8.GetString(byOutSignDate).Trim(new char[1]);
+                    string datetimetxt = Encoding.UTF8.GetString(byOutSignDate).Trim('\0');
                     DateTime signdatetime = Convert.ToDateTime(datetimetxt);
                     
                     byte[] byOutDataHashTrim = new byte[pbCountOutDataHash];
