@@ -2532,11 +2532,11 @@ namespace Zalriza.SESeal
                     int signedSize = 65536;
                     DateTime tmStartTime = DateTime.Now;
                     string strDate = tmStartTime.ToString("yyyy-MM-dd HH:mm:ss");
-                    Hashtable hash = new Hashtable();
-                    hash.Add("dataSize", dataLen.ToString());
-                    hash.Add("dataSignDate", strDate);
+                    Hashtable regInfo = new Hashtable();
+                    regInfo.Add("dataSize", dataLen.ToString());
+                    regInfo.Add("dataSignDate", strDate);
                     
-                    string jsonRegInfo = Newtonsoft.Json.JsonConvert.SerializeObject(hash);
+                    string jsonRegInfo = Newtonsoft.Json.JsonConvert.SerializeObject(regInfo);
                     byte[] byRegInfo = new byte[jsonRegInfo.Length];
                     byRegInfo = Encoding.UTF8.GetBytes(jsonRegInfo);
                     byte[] signCert = new byte[iX509Cert.RawData.Length];
