@@ -349,9 +349,9 @@ namespace Zalriza.SESeal
             int nRet = ukeyOper.skf_EnumDev(true, byDev, ref size);
             if (nRet == 0)
             {
-                if (Encoding.UTF8.GetString(byDev) != null && Encoding.UTF8.GetString(byDev).Trim(new char[1]) != null)
+                if (Encoding.UTF8.GetString(byDev) != null && Encoding.UTF8.GetString(byDev).Trim('\0') != null)
                 {
-                    string[] strDevs = Encoding.UTF8.GetString(byDev).Trim(new char[1]).Split(new char[1]);
+                    string[] strDevs = Encoding.UTF8.GetString(byDev).Trim('\0').Split('\0');
                     for (int i = 0; i < strDevs.Length; i++)
                     {
                         if (devName == strDevs[i])
@@ -498,7 +498,7 @@ namespace Zalriza.SESeal
 
                             //解析xml数据
                             XmlDocument xmlDoc = new XmlDocument();
-                            xmlDoc.LoadXml("<root>" + System.Text.Encoding.UTF8.GetString(asnSealData).Trim(new char[1]) + "</root>");
+                            xmlDoc.LoadXml("<root>" + System.Text.Encoding.UTF8.GetString(asnSealData).Trim('\0') + "</root>");
                             if (null != xmlDoc.GetElementsByTagName("esealInfo") && null != xmlDoc.GetElementsByTagName("esealInfo").GetEnumerator())
                             {
                                 IEnumerator xmlEnum = xmlDoc.GetElementsByTagName("esealInfo").GetEnumerator();
@@ -960,8 +960,6 @@ namespace Zalriza.SESeal
             //USBKEY名称
             string strDev =  System.Text.Encoding.UTF8.GetString(pbDev);
             string[] arrDev = strDev.Trim('\0').Split('\0');
-            //USBKEY  文件
-            StringBuilder strDllName = new StringBuilder(1024);
             int retcnt = 0;
             foreach (string onedev in arrDev)
             {
@@ -984,8 +982,6 @@ namespace Zalriza.SESeal
             //取得设备信息集合
             List<UKeyInfo> uInfolist = new List<UKeyInfo>();
 
-            //USBKEY名称
-            StringBuilder strDevName = new StringBuilder(1024);
             //遍历加载所有驱动列表
             foreach (UKeyDriveInfo onekey in uKeys)
             {
@@ -1007,7 +1003,7 @@ namespace Zalriza.SESeal
                 }
 
                 //如果设备名无效则是无效设备
-                if (Array.TrueForAll<byte>(byDev, (byte b) => (byte)0 == b))
+                if (Array.TrueForAll<byte>(byDev, (byte b) => 0 == b))
                 {
                     continue;
                 }
@@ -1042,7 +1038,7 @@ namespace Zalriza.SESeal
                     ret = CardApi.GetSerialID(hDev, byDevSerialNumber);
                     if (ret == 0)
                     {
-                        UkeyDevItem.UKeySN = System.Text.Encoding.UTF8.GetString(byDevSerialNumber).Trim(new char[1]);
+                        UkeyDevItem.UKeySN = System.Text.Encoding.UTF8.GetString(byDevSerialNumber).Trim('\0');
                     }
 
                     //获取所有容器名称
@@ -1159,7 +1155,6 @@ namespace Zalriza.SESeal
         public static string GetMakeSealUKey()
         {
             String strVal = "{\"Code\":-1, \"Reason\":\"获取失败\"}";
-            int ret = 0;
             List<UKeyDriveInfo> uKeys = UKeyDetector.DetectUniqueUKeys(global::Zalriza.License.Ukey.getCompatibleUKeyDriveList());
 
             if (uKeys.Count <= 0)
@@ -1167,8 +1162,6 @@ namespace Zalriza.SESeal
                 strVal = ("{\"Code\":-1, \"Reason\":\"USBKey没有插入\"}");
                 return strVal;
             }
-            //USBKEY名称
-            StringBuilder strDevName = new StringBuilder(1024);
             int nCardCount = 0;
             string curDevName = "";
             string curDllName = "";
@@ -1199,7 +1192,7 @@ namespace Zalriza.SESeal
                 {
                     continue;
                 }
-                if (Array.TrueForAll<byte>(byDev, (byte b) => (byte)0 == b))
+                if (Array.TrueForAll<byte>(byDev, (byte b) => 0 == b))
                 {
                     continue ;
                 }
@@ -1273,9 +1266,6 @@ namespace Zalriza.SESeal
             //取得设备信息集合
             List<UKeyInfo> uInfolist = new List<UKeyInfo>();
 
-            //USBKEY名称
-            StringBuilder strDevName = new StringBuilder(1024);
-
             //遍历加载所有驱动列表
             foreach (UKeyDriveInfo onekey in uKeys)
             {
@@ -1296,7 +1286,7 @@ namespace Zalriza.SESeal
                 }
 
                 //如果设备名无效则是无效设备
-                if (Array.TrueForAll<byte>(byDev, (byte b) => (byte)0 == b))
+                if (Array.TrueForAll<byte>(byDev, (byte b) => 0 == b))
                 {
                     continue;
                 }
@@ -1326,7 +1316,7 @@ namespace Zalriza.SESeal
                     ret = CardApi.GetSerialID(hDev, byDevSerialNumber);
                     if (ret == 0)
                     {
-                        UkeyDevItem.UKeySN = System.Text.Encoding.UTF8.GetString(byDevSerialNumber).Trim(new char[1]);
+                        UkeyDevItem.UKeySN = System.Text.Encoding.UTF8.GetString(byDevSerialNumber).Trim('\0');
                     }
 
                     //获取所有容器名称
@@ -1497,7 +1487,7 @@ namespace Zalriza.SESeal
             Array.Copy(byOut, retbytes, pbASNDataSize);
             if (bret)
             {
-                strVal = "{\"Code\":0, \"Reason\":\"打包电子印章信息成功\", \"Data\":\"" + Convert.ToBase64String(retbytes).Trim(new char[1]) + "\"}";
+                strVal = "{\"Code\":0, \"Reason\":\"打包电子印章信息成功\", \"Data\":\"" + Convert.ToBase64String(retbytes).Trim('\0') + "\"}";
             }
             else
                 strVal = "{\"Code\":-2, \"Reason\":\"打包数据到ASN失败\"}";
@@ -1529,7 +1519,7 @@ namespace Zalriza.SESeal
             Array.Copy(byOut, retbytes, pbASNDataSize);
             if (bret)
             {
-                strVal = "{\"Code\":0, \"Reason\":\"打包电子印章信息成功\", \"Data\":\"" + Convert.ToBase64String(retbytes).Trim(new char[1]) + "\"}";
+                strVal = "{\"Code\":0, \"Reason\":\"打包电子印章信息成功\", \"Data\":\"" + Convert.ToBase64String(retbytes).Trim('\0') + "\"}";
             }
             else
                 strVal = "{\"Code\":-2, \"Reason\":\"打包数据到ASN失败\"}";
@@ -1669,7 +1659,7 @@ namespace Zalriza.SESeal
 
                         SESSeal obj = SESSeal.GetInstance(signedSESealASNInfo);
                         X509Certificate2 X509Cert = new X509Certificate2(Convert.FromBase64String(obj.signInfo.Cert));
-                        string base64Signdata = Convert.ToBase64String(signedSESealASNInfo).Trim(new char[1]);
+                        string base64Signdata = Convert.ToBase64String(signedSESealASNInfo).Trim('\0');
                         if (bRet)
                         {
                             return ("{\"Code\":0, \"Reason\":\"制作电子印章成功\", \"Data\":\"" + base64Signdata + "\"}");
@@ -1708,7 +1698,7 @@ namespace Zalriza.SESeal
             int iRet = CardApi.SESeal_MakeByAuth(authDataBytes, SESealInfoAsnDataBytes, ref asnData[0]);
             if (1 == iRet)
             {
-                strVal = ("{\"Code\":0, \"Reason\":\"制作电子印章成功\", \"Data\":\"" + Encoding.UTF8.GetString(asnData).Trim(new char[1]) + "\"}");
+                strVal = ("{\"Code\":0, \"Reason\":\"制作电子印章成功\", \"Data\":\"" + Encoding.UTF8.GetString(asnData).Trim('\0') + "\"}");
                 
             }
             else
@@ -1769,7 +1759,7 @@ namespace Zalriza.SESeal
                         Array.Copy(signedData, signedSESealASNInfo, signedSize);
 
                         SESSeal obj = SESSeal.GetInstance(signedSESealASNInfo);
-                        string base64Signdata = Convert.ToBase64String(signedSESealASNInfo).Trim(new char[1]);
+                        string base64Signdata = Convert.ToBase64String(signedSESealASNInfo).Trim('\0');
                         if (bRet)
                         {
                             return ("{\"Code\":0, \"Reason\":\"制作电子印章成功\", \"Data\":\"" + base64Signdata + "\"}");
@@ -1987,7 +1977,7 @@ namespace Zalriza.SESeal
                         {
                             XmlDocument doc = new XmlDocument();
                             //外面嵌套一个root是因为电子印章的根节点esealInfo和signInfo同级,解析不了
-                            doc.LoadXml("<root>" + System.Text.Encoding.UTF8.GetString(tmpRetData).Trim(new char[1]) + "</root>");
+                            doc.LoadXml("<root>" + System.Text.Encoding.UTF8.GetString(tmpRetData).Trim('\0') + "</root>");
                             string sealJson = Newtonsoft.Json.JsonConvert.SerializeXmlNode(doc);
                             strVal = "{\"Code\":0, \"Reason\":\"从key中读取读取电子印章XML成功\", \"Data\":" + sealJson + "}";
 
@@ -2035,7 +2025,7 @@ namespace Zalriza.SESeal
 
                     if (bret)
                     {
-                        strVal = "{\"Code\":0, \"Reason\":\"从key中读取读取电子印章XML成功\", \"Data\":" + Newtonsoft.Json.JsonConvert.ToString(System.Text.Encoding.UTF8.GetString(tmpRetData).Trim(new char[1])) + "}";
+                        strVal = "{\"Code\":0, \"Reason\":\"从key中读取读取电子印章XML成功\", \"Data\":" + Newtonsoft.Json.JsonConvert.ToString(System.Text.Encoding.UTF8.GetString(tmpRetData).Trim('\0')) + "}";
                     }
                     else
                         strVal = ("{\"Code\":-2, \"Reason\":\"解析Asn数据失败\"}");
@@ -2068,7 +2058,7 @@ namespace Zalriza.SESeal
                 Array.Copy(byBuff, byASNData, nLen);
                 if (retVal == 0)//成功
                 {
-                    strVal = "{\"Code\":0, \"Reason\":\"从key中读取电子印章成功\", \"Data\":\"" + Convert.ToBase64String(byASNData).Trim(new char[1]) + "\"}";
+                    strVal = "{\"Code\":0, \"Reason\":\"从key中读取电子印章成功\", \"Data\":\"" + Convert.ToBase64String(byASNData).Trim('\0') + "\"}";
 
                 }
                 else
@@ -2121,7 +2111,7 @@ namespace Zalriza.SESeal
                 bool bret = CardApi.SESealParse_SESealDataASNToXml(asnData, asnData.Length, ref tmpRetData[0]);
                 if (bret)
                 {
-                    strVal = "{\"Code\":0, \"Reason\":\"成功\", \"Data\":" + Newtonsoft.Json.JsonConvert.ToString(System.Text.Encoding.UTF8.GetString(tmpRetData).Trim(new char[1])) + "}";
+                    strVal = "{\"Code\":0, \"Reason\":\"成功\", \"Data\":" + Newtonsoft.Json.JsonConvert.ToString(System.Text.Encoding.UTF8.GetString(tmpRetData).Trim('\0')) + "}";
                 }
                 else
                     strVal = ("{\"Code\":-2, \"Reason\":\"解析Asn数据失败\"}");
@@ -2144,7 +2134,6 @@ namespace Zalriza.SESeal
             try
             {
                 byte[] asnData = Convert.FromBase64String(asnDataBase64);
-                byte[] tmpRetData = new byte[61440];
                 //验证签名
                 int bret = CardApi.SESealParse_VerifySESealASNData(asnData, asnData.Length);
                 if (0 == bret)
@@ -2261,7 +2250,6 @@ namespace Zalriza.SESeal
                 }
 
                 byte[] asnData = Convert.FromBase64String(pbase64Data);
-                byte[] tmpRetData = new byte[61440];
                 int bret = CardApi.SESealParse_VerifySESealASNData(asnData, asnData.Length);
                 if (0 == bret)
                 {
@@ -2376,7 +2364,7 @@ namespace Zalriza.SESeal
 
                     if (bret)
                     {
-                        strVal = "{\"Code\":0, \"Reason\":\"从key中读取读取电子印章XML成功\", \"Data\":" + Newtonsoft.Json.JsonConvert.ToString(System.Text.Encoding.UTF8.GetString(tmpRetData).Trim(new char[1])) + "}";
+                        strVal = "{\"Code\":0, \"Reason\":\"从key中读取读取电子印章XML成功\", \"Data\":" + Newtonsoft.Json.JsonConvert.ToString(System.Text.Encoding.UTF8.GetString(tmpRetData).Trim('\0')) + "}";
                     }
                     else
                         strVal = ("{\"Code\":-2, \"Reason\":\"解析Asn数据失败\"}");
@@ -2544,11 +2532,11 @@ namespace Zalriza.SESeal
                     int signedSize = 65536;
                     DateTime tmStartTime = DateTime.Now;
                     string strDate = tmStartTime.ToString("yyyy-MM-dd HH:mm:ss");
-                    Hashtable hash = new Hashtable();
-                    hash.Add("dataSize", dataLen.ToString());
-                    hash.Add("dataSignDate", strDate);
+                    Hashtable regInfo = new Hashtable();
+                    regInfo.Add("dataSize", dataLen.ToString());
+                    regInfo.Add("dataSignDate", strDate);
                     
-                    string jsonRegInfo = Newtonsoft.Json.JsonConvert.SerializeObject(hash);
+                    string jsonRegInfo = Newtonsoft.Json.JsonConvert.SerializeObject(regInfo);
                     byte[] byRegInfo = new byte[jsonRegInfo.Length];
                     byRegInfo = Encoding.UTF8.GetBytes(jsonRegInfo);
                     byte[] signCert = new byte[iX509Cert.RawData.Length];
@@ -2695,7 +2683,7 @@ namespace Zalriza.SESeal
                         return "{\"Code\":-3, \"Reason\":\"电子印章格式错误\"}";
                     }
                     //签章时间
-                    string datetimetxt = Encoding.UTF8.GetString(byOutSignDate).Trim(new char[1]);
+                    string datetimetxt = Encoding.UTF8.GetString(byOutSignDate).Trim('\0');
                     DateTime signdatetime = Convert.ToDateTime(datetimetxt);
                     
                     byte[] byOutDataHashTrim = new byte[pbCountOutDataHash];
@@ -3038,14 +3026,14 @@ namespace Zalriza.SESeal
             string strVal = "{\"Code\":-1, \"Reason\":\"创建证书申请失败\"}";
 
             byte[] ContainerName = new byte[256];
-            byte[] sbtSign = new byte[4000];
-            uint sbtSignLen = 0;
-            long hr = CardApi.CreateRequestCSR(strCSPName, alg, subject, ref ContainerName[0], ref sbtSign[0], ref sbtSignLen);
+            byte[] csrData = new byte[4000];
+            uint csrDataLen = 0;
+            long hr = CardApi.CreateRequestCSR(strCSPName, alg, subject, ref ContainerName[0], ref csrData[0], ref csrDataLen);
 
 
             if (0 == hr)
             {
-                strVal = "{\"Code\":0, \"Reason\":\"创建证书申请成功\", \"CSR\":\"" + System.Text.Encoding.Default.GetString(sbtSign) + "\", \"ContainerName\":\"" + System.Text.Encoding.Default.GetString(ContainerName) + "\"}";
+                strVal = "{\"Code\":0, \"Reason\":\"创建证书申请成功\", \"CSR\":\"" + System.Text.Encoding.Default.GetString(csrData) + "\", \"ContainerName\":\"" + System.Text.Encoding.Default.GetString(ContainerName) + "\"}";
             }
             return (strVal);
         }
@@ -3062,8 +3050,6 @@ namespace Zalriza.SESeal
         {
             string strVal = "{\"Code\":-1, \"Reason\":\"安装失败\"}";
 
-            byte[] ContainerName = new byte[256];
-            byte[] sbtSign = new byte[4000];
             long hr = CardApi.InstallCertOffLine(strCSPName, strContainerName, alg, strCert);
 
 
@@ -3128,13 +3114,13 @@ namespace Zalriza.SESeal
             Org.BouncyCastle.X509.X509Certificate bccert = new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(cert.RawData);
             
             String issuerDName = bccert.IssuerDN.ToString();
-            string strIssor = "";
-            strIssor = SM2CertOper.GetCertRoot(issuerDName);
-            if (strIssor == "")
+            string strRootCert = "";
+            strRootCert = SM2CertOper.GetCertRoot(issuerDName);
+            if (strRootCert == "")
                 return false;
             else
             {
-                Org.BouncyCastle.X509.X509Certificate remoteCert = new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(System.Text.Encoding.UTF8.GetBytes(strIssor));
+                Org.BouncyCastle.X509.X509Certificate rootCert = new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(System.Text.Encoding.UTF8.GetBytes(strRootCert));
                 bool bRet = true;
                 try
                 { 
@@ -3148,7 +3134,7 @@ namespace Zalriza.SESeal
                 try
                 {
                     //用根证书公钥验证证书
-                    Org.BouncyCastle.Crypto.AsymmetricKeyParameter pubkey = remoteCert.GetPublicKey();
+                    Org.BouncyCastle.Crypto.AsymmetricKeyParameter pubkey = rootCert.GetPublicKey();
                     bccert.Verify(pubkey);
                 }
                 catch (Exception ex)
