@@ -729,7 +729,7 @@ namespace JhPdfSignSharp
 								{
 									char** lpDevList = null;
 									this.infoTip = "三所电子印章签署:EPS_GetDeviceList...";
-									dwRslt = Ga3CardApi.EPS_GetDeviceList(&lpDevList, ref dwDevCount, 2);
+									dwRslt = Ga3CardApi.EPS_GetDeviceList(&lpDevList, ref dwDevCount, (uint)Ga3CardApi.EPS_DEVICE_TYPE.DEVICE_TYPE_UKEY);
 									Marshal.FreeHGlobal(pDevList);
 									if (dwRslt != 0)
 									{
@@ -1329,7 +1329,7 @@ namespace JhPdfSignSharp
 								{
 									char** lpDevList = null;
 									this.infoTip = "三所电子印章签署:EPS_GetDeviceList...";
-									dwRslt = Ga3CardApi.EPS_GetDeviceList(&lpDevList, ref dwDevCount, 2);
+									dwRslt = Ga3CardApi.EPS_GetDeviceList(&lpDevList, ref dwDevCount, (uint)Ga3CardApi.EPS_DEVICE_TYPE.DEVICE_TYPE_UKEY);
 									Marshal.FreeHGlobal(pDevList);
 									if (dwRslt != 0)
 									{
@@ -1986,7 +1986,7 @@ namespace JhPdfSignSharp
                                     {
                                         char** lpDevList = null;
                                         this.infoTip = "三所电子印章签署:EPS_GetDeviceList...";
-                                        dwRslt = Ga3CardApi.EPS_GetDeviceList(&lpDevList, ref dwDevCount, 2);
+                                        dwRslt = Ga3CardApi.EPS_GetDeviceList(&lpDevList, ref dwDevCount, (uint)Ga3CardApi.EPS_DEVICE_TYPE.DEVICE_TYPE_UKEY);
                                         Marshal.FreeHGlobal(pDevList);
                                         if (dwRslt != 0)
                                         {
