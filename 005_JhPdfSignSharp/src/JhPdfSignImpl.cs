@@ -770,9 +770,9 @@ namespace JhPdfSignSharp
 									{
 										break;
 									}
-									// EPS_VerifyPIN receives cc by address, and the messages show
+									// EPS_VerifyPIN receives retry_num by address, and the messages show
 									// it as the remaining tries. 6 is only its starting value.
-									uint cc = 6;
+									uint retry_num = 6;
 									bool pinPassed = false;
 									// A PIN cached from an earlier successful entry is tried
 									// first. If the device rejects it, the run stops at once and
@@ -782,13 +782,13 @@ namespace JhPdfSignSharp
 									if (ESealOper.lastUserPinCode != null && ESealOper.lastUserPinCode != "")
 									{
 										this.infoTip = "三所电子印章签署:EPS_VerifyPIN...";
-										dwRslt = Ga3CardApi.EPS_VerifyPIN((char*)(*(IntPtr*)lpDevList), ESealOper.lastUserPinCode, &cc, 0);
+										dwRslt = Ga3CardApi.EPS_VerifyPIN((char*)(*(IntPtr*)lpDevList), ESealOper.lastUserPinCode, &retry_num, 0);
 										if (dwRslt == 0){//无错误，跳转验证计算印摘要消息
 											pinPassed = true;
 										}
                                         else if (0xE0170044 == dwRslt)//已设置，验证PIN码错误，剩余%d次重试！
                                         {
-                                            System.Windows.Forms.MessageBox.Show("PIN码输入错误，剩余次数：" + cc + "!\n"); //重试输入
+                                            System.Windows.Forms.MessageBox.Show("PIN码输入错误，剩余次数：" + retry_num + "!\n"); //重试输入
                                             ESealOper.lastUserPinCode = null;
                                             this.errorNum = 5147;
                                             this.errorMsg = "PIN码输入错误";
@@ -800,16 +800,16 @@ namespace JhPdfSignSharp
                                         }
 									}
 									bool pinFailed = false;
-									// The prompt loop runs until the PIN passes or cc reaches 0. A
+									// The prompt loop runs until the PIN passes or retry_num reaches 0. A
 									// pin-pad device takes the PIN on its own keys, so null is
 									// passed; otherwise a dialog asks for it.
-									while (!pinPassed && cc > 0)
+									while (!pinPassed && retry_num > 0)
 									{
 										if (1 == tDevInfo.bPinBoardSupport)
 										{
 											this.infoTip = "请在设备上输入PIN码...";
                                             MessageBox.Show("请点击确定后，在设备上输入PIN码...");
-                                            dwRslt = Ga3CardApi.EPS_VerifyPIN((char*)(*(IntPtr*)lpDevList), null, &cc, 0);
+                                            dwRslt = Ga3CardApi.EPS_VerifyPIN((char*)(*(IntPtr*)lpDevList), null, &retry_num, 0);
 										}
 										else
 										{
@@ -826,7 +826,7 @@ namespace JhPdfSignSharp
                                                     // so costs no try.
                                                     if (System.Text.RegularExpressions.Regex.IsMatch(lpUserPin, "^[0-9]{4,16}$"))
                                                     {
-                                                        dwRslt = Ga3CardApi.EPS_VerifyPIN((char*)(*(IntPtr*)lpDevList), lpUserPin, &cc, 0);
+                                                        dwRslt = Ga3CardApi.EPS_VerifyPIN((char*)(*(IntPtr*)lpDevList), lpUserPin, &retry_num, 0);
                                                         if (dwRslt == 0){
                                                             // The accepted PIN is kept statically in ESealOper
                                                             // and reused by later signings in this process.
@@ -858,7 +858,7 @@ namespace JhPdfSignSharp
                                             // breakable block.
                                             if (0xE0170044 == dwRslt)
                                             {
-                                                if (MessageBox.Show("PIN码输入错误，剩余次数：" + cc + "!\n是否重新输入？", "提示", MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation) == DialogResult.Cancel)
+                                                if (MessageBox.Show("PIN码输入错误，剩余次数：" + retry_num + "!\n是否重新输入？", "提示", MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation) == DialogResult.Cancel)
                                                 {
                                                     this.errorNum = 5149;
                                                     this.errorMsg = "PIN码输入错误";
@@ -1365,7 +1365,7 @@ namespace JhPdfSignSharp
 									{
 										break;
 									}
-									uint cc = 6;
+									uint retry_num = 6;
 									bool pinPassed = false;
 									// Same cached-PIN rule as in KeywordSign: a rejected cached
 									// PIN returns the remaining count at once instead of
@@ -1373,15 +1373,15 @@ namespace JhPdfSignSharp
 									if (ESealOper.lastUserPinCode != null && ESealOper.lastUserPinCode != "")
 									{
 										this.infoTip = "三所电子印章签署:EPS_VerifyPIN...";
-										dwRslt = Ga3CardApi.EPS_VerifyPIN((char*)(*(IntPtr*)lpDevList), ESealOper.lastUserPinCode, &cc, 0);
+										dwRslt = Ga3CardApi.EPS_VerifyPIN((char*)(*(IntPtr*)lpDevList), ESealOper.lastUserPinCode, &retry_num, 0);
 										if (dwRslt == 0){//无错误，跳转验证计算印摘要消息
 											pinPassed = true;
 										}
                                         else if (0xE0170044 == dwRslt)//已设置，验证PIN码错误，剩余%d次重试！
                                         {
-                                            System.Windows.Forms.MessageBox.Show("PIN码输入错误，剩余次数：" + cc + "!\n"); //重试输入
+                                            System.Windows.Forms.MessageBox.Show("PIN码输入错误，剩余次数：" + retry_num + "!\n"); //重试输入
                                             ESealOper.lastUserPinCode = null;
-                                            return "{\"Code\":-1, \"Reason\":\"PIN码错误，重试次数为:" + cc + "\"}";
+                                            return "{\"Code\":-1, \"Reason\":\"PIN码错误，重试次数为:" + retry_num + "\"}";
                                         }
                                         else//否则执行PIN码输入异常非本次退出
                                         {
@@ -1389,13 +1389,13 @@ namespace JhPdfSignSharp
                                         }
 									}
 									bool pinFailed = false;
-									while (!pinPassed && cc > 0)
+									while (!pinPassed && retry_num > 0)
 									{
 										if (1 == tDevInfo.bPinBoardSupport)
 										{
 											this.infoTip = "请在设备上输入PIN码...";
                                             MessageBox.Show("请点击确定后，在设备上输入PIN码...");
-                                            dwRslt = Ga3CardApi.EPS_VerifyPIN((char*)(*(IntPtr*)lpDevList), null, &cc, 0);
+                                            dwRslt = Ga3CardApi.EPS_VerifyPIN((char*)(*(IntPtr*)lpDevList), null, &retry_num, 0);
 										}
 										else
 										{
@@ -1411,7 +1411,7 @@ namespace JhPdfSignSharp
                                                     // any device call, so it costs no try.
                                                     if (System.Text.RegularExpressions.Regex.IsMatch(lpUserPin, "^[0-9]{4,16}$"))
                                                     {
-                                                        dwRslt = Ga3CardApi.EPS_VerifyPIN((char*)(*(IntPtr*)lpDevList), lpUserPin, &cc, 0);
+                                                        dwRslt = Ga3CardApi.EPS_VerifyPIN((char*)(*(IntPtr*)lpDevList), lpUserPin, &retry_num, 0);
                                                         if (dwRslt == 0){
                                                             ESealOper.lastUserPinCode = lpUserPin;
                                                         }
@@ -1435,9 +1435,9 @@ namespace JhPdfSignSharp
 											this.infoTip = "三所电子印章签署:input PIN error...";
                                             if (0xE0170044 == dwRslt)
                                             {
-                                                if (MessageBox.Show("PIN码输入错误，剩余次数：" + cc + "!\n是否重新输入？", "提示", MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation) == DialogResult.Cancel)
+                                                if (MessageBox.Show("PIN码输入错误，剩余次数：" + retry_num + "!\n是否重新输入？", "提示", MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation) == DialogResult.Cancel)
                                                 {
-                                                    return "{\"Code\":-1, \"Reason\":\"PIN码错误，重试次数为:" + cc + "\"}";
+                                                    return "{\"Code\":-1, \"Reason\":\"PIN码错误，重试次数为:" + retry_num + "\"}";
                                                 }
                                             }
                                             else
@@ -2022,21 +2022,21 @@ namespace JhPdfSignSharp
                                         {
                                             break;
                                         }
-                                        uint cc = 6;
+                                        uint retry_num = 6;
                                         bool pinPassed = false;
                                         if (ESealOper.lastUserPinCode != null && ESealOper.lastUserPinCode != "")
                                         {
                                             this.infoTip = "三所电子印章签署:EPS_VerifyPIN...";
-                                            dwRslt = Ga3CardApi.EPS_VerifyPIN((char*)(*(IntPtr*)lpDevList), ESealOper.lastUserPinCode, &cc, 0);
+                                            dwRslt = Ga3CardApi.EPS_VerifyPIN((char*)(*(IntPtr*)lpDevList), ESealOper.lastUserPinCode, &retry_num, 0);
                                             if (dwRslt == 0)
                                             {//无错误，跳转验证计算印摘要消息
                                                 pinPassed = true;
                                             }
                                             else if (0xE0170044 == dwRslt)//已设置，验证PIN码错误，剩余%d次重试！
                                             {
-                                                System.Windows.Forms.MessageBox.Show("PIN码输入错误，剩余次数：" + cc + "!\n"); //重试输入
+                                                System.Windows.Forms.MessageBox.Show("PIN码输入错误，剩余次数：" + retry_num + "!\n"); //重试输入
                                                 ESealOper.lastUserPinCode = null;
-                                                return "{\"Code\":-1, \"Reason\":\"PIN码错误，重试次数为:" + cc + "\"}";
+                                                return "{\"Code\":-1, \"Reason\":\"PIN码错误，重试次数为:" + retry_num + "\"}";
                                             }
                                             else//否则执行PIN码输入异常非本次退出
                                             {
@@ -2044,13 +2044,13 @@ namespace JhPdfSignSharp
                                             }
                                         }
                                         bool pinFailed = false;
-                                        while (!pinPassed && cc > 0)
+                                        while (!pinPassed && retry_num > 0)
                                         {
                                             if (1 == tDevInfo.bPinBoardSupport)
                                             {
                                                 this.infoTip = "请在设备上输入PIN码...";
                                                 MessageBox.Show("请点击确定后，在设备上输入PIN码...");
-                                                dwRslt = Ga3CardApi.EPS_VerifyPIN((char*)(*(IntPtr*)lpDevList), null, &cc, 0);
+                                                dwRslt = Ga3CardApi.EPS_VerifyPIN((char*)(*(IntPtr*)lpDevList), null, &retry_num, 0);
                                             }
                                             else
                                             {
@@ -2064,7 +2064,7 @@ namespace JhPdfSignSharp
                                                         this.infoTip = "三所电子印章签署:EPS_VerifyPIN circle...";
                                                         if (System.Text.RegularExpressions.Regex.IsMatch(lpUserPin, "^[0-9]{4,16}$"))
                                                         {
-                                                            dwRslt = Ga3CardApi.EPS_VerifyPIN((char*)(*(IntPtr*)lpDevList), lpUserPin, &cc, 0);
+                                                            dwRslt = Ga3CardApi.EPS_VerifyPIN((char*)(*(IntPtr*)lpDevList), lpUserPin, &retry_num, 0);
                                                             if (dwRslt == 0)
                                                             {
                                                                 ESealOper.lastUserPinCode = lpUserPin;
@@ -2089,9 +2089,9 @@ namespace JhPdfSignSharp
                                                 this.infoTip = "三所电子印章签署:input PIN error...";
                                                 if (0xE0170044 == dwRslt)
                                                 {
-                                                    if (MessageBox.Show("PIN码输入错误，剩余次数：" + cc + "!\n是否重新输入？", "提示", MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation) == DialogResult.Cancel)
+                                                    if (MessageBox.Show("PIN码输入错误，剩余次数：" + retry_num + "!\n是否重新输入？", "提示", MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation) == DialogResult.Cancel)
                                                     {
-                                                        return "{\"Code\":-1, \"Reason\":\"PIN码错误，重试次数为:" + cc + "\"}";
+                                                        return "{\"Code\":-1, \"Reason\":\"PIN码错误，重试次数为:" + retry_num + "\"}";
                                                     }
                                                 }
                                                 else
